@@ -1,0 +1,12 @@
+namespace LanlaNia.PovSkills;
+
+enum PovWindow
+{
+	/// <summary>
+	/// Listed first, so it is the default of an unset PovWindow.
+	/// </summary>
+	None,
+	Anvil,
+	Book,
+	Shop
+}
