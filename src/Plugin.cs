@@ -64,6 +64,7 @@ namespace LanlaNia.PovSkills
             var harmony = new Harmony(Guid);
 
             // One switch per part; each is switched off by its line in the config file.
+#if PENDING
             Part(harmony, "SkillsWindow", "Skills (gem board) window", GemWindow.Patch,
                 "The Skills button beside Appearance and the gem board window it opens. Off: no button, " +
                 "and Path of Valheiman's gem board cannot be reached while SeneaL UI draws the inventory.");
@@ -181,8 +182,10 @@ namespace LanlaNia.PovSkills
                 "Beyond's Market (Hallvard's service on Beyond's island) drawn as a window of SeneaL UI's: its four tabs, the item table, the selected item's card and details, paging, refresh and Steam sign-in, the search field (Beyond's own) and the rarity, type and sort filters, the backpack with drag into the sale slot, the price field (Beyond's own) and the listing confirmation press Beyond's own; the selected item's card and the hover card are in SeneaL's tooltip look. SeneaL UI's HUD fades while it shows. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
             Part(harmony, "BeyondTravelScreen", "Beyond travel screen lettering", BeyondTravel.Patch,
                 "The three lines on Beyond's travel picture (shown while travelling from the Beyond Stone): its title, the destination and the travel status, in SeneaL UI's fonts and colours. Off: Beyond's own lettering.");
+#endif
             Part(harmony, "BeyondRiftText", "Beyond's rift warm-up text", RiftText.Patch,
                 "Beyond's Astral Rifts preparation text (shown for about a minute after a world loads) drawn as a SeneaL UI card under SeneaL UI's message column. Off: Beyond's own white text shows top left, over SeneaL UI's hotbar.");
+#if PENDING
             Part(harmony, "BeyondChat", "Beyond chat SeneaL look", BeyondChat.Patch,
                 "Beyond's chat box (top left in Beyond's realm and Astral Rifts) in SeneaL UI's frame, fonts and colours; its messages and key hint fit their box. While typing, Beyond's own input and buttons show. Off: Beyond's own look.");
             Part(harmony, "BeyondRealmTitle", "Beyond realm title", RealmTitle.Patch,
@@ -206,6 +209,7 @@ namespace LanlaNia.PovSkills
                 "SeneaL UI's item tooltip on the cells of Path of Valheiman's rune vault. Off: Path of Valheiman's own tooltip shows there.");
             Part(harmony, "RuneVaultCells", "rune vault cells", RuneVaultCells.Patch,
                 "SeneaL UI's slot frames behind the cells of Path of Valheiman's rune vault (Runic Chest), lit under the pointer, with SeneaL UI's marks on the item placed in it. Off: the vault shows bare icons.");
+#endif
             // The range the quick stack patch below reads, beside a part's switch.
             QuickStackStations.Range = Config.Bind("QuickStack", "StationRange", 35f,
                 new ConfigDescription("How far, in metres, SeneaL UI's quick stack reaches for Path of Valheiman's Runic Anvils and rune vaults (part QuickStackStations); not limited by SeneaL UI's server range. " +
@@ -223,6 +227,7 @@ namespace LanlaNia.PovSkills
                 "Runic Anvils, within QuickStack / StationRange, through Path of Valheiman's own stacking; only with the Tidy Pack mastery, as SeneaL " +
                 "UI's quick stack itself. SeneaL UI's quick stack and restock leave the two stations' single cell alone. Off: SeneaL UI's quick stack " +
                 "passes these stations by.");
+#if PENDING
             Part(harmony, "TooltipCompare", "tooltip compare", CompareTip.Patch,
                 "Shift over an item shows the worn item it would replace in a second tooltip beside it. Off: no second tooltip.");
             Part(harmony, "LegendaryGlow", "Legendary frame light on tooltips", LegendaryGlow.Patch,
@@ -240,6 +245,7 @@ namespace LanlaNia.PovSkills
                 "The «Ballistas n/m» line in SeneaL UI's build panel. Off: the line is not shown.");
             Part(harmony, "TooltipRows", "PoV rows in item tooltips", ItemFacts.Patch,
                 "The Path of Valheiman section in item tooltips while Shift is held. Off: tooltips show only what SeneaL UI itself lists.");
+#endif
             // The wait, in seconds, before SeneaL UI's item tooltip shows (the tooltip patch
             // below enforces it). SeneaL UI waits 0.12; 0 shows the tooltip on the next frame.
             TooltipDelay.Delay = Config.Bind("Tooltips", "ShowDelay", 0.03f,
@@ -254,13 +260,16 @@ namespace LanlaNia.PovSkills
             Part(harmony, "WindowTooltips", "tooltips on the bridge's own windows", BridgeTips.Patch,
                 "Tooltips in the bridge's own windows (Stats, the Skills gem board, Loot filter, Enchant, Runic Anvil, merchants) while SeneaL UI's «Item and button tooltips» element is switched off. " +
                 "Off: with that element off, those windows show no tooltips. «Show nothing at all» for tooltips is always respected.");
+#if PENDING
             Part(harmony, "TooltipLinks", "wiki links in tooltips", TooltipLinks.Patch,
                 "Path of Valheiman's wiki links in tooltips: hold Alt over a tooltip, move onto an underlined word and its wiki entry shows, " +
                 "as on Path of Valheiman's own tooltip. Off: the links are plain text.");
+#endif
             // Delay was bound earlier, so it exists and is listed in Options even when this switch
             // is off. Only the patch applied here makes use of it.
             Part(harmony, "TooltipDelay", "tooltip show delay", TooltipDelay.Patch,
                 "The shorter wait before a tooltip shows (see Tooltips / ShowDelay). Off: SeneaL UI's own 0.12 seconds.");
+#if PENDING
             Part(harmony, "PvpIcon", "PvP tab icon", TabTiles.PatchPvp,
                 "The shield on the PvP tab while PvP is off. Off: the tab keeps SeneaL UI's sword either way.");
             Part(harmony, "WorldhallaNewWorld", "Worldhalla New World dialog", WorldhallaNewWorld.Patch,
@@ -304,6 +313,7 @@ namespace LanlaNia.PovSkills
             // switch off, nothing of it is applied for the whole session.
             Part(harmony, "TestCommand", "tooltip dump command", TestCommands.Patch,
                 "The pov_tip_dump console command, for troubleshooting item tooltips. Off: the command does not exist.");
+#endif
             // Called last, so every switch and both sliders are already in Options when this
             // part's patch runs. Its own switch is also the final row, and it is added even when
             // this part is off.

@@ -177,7 +177,7 @@ namespace LanlaNia.PovSkills {
     }
 
     const string Name = "Beyond rift text";
-    const string BeyondGuid = "modder7.beyond";
+    const string BeyondGuid = "brom8.beyond";
     /// <summary>
     /// Card layout in canvas units: Left is the inset from the canvas edge, widths are clamped
     /// between MinW and MaxW, and LineH multiplies the font size rather than being a height.

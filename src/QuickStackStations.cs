@@ -13,6 +13,7 @@ using LanlaNia.Net;
 using LanlaNia.Mods;
 using UnityEngine;
 using PassiveTree;
+using RunicCraft = PassiveTree.RunicCraft;
 
 namespace LanlaNia.PovSkills {
   // Quick stack for the anvil and the rune chest. Stack's Nearby() set leaves both out. After

@@ -1,0 +1,22 @@
+// The start: plays BepInEx's and the game's part. It sets up a small world (the item database, the
+// inventory screen, a local player with a few items), loads SeneaL UI and Path of Valheiman through
+// the loader, then the bridge (so its Awake runs), opens the inventory for a few frames and exits.
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+var world = new GameObject("_GameMain");
+world.AddComponent<ObjectDB>();
+world.AddComponent<InventoryGui>();
+var player = new GameObject("Player").AddComponent<Player>();
+foreach (var (name, stack) in new[] { ("$item_wood", 20), ("$item_stone", 12), ("$item_resin", 5) })
+    player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = { m_name = name, m_maxStackSize = 50 }, m_stack = stack });
+
+Chainloader.Load(typeof(LanlaNia.Plugin));
+Chainloader.Load(typeof(PassiveTree.Plugin));
+Chainloader.Load(typeof(LanlaNia.PovSkills.Plugin));
+
+InventoryGui.instance.Show(null);
+Engine.Frames(5);
+InventoryGui.instance.Hide();
+Engine.Frame();
+System.Console.WriteLine("config: " + System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "synedor.lanlania.povskills.cfg"));

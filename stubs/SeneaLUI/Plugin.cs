@@ -1,0 +1,124 @@
+// Stand-in for SeneaL UI: its plug-in class, its HUD root and message column, and its element
+// settings (Prefs). The plug-in binds the settings, builds the HUD canvas and ticks the tooltip and
+// the message column each frame, as the mod does while the game runs.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Configuration;
+using LanlaNia.Components;
+using LanlaNia.Core;
+using LanlaNia.Hud;
+using LanlaNia.Theme;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace LanlaNia
+{
+    [BepInPlugin("seneaL.valheim.ui", "SeneaL UI", "3.2.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        void Awake()
+        {
+            Prefs.Bind(Config);
+            Mods.Stack.Range = Config.Bind("Chests", "StackRange", 10f, "How far quick stack reaches, in metres.");
+            HudRoot.Build();
+        }
+
+        void Update()
+        {
+            Tooltip.Tick(false);
+            HudRoot.Messages.Tick(Time.deltaTime, 120f);
+        }
+    }
+}
+
+namespace LanlaNia.Core
+{
+    /// <summary>SeneaL UI's HUD and window elements, each shown, switched off, or with nothing shown at all.</summary>
+    public static class Prefs
+    {
+        public enum Mode { On, Off, Nothing }
+
+        public sealed class Elem
+        {
+            public readonly string Name;
+            public ConfigEntry<Mode> Entry;
+            public float Scale = 1f;
+            internal Elem(string name) { Name = name; }
+            Mode Now => Entry == null ? Mode.On : Entry.Value;
+            public bool Active { [MethodImpl(MethodImplOptions.NoInlining)] get => Now == Mode.On; }
+            public bool Hidden { [MethodImpl(MethodImplOptions.NoInlining)] get => Now == Mode.Nothing; }
+        }
+
+        /// <summary>The «Item and button tooltips» element.</summary>
+        public static readonly Elem Tooltips = new Elem("Tooltips");
+        public static readonly Elem Store = new Elem("Store");
+        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store };
+
+        internal static void Bind(ConfigFile config)
+        {
+            foreach (Elem e in All) e.Entry = config.Bind("Elements", e.Name, Mode.On, "On, Off, or Nothing (show nothing at all).");
+        }
+    }
+}
+
+namespace LanlaNia.Hud
+{
+    /// <summary>The HUD's root canvas and what lives on it.</summary>
+    public static class HudRoot
+    {
+        public static RectTransform Root { get; private set; }
+        public static MessageView Messages { get; private set; }
+
+        internal static void Build()
+        {
+            var go = new GameObject("SeneaL HUD", typeof(RectTransform));
+            var canvas = go.AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.referencePixelsPerUnit = 100f;
+            go.AddComponent<CanvasScaler>();
+            go.AddComponent<GraphicRaycaster>();
+            Root = (RectTransform)go.transform;
+            Messages = new MessageView(Ui.TL(Root, "messages", 32f, 120f, 480f, 0f));
+        }
+    }
+
+    /// <summary>The column of short messages at the top left, laid out downwards from its top each frame.</summary>
+    public sealed class MessageView
+    {
+        const float Gap = 6f;
+        readonly List<(TextMeshProUGUI Text, float Left)> _shown = new List<(TextMeshProUGUI, float)>();
+        public RectTransform Anchor { get; }
+        /// <summary>Where the last message ends, measured down from the canvas top.</summary>
+        public float ColumnBottom { get; private set; }
+
+        public MessageView(RectTransform anchor) { Anchor = anchor; }
+
+        public void Show(string text, float seconds = 4f)
+        {
+            var label = Ui.Label(Anchor, "message", TextStyles.Pickup, 0f, 0f, 0f, Anchor.sizeDelta.x, TextAlignmentOptions.TopLeft);
+            label.text = text;
+            _shown.Add((label, seconds));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Tick(float dt, float columnTop)
+        {
+            float y = columnTop;
+            for (int i = _shown.Count - 1; i >= 0; i--)
+            {
+                float left = _shown[i].Left - dt;
+                if (left > 0f) { _shown[i] = (_shown[i].Text, left); continue; }
+                Object.Destroy(_shown[i].Text.gameObject);
+                _shown.RemoveAt(i);
+            }
+            foreach (var (text, _) in _shown)
+            {
+                text.rectTransform.anchoredPosition = new Vector2(0f, columnTop - y);
+                y += text.GetPreferredValues(text.text, Anchor.sizeDelta.x, 0f).y + Gap;
+            }
+            ColumnBottom = _shown.Count == 0 ? columnTop : y - Gap;
+        }
+    }
+}

@@ -1,0 +1,99 @@
+// Stand-in for SeneaL UI: its quick stack (Stack, QuickStack), the server policy that allows it,
+// the container registry (Stock), the locked bag slots and the craft view's key probe flag.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx.Configuration;
+using UnityEngine;
+
+namespace LanlaNia.Inv
+{
+    /// <summary>Bag slots the player locked: quick stack leaves their items alone.</summary>
+    public static class Slots
+    {
+        static readonly HashSet<(int, int)> Locks = new HashSet<(int, int)>();
+        public static bool Locked(int x, int y) => Locks.Contains((x, y));
+        public static void Lock(int x, int y, bool on) { if (on) Locks.Add((x, y)); else Locks.Remove((x, y)); }
+    }
+
+    public static class CraftView
+    {
+        /// <summary>Raised while a key is read for another view, so the craft view's own key handling keeps out.</summary>
+        public static bool Probe;
+    }
+}
+
+namespace LanlaNia.Net
+{
+    public static class Policy
+    {
+        /// <summary>The server allows quick stack (the Tidy Pack mastery).</summary>
+        public static bool CanQuickStack { get; set; } = true;
+    }
+}
+
+namespace LanlaNia.Core
+{
+    /// <summary>Every container in the world, and who may use it.</summary>
+    public static class Stock
+    {
+        public static IEnumerable<Container> All => Object.FindObjectsOfType<Container>();
+        public static ZNetView Nview(Container c) => c.GetComponent<ZNetView>();
+        public static bool CanAccess(Container c, long player) => c.CheckAccess(player);
+    }
+}
+
+namespace LanlaNia.Mods
+{
+    /// <summary>The state of one quick stack pass.</summary>
+    public static class QuickStack
+    {
+        static HashSet<Container> asked = new HashSet<Container>();
+        static int moved;
+        static int chests;
+
+        /// <summary>The bag's items quick stack may move: not worn, not in a locked slot.</summary>
+        static List<ItemDrop.ItemData> Movable(Player player) =>
+            player.GetInventory().GetAllItems().Where(i => !i.m_equipped && !Inv.Slots.Locked(i.m_gridPos.x, i.m_gridPos.y)).ToList();
+
+        internal static int Pass(Player player)
+        {
+            asked.Clear();
+            moved = chests = 0;
+            List<ItemDrop.ItemData> items = Movable(player);
+            Inventory bag = player.GetInventory();
+            foreach (Container c in Stack.Nearby(player.transform.position))
+            {
+                if (!asked.Add(c)) continue;
+                int before = moved;
+                foreach (var item in items.ToList())
+                {
+                    if (!c.GetInventory().ContainsItemByName(item.m_shared.m_name)) continue;
+                    var copy = item.Clone();
+                    int had = item.m_stack;
+                    int put = c.GetInventory().AddItem(copy) ? had : had - copy.m_stack;
+                    if (put <= 0) continue;
+                    bag.RemoveItem(item, put);
+                    if (item.m_stack <= 0) items.Remove(item);
+                    moved += put;
+                }
+                if (moved > before) chests++;
+            }
+            return moved;
+        }
+    }
+
+    /// <summary>SeneaL UI's quick stack: the chests in reach, and the pass over them.</summary>
+    public static class Stack
+    {
+        public static ConfigEntry<float> Range;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static List<Container> Nearby(Vector3 at) =>
+            Core.Stock.All.Where(c => c && Vector3.Distance(c.transform.position, at) <= (Range == null ? 10f : Range.Value)).ToList();
+
+        /// <summary>Moves the bag's movable items onto the stacks of the chests in reach; the number of items moved.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static int QuickStack(Player p) => Net.Policy.CanQuickStack ? Mods.QuickStack.Pass(p) : 0;
+    }
+}

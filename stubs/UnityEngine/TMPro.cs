@@ -1,0 +1,75 @@
+// Stand-in for TextMeshPro (shipped with Unity): text components as plain data. Sizes are measured
+// with a fixed width per character (half the font size) and 1.2 font sizes per line; nothing is drawn.
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft, Top, TopRight, Left, Center, Right, MidlineLeft, Midline, MidlineRight, BottomLeft, Bottom, BottomRight
+    }
+
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+
+    [Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
+
+    public class TMP_FontAsset : UnityEngine.Object { }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        string _text = "";
+        public virtual string text { get => _text; set => _text = value ?? ""; }
+        public TMP_FontAsset font;
+        public float fontSize = 36f;
+        public FontStyles fontStyle;
+        public TextAlignmentOptions alignment;
+        public TextOverflowModes overflowMode;
+        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
+        public bool richText = true;
+        public float characterSpacing;
+        public float lineSpacing;
+        public Vector4 margin;
+        public int maxVisibleLines = 99999;
+        public bool enableAutoSizing;
+        public float fontSizeMin, fontSizeMax;
+        public bool isTextOverflowing => overflowMode != TextOverflowModes.Overflow && preferredWidth > rectTransform.rect.width;
+
+        public float preferredWidth => GetPreferredValues(text).x;
+        public float preferredHeight => GetPreferredValues(text, rectTransform.rect.width, 0).y;
+
+        public Vector2 GetPreferredValues() => GetPreferredValues(text);
+        public Vector2 GetPreferredValues(string s) => GetPreferredValues(s, float.PositiveInfinity, float.PositiveInfinity);
+
+        /// <summary>Width of the longest line and height of all lines, wrapped at <paramref name="width"/> when wrapping is on.</summary>
+        public Vector2 GetPreferredValues(string s, float width, float height)
+        {
+            float glyph = fontSize * 0.5f + characterSpacing, line = fontSize * 1.2f;
+            float widest = 0f;
+            int lines = 0;
+            foreach (string row in Plain(s ?? "").Split('\n'))
+            {
+                float w = row.Length * glyph;
+                int n = 1;
+                if (textWrappingMode == TextWrappingModes.Normal && width > 0 && !float.IsInfinity(width) && w > width)
+                {
+                    n = (int)Math.Ceiling(w / width);
+                    w = width;
+                }
+                widest = Math.Max(widest, w);
+                lines += n;
+            }
+            return new Vector2(widest, lines * line);
+        }
+
+        string Plain(string s) => richText ? System.Text.RegularExpressions.Regex.Replace(s, "<[^<>]*>", "") : s;
+
+        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
+        public void SetText(string s) => text = s;
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+}

@@ -1,0 +1,249 @@
+// Stand-in for the game, Valheim (assembly_valheim): items, inventories, containers and the item
+// database, holding real data (an inventory holds items, a container stacks them). Written from the
+// bridge's calls only.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public struct Vector2i : IEquatable<Vector2i>
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public bool Equals(Vector2i o) => x == o.x && y == o.y;
+    public override bool Equals(object o) => o is Vector2i v && Equals(v);
+    public override int GetHashCode() => x * 397 ^ y;
+    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
+    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
+    public override string ToString() => "(" + x + ", " + y + ")";
+}
+
+public class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new ItemData();
+
+    public class ItemData
+    {
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hidden, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+
+        public class SharedData
+        {
+            public string m_name = "";
+            public string m_description = "";
+            public ItemType m_itemType = ItemType.Material;
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public float m_weight = 1f;
+            public int m_value;
+            public Sprite[] m_icons = new Sprite[0];
+        }
+
+        public SharedData m_shared = new SharedData();
+        public int m_stack = 1;
+        public int m_quality = 1;
+        public int m_variant;
+        public float m_durability = 100f;
+        public bool m_equipped;
+        public Vector2i m_gridPos;
+        public GameObject m_dropPrefab;
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+        public ItemData Clone()
+        {
+            var copy = (ItemData)MemberwiseClone();
+            copy.m_customData = new Dictionary<string, string>(m_customData);
+            return copy;
+        }
+
+        public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)];
+        public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Misc;
+        public override string ToString() => m_shared.m_name + " x" + m_stack;
+    }
+}
+
+/// <summary>A grid of items.</summary>
+public class Inventory
+{
+    readonly string m_name;
+    readonly int m_width, m_height;
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public Action m_onChanged;
+
+    public Inventory(string name, Sprite bkg, int w, int h)
+    {
+        m_name = name;
+        m_width = w;
+        m_height = h;
+    }
+
+    public string GetName() => m_name;
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public int NrOfItems() => m_inventory.Count;
+    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    public bool ContainsItemByName(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
+    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+
+    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
+
+    Vector2i? FreeSlot()
+    {
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        return null;
+    }
+
+    /// <summary>Fills stacks of the same item first, then the first free slot; false when it does not fit.</summary>
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        int left = item.m_stack;
+        foreach (var same in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
+        {
+            int room = same.m_shared.m_maxStackSize - same.m_stack;
+            int put = Math.Min(room, left);
+            same.m_stack += put;
+            left -= put;
+            if (left == 0) break;
+        }
+        if (left > 0)
+        {
+            Vector2i? free = FreeSlot();
+            if (free == null) { item.m_stack = left; Changed(); return false; }
+            item.m_stack = left;
+            item.m_gridPos = free.Value;
+            m_inventory.Add(item);
+        }
+        Changed();
+        return true;
+    }
+
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (GetItemAt(pos.x, pos.y) != null) return false;
+        item.m_gridPos = pos;
+        m_inventory.Add(item);
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Remove(item)) return false;
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        item.m_stack -= Math.Min(amount, item.m_stack);
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
+    /// <summary>Moves every item of <paramref name="from"/> whose name this inventory already holds into it.</summary>
+    public int StackAll(Inventory from)
+    {
+        int moved = 0;
+        foreach (var item in from.m_inventory.ToList())
+        {
+            if (item.m_equipped || !ContainsItemByName(item.m_shared.m_name)) continue;
+            var copy = item.Clone();
+            int before = item.m_stack;
+            bool all = AddItem(copy);
+            int put = all ? before : before - copy.m_stack;
+            if (put <= 0) continue;
+            from.RemoveItem(item, put);
+            moved += put;
+        }
+        return moved;
+    }
+
+    void Changed() => m_onChanged?.Invoke();
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public bool IsValid() => this && gameObject.activeInHierarchy;
+}
+
+public class Piece : MonoBehaviour
+{
+    public long m_creator;
+    public string m_name = "";
+    public bool IsPlacedByPlayer() => m_creator != 0;
+}
+
+public class Container : MonoBehaviour
+{
+    public string m_name = "Chest";
+    public int m_width = 5, m_height = 2;
+    public bool m_checkGuardStone;
+    public bool m_private;
+    public long m_inUseBy;
+    Inventory m_inventory;
+    ZNetView m_nview;
+
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>() ?? gameObject.AddComponent<ZNetView>();
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+    }
+
+    public Inventory GetInventory() => m_inventory;
+    public bool IsInUse() => m_inUseBy != 0;
+    public bool CheckAccess(long playerID) => !m_private || GetComponent<Piece>()?.m_creator == playerID;
+
+    /// <summary>Stacks the local player's items onto the stacks this container holds.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StackAll()
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null) return;
+        m_inventory.StackAll(p.GetInventory());
+    }
+}
+
+/// <summary>Wards: an area that only its permitted players may use.</summary>
+public class PrivateArea : MonoBehaviour
+{
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public float m_radius = 32f;
+    public bool m_enabled = true;
+    public readonly List<long> m_permitted = new List<long>();
+
+    void Awake() => m_allAreas.Add(this);
+    void OnDestroy() => m_allAreas.Remove(this);
+
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        long me = Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0;
+        foreach (PrivateArea a in m_allAreas)
+            if (a && a.m_enabled && Vector3.Distance(a.transform.position, point) <= a.m_radius + radius && !a.m_permitted.Contains(me)) return false;
+        return true;
+    }
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+
+    void Awake() => instance = this;
+
+    public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(g => g && g.name == name);
+}
+
+/// <summary>Turns $keys into words from the loaded table; unknown keys stay in brackets, as the game shows them.</summary>
+public class Localization
+{
+    public static Localization instance { get; set; } = new Localization();
+    public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+
+    public string Localize(string text) =>
+        System.Text.RegularExpressions.Regex.Replace(text ?? "", @"\$([\w.]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string w) ? w : "[" + m.Groups[1].Value + "]");
+}
