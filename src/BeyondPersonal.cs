@@ -218,7 +218,7 @@ namespace LanlaNia.PovSkills
         {
             var flat = panel.Clone();
             // Dropping the shadows is the only change made to the panel style.
-            flat.Shadows = new Shadow[0];
+            flat.Shadows = new Theme.Shadow[0];
             return flat;
         }
 

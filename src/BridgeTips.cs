@@ -77,7 +77,7 @@ internal static class BridgeTips {
         };
     }
 
-    internal static Tip Text(Tip cache, string title, string body) {
+    internal static Tip Text(Tip cache, string title, string body = null) {
         var tip = Tips.Text(cache, title, body);
         // A body that carries markup has it converted at draw time rather than
         // shown as typed.

@@ -64,7 +64,6 @@ namespace LanlaNia.PovSkills
             var harmony = new Harmony(Guid);
 
             // One switch per part; each is switched off by its line in the config file.
-#if PENDING
             Part(harmony, "SkillsWindow", "Skills (gem board) window", GemWindow.Patch,
                 "The Skills button beside Appearance and the gem board window it opens. Off: no button, " +
                 "and Path of Valheiman's gem board cannot be reached while SeneaL UI draws the inventory.");
@@ -78,6 +77,7 @@ namespace LanlaNia.PovSkills
             Part(harmony, "LootFilterWindow", "Loot filter window", LootWindow.Patch,
                 "The Loot filter button beside Appearance and the window it opens. Off: no button, and " +
                 "SeneaL UI's own Loot filter tab opens Path of Valheiman's window.");
+#if PENDING
             Part(harmony, "GemCutting", "Gem cutting window", GemCutDialog.Patch,
                 "Path of Valheiman's gem cutting window (right-click an uncut gem) as a SeneaL UI " +
                 "dialog. Off: Path of Valheiman's own wooden window shows over SeneaL UI's panels.");
@@ -146,15 +146,18 @@ namespace LanlaNia.PovSkills
                 "Moves the trash cell down to the arrows row while the equipment block is folded away. Off: with the block folded, the trash cell sits on the last tool cell.");
             Part(harmony, "HallsPins", "PoV map icons", HallsPins.Patch,
                 "Path of Valheiman's own artwork for its map pins (Halls gates, burial ships, Ragn, the wanderer, Sigrid) on SeneaL UI's map. Off: those pins use SeneaL UI's pin icons.");
+#endif
             // The patch method is named differently from the key. Only the key appears in the
             // config file's Parts section, so renaming the method leaves users' settings in place,
             // but renaming the key does not.
             Part(harmony, "CraftPanelWindows", "Runic Anvil and Book of the Halls windows", CraftHost.PatchFallback,
                 "Showing the Runic Anvil, Book of the Halls and Halls shop in SeneaL UI's craft column. Off: those windows open behind SeneaL UI's crafting panel and cannot be used.");
+#if PENDING
             Part(harmony, "SalvageTab", "Salvage / Disenchant tab", SalvageTab.Patch,
                 "Path of Valheiman's Salvage (Disenchant at the Runecarver) as SeneaL UI's own Recycle tab, or, beside a recycle mod, as a page of SeneaL UI's crafting panel. Off: it shows as a tab that opens the game's crafting panel in SeneaL UI's craft column.");
             Part(harmony, "EnchantTab", "Enchant tab", EnchantTab.Patch,
                 "Path of Valheiman's Enchant tab at the Runecarver drawn inside SeneaL UI's crafting panel. Off: the tab opens the game's crafting panel in SeneaL UI's craft column.");
+#endif
             // This is the second CraftHost method with its own switch. Each method gets its own
             // Part call and its own try/catch, so one of them failing to patch leaves the others
             // applied.
@@ -164,6 +167,7 @@ namespace LanlaNia.PovSkills
                 "While SeneaL Recycle fills SeneaL UI's Recycle tab, its own tab (which opens the game's crafting panel) is not listed again in SeneaL UI's tab bar, as SeneaL UI already does for the other recycle mods' own tabs. Off: a second RECYCLE tab shows and opens the game's crafting panel.");
             Part(harmony, "CraftTabHover", "Tab hover after closing", CraftHost.PatchTabHover,
                 "When SeneaL UI's crafting panel hides (the station closes, a container opens, or another mod's tab is chosen) with the pointer on one of its tabs, that tab's hover shade is taken off; SeneaL UI leaves it on until the pointer next enters and leaves the tab. Off: the tab is still shaded when the panel shows again.");
+#if PENDING
             Part(harmony, "StationMaxLevel", "true station level ceiling", StationLevel.Patch,
                 "The highest level in SeneaL UI's crafting station header (level line, pips, pips tooltip) counts a station's raised base level, as Dreanegade's stations have (base 4 plus extensions). Off: such a station reads as already at its highest level.");
             Part(harmony, "MerchantWindow", "Merchant window", ShopView.Patch,
@@ -200,11 +204,13 @@ namespace LanlaNia.PovSkills
                 "Path of Valheiman's Runic Anvil drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
             Part(harmony, "LookingGlassAnvil", "Looking-Glass Anvil", GlassAnvilView.Patch,
                 "Path of Valheiman 7.1's Looking-Glass Anvil drawn in SeneaL UI's crafting panel; SeneaL UI's chest panel stays hidden there. Not in Path of Valheiman before 7.1. Off: Path of Valheiman's own window shows, with SeneaL UI's chest panel beside it.");
+#endif
             // The fifth separate CraftHost switch. Its place after the window parts sets its row
             // position in Options, and it is applied at this point in the sequence, after every
             // call above it.
             Part(harmony, "PadHints", "hints on crafting panel pages", CraftHost.PatchHints,
                 "SeneaL UI's hint bar under the inventory names what the keys and the pad do on the Runic Anvil, Enchant, Salvage, merchant and Book of the Halls pages; with mouse and keyboard it drops Craft and Search, which those pages do not have, and adds the page's own clicks. Off: the bar shows SeneaL UI's crafting hints there, whose keys do something else on those pages.");
+#if PENDING
             Part(harmony, "RuneVaultTooltips", "rune vault tooltips", RuneChestTips.Patch,
                 "SeneaL UI's item tooltip on the cells of Path of Valheiman's rune vault. Off: Path of Valheiman's own tooltip shows there.");
             Part(harmony, "RuneVaultCells", "rune vault cells", RuneVaultCells.Patch,
@@ -269,9 +275,9 @@ namespace LanlaNia.PovSkills
             // is off. Only the patch applied here makes use of it.
             Part(harmony, "TooltipDelay", "tooltip show delay", TooltipDelay.Patch,
                 "The shorter wait before a tooltip shows (see Tooltips / ShowDelay). Off: SeneaL UI's own 0.12 seconds.");
-#if PENDING
             Part(harmony, "PvpIcon", "PvP tab icon", TabTiles.PatchPvp,
                 "The shield on the PvP tab while PvP is off. Off: the tab keeps SeneaL UI's sword either way.");
+#if PENDING
             Part(harmony, "WorldhallaNewWorld", "Worldhalla New World dialog", WorldhallaNewWorld.Patch,
                 "When Worldhalla is installed, its New World dialog (generator choice, generator settings, map preview) is drawn as a SeneaL UI dialog. " +
                 "Riverheim appears there when it is registered with Worldhalla. " +

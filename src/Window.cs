@@ -56,7 +56,7 @@ namespace LanlaNia.PovSkills
         internal string Feature;
         internal bool Usable
         {
-            get { return Feature == null || Pov.Has(Feature); }
+            get { return Feature == null || Valheiman.Api.Pov.Has(Feature); }
         }
 
         internal virtual bool Back()

@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-namespace LanlaNia
+namespace LanlaNia.Components
 {
     /// <summary>What a tooltip shows: a title, a body and key hints in its footer.</summary>
     public class Tip
@@ -31,10 +31,7 @@ namespace LanlaNia
 
         public void AddKey(string button, string text) => Footer.Add(new Key { Button = button, Text = text });
     }
-}
 
-namespace LanlaNia.Components
-{
     /// <summary>Small builders for RectTransforms, images and labels.</summary>
     public static class Ui
     {
@@ -50,7 +47,7 @@ namespace LanlaNia.Components
         }
 
         /// <summary>A child that covers its parent, <paramref name="inset"/> in from each edge.</summary>
-        public static RectTransform Stretch(RectTransform parent, string name, float inset)
+        public static RectTransform Stretch(RectTransform parent, string name, float inset = 0f)
         {
             var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
             rt.SetParent(parent, false);
@@ -61,7 +58,7 @@ namespace LanlaNia.Components
             return rt;
         }
 
-        public static Image Img(RectTransform rt, Sprite sprite, Color color)
+        public static Image Img(this RectTransform rt, Sprite sprite, Color color)
         {
             Image img = rt.GetComponent<Image>() ?? rt.gameObject.AddComponent<Image>();
             img.sprite = sprite;
@@ -71,7 +68,7 @@ namespace LanlaNia.Components
         }
 
         /// <summary>A sliced box sprite behind the rect; <paramref name="blocks"/> lets it catch the pointer.</summary>
-        public static Image Panel(RectTransform rt, Sprite sprite, BoxStyle style, bool blocks = true)
+        public static Image Panel(this RectTransform rt, Sprite sprite, BoxStyle style, bool blocks = true)
         {
             Image img = Img(rt, sprite, Color.white);
             img.type = Image.Type.Sliced;
@@ -80,7 +77,7 @@ namespace LanlaNia.Components
         }
 
         /// <summary>A one-style label, its box <paramref name="w"/> wide, hung at <paramref name="anchorX"/> of its parent's width.</summary>
-        public static TextMeshProUGUI Label(Transform parent, string name, TextStyle style, float anchorX, float x, float y, float w, TextAlignmentOptions align)
+        public static TextMeshProUGUI Label(Transform parent, string name, TextStyle style, float anchorX, float x, float y, float w, TextAlignmentOptions align = TextAlignmentOptions.TopLeft)
         {
             var rt = TL(parent, name, x, y, w, style.Size * 1.3f);
             rt.anchorMin = rt.anchorMax = new Vector2(anchorX, 1f);
@@ -92,6 +89,48 @@ namespace LanlaNia.Components
             t.alignment = align;
             t.raycastTarget = false;
             return t;
+        }
+
+        /// <summary>A bare child at its parent's centre.</summary>
+        public static RectTransform Node(Transform parent, string name)
+        {
+            var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rt.SetParent(parent, false);
+            return rt;
+        }
+
+        /// <summary>Hangs the rect at (<paramref name="ax"/>, <paramref name="ay"/>) of its parent, its own pivot there too.</summary>
+        public static RectTransform Place(RectTransform rt, float ax, float ay, float x, float y, float w, float h)
+        {
+            rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(ax, ay);
+            rt.anchoredPosition = new Vector2(x, y);
+            rt.sizeDelta = new Vector2(w, h);
+            return rt;
+        }
+
+        /// <summary>A square icon child of <paramref name="size"/>, placed as Place does.</summary>
+        public static Image Icon(RectTransform parent, string name, Sprite sprite, Color color, float ax, float ay, float x, float y, float size)
+        {
+            Image img = Img(Place(Node(parent, name), ax, ay, x, y, size, size), sprite, color);
+            return img;
+        }
+
+        /// <summary>A sliced skin behind the rect, reaching <paramref name="pad"/> past its edges.</summary>
+        public static Image Skinned(RectTransform rt, Sprite sprite, float pad, bool raycast)
+        {
+            Image img = Img(Stretch(rt, "skin", -pad), sprite, Color.white);
+            img.type = Image.Type.Sliced;
+            img.raycastTarget = raycast;
+            img.transform.SetAsFirstSibling();
+            return img;
+        }
+
+        /// <summary>A bar fill running from <paramref name="from"/> to <paramref name="to"/>, rounded by <paramref name="radius"/>.</summary>
+        public static Image Fill(RectTransform rt, float radius, Color from, Color to)
+        {
+            Image img = Img(rt, null, Color.Lerp(from, to, 0.5f));
+            img.type = Image.Type.Sliced;
+            return img;
         }
 
         /// <summary>The unwrapped size of <paramref name="s"/> in the label's style.</summary>

@@ -27,6 +27,8 @@ namespace LanlaNia
 
         void Update()
         {
+            HudRoot.TabScan();
+            Patches.InventoryGuiPatches.Tick();
             Tooltip.Tick(false);
             HudRoot.Messages.Tick(Time.deltaTime, 120f);
         }
@@ -68,19 +70,34 @@ namespace LanlaNia.Hud
     /// <summary>The HUD's root canvas and what lives on it.</summary>
     public static class HudRoot
     {
+        static bool _tabAll;
         public static RectTransform Root { get; private set; }
         public static MessageView Messages { get; private set; }
 
+        /// <summary>Whether the whole HUD shows (Tab held, or the inventory open).</summary>
+        public static bool TabOn { [MethodImpl(MethodImplOptions.NoInlining)] get => _tabAll || InventoryGui.IsVisible(); }
+
+        /// <summary>One frame: reads whether the HUD is asked to show whole.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TabScan() => _tabAll = Input.GetKey(KeyCode.Tab);
+
         internal static void Build()
         {
-            var go = new GameObject("SeneaL HUD", typeof(RectTransform));
-            var canvas = go.AddComponent<Canvas>();
+            Root = Canvas("SeneaL HUD", 10);
+            Messages = new MessageView(Ui.TL(Root, "messages", 32f, 120f, 480f, 0f));
+        }
+
+        /// <summary>A screen-covering canvas of SeneaL UI's.</summary>
+        internal static RectTransform Canvas(string name, int order)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            var canvas = go.AddComponent<UnityEngine.Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = order;
             canvas.referencePixelsPerUnit = 100f;
             go.AddComponent<CanvasScaler>();
             go.AddComponent<GraphicRaycaster>();
-            Root = (RectTransform)go.transform;
-            Messages = new MessageView(Ui.TL(Root, "messages", 32f, 120f, 480f, 0f));
+            return (RectTransform)go.transform;
         }
     }
 

@@ -16,11 +16,6 @@ namespace LanlaNia.Inv
         public static void Lock(int x, int y, bool on) { if (on) Locks.Add((x, y)); else Locks.Remove((x, y)); }
     }
 
-    public static class CraftView
-    {
-        /// <summary>Raised while a key is read for another view, so the craft view's own key handling keeps out.</summary>
-        public static bool Probe;
-    }
 }
 
 namespace LanlaNia.Net

@@ -1,5 +1,5 @@
-// Stand-in for SeneaL UI: its look (colours, box styles, text styles and the sprites made from them).
-// Plain values; a sprite is a blank placeholder of the asked size.
+// Stand-in for SeneaL UI: its look (colours, box styles, text styles, icons and the sprites made
+// from them). Plain values; every sprite is a blank placeholder with a name and a size.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,24 +9,63 @@ namespace LanlaNia.Core
     {
         public static readonly Color Clear = new Color(0, 0, 0, 0);
         public static readonly Color Linen = new Color(0.93f, 0.89f, 0.80f);
+        public static readonly Color Parchment = new Color(0.90f, 0.84f, 0.70f);
         public static readonly Color Gold = new Color(0.95f, 0.78f, 0.38f);
+        public static readonly Color Brass = new Color(0.80f, 0.64f, 0.36f);
+        public static readonly Color BrassLine14 = new Color(0.80f, 0.64f, 0.36f, 0.14f);
         public static readonly Color Ash = new Color(0.62f, 0.60f, 0.56f);
+
+        public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
+        public static Color Hex(int rgb, float a) => Rgba((rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255, a);
     }
 }
 
 namespace LanlaNia.Theme
 {
-    /// <summary>A rounded box: corner radius, fill, border colour and border width.</summary>
-    public readonly struct BoxStyle
+    /// <summary>A drop shadow under a box.</summary>
+    public sealed class Shadow
     {
-        public readonly float Radius, Border;
-        public readonly Color Fill, Line;
-        public BoxStyle(float radius, Color fill, Color line, float border) { Radius = radius; Fill = fill; Line = line; Border = border; }
+        public Vector2 Offset;
+        public float Blur;
+        public Color Color;
+    }
+
+    /// <summary>A rounded box: corner radius, fill, border colour and border width, inner padding and shadows.</summary>
+    public sealed class BoxStyle
+    {
+        public float Radius, Border, Pad;
+        public Color Fill, Line;
+        public Shadow[] Shadows = new Shadow[0];
+
+        public BoxStyle(float radius, Color fill, Color line, float border, float pad = 0f)
+        {
+            Radius = radius;
+            Fill = fill;
+            Line = line;
+            Border = border;
+            Pad = pad;
+        }
+
+        public BoxStyle Clone()
+        {
+            var copy = (BoxStyle)MemberwiseClone();
+            copy.Shadows = (Shadow[])Shadows.Clone();
+            return copy;
+        }
     }
 
     public static class Styles
     {
-        public static readonly BoxStyle Glass = new BoxStyle(10f, new Color(0.08f, 0.07f, 0.06f, 0.86f), new Color(0.55f, 0.45f, 0.28f, 0.6f), 1f);
+        static readonly Color Dark = new Color(0.08f, 0.07f, 0.06f, 0.86f), Rim = new Color(0.55f, 0.45f, 0.28f, 0.6f);
+        public static readonly BoxStyle Glass = new BoxStyle(10f, Dark, Rim, 1f);
+        public static readonly BoxStyle Panel = new BoxStyle(12f, Dark, Rim, 1.5f, 4f) { Shadows = new[] { new Shadow { Offset = new Vector2(0, -4), Blur = 12f, Color = new Color(0, 0, 0, 0.5f) } } };
+        public static readonly BoxStyle RowHover = new BoxStyle(6f, new Color(1f, 1f, 1f, 0.06f), Core.Palette.Clear, 0f);
+        public static readonly BoxStyle RowOn = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.14f), Rim, 1f);
+        public static readonly BoxStyle SkillRow = new BoxStyle(8f, new Color(0f, 0f, 0f, 0.35f), Rim, 1f, 2f);
+        public static readonly BoxStyle SkillIcon = new BoxStyle(17f, new Color(0f, 0f, 0f, 0.5f), Rim, 1f, 3f);
+        public static readonly BoxStyle SlotHas = new BoxStyle(6f, new Color(0f, 0f, 0f, 0.4f), Rim, 1f, 2f);
+        public static readonly BoxStyle SlotEq = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.25f), Core.Palette.Gold, 1f, 2f);
+        public static readonly BoxStyle WeightTrack = new BoxStyle(3f, new Color(0f, 0f, 0f, 0.5f), Core.Palette.Clear, 0f);
     }
 
     /// <summary>A font family, size and colour.</summary>
@@ -35,32 +74,80 @@ namespace LanlaNia.Theme
         public readonly float Size;
         public readonly Color Color;
         public readonly bool Bold;
-        public TextStyle(float size, Color color, bool bold = false) { Size = size; Color = color; Bold = bold; }
+        public readonly float Spacing;
+        public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Bold = bold; Spacing = spacing; }
         public static TextStyle Body(float size, Color color) => new TextStyle(size, color);
+        public static TextStyle Medium(float size, Color color) => new TextStyle(size, color);
+        public static TextStyle Display(float size, Color color, float spacing) => new TextStyle(size, color, true, spacing);
         /// <summary>How far below the line's top the baseline sits, for a line of <paramref name="lineHeight"/> font sizes.</summary>
-        public float Baseline(float lineHeight) => Size * (lineHeight - 1f) * 0.5f;
+        public float Baseline(float lineHeight = 1.3f) => Size * (lineHeight - 1f) * 0.5f;
     }
 
     public static class TextStyles
     {
-        public static readonly TextStyle CardLabel = new TextStyle(20f, Core.Palette.Gold, true);
+        public static readonly TextStyle CardLabel = new TextStyle(14f, Core.Palette.Gold, true);
         public static readonly TextStyle Pickup = TextStyle.Body(16f, Core.Palette.Linen);
+        public static readonly TextStyle PickupAmount = TextStyle.Body(13f, Core.Palette.Gold);
         public static readonly TextStyle TipTitle = new TextStyle(20f, Core.Palette.Gold, true);
         public static readonly TextStyle TipRow = TextStyle.Body(15f, Core.Palette.Linen);
+        public static readonly TextStyle Heading = TextStyle.Display(22f, Core.Palette.Gold, 0.5f);
+        public static readonly TextStyle Legend = TextStyle.Body(14f, Core.Palette.Ash);
+        public static readonly TextStyle BtnDarkText = new TextStyle(15f, new Color(0.12f, 0.09f, 0.05f), true);
+        public static readonly TextStyle SkillLevel = TextStyle.Display(24f, Core.Palette.Linen, 0f);
+        public static readonly TextStyle SkillNext = TextStyle.Body(12f, Core.Palette.Ash);
+        public static readonly TextStyle SlotNum = TextStyle.Body(11f, Core.Palette.Linen);
+        public static readonly TextStyle StatLabel = TextStyle.Body(15f, Core.Palette.Parchment);
+        public static readonly TextStyle StatValue = TextStyle.Medium(15f, Core.Palette.Linen);
+        public static readonly TextStyle Tab = TextStyle.Medium(15f, Core.Palette.Ash);
+        public static readonly TextStyle TabOn = TextStyle.Medium(15f, Core.Palette.Gold);
+        public static readonly TextStyle DialogTitle = TextStyle.Display(24f, Core.Palette.Gold, 1f);
     }
 
     public static class Skin
     {
-        static readonly Dictionary<(int, BoxStyle, int), Sprite> Made = new Dictionary<(int, BoxStyle, int), Sprite>();
+        static readonly Dictionary<string, Sprite> Made = new Dictionary<string, Sprite>();
 
-        /// <summary>A nine-sliced box sprite of the given size and style (blank: nothing is drawn).</summary>
-        public static Sprite Sliced(int size, BoxStyle style, int inset = 0)
+        static Sprite Blank(string key, int w, int h, float border)
         {
-            if (Made.TryGetValue((size, style, inset), out Sprite s) && s) return s;
-            float b = style.Radius + style.Border;
-            s = Sprite.Create(new Texture2D(size, size), new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(b, b, b, b));
-            s.name = "sliced" + size;
-            return Made[(size, style, inset)] = s;
+            if (Made.TryGetValue(key, out Sprite s) && s) return s;
+            s = Sprite.Create(new Texture2D(w, h), new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(border, border, border, border));
+            s.name = key;
+            return Made[key] = s;
         }
+
+        static string Key(string kind, int w, int h, BoxStyle style, int inset) => kind + w + "x" + h + "/" + style.GetHashCode() + "/" + inset;
+
+        /// <summary>A nine-sliced box sprite of the given size and style.</summary>
+        public static Sprite Sliced(int size, BoxStyle style, int inset = 0) => Blank(Key("sliced", size, size, style, inset), size, size, style.Radius + style.Border);
+        public static Sprite Box(int w, int h, BoxStyle style) => Blank(Key("box", w, h, style, 0), w, h, 0f);
+        public static Sprite Circle(int size, BoxStyle style, int inset = 0) => Blank(Key("circle", size, size, style, inset), size, size, 0f);
+    }
+
+    /// <summary>SeneaL UI's icon set, read from its icon folder; a name outside the set has no icon.</summary>
+    public static class Phosphor
+    {
+        static readonly HashSet<string> Names = new HashSet<string>
+        {
+            "hexagon", "diamond", "spark", "chart-bar", "list", "rows", "funnel", "shield", "shield-check", "sword",
+            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset"
+        };
+        static readonly Dictionary<string, Sprite> Loaded = new Dictionary<string, Sprite>();
+
+        public static bool Has(string name) => name != null && Names.Contains(name);
+
+        public static Sprite Get(string name)
+        {
+            if (!Has(name)) return null;
+            if (Loaded.TryGetValue(name, out Sprite s) && s) return s;
+            s = Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
+            s.name = name;
+            return Loaded[name] = s;
+        }
+    }
+
+    /// <summary>SeneaL UI's built-in icons, the same set.</summary>
+    public static class Icons
+    {
+        public static Sprite Get(string name) => Phosphor.Get(name);
     }
 }

@@ -300,3 +300,14 @@ namespace UnityEngine
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 }
+
+namespace UnityEngine
+{
+    /// <summary>An animation state machine: only its parameters are kept.</summary>
+    public class Animator : Behaviour
+    {
+        readonly System.Collections.Generic.Dictionary<string, bool> _bools = new System.Collections.Generic.Dictionary<string, bool>();
+        public bool GetBool(string name) => _bools.TryGetValue(name, out bool v) && v;
+        public void SetBool(string name, bool value) => _bools[name] = value;
+    }
+}

@@ -25,7 +25,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hidden, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hidden, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket, Trophy }
 
         public class SharedData
         {
@@ -168,7 +168,37 @@ public class Inventory
 
 public class ZNetView : MonoBehaviour
 {
+    readonly ZDO m_zdo = new ZDO();
     public bool IsValid() => this && gameObject.activeInHierarchy;
+    public ZDO GetZDO() => IsValid() ? m_zdo : null;
+}
+
+/// <summary>An object's networked data: named values and its prefab's hash.</summary>
+public class ZDO
+{
+    readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
+    int m_prefab;
+
+    public int GetPrefab() => m_prefab;
+    public void SetPrefab(int hash) => m_prefab = hash;
+    public void Set(string name, object value) => m_values[name] = value;
+    public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out object v) && v is int i ? i : defaultValue;
+    public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out object v) && v is bool b ? b : defaultValue;
+    public string GetString(string name, string defaultValue = "") => m_values.TryGetValue(name, out object v) && v is string s ? s : defaultValue;
+}
+
+public static class StringExtensionMethods
+{
+    /// <summary>A hash of the string that is the same in every run (FNV-1a).</summary>
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            uint h = 2166136261;
+            foreach (char c in str) h = (h ^ c) * 16777619;
+            return (int)h;
+        }
+    }
 }
 
 public class Piece : MonoBehaviour

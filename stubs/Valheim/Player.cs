@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 public class Character : MonoBehaviour
 {
@@ -37,27 +38,60 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
+    Skills m_skills;
+    public Skills GetSkills() => m_skills ? m_skills : m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
 }
 
-/// <summary>The game's inventory screen: shown over the world, with the container it has open.</summary>
+/// <summary>The game's inventory screen: shown over the world, with the container it has open, its crafting
+/// panel (Craft and Upgrade tabs), the PvP switch and the skills dialog.</summary>
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     Container m_currentContainer;
-    bool m_open;
+    ItemDrop.ItemData m_dragItem;
+    public Animator m_animator;
+    public RectTransform m_crafting;
+    public Button m_tabCraft, m_tabUpgrade;
+    public TMPro.TextMeshProUGUI m_recipeDecription;
+    public Toggle m_pvp;
+    public GameObject m_skillsDialog;
+    /// <summary>Which part the gamepad works in: 0 the bag, 1 the container, 2 crafting, 3 more.</summary>
+    public int ActiveGroup { get; set; }
 
-    void Awake() => instance = this;
+    void Awake()
+    {
+        instance = this;
+        m_animator = gameObject.AddComponent<Animator>();
+        m_crafting = Child(transform, "Crafting");
+        m_tabCraft = Child(m_crafting, "TabCraft").gameObject.AddComponent<Button>();
+        m_tabUpgrade = Child(m_crafting, "TabUpgrade").gameObject.AddComponent<Button>();
+        m_recipeDecription = Child(Child(m_crafting, "Decription"), "Text").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        m_recipeDecription.transform.parent.gameObject.AddComponent<Image>();
+        m_pvp = Child(transform, "PVP").gameObject.AddComponent<Toggle>();
+        m_skillsDialog = Child(transform, "SkillsDialog").gameObject;
+        m_skillsDialog.SetActive(false);
+    }
+
+    static RectTransform Child(Transform parent, string name)
+    {
+        var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        rt.SetParent(parent, false);
+        return rt;
+    }
+
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public static bool IsVisible() => instance && instance.m_open;
+    public static bool IsVisible() => instance && instance.m_animator.GetBool("visible");
+    public bool IsContainerOpen() => m_currentContainer != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
-        m_open = true;
+        m_animator.SetBool("visible", true);
         m_currentContainer = container;
+        ActiveGroup = activeGroup;
         if (container) container.m_inUseBy = Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 1;
     }
 
@@ -66,8 +100,89 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_currentContainer) m_currentContainer.m_inUseBy = 0;
         m_currentContainer = null;
-        m_open = false;
+        m_dragItem = null;
+        m_skillsDialog.SetActive(false);
+        m_animator.SetBool("visible", false);
     }
+
+    /// <summary>One frame: Escape (or the pad's B) closes the open screen.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        if (!IsVisible()) return;
+        UpdateRecipeGamepadInput();
+        if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) Hide();
+    }
+
+    /// <summary>The gamepad moves through the recipe list.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void UpdateRecipeGamepadInput()
+    {
+        if (ActiveGroup == 2 && ZInput.GetButtonDown("JoyLStickDown")) m_recipeIndex++;
+    }
+    int m_recipeIndex;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnCraftPressed() { }
+
+    /// <summary>Opens the game's own skills dialog.</summary>
+    public void OnOpenSkills() => m_skillsDialog.SetActive(true);
+}
+
+/// <summary>The game's input buttons by name; the caller presses them for the coming frame.</summary>
+public static class ZInput
+{
+    static readonly HashSet<string> Down = new HashSet<string>();
+    static int _frame = -1;
+
+    public static bool GetButtonDown(string name) => _frame == Time.frameCount && Down.Contains(name);
+    public static void ResetButtonStatus(string name) => Down.Remove(name);
+
+    public static void Press(string name)
+    {
+        if (_frame != Time.frameCount + 1) Down.Clear();
+        _frame = Time.frameCount + 1;
+        Down.Add(name);
+    }
+}
+
+/// <summary>The player's skills: a level and the progress towards the next for each skill used.</summary>
+public class Skills : MonoBehaviour
+{
+    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, WoodCutting, Crossbows, Jump = 100, Sneak, Run, Swim, Fishing, Cooking = 105, Farming, Crafting, Ride = 110 }
+
+    public class SkillDef
+    {
+        public SkillType m_skill;
+        public Sprite m_icon;
+        public string m_description = "";
+    }
+
+    public class Skill
+    {
+        public SkillDef m_info;
+        public float m_level;
+        public float m_accumulator;
+        public Skill(SkillDef info) { m_info = info; }
+        public float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level) + 1f, 1.5f) * 0.5f + 0.5f;
+        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
+    }
+
+    public float m_totalSkillCap = 1000f;
+    readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
+
+    /// <summary>The skill of that type, started at level 0 when first asked for.</summary>
+    public Skill GetSkill(SkillType type)
+    {
+        if (!m_skillData.TryGetValue(type, out Skill s))
+            m_skillData[type] = s = new Skill(new SkillDef { m_skill = type, m_description = "$skilldesc_" + type.ToString().ToLower() });
+        return s;
+    }
+
+    public List<Skill> GetSkillList() => new List<Skill>(m_skillData.Values);
+    public float GetSkillLevel(SkillType type) => m_skillData.TryGetValue(type, out Skill s) ? s.m_level : 0f;
+    public float GetTotalSkill() { float t = 0f; foreach (Skill s in m_skillData.Values) t += s.m_level; return t; }
+    public float GetTotalSkillCap() => m_totalSkillCap;
 }
 
 /// <summary>The game's pointer helper: hands clicks and hovers on its object to the delegates set on it.</summary>

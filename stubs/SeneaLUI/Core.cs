@@ -1,0 +1,179 @@
+// Stand-in for SeneaL UI: its own words (Loc), its click sound, the gamepad state and focus, its
+// view of the other mods it draws (Pov, Runeforging, Grindstone, Sr, recycling) and the small
+// item and skin helpers.
+using System;
+using System.Collections.Generic;
+using BepInEx.Bootstrap;
+using LanlaNia.Theme;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace LanlaNia.Core
+{
+    /// <summary>SeneaL UI's words in the current language (English here).</summary>
+    public static class Loc
+    {
+        /// <summary>Changes whenever the language changes.</summary>
+        public static string Stamp { get; set; } = "English";
+        public static string CloseBtn => "Close";
+        public static string HintClose => "Close";
+        public static string HintPlace => "Place";
+        public static string HintPadTab => "Tab";
+        public static string HintPadPanels => "Panels";
+        public static string Skills => "Skills: {0}";
+        public static string TabSkills => "Skills";
+        public static string SkillTotal => "Skill total {0} / {1}";
+        public static string PovNoEffect => "Path of Valheiman: skills have no effect";
+        public static string PovSkillsFrozen => "Path of Valheiman freezes the game's skills.";
+        public static string Item(string key) => Localization.instance.Localize(key);
+    }
+
+    /// <summary>The UI click sound (no sound device here: plays are only counted).</summary>
+    public static class Click
+    {
+        public static int Played { get; private set; }
+        public static void Play() => Played++;
+    }
+
+    /// <summary>The gamepad: whether it is in use, and the buttons pressed this frame (set by the caller).</summary>
+    public static class Pad
+    {
+        public enum Btn { A, B, X, Y, LB, RB, DpadLeft, DpadRight, DpadUp, DpadDown }
+
+        static readonly HashSet<Btn> Pressed = new HashSet<Btn>();
+        static int _frame = -1;
+
+        public static bool On { get; set; }
+
+        public static bool Down(Btn b) => On && _frame == Time.frameCount && Pressed.Contains(b);
+
+        /// <summary>Presses a pad button for the coming frame.</summary>
+        public static void Press(Btn b)
+        {
+            if (_frame != Time.frameCount + 1) Pressed.Clear();
+            _frame = Time.frameCount + 1;
+            Pressed.Add(b);
+        }
+    }
+
+    /// <summary>Gamepad focus within one root: the d-pad moves it among the root's clickable rects.</summary>
+    public sealed class PadScope
+    {
+        readonly RectTransform _root;
+        RectTransform _focus;
+
+        public RectTransform Default;
+        public RectTransform Focus => _focus;
+
+        public PadScope(RectTransform root) { _root = root; }
+
+        /// <summary>One frame of pad input: moves the focus and presses A on it.</summary>
+        public void Drive()
+        {
+            if (!_root) return;
+            var targets = new List<UIInputHandler>(_root.GetComponentsInChildren<UIInputHandler>());
+            if (targets.Count == 0) return;
+            if (!_focus || !_focus.gameObject.activeInHierarchy) _focus = Default ? Default : (RectTransform)targets[0].transform;
+            int at = Math.Max(0, targets.FindIndex(t => t.transform == _focus));
+            if (Pad.Down(Pad.Btn.DpadDown) || Pad.Down(Pad.Btn.DpadRight)) at = (at + 1) % targets.Count;
+            if (Pad.Down(Pad.Btn.DpadUp) || Pad.Down(Pad.Btn.DpadLeft)) at = (at + targets.Count - 1) % targets.Count;
+            _focus = (RectTransform)targets[at].transform;
+            Transform ring = _root.Find("padfocus");
+            if (!ring) ring = Components.Ui.TL(_root, "padfocus", 0f, 0f, 0f, 0f);
+            ring.gameObject.SetActive(true);
+            ((RectTransform)ring).position = _focus.position;
+            if (Pad.Down(Pad.Btn.A)) targets[at].m_onLeftClick?.Invoke(targets[at]);
+        }
+
+        public void Release() => _focus = null;
+    }
+}
+
+namespace LanlaNia.Mods
+{
+    /// <summary>SeneaL UI's view of Path of Valheiman.</summary>
+    public static class Pov
+    {
+        public static bool On => Chainloader.PluginInfos.ContainsKey("treextr.pathofvalheiman");
+        /// <summary>PoV's setting that freezes the game's own skills.</summary>
+        public static bool SkillsFrozen { get; set; }
+    }
+
+    /// <summary>The Runeforging mod's skill, when that mod is installed (not here).</summary>
+    public static class Runeforging
+    {
+        public static bool IsSkill(Skills.SkillType skill) => false;
+        public static string SkillName() => "Runeforging";
+        public static string SkillDesc() => "";
+    }
+
+    /// <summary>The Grindstone mod, which can draw the skills itself (not installed here).</summary>
+    public static class Grindstone
+    {
+        public static bool NativeSkills => false;
+        public static bool Book => false;
+    }
+
+    /// <summary>Another skills mod with its own window (not installed here).</summary>
+    public static class Sr
+    {
+        public static bool Own => false;
+    }
+}
+
+namespace LanlaNia.Components
+{
+    public static class Items
+    {
+        public static bool IsJewel(ItemDrop.ItemData item) =>
+            item != null && item.m_shared.m_name.IndexOf("jewel", StringComparison.OrdinalIgnoreCase) >= 0;
+    }
+
+    /// <summary>Restyles the game's own images in SeneaL UI's glass.</summary>
+    public static class VanillaSkin
+    {
+        public static void Glass(Image img)
+        {
+            img.sprite = Skin.Sliced(48, Styles.Glass);
+            img.type = Image.Type.Sliced;
+            img.color = Color.white;
+        }
+    }
+
+    /// <summary>Restyles another mod's texts under a root in SeneaL UI's lettering, once each.</summary>
+    public sealed class ForeignSkin
+    {
+        readonly HashSet<TMP_Text> _done = new HashSet<TMP_Text>();
+
+        public void Tick(RectTransform root)
+        {
+            if (!root) return;
+            foreach (TMP_Text t in root.GetComponentsInChildren<TMP_Text>(true))
+            {
+                if (!_done.Add(t)) continue;
+                if (t.color == Color.white) t.color = Core.Palette.Linen;
+            }
+        }
+    }
+}
+
+namespace LanlaNia.Core
+{
+    /// <summary>Whether a text field has the keys, so the game's own key bindings keep out.</summary>
+    public static class TypingPatches
+    {
+        public static bool Any { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => false; }
+    }
+}
+
+namespace LanlaNia.Inv
+{
+    /// <summary>SeneaL UI's gamepad routing on the inventory screen.</summary>
+    public static class PadNav
+    {
+        /// <summary>Whether the bag's dialogs hold the pad: a dialog is shown.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static bool Dialogs(InventoryGui gui) => gui && Core.Pad.On && Components.Dialog.Top != null;
+    }
+}
