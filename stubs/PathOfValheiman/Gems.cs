@@ -118,6 +118,7 @@ namespace PassiveTree.Gems
                     view = hexes[id] = rt.gameObject.AddComponent<HexView>();
                     view.Id = id;
                     view.Icon = rt.gameObject.AddComponent<Image>();
+                    view.Tip();
                 }
                 b.Gems.TryGetValue(id, out ItemDrop.ItemData gem);
                 if (view.Gem != gem || view.Icon.sprite == null && gem != null)

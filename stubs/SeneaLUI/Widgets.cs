@@ -76,7 +76,7 @@ namespace LanlaNia.Components
         /// <summary>Asks for the dialog shown or hidden; Tick applies it.</summary>
         public void Show(bool on) => _want = on;
 
-        /// <summary>One frame: applies the wish, and Escape closes the top dialog.</summary>
+        /// <summary>One frame: applies the wish.</summary>
         public void Tick()
         {
             if (!Root) return;
@@ -85,7 +85,6 @@ namespace LanlaNia.Components
             Open.Remove(this);
             if (Shown) Open.Add(this);
             Open.RemoveAll(d => !d.Root);
-            if (Shown && Top == this && Input.GetKeyDown(KeyCode.Escape)) _onClose?.Invoke();
         }
     }
 

@@ -184,7 +184,7 @@ namespace UnityEngine
                 d.gameObject = copy;
                 d.Destroyed = false;
                 copy.Components.Add(d);
-                if (d is Transform t) { copy.transform = t; t.Children.Clear(); t.ParentTransform = null; }
+                if (d is Transform t) { copy.transform = t; t.Children = new List<Transform>(); t.ParentTransform = null; }
                 map[c] = d;
             }
             map[this] = copy;

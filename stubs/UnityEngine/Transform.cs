@@ -11,7 +11,7 @@ namespace UnityEngine
     public class Transform : Component, IEnumerable
     {
         internal Transform ParentTransform;
-        internal readonly List<Transform> Children = new List<Transform>();
+        internal List<Transform> Children = new List<Transform>();
         Vector3 _localPosition;
         public Vector3 localScale = Vector3.one;
         public Quaternion localRotation = Quaternion.identity;

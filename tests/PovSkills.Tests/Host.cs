@@ -53,6 +53,30 @@ namespace PovSkills.Tests
             Engine.Frame();
         }
 
+        /// <summary>SeneaL UI's inventory screen, opened fresh (every window of the bridge closed first).</summary>
+        internal static Transform OpenInventory()
+        {
+            Pointer.Exit();
+            InventoryGui.instance.Hide();
+            Engine.Frames(2);
+            InventoryGui.instance.Show(null);
+            Engine.Frames(2);
+            return GameObject.Find("SeneaL Inventory").transform;
+        }
+
+        /// <summary>Clicks an object and lets the frames after it run.</summary>
+        internal static void Click(Transform at, int frames = 2)
+        {
+            Pointer.Click(at.gameObject);
+            Engine.Frames(frames);
+        }
+
+        internal static bool Shown(Transform inventory, string dialog)
+        {
+            Transform d = inventory.Find("dialogs/" + dialog);
+            return d && d.gameObject.activeInHierarchy;
+        }
+
         /// <summary>Seconds of rest on an anchor, in 0.01 s frames, until SeneaL UI's tooltip shows.</summary>
         internal static float TooltipWait()
         {

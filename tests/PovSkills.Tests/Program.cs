@@ -14,6 +14,7 @@ namespace PovSkills.Tests
     {
         static int Main(string[] args)
         {
+            if (args.Length == 1 && args[0] == "sheet-fault") return SheetFault();
             if (args.Length == 0 || args[0] != "off") return 2;
             // TooltipDelay switched off, both sliders past their range, and a Beyond build without its rift hud.
             Directory.CreateDirectory(Paths.ConfigPath);
@@ -25,6 +26,23 @@ namespace PovSkills.Tests
             Console.WriteLine("tooltip after " + Host.TooltipWait().ToString("0.00", CultureInfo.InvariantCulture));
             return 0;
         }
+
+        /// <summary>PoV's character sheet throws while it draws: the Stats window goes, the others stay.</summary>
+        static int SheetFault()
+        {
+            Host.Load();
+            new Harmony("tests.sheet-fault").Patch(AccessTools.Method(typeof(PassiveTree.UI.CharacterSheet), "Tick"),
+                prefix: new HarmonyMethod(typeof(Program), nameof(Throw)));
+            UnityEngine.Transform inv = Host.OpenInventory();
+            Host.Click(inv.Find("bag/povstatsbtn"));
+            Console.WriteLine("stats badge shown: " + inv.Find("bag/povstatsbtn").gameObject.activeSelf);
+            Console.WriteLine("stats window shown: " + Host.Shown(inv, "povstats"));
+            Host.Click(inv.Find("bag/povskillgembtn"));
+            Console.WriteLine("skill gem window shown: " + Host.Shown(inv, "povskillgem"));
+            return 0;
+        }
+
+        static void Throw() => throw new InvalidOperationException("the sheet broke");
     }
 
     /// <summary>An older Beyond: its plug-in loads, but it has no rift hud type.</summary>
