@@ -166,7 +166,6 @@ namespace BepInEx.Configuration
 
         static string Key(string section, string key) => section + "\u0001" + key;
 
-        public IEnumerable<ConfigDefinition> Keys => _entries.Values.Select(e => e.Definition);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -275,11 +274,8 @@ namespace BepInEx.Logging
             foreach (ILogListener l in Logger.Listeners.ToArray()) l.LogEvent(this, e);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

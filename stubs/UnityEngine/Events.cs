@@ -11,9 +11,7 @@ namespace UnityEngine.Events
 
     public abstract class UnityEventBase
     {
-        public void RemoveAllListeners() => Clear();
         internal abstract void Clear();
-        public int GetPersistentEventCount() => 0;
     }
 
     public class UnityEvent : UnityEventBase
@@ -45,31 +43,15 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        public bool IsActive() => isActiveAndEnabled;
-    }
+    public abstract class UIBehaviour : MonoBehaviour { }
 
-    public class BaseEventData
-    {
-        public bool used { get; private set; }
-        public void Use() => used = true;
-        public GameObject selectedObject => EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
-    }
-
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public enum InputButton { Left, Right, Middle }
         public InputButton button;
         public Vector2 position;
-        public Vector2 delta;
-        public Vector2 scrollDelta;
-        public int clickCount = 1;
         public GameObject pointerEnter;
         public GameObject pointerPress;
-        public GameObject pointerDrag;
-        public bool dragging;
-        public PointerEventData(EventSystem eventSystem) { }
     }
 
     public interface IEventSystemHandler { }
@@ -78,29 +60,14 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-
-    public class EventSystem : UIBehaviour
-    {
-        public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        /// <summary>True while the pointer rests on an object that Pointer.Enter reached.</summary>
-        public bool IsPointerOverGameObject() => Pointer.Over;
-    }
 
     /// <summary>Hands a pointer event to the handlers, as Unity's input module would.</summary>
     public static class Pointer
     {
         static GameObject _over;
-        internal static bool Over => _over;
 
         static PointerEventData Data(GameObject target, PointerEventData.InputButton button) =>
-            new PointerEventData(EventSystem.current) { button = button, position = Input.mousePosition, pointerEnter = _over, pointerPress = target };
+            new PointerEventData { button = button, position = Input.mousePosition, pointerEnter = _over, pointerPress = target };
 
         static T Handler<T>(GameObject target) where T : class
         {
@@ -136,13 +103,6 @@ namespace UnityEngine.EventSystems
             Handler<IPointerDownHandler>(target)?.OnPointerDown(Data(target, button));
             Handler<IPointerUpHandler>(target)?.OnPointerUp(Data(target, button));
             Handler<IPointerClickHandler>(target)?.OnPointerClick(Data(target, button));
-        }
-
-        public static void Scroll(GameObject target, float amount)
-        {
-            var data = Data(target, 0);
-            data.scrollDelta = new Vector2(0, amount);
-            Handler<IScrollHandler>(target)?.OnScroll(data);
         }
 
         static Vector3 Centre(GameObject g)

@@ -8,8 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideAndDontSave = 61, DontSave = 52 }
-
     /// <summary>Base of everything Unity owns: a destroyed object compares equal to null and reads false.</summary>
     public class Object
     {
@@ -17,7 +15,6 @@ namespace UnityEngine
         readonly int _id = ++_ids;
         internal bool Destroyed;
         string _name = "";
-        public HideFlags hideFlags;
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public int GetInstanceID() => _id;
@@ -33,8 +30,6 @@ namespace UnityEngine
         /// <summary>Destroyed at the end of the frame, as in Unity.</summary>
         public static void Destroy(Object obj) { if (obj) Engine.Doom(obj); }
         public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) { if (obj) obj.Kill(); }
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal virtual void Kill() { Destroyed = true; }
 
@@ -84,8 +79,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !Destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic;
-        public Scene scene => default;
 
         public void SetActive(bool value)
         {
@@ -198,8 +191,6 @@ namespace UnityEngine
         }
     }
 
-    public struct Scene { public string name; public bool IsValid() => false; }
-
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
@@ -214,7 +205,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string t) => tag == t;
 
         internal override void Kill()
         {
@@ -284,19 +274,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool Started;
-        public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.Start(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stopped = true; }
         public void StopAllCoroutines() => Engine.StopAll(this);
-        public void Invoke(string methodName, float time) => StartCoroutine(Later(methodName, time));
-        public void CancelInvoke() => StopAllCoroutines();
-
-        IEnumerator Later(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Engine.Message(this, methodName);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

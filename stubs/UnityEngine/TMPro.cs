@@ -30,16 +30,9 @@ namespace TMPro
         public TextOverflowModes overflowMode;
         public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
         public bool richText = true;
-        public float characterSpacing;
-        public float lineSpacing;
-        public Vector4 margin;
-        public int maxVisibleLines = 99999;
         public bool enableAutoSizing;
         public float fontSizeMin, fontSizeMax;
-        public bool isTextOverflowing => overflowMode != TextOverflowModes.Overflow && preferredWidth > rectTransform.rect.width;
 
-        public float preferredWidth => GetPreferredValues(text).x;
-        public float preferredHeight => GetPreferredValues(text, rectTransform.rect.width, 0).y;
 
         public Vector2 GetPreferredValues() => GetPreferredValues(text);
         public Vector2 GetPreferredValues(string s) => GetPreferredValues(s, float.PositiveInfinity, float.PositiveInfinity);
@@ -47,7 +40,7 @@ namespace TMPro
         /// <summary>Width of the longest line and height of all lines, wrapped at <paramref name="width"/> when wrapping is on.</summary>
         public Vector2 GetPreferredValues(string s, float width, float height)
         {
-            float glyph = fontSize * 0.5f + characterSpacing, line = fontSize * 1.2f;
+            float glyph = fontSize * 0.5f, line = fontSize * 1.2f;
             float widest = 0f;
             int lines = 0;
             foreach (string row in Plain(s ?? "").Split('\n'))
@@ -67,8 +60,6 @@ namespace TMPro
 
         string Plain(string s) => richText ? System.Text.RegularExpressions.Regex.Replace(s, "<[^<>]*>", "") : s;
 
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
-        public void SetText(string s) => text = s;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -14,10 +14,6 @@ namespace UnityEngine
         internal List<Transform> Children = new List<Transform>();
         Vector3 _localPosition;
         public Vector3 localScale = Vector3.one;
-        public Quaternion localRotation = Quaternion.identity;
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
-        public Vector3 localEulerAngles { get; set; }
-        public Vector3 eulerAngles { get => localEulerAngles; set => localEulerAngles = value; }
 
         public Transform parent { get => ParentTransform; set => SetParent(value, true); }
         public int childCount => Children.Count;
@@ -91,13 +87,6 @@ namespace UnityEngine
             return t;
         }
 
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t.ParentTransform) if (t == p) return true;
-            return false;
-        }
-
-        public int GetSiblingIndex() => ParentTransform == null ? 0 : ParentTransform.Children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
             if (ParentTransform == null) return;
@@ -134,13 +123,10 @@ namespace UnityEngine
             return default;
         }
 
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
     }
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         public Vector2 anchorMin = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax = new Vector2(0.5f, 0.5f);
@@ -148,12 +134,6 @@ namespace UnityEngine
         public Vector2 anchoredPosition;
         public Vector2 sizeDelta = new Vector2(100f, 100f);
         float _z;
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPosition.x, anchoredPosition.y, _z);
-            set { anchoredPosition = value; _z = value.z; }
-        }
 
         bool RootCanvas => ParentTransform == null && GetComponent<Canvas>() != null;
 
@@ -216,12 +196,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            float outer = axis == Axis.Horizontal ? Outer.width * (anchorMax.x - anchorMin.x) : Outer.height * (anchorMax.y - anchorMin.y);
-            if (axis == Axis.Horizontal) sizeDelta.x = size - outer; else sizeDelta.y = size - outer;
-        }
-
         /// <summary>Bottom left, top left, top right, bottom right, in world (screen) space.</summary>
         public void GetWorldCorners(Vector3[] corners)
         {
@@ -232,14 +206,6 @@ namespace UnityEngine
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
 
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin);
-        }
-
-        public void ForceUpdateRectTransforms() { }
     }
 
     public static class RectTransformUtility
@@ -257,6 +223,5 @@ namespace UnityEngine
             return true;
         }
 
-        public static Rect PixelAdjustRect(RectTransform rect, Canvas canvas) => rect.rect;
     }
 }

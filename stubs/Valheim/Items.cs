@@ -33,9 +33,7 @@ public class ItemDrop : MonoBehaviour
             public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
-            public int m_value;
             public Sprite[] m_icons = new Sprite[0];
         }
 
@@ -43,10 +41,8 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_variant;
-        public float m_durability = 100f;
         public bool m_equipped;
         public Vector2i m_gridPos;
-        public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
         public ItemData Clone()
@@ -57,7 +53,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)];
-        public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Misc;
         public override string ToString() => m_shared.m_name + " x" + m_stack;
     }
 }
@@ -78,15 +73,11 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItemByName(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
 
     Vector2i? FreeSlot()
     {
@@ -180,7 +171,6 @@ public class ZDO
     int m_prefab;
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int hash) => m_prefab = hash;
     public void Set(string name, object value) => m_values[name] = value;
     public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out object v) && v is int i ? i : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out object v) && v is bool b ? b : defaultValue;

@@ -9,8 +9,6 @@ using UnityEngine.UI;
 public class Character : MonoBehaviour
 {
     public string m_name = "";
-    protected float m_health = 100f;
-    public float GetHealth() => m_health;
 }
 
 public class Humanoid : Character
