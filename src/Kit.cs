@@ -129,7 +129,7 @@ internal static class Kit
 
     /// <summary>One line of text in a band. <paramref name="style"/> says family, size and baseline together.</summary>
     internal static void RowText(RectTransform line, float h, TextStyle style,
-        string text, float x, float w, TextAlignmentOptions align, Color? color)
+        string text, float x, float w, TextAlignmentOptions align, Color? color = null)
     {
         // Centres the text box vertically, then shifts it by the style's baseline. For example,
         // h=40 and Size=20 give a 26-unit box, so y=(40-26)*0.5=7 plus the baseline offset.
@@ -168,7 +168,7 @@ internal static class Kit
     /// Mirror a game button onto one of ours: enabled state plus its label's words, or hide us when the game
     /// hides it. Covers both label shapes — TMP, or the native <c>Text</c>.
     /// </summary>
-    internal static void Mirror(GoldButton to, Button from, TMP_Text label, bool show)
+    internal static void Mirror(GoldButton to, Button from, TMP_Text label = null, bool show = true, bool copyLabel = true)
     {
         // Shows ours only if the caller wants it and the game button exists and is itself active.
         // This uses activeSelf, so a hidden parent does not count.
