@@ -7,6 +7,7 @@ using System.Globalization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static PassiveTree.UI.Parts;
 
 namespace Valheiman.Api
 {
@@ -63,6 +64,24 @@ namespace PassiveTree
 
 namespace PassiveTree.UI
 {
+    /// <summary>How PoV's panels make their pieces.</summary>
+    internal static class Parts
+    {
+        internal static RectTransform Make(Transform parent, string name)
+        {
+            var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rt.SetParent(parent, false);
+            return rt;
+        }
+
+        internal static TMP_Text Text(Transform parent, string name, TMP_FontAsset font)
+        {
+            var t = Make(parent, name).gameObject.AddComponent<TextMeshProUGUI>();
+            t.font = font;
+            return t;
+        }
+    }
+
     /// <summary>PoV's character sheet, drawn into the box it is handed.</summary>
     public class CharacterSheet
     {
@@ -121,20 +140,6 @@ namespace PassiveTree.UI
             Tiles(vitals, Vitals, font);
             Tiles(defences, Defences, font);
             Tiles(resists, Resists, font);
-        }
-
-        static RectTransform Make(Transform parent, string name)
-        {
-            var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-            rt.SetParent(parent, false);
-            return rt;
-        }
-
-        static TMP_Text Text(Transform parent, string name, TMP_FontAsset font)
-        {
-            var t = Make(parent, name).gameObject.AddComponent<TextMeshProUGUI>();
-            t.font = font;
-            return t;
         }
 
         void Tiles(List<Tile> into, string[] names, TMP_FontAsset font)

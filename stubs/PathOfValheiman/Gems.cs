@@ -8,6 +8,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using static PassiveTree.UI.Parts;
 
 namespace PassiveTree.Gems
 {
@@ -68,34 +69,20 @@ namespace PassiveTree.Gems
         public GemBoardPanel(RectTransform host, TMP_FontAsset font, InventoryGui gui)
         {
             this.gui = gui;
-            root = Node(host, "gemboard");
+            root = Make(host, "gemboard");
             root.anchorMin = Vector2.zero;
             root.anchorMax = Vector2.one;
             root.sizeDelta = Vector2.zero;
             title = Text(root, "title", font);
             title.text = "Skill gems";
             banner = Text(root, "banner", font);
-            boardBox = Node(root, "boardBox");
-            board = Node(root, "board");
+            boardBox = Make(root, "boardBox");
+            board = Make(root, "board");
             board.sizeDelta = new Vector2(400f, 320f);
             board.anchoredPosition = new Vector2(0f, -104f);
-            links = Node(root, "links");
+            links = Make(root, "links");
             homeCaption = Text(root, "homeCaption", font);
             new GameObject("Opaque underlay", typeof(RectTransform)).transform.SetParent(root, false);
-        }
-
-        static RectTransform Node(Transform parent, string name)
-        {
-            var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-            rt.SetParent(parent, false);
-            return rt;
-        }
-
-        static TMP_Text Text(Transform parent, string name, TMP_FontAsset font)
-        {
-            var t = Node(parent, name).gameObject.AddComponent<TextMeshProUGUI>();
-            t.font = font;
-            return t;
         }
 
         public void Show(bool on) => root.gameObject.SetActive(on);
@@ -112,7 +99,7 @@ namespace PassiveTree.Gems
                 if (!hexes.TryGetValue(id, out HexView view) || !view)
                 {
                     string[] qr = id.Split(',');
-                    RectTransform rt = Node(board, "hex " + id);
+                    RectTransform rt = Make(board, "hex " + id);
                     rt.sizeDelta = new Vector2(Hex, Hex);
                     rt.anchoredPosition = new Vector2(int.Parse(qr[0]) * Hex + int.Parse(qr[1]) * Hex * 0.5f, -int.Parse(qr[1]) * Hex * 0.87f);
                     view = hexes[id] = rt.gameObject.AddComponent<HexView>();
