@@ -1,5 +1,5 @@
 // Stand-in for SeneaL UI: its quick stack (Stack, QuickStack), the server policy that allows it,
-// the container registry (Stock), the locked bag slots and the craft view's key probe flag.
+// the container registry (Stock) and the locked bag slots.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
