@@ -112,30 +112,30 @@ namespace LanlaNia.PovSkills
             _itemTip = Reflect.Static<Tip>(typeof(Tips), "ItemTip", true);
             // These delegates bind static helpers of the host's item tooltip type for ItemPaint to
             // use.
-            ItemPaint.TintOf = Reflect.Call<Func<string, Color>>(tip, "TintOf", new[] {typeof(string)});
+            ItemPaint.TintOf = Reflect.Call<Func<string, Color>>(tip, "TintOf", new[] {typeof(string)}, false);
             _asIfWorn = Reflect.Call<Func<ItemDrop.ItemData, PassiveTree.StatSet>>(tip,
-                "AsIfWorn", new[] {typeof(ItemDrop.ItemData)});
+                "AsIfWorn", new[] {typeof(ItemDrop.ItemData)}, false);
             ItemPaint.PaintNumbers = Reflect.Call<Func<string, Color, string>>(tip,
-                "PaintNumbers", new[] {typeof(string), typeof(Color)});
+                "PaintNumbers", new[] {typeof(string), typeof(Color)}, false);
             // TalmeVik's row cells, read to turn their rich text on
-            var laid = Reflect.Method(typeof(Tooltip), "LayRow");
-            var rowUi = Reflect.Inner(typeof(Tooltip), "RowUi");
+            var laid = Reflect.Method(typeof(Tooltip), "LayRow", null, false);
+            var rowUi = Reflect.Inner(typeof(Tooltip), "RowUi", false);
             // Both the layout method and the row type must exist before the Value member is looked
             // up.
-            _rowValue = laid == null || rowUi == null ? null : Reflect.Info(rowUi, "Value");
+            _rowValue = laid == null || rowUi == null ? null : Reflect.Info(rowUi, "Value", false);
             // You Are Not Worthy's requirement lines — read live, in its own
             // words, in whichever language it wears
-            var yawType = Reflect.Type("YouAreNotWorthy.RequirementTranslations");
+            var yawType = Reflect.Type("YouAreNotWorthy.RequirementTranslations", false);
             // The type is looked up by name, so this block runs only when that assembly is loaded.
             if (yawType != null)
             {
-                ItemLayout.NotWorthy = Reflect.Call<Func<string>>(yawType, "FormatBlocked", Type.EmptyTypes);
+                ItemLayout.NotWorthy = Reflect.Call<Func<string>>(yawType, "FormatBlocked", Type.EmptyTypes, false);
                 var needs = new List<Func<string, string>>();
                 // Each formatter that cannot be bound is skipped, so Needs can end up shorter than
                 // four. The warning below then reports it.
                 foreach (var name in new[] {"FormatDefeat", "FormatDefeatEither", "FormatFind", "FormatObtain"})
                 {
-                    var f = Reflect.Call<Func<string, string>>(yawType, name, new[] {typeof(string)});
+                    var f = Reflect.Call<Func<string, string>>(yawType, name, new[] {typeof(string)}, false);
                     if (f != null) needs.Add(f);
                 }
                 ItemLayout.Needs = needs.ToArray();
@@ -144,12 +144,12 @@ namespace LanlaNia.PovSkills
             }
             _held = Reflect.Call<Func<bool>>(held, true);
             // Optional: when Build cannot be found, PovBuilt is simply never installed.
-            var build = Reflect.Method(tip, "Build", new[] {typeof(ItemDrop.ItemData)});
+            var build = Reflect.Method(tip, "Build", new[] {typeof(ItemDrop.ItemData)}, false);
             // The relayout delegate, the card height and the root transform together let Fit
             // measure a laid-out card and lay it out again.
-            _relayout = Reflect.Call<Action<Tip>>(Reflect.Method(typeof(Tooltip), "Build", new[] {typeof(Tip)}));
-            _tipHeight = Reflect.Static<float>(typeof(Tooltip), "_height");
-            _tipRoot = Reflect.Static<RectTransform>(typeof(Tooltip), "_root");
+            _relayout = Reflect.Call<Action<Tip>>(Reflect.Method(typeof(Tooltip), "Build", new[] {typeof(Tip)}, false), false);
+            _tipHeight = Reflect.Static<float>(typeof(Tooltip), "_height", false);
+            _tipRoot = Reflect.Static<RectTransform>(typeof(Tooltip), "_root", false);
             BeyondPersonal.Patch();
             // Returning here leaves Harmony untouched, so a missing member never produces a
             // half-patched tooltip.

@@ -233,11 +233,11 @@ namespace LanlaNia.PovSkills
                 "Runic Anvils, within QuickStack / StationRange, through Path of Valheiman's own stacking; only with the Tidy Pack mastery, as SeneaL " +
                 "UI's quick stack itself. SeneaL UI's quick stack and restock leave the two stations' single cell alone. Off: SeneaL UI's quick stack " +
                 "passes these stations by.");
-#if PENDING
             Part(harmony, "TooltipCompare", "tooltip compare", CompareTip.Patch,
                 "Shift over an item shows the worn item it would replace in a second tooltip beside it. Off: no second tooltip.");
             Part(harmony, "LegendaryGlow", "Legendary frame light on tooltips", LegendaryGlow.Patch,
                 "On Path of Valheiman 7.1, a Legendary item's tooltip (and the compare tooltip) carries Path of Valheiman's light running along its frame. Off: no light.");
+#if PENDING
             Part(harmony, "MinionPanel", "minion panel", MinionPanel.Patch,
                 "Path of Valheiman's minion count and life bars, shown below SeneaL UI's hotbar. Off: the panel is not shown while SeneaL UI's hotbar is on.");
             Part(harmony, "EffectStrip", "effect strip in SeneaL's style", EffectStrip.Patch,
@@ -249,9 +249,9 @@ namespace LanlaNia.PovSkills
                 "Off: a boss's modifiers are not shown while SeneaL UI draws the boss bar.");
             Part(harmony, "BallistaCount", "ballista count in the build panel", BallistaInfo.Patch,
                 "The «Ballistas n/m» line in SeneaL UI's build panel. Off: the line is not shown.");
+#endif
             Part(harmony, "TooltipRows", "PoV rows in item tooltips", ItemFacts.Patch,
                 "The Path of Valheiman section in item tooltips while Shift is held. Off: tooltips show only what SeneaL UI itself lists.");
-#endif
             // The wait, in seconds, before SeneaL UI's item tooltip shows (the tooltip patch
             // below enforces it). SeneaL UI waits 0.12; 0 shows the tooltip on the next frame.
             TooltipDelay.Delay = Config.Bind("Tooltips", "ShowDelay", 0.03f,
@@ -266,11 +266,9 @@ namespace LanlaNia.PovSkills
             Part(harmony, "WindowTooltips", "tooltips on the bridge's own windows", BridgeTips.Patch,
                 "Tooltips in the bridge's own windows (Stats, the Skills gem board, Loot filter, Enchant, Runic Anvil, merchants) while SeneaL UI's «Item and button tooltips» element is switched off. " +
                 "Off: with that element off, those windows show no tooltips. «Show nothing at all» for tooltips is always respected.");
-#if PENDING
             Part(harmony, "TooltipLinks", "wiki links in tooltips", TooltipLinks.Patch,
                 "Path of Valheiman's wiki links in tooltips: hold Alt over a tooltip, move onto an underlined word and its wiki entry shows, " +
                 "as on Path of Valheiman's own tooltip. Off: the links are plain text.");
-#endif
             // Delay was bound earlier, so it exists and is listed in Options even when this switch
             // is off. Only the patch applied here makes use of it.
             Part(harmony, "TooltipDelay", "tooltip show delay", TooltipDelay.Patch,
@@ -315,11 +313,11 @@ namespace LanlaNia.PovSkills
                 "bonuses (updating set effects when the held cape changes). " +
                 "Off: quivers can displace the held cape when not converted to Utility, and a set's held " +
                 "cape is left out of its set bonus.");
+#endif
             // Like every part, the command is registered only through this patch method. With the
             // switch off, nothing of it is applied for the whole session.
             Part(harmony, "TestCommand", "tooltip dump command", TestCommands.Patch,
                 "The pov_tip_dump console command, for troubleshooting item tooltips. Off: the command does not exist.");
-#endif
             // Called last, so every switch and both sliders are already in Options when this
             // part's patch runs. Its own switch is also the final row, and it is added even when
             // this part is off.

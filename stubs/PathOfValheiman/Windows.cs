@@ -85,7 +85,7 @@ namespace PassiveTree.UI
     }
 
     /// <summary>Which item PoV's tooltip bubbles show.</summary>
-    public static class ItemTooltip
+    public static partial class ItemTooltip
     {
         static readonly Dictionary<UITooltip, ItemDrop.ItemData> Owners = new Dictionary<UITooltip, ItemDrop.ItemData>();
         public static void Show(UITooltip bubble, ItemDrop.ItemData item) { if (item == null) Owners.Remove(bubble); else Owners[bubble] = item; }

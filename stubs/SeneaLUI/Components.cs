@@ -1,4 +1,4 @@
-// Stand-in for SeneaL UI: its UI kit (Ui), its tooltip (Tip, Tips, Tooltip) and its gold button.
+// Stand-in for SeneaL UI: its UI kit (Ui), its tooltip (Tip, Inv.Tips, Tooltip) and its gold button.
 // The tooltip works as SeneaL UI's does: the pointer rests on an anchor, Tick counts _timer up each
 // frame and shows the tip at 0.12 s, when the «Item and button tooltips» element is active.
 using System;
@@ -14,22 +14,39 @@ using UnityEngine.UI;
 
 namespace LanlaNia.Components
 {
-    /// <summary>What a tooltip shows: a title, a body and key hints in its footer.</summary>
+    /// <summary>
+    /// What a tooltip shows: a title with a line under it, a body, rows (headers, label and value
+    /// rows) in one column or two (the second starting at Split), and key hints in its footer.
+    /// </summary>
     public class Tip
     {
-        public sealed class Key
+        public struct Key
         {
-            public string Button, Text;
+            public string Keys, Text;
+        }
+
+        public struct Row
+        {
+            public bool Head, Muted;
+            public string Label, Value, Small;
+            public Color? LabelColor, ValueColor;
         }
 
         public string Title = "";
+        public string Sub = "";
         public string Body = "";
+        public string Source;
+        public Color? TitleColor;
+        public readonly List<Row> Rows = new List<Row>();
+        public int Split;
+        public float? Width;
         public bool RichText;
         public string VneiKey;
         public int Version;
         public readonly List<Key> Footer = new List<Key>();
 
-        public void AddKey(string button, string text) => Footer.Add(new Key { Button = button, Text = text });
+        public void AddKey(string keys, string text) => Footer.Add(new Key { Keys = keys, Text = text });
+        public void AddRow(string label, string value, Color? color) => Rows.Add(new Row { Label = label, Value = value, ValueColor = color });
     }
 
     /// <summary>Small builders for RectTransforms, images and labels.</summary>
@@ -133,9 +150,10 @@ namespace LanlaNia.Components
             return img;
         }
 
-        /// <summary>The unwrapped size of <paramref name="s"/> in the label's style.</summary>
-        public static Vector2 Measure(TMP_Text label, string s)
+        /// <summary>The size of <paramref name="s"/> in the label's style: unwrapped, or wrapped at <paramref name="width"/> when one is given.</summary>
+        public static Vector2 Measure(TMP_Text label, string s, float width = 0f, float height = 0f)
         {
+            if (width > 0f) return label.GetPreferredValues(s, width, height);
             TextWrappingModes was = label.textWrappingMode;
             label.textWrappingMode = TextWrappingModes.NoWrap;
             Vector2 size = label.GetPreferredValues(s);
@@ -165,18 +183,64 @@ namespace LanlaNia.Components
         public void SetLabel(string text) => Label.text = text;
     }
 
+}
+
+namespace LanlaNia.Inv
+{
+    using LanlaNia.Components;
+
     /// <summary>Builds tips: an item's, or a plain title and body.</summary>
     public static class Tips
     {
-        /// <summary>The item's tooltip: its name, description and weight.</summary>
+        /// <summary>The last item tip, reused while its item, its PoV block and its Version (not 0) stay.</summary>
+        static Tip ItemTip;
+        static ItemDrop.ItemData _itemOf;
+        static bool _povOf;
+        static int _versions;
+
+        static bool Shift => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+
+        /// <summary>The details key (Shift) is held.</summary>
+        public static bool DetailsHeld
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => Shift;
+        }
+
+        /// <summary>
+        /// The item's tooltip: name, kind and description, its weight and quality, and with PoV
+        /// installed the details key, and PoV's block while that key is held.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static Tip ForItem(ItemDrop.ItemData item, int qualityLevel, bool crafting, int worldLevel)
         {
-            var tip = new Tip();
+            bool pov = Mods.Pov.On && Shift;
+            if (ItemTip != null && ItemTip.Version != 0 && item == _itemOf && pov == _povOf) return ItemTip;
             var words = Localization.instance;
-            tip.Title = words.Localize(item.m_shared.m_name);
-            tip.Body = words.Localize(item.m_shared.m_description) + "\n" + "Weight: " + (item.m_shared.m_weight * item.m_stack).ToString("0.0");
+            var tip = new Tip { Version = ++_versions, Title = words.Localize(item.m_shared.m_name), Sub = item.m_shared.m_itemType.ToString() };
+            tip.Body = words.Localize(item.m_shared.m_description);
+            tip.Rows.Add(new Tip.Row { Head = true, Label = Loc.Stats.ToUpperInvariant() });
+            tip.AddRow(words.Localize("$item_weight"), (item.m_shared.m_weight * item.m_stack).ToString("0.0"), null);
+            tip.AddRow(words.Localize("$item_quality"), item.m_quality.ToString(), null);
+            if (Mods.Pov.On) tip.AddKey("Shift", Loc.TipDetails);
+            if (pov) PovRows(tip, item);
+            ItemTip = tip;
+            _itemOf = item;
+            _povOf = pov;
             return tip;
+        }
+
+        /// <summary>PoV's block: its affixes as PoV writes them into the item's data, one «name|effect» a line.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void PovRows(Tip tip, ItemDrop.ItemData item)
+        {
+            if (!item.m_customData.TryGetValue("pov.affixes", out string affixes)) return;
+            tip.Rows.Add(new Tip.Row { Head = true, Label = Loc.TipPovAffixes.ToUpperInvariant() });
+            foreach (string line in affixes.Split('\n'))
+            {
+                string[] cut = line.Split('|');
+                tip.AddRow(System.Text.RegularExpressions.Regex.Replace(cut[0], "<[^<>]*>", ""), cut.Length > 1 ? cut[1] : "", null);
+            }
         }
 
         /// <summary>A text tip, written into <paramref name="cache"/> when one is given.</summary>
@@ -187,21 +251,29 @@ namespace LanlaNia.Components
             tip.Title = title ?? "";
             tip.Body = body ?? "";
             tip.RichText = false;
+            tip.Rows.Clear();
             tip.Footer.Clear();
             return tip;
         }
     }
 
+}
+
+namespace LanlaNia.Components
+{
+    using LanlaNia.Inv;
+
     /// <summary>
-    /// The one tooltip panel. An anchor is hovered (Bind, Show), Tick counts the rest time up each
-    /// frame and shows the tip once it reaches 0.12 s; Exit or Hide take it down.
+    /// The one tooltip card. An anchor is hovered (Bind, Show), Tick counts the rest time up each
+    /// frame, shows the tip once it reaches 0.12 s and asks the anchor's provider again every
+    /// frame, laying the card out anew when the tip changes; Exit or Hide take it down.
     /// </summary>
     public static class Tooltip
     {
         sealed class RowUi
         {
             public RectTransform Root;
-            public TextMeshProUGUI Label;
+            public TextMeshProUGUI Label, Value;
             public Image Icon;
         }
 
@@ -215,94 +287,154 @@ namespace LanlaNia.Components
 
         const float Wait = 0.12f;
         const float Pad = 12f;
+        const float ColumnW = 300f;
         static RectTransform _root;
         static RectTransform _panel;
         static RectTransform _arrow;
         static RectTransform _arrowIn;
         static Transform _canvas;
+        static CanvasGroup _group;
+        static TextMeshProUGUI _title, _sub, _body, _keys;
         static Vector2 _lastSize;
         static float _width;
         static float _height;
         static float _timer;
         static RectTransform _anchor;
         static Func<Tip> _provider;
-        static Tip _shown;
+        static Tip _tip;
+        static int _version;
+        static bool _shown;
+        static bool _left;
+        static int _frame = -1;
         static readonly List<RowUi> Rows = new List<RowUi>();
 
-        /// <summary>Builds a tooltip panel under <paramref name="parent"/>, hidden.</summary>
+        /// <summary>Builds a tooltip card under <paramref name="parent"/>, hidden.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Init(Transform parent, float scale)
         {
             _canvas = parent;
-            _root = Ui.TL(parent, "SeneaL Tooltip", 0f, 0f, 320f, 40f);
+            _root = Ui.Stretch((RectTransform)parent, "SeneaL Tooltip");
             _root.localScale = new Vector3(scale, scale, 1f);
-            _panel = Ui.Stretch(_root, "panel", 0f);
+            _group = _root.gameObject.AddComponent<CanvasGroup>();
+            _group.blocksRaycasts = false;
+            _panel = Ui.TL(_root, "panel", 0f, 0f, ColumnW, 40f);
             Ui.Panel(_panel, Skin.Sliced(48, Styles.Glass), Styles.Glass, false);
+            _title = Ui.Label(_panel, "title", TextStyles.TipTitle, 0f, Pad, Pad, ColumnW);
+            _sub = Ui.Label(_panel, "sub", TextStyles.TipValue, 0f, Pad, 0f, ColumnW);
+            _body = Ui.Label(_panel, "body", TextStyles.TipRow, 0f, Pad, 0f, ColumnW);
+            _keys = Ui.Label(_panel, "keys", TextStyles.TipValue, 0f, Pad, 0f, ColumnW);
             _arrow = Ui.TL(_root, "arrow", 0f, 0f, 12f, 12f);
             _arrowIn = Ui.TL(_arrow, "in", 2f, 2f, 8f, 8f);
             Rows.Clear();
             _lastSize = Vector2.zero;
+            _shown = false;
+            _tip = null;
             _root.gameObject.SetActive(false);
         }
 
-        /// <summary>Fills the panel with the tip's lines: the title, the body's lines, then the footer's keys.</summary>
+        static float Line(TextMeshProUGUI label, string text, float y, float w, bool rich)
+        {
+            label.gameObject.SetActive(!string.IsNullOrEmpty(text));
+            label.richText = rich;
+            label.text = text ?? "";
+            label.rectTransform.anchoredPosition = new Vector2(Pad, -y);
+            if (!label.gameObject.activeSelf) return y;
+            float h = label.GetPreferredValues(label.text, w, 0f).y;
+            label.rectTransform.sizeDelta = new Vector2(w, h);
+            return y + h + 4f;
+        }
+
+        /// <summary>
+        /// Lays the tip out: title, kind line, body, the rows in their columns (the second from
+        /// Split on, each Width wide or 300), then the keys.
+        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Build(Tip tip)
         {
-            var lines = new List<(string Text, TextStyle Style)> { (tip.Title, TextStyles.TipTitle) };
-            if (!string.IsNullOrEmpty(tip.Body))
-                foreach (string line in tip.Body.Split('\n')) lines.Add((line, TextStyles.TipRow));
-            foreach (Tip.Key k in tip.Footer) lines.Add(("[" + k.Button + "] " + k.Text, TextStyles.TipRow));
-            float y = Pad, w = 0f;
-            for (int i = 0; i < lines.Count; i++)
+            _tip = tip;
+            float colW = tip.Width ?? ColumnW;
+            _title.color = tip.TitleColor ?? TextStyles.TipTitle.Color;
+            float top = Line(_title, tip.Title, Pad, colW, tip.RichText);
+            top = Line(_sub, tip.Sub, top, colW, false);
+            top = Line(_body, tip.Body, top, colW, tip.RichText);
+            int split = tip.Split > 0 && tip.Split < tip.Rows.Count ? tip.Split : tip.Rows.Count;
+            float x = Pad, y = top, bottom = top;
+            for (int i = 0; i < tip.Rows.Count; i++)
             {
+                if (i == split) { x += colW + Pad; y = top; }
                 if (i == Rows.Count)
                 {
-                    var rt = Ui.TL(_panel, "row" + i, Pad, 0f, 300f, 20f);
-                    Rows.Add(new RowUi { Root = rt, Label = Ui.Label(rt, "label", lines[i].Style, 0f, 0f, 0f, 300f, TextAlignmentOptions.TopLeft), Icon = Ui.Img(Ui.TL(rt, "icon", -24f, 0f, 20f, 20f), null, Color.white) });
+                    var rt = Ui.TL(_panel, "row" + i, 0f, 0f, colW, 20f);
+                    Rows.Add(new RowUi
+                    {
+                        Root = rt,
+                        Label = Ui.Label(rt, "label", TextStyles.TipRow, 0f, 0f, 0f, colW),
+                        Value = Ui.Label(rt, "value", TextStyles.TipValue, 0f, 0f, 0f, colW, TextAlignmentOptions.TopRight),
+                        Icon = Ui.Img(Ui.TL(rt, "icon", -24f, 0f, 20f, 20f), null, Color.white)
+                    });
                 }
-                RowUi row = Rows[i];
-                row.Root.gameObject.SetActive(true);
-                row.Label.richText = tip.RichText;
-                row.Label.fontSize = lines[i].Style.Size;
-                row.Label.text = lines[i].Text;
-                float h = lines[i].Style.Size * 1.3f;
-                row.Root.anchoredPosition = new Vector2(Pad, -y);
-                row.Root.sizeDelta = new Vector2(row.Root.sizeDelta.x, h);
-                w = Mathf.Max(w, Ui.Measure(row.Label, row.Label.text).x);
-                y += h;
+                Rows[i].Root.gameObject.SetActive(true);
+                Rows[i].Root.anchoredPosition = new Vector2(x, -y);
+                y = LayRow(tip.Rows[i], Rows[i], colW, y);
+                bottom = Mathf.Max(bottom, y);
             }
-            for (int i = lines.Count; i < Rows.Count; i++) Rows[i].Root.gameObject.SetActive(false);
-            _width = Mathf.Ceil(w + 2 * Pad);
-            _height = Mathf.Ceil(y + Pad);
-            _root.sizeDelta = new Vector2(_width, _height);
+            for (int i = tip.Rows.Count; i < Rows.Count; i++) Rows[i].Root.gameObject.SetActive(false);
+            var keys = new List<string>();
+            foreach (Tip.Key k in tip.Footer) keys.Add("[" + k.Keys + "] " + k.Text);
+            _width = Mathf.Ceil(x + colW + Pad);
+            _height = Mathf.Ceil(Line(_keys, string.Join("   ", keys), bottom + 4f, _width - 2 * Pad, false) + Pad);
+            _panel.sizeDelta = new Vector2(_width, _height);
         }
 
-        /// <summary>One frame: counts the rest time and shows the tip when it is due (or at once when forced).</summary>
+        /// <summary>One row at <paramref name="y"/> of its column: a header, or a label with its value on the right and its small line under; returns the column's height after it.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static float LayRow(Tip.Row row, RowUi r, float colW, float y)
+        {
+            TextStyle style = row.Head ? TextStyles.CardLabel : TextStyles.TipRow;
+            r.Label.richText = _tip.RichText;
+            r.Label.fontSize = style.Size;
+            r.Label.color = row.LabelColor ?? (row.Muted ? Palette.Ash : style.Color);
+            r.Label.text = row.Label ?? "";
+            r.Value.color = row.ValueColor ?? TextStyles.TipValue.Color;
+            r.Value.text = string.IsNullOrEmpty(row.Small) ? row.Value ?? "" : row.Value + "\n" + row.Small;
+            float line = style.Size * 1.3f;
+            float h = Mathf.Max(line, r.Value.GetPreferredValues(r.Value.text, colW, 0f).y);
+            r.Label.rectTransform.sizeDelta = new Vector2(colW, line);
+            r.Value.rectTransform.sizeDelta = new Vector2(colW, h + 4f);
+            r.Root.sizeDelta = new Vector2(colW, h);
+            return y + h;
+        }
+
+        /// <summary>One frame: counts the rest time, shows the tip when it is due (or at once when forced) and follows its changes.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Tick(bool force)
         {
+            if (_frame == Time.frameCount && !force) return;
+            _frame = Time.frameCount;
             if (!_anchor || !_anchor.gameObject.activeInHierarchy)
             {
                 if (!ReferenceEquals(_anchor, null)) Hide();
                 return;
             }
             _timer += Time.unscaledDeltaTime;
-            if (_shown != null || (!force && _timer < Wait)) return;
+            if (!_shown && !force && _timer < Wait) return;
             if (Prefs.Tooltips.Hidden || !Prefs.Tooltips.Active) return;
             Tip tip = _provider == null ? null : _provider();
             if (tip == null) return;
             if (!_root) Init(HudRoot.Root, 1f);
-            _shown = tip;
-            Build(tip);
+            if (!_shown || tip != _tip || tip.Version != _version) Build(tip);
+            _version = tip.Version;
+            _shown = true;
             _root.gameObject.SetActive(true);
+            _panel.gameObject.SetActive(true);
             _root.SetAsLastSibling();
-            Vector3 at = _anchor.position;
-            _root.position = new Vector3(at.x + 16f, at.y, 0f);
-            _lastSize = _root.sizeDelta;
+            Vector3 at = _root.InverseTransformPoint(_anchor.position);
+            float x = at.x - _root.rect.xMin, y = at.y - _root.rect.yMax;
+            _panel.anchoredPosition = _left ? new Vector2(x - _width - 16f, y) : new Vector2(x + 16f, y);
+            _lastSize = _panel.sizeDelta;
         }
 
-        /// <summary>Moves the tooltip panel onto another canvas.</summary>
+        /// <summary>Moves the tooltip card onto another canvas.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Attach(Transform target)
         {
@@ -327,26 +459,30 @@ namespace LanlaNia.Components
             ih.m_onPointerExit = replace ? exit : ih.m_onPointerExit + exit;
         }
 
-        /// <summary>The pointer rests on <paramref name="anchor"/> from now on.</summary>
-        public static void Show(RectTransform anchor, Func<Tip> provider)
+        /// <summary>The pointer rests on <paramref name="anchor"/> from now on; <paramref name="left"/> puts the card on its left.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Show(RectTransform anchor, Func<Tip> provider, bool left = false)
         {
             if (_anchor == anchor && _provider == provider) return;
             Hide();
             _anchor = anchor;
             _provider = provider;
+            _left = left;
         }
 
         /// <summary>The pointer left <paramref name="anchor"/>: its tip goes.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Exit(RectTransform anchor)
         {
             if (_anchor == anchor) Hide();
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Hide()
         {
             _anchor = null;
             _provider = null;
-            _shown = null;
+            _shown = false;
             _timer = 0f;
             if (_root) _root.gameObject.SetActive(false);
         }

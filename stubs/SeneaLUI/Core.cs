@@ -26,6 +26,13 @@ namespace LanlaNia.Core
         public static string SkillTotal => "Skill total {0} / {1}";
         public static string PovNoEffect => "Path of Valheiman: skills have no effect";
         public static string PovSkillsFrozen => "Path of Valheiman freezes the game's skills.";
+        public static string Stats => "Stats";
+        public static string Damage => "Damage";
+        public static string Defense => "Defense";
+        public static string SetTitle => "Set";
+        public static string TipSetBonus => "Set bonus";
+        public static string TipDetails => "Details";
+        public static string TipPovAffixes => "PoV affixes";
         public static string Item(string key) => Localization.instance.Localize(key);
     }
 

@@ -90,6 +90,7 @@ namespace LanlaNia.Theme
         public static readonly TextStyle PickupAmount = TextStyle.Body(13f, Core.Palette.Gold);
         public static readonly TextStyle TipTitle = new TextStyle(20f, Core.Palette.Gold, true);
         public static readonly TextStyle TipRow = TextStyle.Body(15f, Core.Palette.Linen);
+        public static readonly TextStyle TipValue = TextStyle.Medium(14f, Core.Palette.Parchment);
         public static readonly TextStyle Heading = TextStyle.Display(22f, Core.Palette.Gold, 0.5f);
         public static readonly TextStyle Legend = TextStyle.Body(14f, Core.Palette.Ash);
         public static readonly TextStyle BtnDarkText = new TextStyle(15f, new Color(0.12f, 0.09f, 0.05f), true);

@@ -80,6 +80,7 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1, 1);
+        public static Color clear => new Color(0, 0, 0, 0);
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
@@ -94,6 +95,32 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+    }
+
+    public struct Color32
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+    }
+
+    public static class ColorUtility
+    {
+        static byte Byte(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
+        public static string ToHtmlStringRGB(Color c) => $"{Byte(c.r):X2}{Byte(c.g):X2}{Byte(c.b):X2}";
+
+        /// <summary>Reads #RRGGBB or #RRGGBBAA.</summary>
+        public static bool TryParseHtmlString(string html, out Color color)
+        {
+            color = default;
+            if (html == null || html.Length < 7 || html[0] != '#' || (html.Length != 7 && html.Length != 9)) return false;
+            var v = new float[4] { 1f, 1f, 1f, 1f };
+            for (int i = 0; i * 2 + 1 < html.Length; i++)
+                if (!byte.TryParse(html.Substring(1 + i * 2, 2), System.Globalization.NumberStyles.HexNumber, null, out byte b)) return false;
+                else v[i] = b / 255f;
+            color = new Color(v[0], v[1], v[2], v[3]);
+            return true;
+        }
     }
 
     public struct Rect

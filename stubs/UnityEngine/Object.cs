@@ -30,6 +30,8 @@ namespace UnityEngine
         /// <summary>Destroyed at the end of the frame, as in Unity.</summary>
         public static void Destroy(Object obj) { if (obj) Engine.Doom(obj); }
         public static void Destroy(Object obj, float t) => Destroy(obj);
+        /// <summary>Destroyed at once.</summary>
+        public static void DestroyImmediate(Object obj) { if (obj) obj.Kill(); }
 
         internal virtual void Kill() { Destroyed = true; }
 

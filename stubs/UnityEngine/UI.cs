@@ -13,6 +13,8 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
+        public bool overrideSorting;
+        public int sortingLayerID;
         public Camera worldCamera;
         public float referencePixelsPerUnit = 100f;
         public Canvas rootCanvas

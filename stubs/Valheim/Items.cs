@@ -35,6 +35,9 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public float m_weight = 1f;
             public Sprite[] m_icons = new Sprite[0];
+            public string m_setName = "";
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
         }
 
         public SharedData m_shared = new SharedData();
@@ -43,6 +46,7 @@ public class ItemDrop : MonoBehaviour
         public int m_variant;
         public bool m_equipped;
         public Vector2i m_gridPos;
+        public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
         public ItemData Clone()
@@ -52,10 +56,44 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
+        /// <summary>The game's tooltip text: description, weight and quality, and the set it belongs to.</summary>
+        public string GetTooltip(int stackOverride = -1)
+        {
+            int stack = stackOverride < 0 ? m_stack : stackOverride;
+            string text = m_shared.m_description + "\n$item_weight: <color=orange>" + (m_shared.m_weight * stack).ToString("0.0") + "</color>" +
+                "\n$item_quality: <color=orange>" + m_quality + "</color>";
+            return string.IsNullOrEmpty(m_shared.m_setName) ? text : text + "\n\n$item_seteffect: <color=orange>" + m_shared.m_setName + "</color>";
+        }
+
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)];
         public override string ToString() => m_shared.m_name + " x" + m_stack;
     }
 }
+
+/// <summary>An item's attack: its animation, costs, and the projectile it shoots.</summary>
+public class Attack
+{
+    public string m_attackAnimation = "";
+    public float m_attackEitr;
+    public float m_attackHealthPercentage;
+    public GameObject m_attackProjectile;
+}
+
+public class Projectile : MonoBehaviour
+{
+    public GameObject m_spawnOnHit;
+}
+
+/// <summary>Spawns creatures where it lands.</summary>
+public class SpawnAbility : MonoBehaviour
+{
+    public GameObject[] m_spawnPrefab = new GameObject[0];
+    public int m_maxSpawned = 1;
+    public bool m_setMaxInstancesFromWeaponLevel;
+    public Skills.SkillType m_copySkill;
+}
+
+public class Tameable : MonoBehaviour { }
 
 /// <summary>A grid of items.</summary>
 public class Inventory

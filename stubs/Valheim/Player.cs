@@ -1,4 +1,4 @@
-// Stand-in for the game, Valheim: the characters, the inventory screen and the UI input helpers.
+// Stand-in for the game, Valheim: the characters, the inventory screen, the UI input helpers and the console.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -9,6 +9,7 @@ using UnityEngine.UI;
 public class Character : MonoBehaviour
 {
     public string m_name = "";
+    public float m_health = 10f;
 }
 
 public class Humanoid : Character
@@ -204,7 +205,58 @@ public class UIInputHandler : MonoBehaviour, IPointerClickHandler, IPointerEnter
 /// <summary>The game's own tooltip text on a UI object.</summary>
 public class UITooltip : MonoBehaviour
 {
+    /// <summary>The game's tooltip window while one shows.</summary>
+    public static GameObject m_tooltip;
     public string m_topic = "";
     public string m_text = "";
     public void Set(string topic, string text) { m_topic = topic; m_text = text; }
+}
+
+/// <summary>The game's console: commands by name, run from a typed line, and the lines it prints.</summary>
+public class Terminal : MonoBehaviour
+{
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public Terminal Context;
+        public int Length => Args.Length;
+        public string this[int i] => Args[i];
+    }
+
+    public class ConsoleCommand
+    {
+        public readonly string Command, Description;
+        public readonly ConsoleEvent Action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
+        {
+            Command = command;
+            Description = description;
+            Action = action;
+            commands[command.ToLowerInvariant()] = this;
+        }
+    }
+
+    public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    public readonly List<string> m_chatBuffer = new List<string>();
+
+    void Awake() => InitTerminal();
+
+    /// <summary>Where the game registers its own commands (the stand-in has none of them).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void InitTerminal() { }
+
+    public void AddString(string text) => m_chatBuffer.Add(text);
+
+    /// <summary>Runs a typed line: its first word names the command, the words are its arguments.</summary>
+    public void TryRunCommand(string text)
+    {
+        AddString(text);
+        string[] words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length > 0 && commands.TryGetValue(words[0].ToLowerInvariant(), out ConsoleCommand command))
+            command.Action(new ConsoleEventArgs { Args = words, Context = this });
+        else AddString("unknown command");
+    }
 }

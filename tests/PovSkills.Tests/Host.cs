@@ -9,6 +9,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using LanlaNia.Components;
+using LanlaNia.Inv;
 using LanlaNia.Hud;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -176,14 +176,14 @@ namespace PovSkills.Tests
         {
             Transform inv = Host.OpenInventory();
             var plain = LanlaNia.Components.Ui.TL(inv, "plain", 0f, 0f, 10f, 10f);
-            LanlaNia.Components.Tooltip.Bind(plain, () => LanlaNia.Components.Tips.Text(null, "Plain", ""));
+            LanlaNia.Components.Tooltip.Bind(plain, () => LanlaNia.Inv.Tips.Text(null, "Plain", ""));
             var tooltips = Prefs.Tooltips.Entry;
             try
             {
                 tooltips.Value = Prefs.Mode.Off;
                 Pointer.Enter(inv.Find("bag/povstatsbtn").gameObject);
                 Engine.Frames(10);
-                Assert.Equal("Stats", Text(GameObject.Find("SeneaL Tooltip").transform.Find("panel/row0/label")));
+                Assert.Equal("Stats", Text(GameObject.Find("SeneaL Tooltip").transform.Find("panel/title")));
                 Pointer.Enter(plain.gameObject);
                 Engine.Frames(10);
                 Assert.Null(GameObject.Find("SeneaL Tooltip"));
