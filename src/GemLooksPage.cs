@@ -155,7 +155,7 @@ namespace LanlaNia.PovSkills
                 // Text width is the row minus the 64 px icon column, the side column and a 24 px
                 // margin.
                 float tw = cw - 64f - SideW - 24f;
-                var nameStyle = TextStyles.CardTitle, stat = TextStyles.Legend;
+                TextStyle nameStyle = TextStyles.CardTitle, stat = TextStyles.Legend;
                 var name = Ui.Label(row, "n", nameStyle, 0f, 60f,
                     7f + nameStyle.Baseline(1.3f), tw, TextAlignmentOptions.Left);
                 Kit.OneLine(name);

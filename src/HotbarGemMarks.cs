@@ -35,7 +35,7 @@ internal static class HotbarGemMarks {
   internal static string Patch(Harmony harmony) {
     Reflect.Begin();
     if (Reflect.Method(typeof(PassiveTree.RarityHud), "RowRoot", new[] { typeof(GameObject) }, false) == null
-        || Reflect.Type("PassiveTree.Gems.HotbarBinds", required: false) == null)
+        || Reflect.Type("PassiveTree.Gems.HotbarBinds", need: false) == null)
       return "type PassiveTree.Gems.HotbarBinds (Path of Valheiman 7.1.1 and later)";
     _slots = Reflect.Field<HotbarView, Slot[]>("_slots", false);
     if (_slots == null) return "TalmeVik LanlaNia.Hud.HotbarView._slots";

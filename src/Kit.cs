@@ -129,7 +129,7 @@ internal static class Kit
 
     /// <summary>One line of text in a band. <paramref name="style"/> says family, size and baseline together.</summary>
     internal static void RowText(RectTransform line, float h, TextStyle style,
-        string text, float x, float w, TextAlignmentOptions align, Color? color = null)
+        string text, float x, float w, TextAlignmentOptions align = TextAlignmentOptions.Left, Color? color = null)
     {
         // Centres the text box vertically, then shifts it by the style's baseline. For example,
         // h=40 and Size=20 give a 26-unit box, so y=(40-26)*0.5=7 plus the baseline offset.

@@ -77,10 +77,10 @@ namespace LanlaNia.PovSkills
             Part(harmony, "LootFilterWindow", "Loot filter window", LootWindow.Patch,
                 "The Loot filter button beside Appearance and the window it opens. Off: no button, and " +
                 "SeneaL UI's own Loot filter tab opens Path of Valheiman's window.");
-#if PENDING
             Part(harmony, "GemCutting", "Gem cutting window", GemCutDialog.Patch,
                 "Path of Valheiman's gem cutting window (right-click an uncut gem) as a SeneaL UI " +
                 "dialog. Off: Path of Valheiman's own wooden window shows over SeneaL UI's panels.");
+#if PENDING
             // However long, a description becomes only the config file's comment for this key,
             // with Part's restart note added at the end. Part itself reads nothing but the
             // switch's bool value.
@@ -106,6 +106,7 @@ namespace LanlaNia.PovSkills
                 "and only hides that cell. Off: Hunter Legacy's own behaviour, its quivers as cape-type items in its Quiver cell.");
             Part(harmony, "SocketIcons", "item sockets on cells", SocketIcons.Patch,
                 "Path of Valheiman's sockets (and the sigils in them) drawn on the item icons in SeneaL UI's cells. Off: the cells show no sockets.");
+#endif
             Part(harmony, "CellEffects", "PoV's effects on cells", CellEffects.Patch,
                 "Path of Valheiman's own effects on inventory cells, which SeneaL UI's rarity drawing switches off: with a rune or boss Mark on the cursor the items it cannot " +
                 "be used on are faded, and influenced items show their background, mist and sparks. Off: SeneaL UI's cells show neither.");
@@ -131,6 +132,7 @@ namespace LanlaNia.PovSkills
                 "as a SeneaL UI window: the skills and auras on the gem board, auras first, each aura with its «Visual effects» switch (off: nobody " +
                 "sees its particles, light and glow; you alone keep the thin line of its radius; the aura works the same). Path of Valheiman keeps " +
                 "each gem's setting. Off: no button, and those settings cannot be reached while SeneaL UI draws the Appearance window.");
+#if PENDING
             // Like every call in Awake, this one leaves on at its default of true. A call passing
             // on: false would make that the value written for a new key; a value already in the
             // file always wins over it.

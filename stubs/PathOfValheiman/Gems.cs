@@ -1,6 +1,5 @@
 // Stand-in for Path of Valheiman: the skill gem board (the player's gems on a grid of hexes), the
-// panel that draws it with one hex view per hex, the gem cutting window, and PoV's character
-// module that opens the board.
+// panel that draws it with one hex view per hex, and PoV's character module that opens the board.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using PassiveTree.UI;
@@ -28,7 +27,11 @@ namespace PassiveTree.Gems
             return b;
         }
 
-        public void Place(string hex, ItemDrop.ItemData gem) => Gems[hex] = gem;
+        public void Place(string hex, ItemDrop.ItemData gem)
+        {
+            Gems[hex] = gem;
+            GemPlayer.Changes++;
+        }
     }
 
     /// <summary>One hex of the board: its gem's icon, and PoV's own tooltip bubble.</summary>
@@ -144,10 +147,6 @@ namespace PassiveTree.Gems
         void Hover(string id, bool on) { if (hexes.TryGetValue(id, out HexView v) && on) v.Tip(); }
     }
 
-    /// <summary>PoV's gem cutting window.</summary>
-    public class GemCutWindow
-    {
-    }
 }
 
 namespace PassiveTree.Gear

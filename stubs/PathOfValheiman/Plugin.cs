@@ -1,5 +1,6 @@
-// Stand-in for Path of Valheiman: its plug-in class, its quick stack locks, and its two stations
-// that take items by quick stack (the Runic Anvil and the rune vault).
+// Stand-in for Path of Valheiman: its plug-in class (which applies PoV's patches on the game, with
+// the real Harmony), its quick stack locks, and its two stations that take items by quick stack
+// (the Runic Anvil and the rune vault).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +12,7 @@ namespace PassiveTree
     [BepInPlugin("treextr.pathofvalheiman", "Path of Valheiman", "7.1.1")]
     public class Plugin : BaseUnityPlugin
     {
+        void Awake() => GamePatches.Apply(new HarmonyLib.Harmony("treextr.pathofvalheiman"));
     }
 
     /// <summary>The rune vault: a chest for runes, which also takes its currency.</summary>

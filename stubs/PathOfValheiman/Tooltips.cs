@@ -16,7 +16,7 @@ namespace PassiveTree
 {
     public enum ItemRarity { Normal, Magic, Rare, Legendary }
 
-    public enum Stat { AdditionalProjectiles, CritDamage }
+    public enum Stat { AdditionalProjectiles, CritDamage, QuickSwap }
 
     public enum WeaponKind { None, Bow, Crossbow, Melee }
 

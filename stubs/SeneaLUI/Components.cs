@@ -63,6 +63,10 @@ namespace LanlaNia.Components
             return rt;
         }
 
+        /// <summary>A child centred on its parent, moved by (<paramref name="x"/>, <paramref name="y"/>).</summary>
+        public static RectTransform Center(RectTransform parent, string name, float x, float y, float w, float h) =>
+            Place(Node(parent, name), 0.5f, 0.5f, x, y, w, h);
+
         /// <summary>A child that covers its parent, <paramref name="inset"/> in from each edge.</summary>
         public static RectTransform Stretch(RectTransform parent, string name, float inset = 0f)
         {

@@ -1,6 +1,6 @@
-// Stand-in for SeneaL UI: its plug-in class, its HUD root and message column, and its element
-// settings (Prefs). The plug-in binds the settings, builds the HUD canvas and ticks the tooltip and
-// the message column each frame, as the mod does while the game runs.
+// Stand-in for SeneaL UI: its plug-in class, its HUD root with the message column and the hotbar,
+// and its element settings (Prefs). The plug-in binds the settings, builds the HUD canvas and ticks
+// the tooltip, the message column and the hotbar each frame, as the mod does while the game runs.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
@@ -31,6 +31,7 @@ namespace LanlaNia
             Patches.InventoryGuiPatches.Tick();
             Tooltip.Tick(false);
             HudRoot.Messages.Tick(Time.deltaTime, 120f);
+            if (Player.m_localPlayer) HudRoot.Hotbar.Tick(Player.m_localPlayer);
         }
     }
 }
@@ -73,6 +74,7 @@ namespace LanlaNia.Hud
         static bool _tabAll;
         public static RectTransform Root { get; private set; }
         public static MessageView Messages { get; private set; }
+        public static HotbarView Hotbar { get; private set; }
 
         /// <summary>Whether the whole HUD shows (Tab held, or the inventory open).</summary>
         public static bool TabOn { [MethodImpl(MethodImplOptions.NoInlining)] get => _tabAll || InventoryGui.IsVisible(); }
@@ -85,6 +87,7 @@ namespace LanlaNia.Hud
         {
             Root = Canvas("SeneaL HUD", 10);
             Messages = new MessageView(Ui.TL(Root, "messages", 32f, 120f, 480f, 0f));
+            Hotbar = new HotbarView(Ui.TL(Root, "hotbar", 32f, 980f, 8 * 70f, 64f));
         }
 
         /// <summary>A screen-covering canvas of SeneaL UI's.</summary>
@@ -98,6 +101,31 @@ namespace LanlaNia.Hud
             go.AddComponent<CanvasScaler>();
             go.AddComponent<GraphicRaycaster>();
             return (RectTransform)go.transform;
+        }
+    }
+
+    /// <summary>The hotbar: the bag's top row in eight slots; with «hide empty cells» on, the empty ones go.</summary>
+    public sealed class HotbarView
+    {
+        readonly Slot[] _slots = new Slot[8];
+        readonly bool[] _used = new bool[8];
+        bool _heS;
+
+        public HotbarView(RectTransform root)
+        {
+            for (int i = 0; i < _slots.Length; i++) _slots[i] = new Slot(root, "slot" + i, i * 70f, 0f, 64, 48, null, false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Tick(Player player)
+        {
+            for (int i = 0; i < _slots.Length; i++)
+            {
+                ItemDrop.ItemData item = player.GetInventory().GetItemAt(i, 0);
+                _used[i] = item != null;
+                _slots[i].SetIcon(item?.GetIcon(), false);
+                if (_slots[i].Root.gameObject.activeSelf != (!_heS || _used[i])) _slots[i].Root.gameObject.SetActive(!_heS || _used[i]);
+            }
         }
     }
 

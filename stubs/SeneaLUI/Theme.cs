@@ -16,6 +16,8 @@ namespace LanlaNia.Core
         public static readonly Color Ash = new Color(0.62f, 0.60f, 0.56f);
 
         public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
+        /// <summary>The dark behind a dialog, at <paramref name="a"/>.</summary>
+        public static Color Shade(float a) => new Color(0.04f, 0.03f, 0.02f, a);
         public static Color Hex(int rgb, float a) => Rgba((rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255, a);
     }
 }
@@ -90,6 +92,9 @@ namespace LanlaNia.Theme
         public static readonly TextStyle PickupAmount = TextStyle.Body(13f, Core.Palette.Gold);
         public static readonly TextStyle TipTitle = new TextStyle(20f, Core.Palette.Gold, true);
         public static readonly TextStyle TipRow = TextStyle.Body(15f, Core.Palette.Linen);
+        public static readonly TextStyle CardTitle = new TextStyle(17f, Core.Palette.Linen, true);
+        public static readonly TextStyle RowName = TextStyle.Medium(16f, Core.Palette.Linen);
+        public static readonly TextStyle Placeholder = TextStyle.Body(14f, Core.Palette.Ash);
         public static readonly TextStyle TipValue = TextStyle.Medium(14f, Core.Palette.Parchment);
         public static readonly TextStyle Heading = TextStyle.Display(22f, Core.Palette.Gold, 0.5f);
         public static readonly TextStyle Legend = TextStyle.Body(14f, Core.Palette.Ash);

@@ -228,6 +228,8 @@ namespace LanlaNia.Components
         public string Text { get; private set; } = "";
         public bool Focused { get; private set; }
         public event Action<string> Changed;
+        /// <summary>Enter or Escape while it has focus.</summary>
+        public event Action<string> Submitted;
 
         public SearchBox(RectTransform parent, string name, float w, string icon)
         {
@@ -245,6 +247,20 @@ namespace LanlaNia.Components
         public void Blur() => Focused = false;
         public void Clear() => Set("");
 
+        /// <summary>Shows a text without reporting it as typed.</summary>
+        public void SetText(string text)
+        {
+            Text = text ?? "";
+            _text.text = Text;
+            _placeholder.gameObject.SetActive(Text.Length == 0);
+        }
+
+        public void SetWidth(float w)
+        {
+            Root.sizeDelta = new Vector2(w, Root.sizeDelta.y);
+            _text.rectTransform.sizeDelta = _placeholder.rectTransform.sizeDelta = new Vector2(w - 36f, _text.rectTransform.sizeDelta.y);
+        }
+
         public void Set(string text)
         {
             text ??= "";
@@ -260,6 +276,7 @@ namespace LanlaNia.Components
         public void Tick(bool elsewhere)
         {
             if (!Focused) return;
+            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Escape)) Submitted?.Invoke(Text);
             string typed = Input.inputString;
             if (typed.Length > 0)
             {
@@ -371,7 +388,7 @@ namespace LanlaNia.Components
 
         public RectTransform Root { get; }
 
-        public Slot(RectTransform parent, string name, float x, float y, int size, int iconSize, Sprite icon, bool lit)
+        public Slot(RectTransform parent, string name, float x, float y, int size, int iconSize, Sprite icon = null, bool lit = false)
         {
             Root = Ui.TL(parent, name, x, y, size, size);
             Ui.Img(Root, Skin.Sliced(size, lit ? Styles.SlotEq : Styles.SlotHas), Color.white).type = Image.Type.Sliced;
@@ -380,6 +397,9 @@ namespace LanlaNia.Components
         }
 
         public Sprite Icon => _icon.sprite;
+
+        /// <summary>Shows the item's icon (none for no item).</summary>
+        public void Set(ItemDrop.ItemData item) => SetIcon(item?.GetIcon(), false);
 
         public void SetIcon(Sprite sprite, bool dim)
         {

@@ -30,6 +30,8 @@ namespace UnityEngine
         /// <summary>Destroyed at the end of the frame, as in Unity.</summary>
         public static void Destroy(Object obj) { if (obj) Engine.Doom(obj); }
         public static void Destroy(Object obj, float t) => Destroy(obj);
+        /// <summary>Kept when a scene loads (no scenes are loaded here).</summary>
+        public static void DontDestroyOnLoad(Object target) { }
         /// <summary>Destroyed at once.</summary>
         public static void DestroyImmediate(Object obj) { if (obj) obj.Kill(); }
 
@@ -207,6 +209,13 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
+        /// <summary>This object's components of the type and its parents', nearest first.</summary>
+        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            for (Transform t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy) results.AddRange(t.gameObject.GetComponents<T>());
+        }
 
         internal override void Kill()
         {

@@ -94,6 +94,7 @@ namespace UnityEngine
             list.Remove(this);
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
+        public int GetSiblingIndex() => ParentTransform == null ? 0 : ParentTransform.Children.IndexOf(this);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public void SetAsFirstSibling() => SetSiblingIndex(0);
 

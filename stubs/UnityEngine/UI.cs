@@ -41,14 +41,31 @@ namespace UnityEngine
     {
     }
 
+    public enum TextureFormat { RGBA32 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+
     public class Texture : Object
     {
         public int width, height;
+        public FilterMode filterMode;
+        public TextureWrapMode wrapMode;
     }
 
+    /// <summary>A texture: its size and, while readable, its pixels.</summary>
     public class Texture2D : Texture
     {
+        Color[] _pixels;
+        public bool isReadable { get; private set; } = true;
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public void SetPixels(Color[] colors) => _pixels = colors;
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+            if (!makeNoLongerReadable) return;
+            _pixels = null;
+            isReadable = false;
+        }
     }
 
     /// <summary>A picture: only its name, size and border are kept (no pixels are drawn).</summary>

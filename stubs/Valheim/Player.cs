@@ -16,6 +16,18 @@ public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public Inventory GetInventory() => m_inventory;
+
+    /// <summary>The weapon in hand: the first worn weapon, bow or tool.</summary>
+    public ItemDrop.ItemData GetCurrentWeapon() => m_inventory.GetAllItems().Find(i => i.m_equipped &&
+        (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon ||
+         i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool));
+
+    /// <summary>Uses an item from an inventory: a consumable is eaten (one of the stack goes). Mods add their own uses.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) inventory.RemoveItem(item, 1);
+    }
 }
 
 public class Player : Humanoid
@@ -56,6 +68,7 @@ public class InventoryGui : MonoBehaviour
     public TMPro.TextMeshProUGUI m_recipeDecription;
     public Toggle m_pvp;
     public GameObject m_skillsDialog;
+    public InventoryGrid m_playerGrid;
     /// <summary>Which part the gamepad works in: 0 the bag, 1 the container, 2 crafting, 3 more.</summary>
     public int ActiveGroup { get; set; }
 
@@ -71,6 +84,14 @@ public class InventoryGui : MonoBehaviour
         m_pvp = Child(transform, "PVP").gameObject.AddComponent<Toggle>();
         m_skillsDialog = Child(transform, "SkillsDialog").gameObject;
         m_skillsDialog.SetActive(false);
+        m_playerGrid = Child(transform, "PlayerGrid").gameObject.AddComponent<InventoryGrid>();
+        m_playerGrid.m_onRightClick = OnRightClickItem;
+    }
+
+    /// <summary>A right-click on a bag item uses it.</summary>
+    void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item != null && Player.m_localPlayer) Player.m_localPlayer.UseItem(grid.GetInventory(), item, true);
     }
 
     static RectTransform Child(Transform parent, string name)
@@ -109,6 +130,7 @@ public class InventoryGui : MonoBehaviour
     void Update()
     {
         if (!IsVisible()) return;
+        if (Player.m_localPlayer) m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, m_dragItem);
         UpdateRecipeGamepadInput();
         if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) Hide();
     }
@@ -135,6 +157,9 @@ public static class ZInput
     static int _frame = -1;
 
     public static bool GetButtonDown(string name) => _frame == Time.frameCount && Down.Contains(name);
+    /// <summary>The gamepad was the last input used (set by the caller).</summary>
+    public static bool m_gamepadActive;
+    public static bool IsGamepadActive() => m_gamepadActive;
     public static void ResetButtonStatus(string name) => Down.Remove(name);
 
     public static void Press(string name)

@@ -46,7 +46,7 @@ namespace PovSkills.Tests
         static Transform Hover(Held held)
         {
             Transform inv = Host.OpenInventory();
-            Transform cell = inv.Find("bag/cell" + held.Item.m_gridPos.x + "_" + held.Item.m_gridPos.y);
+            Transform cell = inv.Find("bag/PlayerGrid/cell" + held.Item.m_gridPos.x + "_" + held.Item.m_gridPos.y);
             Pointer.Enter(cell.gameObject);
             Engine.Frames(10);
             return cell;
