@@ -15,7 +15,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using L = PassiveTree.L;
 using Loc = LanlaNia.Core.Loc;
-using Reflect = PassiveTree.UI.Reflect;
 
 namespace LanlaNia.PovSkills;
 

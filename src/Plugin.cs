@@ -154,12 +154,10 @@ namespace LanlaNia.PovSkills
             // but renaming the key does not.
             Part(harmony, "CraftPanelWindows", "Runic Anvil and Book of the Halls windows", CraftHost.PatchFallback,
                 "Showing the Runic Anvil, Book of the Halls and Halls shop in SeneaL UI's craft column. Off: those windows open behind SeneaL UI's crafting panel and cannot be used.");
-#if PENDING
             Part(harmony, "SalvageTab", "Salvage / Disenchant tab", SalvageTab.Patch,
                 "Path of Valheiman's Salvage (Disenchant at the Runecarver) as SeneaL UI's own Recycle tab, or, beside a recycle mod, as a page of SeneaL UI's crafting panel. Off: it shows as a tab that opens the game's crafting panel in SeneaL UI's craft column.");
             Part(harmony, "EnchantTab", "Enchant tab", EnchantTab.Patch,
                 "Path of Valheiman's Enchant tab at the Runecarver drawn inside SeneaL UI's crafting panel. Off: the tab opens the game's crafting panel in SeneaL UI's craft column.");
-#endif
             // This is the second CraftHost method with its own switch. Each method gets its own
             // Part call and its own try/catch, so one of them failing to patch leaves the others
             // applied.
@@ -169,9 +167,9 @@ namespace LanlaNia.PovSkills
                 "While SeneaL Recycle fills SeneaL UI's Recycle tab, its own tab (which opens the game's crafting panel) is not listed again in SeneaL UI's tab bar, as SeneaL UI already does for the other recycle mods' own tabs. Off: a second RECYCLE tab shows and opens the game's crafting panel.");
             Part(harmony, "CraftTabHover", "Tab hover after closing", CraftHost.PatchTabHover,
                 "When SeneaL UI's crafting panel hides (the station closes, a container opens, or another mod's tab is chosen) with the pointer on one of its tabs, that tab's hover shade is taken off; SeneaL UI leaves it on until the pointer next enters and leaves the tab. Off: the tab is still shaded when the panel shows again.");
-#if PENDING
             Part(harmony, "StationMaxLevel", "true station level ceiling", StationLevel.Patch,
                 "The highest level in SeneaL UI's crafting station header (level line, pips, pips tooltip) counts a station's raised base level, as Dreanegade's stations have (base 4 plus extensions). Off: such a station reads as already at its highest level.");
+#if PENDING
             Part(harmony, "MerchantWindow", "Merchant window", ShopView.Patch,
                 "Path of Valheiman's merchant window (the Halls merchant and its other shops) drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
             Part(harmony, "BeyondTrader", "Beyond's trader window", BeyondStore.Patch,

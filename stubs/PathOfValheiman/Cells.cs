@@ -60,6 +60,9 @@ namespace PassiveTree
         {
             harmony.Patch(AccessTools.Method(typeof(Humanoid), "UseItem"), prefix: new HarmonyMethod(typeof(GamePatches), nameof(UseItem)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGrid), "UpdateGui"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(UpdateGui)));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(UpdateCraftingPanel)));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), "Show"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(Show)));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), "Hide"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(Hide)));
         }
 
         /// <summary>An uncut stone is not used up: it opens the cutting window.</summary>
@@ -69,6 +72,22 @@ namespace PassiveTree
             GemCutWindow.Open(item);
             return false;
         }
+
+        /// <summary>PoV's tabs on the game's crafting panel follow the station.</summary>
+        static void UpdateCraftingPanel(InventoryGui __instance)
+        {
+            CraftingStation station = Player.m_localPlayer ? Player.m_localPlayer.GetCurrentCraftingStation() : null;
+            CraftSalvage.Tab(__instance, station);
+            UI.EnchantWindow.Tab(__instance, station);
+        }
+
+        /// <summary>The inventory opened at a Runic Anvil opens its window.</summary>
+        static void Show(InventoryGui __instance, Container container)
+        {
+            if (RunicCraft.Anvil.Is(container)) UI.RunicAnvilWindow.Open(__instance, container);
+        }
+
+        static void Hide() => UI.RunicAnvilWindow.Close();
 
         static void UpdateGui(InventoryGrid __instance)
         {

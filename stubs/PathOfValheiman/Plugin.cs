@@ -27,7 +27,7 @@ namespace PassiveTree
 namespace PassiveTree.RunicCraft
 {
     /// <summary>The Runic Anvil: its one cell takes dust, alloys and glyphs.</summary>
-    public class Anvil : MonoBehaviour
+    public partial class Anvil : MonoBehaviour
     {
         public static bool Is(Container c) => c && c.GetComponent<Anvil>();
 

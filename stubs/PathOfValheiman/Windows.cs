@@ -71,13 +71,6 @@ namespace PassiveTree.UI
         public static void Toggle() => IsOpen = !IsOpen;
     }
 
-    /// <summary>PoV's Runic Anvil window: its root while built, and the anvil it is open at.</summary>
-    public static class RunicAnvilWindow
-    {
-        static RectTransform window;
-        static Container shown;
-    }
-
     /// <summary>PoV's rune vault window.</summary>
     public static class RuneChestWindow
     {

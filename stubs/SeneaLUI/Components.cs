@@ -1,4 +1,4 @@
-// Stand-in for SeneaL UI: its UI kit (Ui), its tooltip (Tip, Inv.Tips, Tooltip) and its gold button.
+// Stand-in for SeneaL UI: its UI kit (Ui, UiOn), its tooltip (Tip, Inv.Tips, Tooltip), its gold button and requirement chip.
 // The tooltip works as SeneaL UI's does: the pointer rests on an anchor, Tick counts _timer up each
 // frame and shows the tip at 0.12 s, when the «Item and button tooltips» element is active.
 using System;
@@ -63,6 +63,10 @@ namespace LanlaNia.Components
             return rt;
         }
 
+        /// <summary>A child placed from its parent's bottom left corner, x right and y up.</summary>
+        public static RectTransform BL(Transform parent, string name, float x, float y, float w, float h) =>
+            Place(Node(parent, name), 0f, 0f, x, y, w, h);
+
         /// <summary>A child centred on its parent, moved by (<paramref name="x"/>, <paramref name="y"/>).</summary>
         public static RectTransform Center(RectTransform parent, string name, float x, float y, float w, float h) =>
             Place(Node(parent, name), 0.5f, 0.5f, x, y, w, h);
@@ -79,7 +83,7 @@ namespace LanlaNia.Components
             return rt;
         }
 
-        public static Image Img(this RectTransform rt, Sprite sprite, Color color)
+        public static Image Img(RectTransform rt, Sprite sprite = null, Color color = default)
         {
             Image img = rt.GetComponent<Image>() ?? rt.gameObject.AddComponent<Image>();
             img.sprite = sprite;
@@ -89,7 +93,7 @@ namespace LanlaNia.Components
         }
 
         /// <summary>A sliced box sprite behind the rect; <paramref name="blocks"/> lets it catch the pointer.</summary>
-        public static Image Panel(this RectTransform rt, Sprite sprite, BoxStyle style, bool blocks = true)
+        public static Image Panel(RectTransform rt, Sprite sprite, BoxStyle style, bool blocks = true)
         {
             Image img = Img(rt, sprite, Color.white);
             img.type = Image.Type.Sliced;
@@ -166,6 +170,70 @@ namespace LanlaNia.Components
         }
     }
 
+    /// <summary>Ui's image and panel makers, called on the rect.</summary>
+    public static class UiOn
+    {
+        public static Image Img(this RectTransform rt, Sprite sprite = null, Color color = default) => Ui.Img(rt, sprite, color);
+        public static Image Panel(this RectTransform rt, Sprite sprite, BoxStyle style, bool blocks = true) => Ui.Panel(rt, sprite, style, blocks);
+    }
+
+    /// <summary>A requirement chip: an item's icon and name, and an amount (needed and held, or gained).</summary>
+    public sealed class ReqChip
+    {
+        readonly Image _icon;
+        readonly TextMeshProUGUI _name, _count;
+        float _textX = 34f;
+
+        public RectTransform Root { get; }
+        public float H => 30f;
+
+        public ReqChip(RectTransform parent, string name, bool big = false, bool dark = false)
+        {
+            Root = Ui.TL(parent, name, 0f, 0f, 200f, H);
+            _icon = Ui.Icon(Root, "i", null, Color.white, 0f, 0.5f, 4f, 0f, 24f);
+            _name = Ui.Label(Root, "n", TextStyles.StatLabel, 0f, _textX, 6f, 200f);
+            _count = Ui.Label(Root, "c", TextStyles.StatValue, 0f, 0f, 6f, 200f);
+        }
+
+        public void Stretch(float w) => Root.sizeDelta = new Vector2(w, H);
+        public void Show(bool on) { if (Root.gameObject.activeSelf != on) Root.gameObject.SetActive(on); }
+
+        /// <summary>What recycling gives: the item and «+amount».</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Gain(Sprite icon, string name, int amount)
+        {
+            Set(icon, name);
+            _count.text = "+" + amount;
+            _count.color = TextStyles.StatValue.Color;
+            Layout(_textX);
+        }
+
+        /// <summary>A need: the item and «held / needed», red while too few are held.</summary>
+        public void Fill(Sprite icon, string name, int need, int have, bool ok, bool big, string haveWord)
+        {
+            Set(icon, name);
+            _count.text = have + " / " + need;
+            _count.color = ok ? TextStyles.StatValue.Color : Alerts.RedTint;
+            Layout(_textX);
+        }
+
+        void Set(Sprite icon, string name)
+        {
+            _icon.sprite = icon;
+            _icon.enabled = icon;
+            _name.text = Loc.Item(name);
+            Show(true);
+        }
+
+        /// <summary>The name from <paramref name="textX"/>, the amount after it.</summary>
+        void Layout(float textX)
+        {
+            float w = Ui.Measure(_name, _name.text).x;
+            _name.rectTransform.anchoredPosition = new Vector2(textX, _name.rectTransform.anchoredPosition.y);
+            _count.rectTransform.anchoredPosition = new Vector2(textX + w + 8f, _count.rectTransform.anchoredPosition.y);
+        }
+    }
+
     /// <summary>SeneaL UI's gold button: a sliced plate with a label, a click, and an enabled state.</summary>
     public sealed class GoldButton
     {
@@ -185,6 +253,15 @@ namespace LanlaNia.Components
 
         public void SetEnabled(bool on) => _button.interactable = on;
         public void SetLabel(string text) => Label.text = text;
+
+        /// <summary>A fill across the button from the left, <paramref name="f"/> of its width; below 0 none.</summary>
+        public void SetProgress(float f)
+        {
+            if (!_fill) _fill = Ui.Img(Ui.TL(Root, "progress", 0f, 0f, 0f, Root.sizeDelta.y), null, Palette.Gold * 0.5f);
+            _fill.gameObject.SetActive(f >= 0f);
+            _fill.rectTransform.sizeDelta = new Vector2(Root.sizeDelta.x * Mathf.Clamp01(f), Root.sizeDelta.y);
+        }
+        Image _fill;
     }
 
 }
@@ -216,7 +293,7 @@ namespace LanlaNia.Inv
         /// installed the details key, and PoV's block while that key is held.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Tip ForItem(ItemDrop.ItemData item, int qualityLevel, bool crafting, int worldLevel)
+        public static Tip ForItem(ItemDrop.ItemData item, int qualityLevel = -1, bool crafting = false, int worldLevel = 0)
         {
             bool pov = Mods.Pov.On && Shift;
             if (ItemTip != null && ItemTip.Version != 0 && item == _itemOf && pov == _povOf) return ItemTip;

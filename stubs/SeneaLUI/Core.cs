@@ -3,6 +3,7 @@
 // item and skin helpers.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx.Bootstrap;
 using LanlaNia.Theme;
 using TMPro;
@@ -33,7 +34,32 @@ namespace LanlaNia.Core
         public static string TipSetBonus => "Set bonus";
         public static string TipDetails => "Details";
         public static string TipPovAffixes => "PoV affixes";
+        public static string Requires => "Requires";
+        public static string Have => "Have";
+        public static string Take => "Take";
+        public static string HintQuickMove => "Quick move";
+        public static string LMB => "LMB";
+        public static string RMB => "RMB";
         public static string Item(string key) => Localization.instance.Localize(key);
+
+        static readonly Dictionary<string, string> Words = new Dictionary<string, string>
+        {
+            ["TabCraft"] = "Craft", ["TabUpgrade"] = "Upgrade", ["TabRecycle"] = "Recycle", ["TabCook"] = "Cook", ["TabBuild"] = "Build",
+            ["RecycleBtn"] = "Recycle", ["RecycleGives"] = "Recycling returns:", ["RecycleAsk"] = "Recycle it anyway?",
+            ["NoRecipes"] = "Nothing to recycle", ["NoRecipesHint"] = "Items made at this station appear here."
+        };
+
+        /// <summary>SeneaL UI's own words by key; a key it has no word for reads as itself.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string T(string key) => Words.TryGetValue(key, out string w) ? w : key;
+    }
+
+    /// <summary>The jewel bench's sounds (no sound device here: plays are only counted).</summary>
+    public static class JewelSfx
+    {
+        public static int Played { get; private set; }
+        public static void Lift() => Played++;
+        public static void Place() => Played++;
     }
 
     /// <summary>The UI click sound (no sound device here: plays are only counted).</summary>
@@ -46,7 +72,9 @@ namespace LanlaNia.Core
     /// <summary>The gamepad: whether it is in use, and the buttons pressed this frame (set by the caller).</summary>
     public static class Pad
     {
-        public enum Btn { A, B, X, Y, LB, RB, DpadLeft, DpadRight, DpadUp, DpadDown }
+        public enum Btn { A, B, X, Y, LB, RB, DpadLeft, DpadRight, DpadUp, DpadDown, DpadUpDown }
+        /// <summary>The d-pad's up and down together, as one hint.</summary>
+        public const Btn UpDown = Btn.DpadUpDown;
 
         static readonly HashSet<Btn> Pressed = new HashSet<Btn>();
         static int _frame = -1;

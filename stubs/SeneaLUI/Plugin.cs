@@ -57,7 +57,9 @@ namespace LanlaNia.Core
         /// <summary>The «Item and button tooltips» element.</summary>
         public static readonly Elem Tooltips = new Elem("Tooltips");
         public static readonly Elem Store = new Elem("Store");
-        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store };
+        public static readonly Elem Craft = new Elem("Craft");
+        public static readonly Elem Recycle = new Elem("Recycle");
+        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store, Craft, Recycle };
 
         internal static void Bind(ConfigFile config)
         {

@@ -152,6 +152,12 @@ namespace LanlaNia.Theme
     }
 
     /// <summary>SeneaL UI's built-in icons, the same set.</summary>
+    /// <summary>The colours of warnings.</summary>
+    public static class Alerts
+    {
+        public static readonly Color RedTint = new Color(0.94f, 0.42f, 0.36f);
+    }
+
     public static class Icons
     {
         public static Sprite Get(string name) => Phosphor.Get(name);

@@ -168,6 +168,14 @@ namespace LanlaNia.Components
             Clamp();
         }
 
+        /// <summary>Scrolls the least that shows the content from <paramref name="top"/> to <paramref name="bottom"/>, <paramref name="pad"/> around it.</summary>
+        public void Reveal(float top, float bottom, float pad)
+        {
+            if (top - pad < _scroll) _scroll = top - pad;
+            else if (bottom + pad > _scroll + Root.sizeDelta.y) _scroll = bottom + pad - Root.sizeDelta.y;
+            Clamp();
+        }
+
         /// <summary>One frame: the wheel scrolls while the pointer is over the box (inside <paramref name="root"/>).</summary>
         public void Tick(RectTransform root)
         {
@@ -339,6 +347,9 @@ namespace LanlaNia.Components
         public RectTransform Root { get; }
         /// <summary>Which chips show; a chip left out takes no room.</summary>
         public bool[] Show;
+        /// <summary>The widest a line of chips may be; past it they wrap onto another line.</summary>
+        public float MaxWidth = float.PositiveInfinity;
+        public float Height { get; private set; } = 30f;
 
         public ChipBar(RectTransform parent, string name, string[] labels, Action<int> pick)
         {
@@ -360,7 +371,7 @@ namespace LanlaNia.Components
 
         public void SetLabels(string[] labels)
         {
-            float x = 0f;
+            float x = 0f, y = 0f;
             for (int i = 0; i < _chips.Count; i++)
             {
                 _texts[i].text = labels[i] ?? "";
@@ -368,10 +379,12 @@ namespace LanlaNia.Components
                 _chips[i].gameObject.SetActive(shown);
                 if (!shown) continue;
                 float w = Mathf.Ceil(Ui.Measure(_texts[i], _texts[i].text).x + 20f);
-                _chips[i].anchoredPosition = new Vector2(x, 0f);
+                if (x > 0f && x + w > MaxWidth) { x = 0f; y += 36f; }
+                _chips[i].anchoredPosition = new Vector2(x, -y);
                 _chips[i].sizeDelta = new Vector2(w, 30f);
                 x += w + 6f;
             }
+            Height = y + 30f;
         }
 
         public void SetOn(int i)
@@ -388,7 +401,7 @@ namespace LanlaNia.Components
 
         public RectTransform Root { get; }
 
-        public Slot(RectTransform parent, string name, float x, float y, int size, int iconSize, Sprite icon = null, bool lit = false)
+        public Slot(RectTransform parent, string name, float x, float y, int size, int iconSize = 40, Sprite icon = null, bool lit = false)
         {
             Root = Ui.TL(parent, name, x, y, size, size);
             Ui.Img(Root, Skin.Sliced(size, lit ? Styles.SlotEq : Styles.SlotHas), Color.white).type = Image.Type.Sliced;
@@ -400,6 +413,7 @@ namespace LanlaNia.Components
 
         /// <summary>Shows the item's icon (none for no item).</summary>
         public void Set(ItemDrop.ItemData item) => SetIcon(item?.GetIcon(), false);
+        public void Clear() => SetIcon(null, false);
 
         public void SetIcon(Sprite sprite, bool dim)
         {

@@ -1,5 +1,5 @@
 // Stand-in for the game, Valheim: the grid that shows an inventory on the inventory screen, one
-// element per cell with its item's icon and amount; a right-click on a cell is handed on.
+// element per cell with its item's icon and amount; a click and a right-click on a cell are handed on.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -18,7 +18,7 @@ public class InventoryElement : MonoBehaviour
 public class InventoryGrid : MonoBehaviour
 {
     public float m_elementSpace = 70f;
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
+    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick, m_onSelected;
     Inventory m_inventory;
     readonly List<InventoryElement> m_elements = new List<InventoryElement>();
 
@@ -60,7 +60,9 @@ public class InventoryGrid : MonoBehaviour
         rt.sizeDelta = new Vector2(64f, 64f);
         var e = rt.gameObject.AddComponent<InventoryElement>();
         e.Position = new Vector2i(x, y);
-        rt.gameObject.AddComponent<UIInputHandler>().m_onRightClick = _ => m_onRightClick?.Invoke(this, m_inventory.GetItemAt(x, y), e.Position);
+        var input = rt.gameObject.AddComponent<UIInputHandler>();
+        input.m_onRightClick = _ => m_onRightClick?.Invoke(this, m_inventory.GetItemAt(x, y), e.Position);
+        input.m_onLeftClick = _ => m_onSelected?.Invoke(this, m_inventory.GetItemAt(x, y), e.Position);
         e.m_button = rt.gameObject.AddComponent<Button>();
         rt.gameObject.AddComponent<Image>();
         var icon = (RectTransform)new GameObject("icon", typeof(RectTransform)).transform;

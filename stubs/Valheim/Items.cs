@@ -117,6 +117,20 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItemByName(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
+    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+
+    /// <summary>Takes <paramref name="amount"/> of the named item from its stacks.</summary>
+    public void RemoveItem(string name, int amount)
+    {
+        foreach (var item in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
+        {
+            if (amount <= 0) break;
+            int take = Math.Min(amount, item.m_stack);
+            RemoveItem(item, take);
+            amount -= take;
+        }
+    }
 
 
     Vector2i? FreeSlot()
@@ -233,6 +247,13 @@ public static class StringExtensionMethods
 
 public class Piece : MonoBehaviour
 {
+    /// <summary>An amount of an item that a recipe or piece takes.</summary>
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+    }
+
     public long m_creator;
     public string m_name = "";
     public bool IsPlacedByPlayer() => m_creator != 0;
@@ -292,6 +313,7 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
 
     void Awake() => instance = this;
 

@@ -35,6 +35,8 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
     public long m_playerID = 1;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    CraftingStation m_currentStation;
     public string m_playerName = "Player";
 
     void Awake()
@@ -52,16 +54,20 @@ public class Player : Humanoid
     Skills m_skills;
     public Skills GetSkills() => m_skills ? m_skills : m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
     public long GetPlayerID() => m_playerID;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public string GetPlayerName() => m_playerName;
 }
 
 /// <summary>The game's inventory screen: shown over the world, with the container it has open, its crafting
 /// panel (Craft and Upgrade tabs), the PvP switch and the skills dialog.</summary>
-public class InventoryGui : MonoBehaviour
+public partial class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     Container m_currentContainer;
     ItemDrop.ItemData m_dragItem;
+    Inventory m_dragInventory;
+    int m_dragAmount;
     public Animator m_animator;
     public RectTransform m_crafting;
     public Button m_tabCraft, m_tabUpgrade;
@@ -81,11 +87,29 @@ public class InventoryGui : MonoBehaviour
         m_tabUpgrade = Child(m_crafting, "TabUpgrade").gameObject.AddComponent<Button>();
         m_recipeDecription = Child(Child(m_crafting, "Decription"), "Text").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         m_recipeDecription.transform.parent.gameObject.AddComponent<Image>();
+        m_tabCraft.interactable = false;
         m_pvp = Child(transform, "PVP").gameObject.AddComponent<Toggle>();
         m_skillsDialog = Child(transform, "SkillsDialog").gameObject;
         m_skillsDialog.SetActive(false);
         m_playerGrid = Child(transform, "PlayerGrid").gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.m_onRightClick = OnRightClickItem;
+        m_playerGrid.m_onSelected = OnSelectedItem;
+    }
+
+    /// <summary>A click on a bag cell picks its item up, or puts the held item down there.</summary>
+    void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (m_dragItem == null) { if (item != null) SetupDragItem(item, grid.GetInventory(), item.m_stack); return; }
+        if (item == null && m_dragInventory == grid.GetInventory()) m_dragItem.m_gridPos = pos;
+        SetupDragItem(null, null, 1);
+    }
+
+    /// <summary>The item held on the pointer, from its inventory, or none.</summary>
+    public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
     }
 
     /// <summary>A right-click on a bag item uses it.</summary>
@@ -130,7 +154,12 @@ public class InventoryGui : MonoBehaviour
     void Update()
     {
         if (!IsVisible()) return;
-        if (Player.m_localPlayer) m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, m_dragItem);
+        if (Player.m_localPlayer)
+        {
+            m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, m_dragItem);
+            UpdateCraftingPanel();
+            UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+        }
         UpdateRecipeGamepadInput();
         if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) Hide();
     }

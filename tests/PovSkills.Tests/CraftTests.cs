@@ -1,0 +1,286 @@
+using System.Collections.Generic;
+using System.Linq;
+using LanlaNia.Core;
+using PassiveTree.RunicCraft;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace PovSkills.Tests
+{
+    public class CraftTests
+    {
+        /// <summary>PoV's enchantments for weapons: Fiery (two tiers), of the Bear (one).</summary>
+        public CraftTests()
+        {
+            Host.Start();
+            if (Enchants.Tabs.Count > 0) return;
+            var weapons = new Enchants.Tab { Id = "weapons", Name = "Weapons", Kinds = new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon } };
+            Enchants.Tabs.Add(weapons);
+            Enchants.Rows.Add(new Enchants.Row { Id = "fiery", Name = "Fiery", Place = 0, Tab = weapons, Tiers = new[] { "+5% fire", "+10% fire", null, null, null, null } });
+            Enchants.Rows.Add(new Enchants.Row { Id = "bear", Name = "of the Bear", Place = 1, Tab = weapons, Tiers = new[] { "+10 health", null, null, null, null, null } });
+        }
+
+        static Inventory Bag => Player.m_localPlayer.GetInventory();
+
+        /// <summary>An item prefab in the game's item database.</summary>
+        internal static ItemDrop Prefab(string prefab, string name, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+        {
+            GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+            if (go) return go.GetComponent<ItemDrop>();
+            go = new GameObject(prefab);
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = name;
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = 100;
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            return drop;
+        }
+
+        internal static CraftingStation Station(string name)
+        {
+            var station = new GameObject(name).AddComponent<CraftingStation>();
+            station.m_name = name;
+            Player.m_localPlayer.SetCraftingStation(station);
+            return station;
+        }
+
+        static ItemDrop.ItemData Put(ItemDrop drop, int x, int y, int stack = 1)
+        {
+            var item = drop.m_itemData.Clone();
+            item.m_stack = stack;
+            Bag.AddItem(item, new Vector2i(x, y));
+            return item;
+        }
+
+        static void Leave(CraftingStation station)
+        {
+            InventoryGui.instance.Hide();
+            Engine.Frames(2);
+            Player.m_localPlayer.SetCraftingStation(null);
+            Object.Destroy(station.gameObject);
+            Bag.GetAllItems().Clear();
+            Pointer.Exit();
+            Engine.Frames(2);
+        }
+
+        static string Text(Transform t) => t.GetComponent<TMP_Text>().text;
+
+        [Fact]
+        public void SalvageTab_lists_salvageable_bag_items_in_SeneaLs_Recycle_tab_and_salvages_one()
+        {
+            CraftingStation bench = Station("$piece_workbench");
+            ItemDrop wood = Prefab("Wood", "$item_wood"), bronze = Prefab("Bronze", "$item_bronze");
+            ItemDrop sword = Prefab("SwordBronze", "$item_sword_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            ObjectDB.instance.m_recipes.Add(new Recipe { m_item = sword, m_craftingStation = bench,
+                m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 3 }, new Piece.Requirement { m_resItem = bronze, m_amount = 2 } } });
+            try
+            {
+                var mine = Put(sword, 1, 2);
+                Put(sword, 0, 0);
+                Put(wood, 2, 2, 5);
+                Transform inv = Host.OpenInventory();
+                Assert.Equal("Salvage", Text(inv.Find("craft/tab2/t")));
+                Host.Click(inv.Find("craft/tab2"));
+                Transform page = inv.Find("craft/list/recycle");
+                Assert.Equal("[item_sword_bronze]", Text(page.Find("rows/r0/n")));
+                Assert.Null(page.Find("rows/r1"));
+                Assert.Equal("+1  (+1 at 50% each)", Text(page.Find("side/chip0/c")));
+                Assert.Equal("+1", Text(page.Find("side/chip1/c")));
+
+                Host.Click(page.Find("side/go"));
+                Assert.DoesNotContain(mine, Bag.GetAllItems());
+                Assert.Equal(6, Bag.CountItems("$item_wood"));
+                Assert.Equal(1, Bag.CountItems("$item_bronze"));
+            }
+            finally { Leave(bench); }
+        }
+    
+        /// <summary>The row of a list that shows the text.</summary>
+        static Transform Line(Transform rows, string text) =>
+            rows.Cast<Transform>().First(r => r.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text));
+
+        [Fact]
+        public void EnchantTab_draws_PoVs_enchantments_and_enchants_the_placed_item()
+        {
+            CraftingStation carver = Station("$piece_runecarver");
+            ItemDrop dust = Prefab("PT_AzuriteDust", "$item_azuritedust");
+            ItemDrop sword = Prefab("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            Player.m_localPlayer.m_customData["pt.enchants"] = "fiery:2";
+            try
+            {
+                var blade = Put(sword, 1, 2);
+                Put(dust, 2, 2, 10);
+                Transform inv = Host.OpenInventory();
+                Host.Click(inv.Find("craft/tab5"));
+                Transform page = inv.Find("craft/povench");
+                Transform rows = page.Find("list/content/rows");
+                Assert.Equal(new[] { "PREFIXES", "Fiery", "SUFFIXES", "of the Bear" },
+                    rows.Cast<Transform>().Select(r => r.GetComponentsInChildren<TMP_Text>().First().text));
+                Assert.False(page.Find("side/bottom/go").GetComponent<Button>().interactable);
+
+                Host.Click(inv.Find("bag/PlayerGrid/cell1_2"));
+                Host.Click(page.Find("side/item"));
+                Assert.Equal("[item_sword_iron]", Text(page.Find("side/name")));
+                Host.Click(Line(rows, "Fiery"));
+                Host.Click(Line(rows, "+10% fire"));
+                Assert.Equal("T2 · Fiery\n+10% fire", Text(page.Find("side/pick")));
+                Assert.Equal("10 / 4", Text(page.Find("side/bottom/chip0/c")));
+
+                Host.Click(page.Find("side/bottom/go"));
+                Engine.Frames(30);
+                Assert.Equal("fiery:1", blade.m_customData["pt.enchant"]);
+                Assert.Equal(6, Bag.CountItems("$item_azuritedust"));
+                Assert.Equal("Remove enchantment", Text(page.Find("side/bottom/go/label")));
+            }
+            finally { Leave(carver); }
+        }
+    
+        [Fact]
+        public void SalvageTab_disenchants_at_the_Runecarver_when_the_craft_timer_runs_out()
+        {
+            CraftingStation carver = Station("$piece_runecarver");
+            ItemDrop dust = Prefab("PT_AzuriteDust", "$item_azuritedust");
+            ItemDrop sword = Prefab("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            try
+            {
+                var rare = Put(sword, 1, 2);
+                rare.m_customData["pov.rarity"] = "Rare";
+                Put(sword, 2, 2);
+                Transform inv = Host.OpenInventory();
+                Assert.Equal("Disenchant", Text(inv.Find("craft/tab2/t")));
+                Host.Click(inv.Find("craft/tab2"));
+                Transform page = inv.Find("craft/list/recycle");
+                Assert.Null(page.Find("rows/r1"));
+                Host.Click(page.Find("side/go"));
+                Assert.Contains(rare, Bag.GetAllItems());
+                Engine.Frames(40);
+                Assert.DoesNotContain(rare, Bag.GetAllItems());
+                Assert.Equal(4, Bag.CountItems("$item_azuritedust"));
+            }
+            finally { Leave(carver); }
+        }
+
+        [Fact]
+        public void StationMaxLevel_counts_a_raised_base_level_in_SeneaLs_station_header()
+        {
+            CraftingStation carver = Station("$piece_runecarver");
+            carver.m_baseLevel = 4;
+            var other = new GameObject("$piece_runecarver").AddComponent<CraftingStation>();
+            other.m_name = carver.m_name;
+            new GameObject("ext_shelf").AddComponent<StationExtension>().m_craftingStation = carver;
+            new GameObject("ext_lamp").AddComponent<StationExtension>().m_craftingStation = other;
+            LanlaNia.Inv.CraftData.MaxLevels.Remove(carver.m_name);
+            try
+            {
+                Transform inv = Host.OpenInventory();
+                Transform header = inv.Find("craft/station");
+                Assert.Equal("Level 5 / 6", Text(header.Find("level")));
+                Assert.Equal(6, header.Cast<Transform>().Count(t => t.name.StartsWith("pip") && t.gameObject.activeSelf));
+                Pointer.Enter(header.gameObject);
+                Engine.Frames(10);
+                Assert.Equal("Level 6 of 6: build another extension nearby", Text(GameObject.Find("SeneaL Tooltip").transform.Find("panel/title")));
+            }
+            finally { Object.Destroy(other.gameObject); Leave(carver); }
+        }
+
+        [Fact]
+        public void CraftPanelWindows_show_PoVs_anvil_and_book_in_the_game_panel_of_the_craft_column()
+        {
+            var anvil = new GameObject("RunicAnvil");
+            var box = anvil.AddComponent<Container>();
+            anvil.AddComponent<Anvil>();
+            box.GetInventory().AddItem(Prefab("PT_AzuriteDust", "$item_azuritedust").m_itemData.Clone());
+            Transform inv = Host.OpenInventory();
+            try
+            {
+                InventoryGui.instance.Hide();
+                Engine.Frames(2);
+                InventoryGui.instance.Show(box);
+                Engine.Frames(2);
+                Assert.Equal(1f, inv.Find("craft/vanilla").GetComponent<CanvasGroup>().alpha);
+                Assert.False(inv.Find("craft/list").gameObject.activeSelf);
+                Transform window = inv.Find("craft/vanilla/Crafting/PT_RunicAnvil");
+                Assert.True(window.gameObject.activeInHierarchy);
+                Assert.Equal(new Color(1f, 0.8f, 0.42f), window.Find("PT_AnvilButton").GetComponent<Image>().color);
+
+                InventoryGui.instance.Hide();
+                Engine.Frames(2);
+                PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = true;
+                InventoryGui.instance.Show(null);
+                Engine.Frames(2);
+                Assert.Equal(1f, inv.Find("craft/vanilla").GetComponent<CanvasGroup>().alpha);
+                PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = false;
+                Engine.Frames(2);
+                Assert.Equal(0f, inv.Find("craft/vanilla").GetComponent<CanvasGroup>().alpha);
+                Assert.True(inv.Find("craft/list").gameObject.activeSelf);
+            }
+            finally { PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = false; Object.Destroy(anvil); InventoryGui.instance.Hide(); Engine.Frames(2); }
+        }
+
+        [Fact]
+        public void CraftTabAfterClose_opens_the_station_on_Craft_after_closing_on_a_mod_tab()
+        {
+            CraftingStation carver = Station("$piece_runecarver");
+            try
+            {
+                Transform inv = Host.OpenInventory();
+                Host.Click(inv.Find("craft/tab5"));
+                Assert.True(InventoryGui.instance.m_tabCraft.interactable && InventoryGui.instance.m_tabUpgrade.interactable);
+                InventoryGui.instance.Hide();
+                Engine.Frames(2);
+                Assert.True(InventoryGui.instance.InCraftTab());
+                inv = Host.OpenInventory();
+                Assert.True(inv.Find("craft/tab0/u").gameObject.activeSelf);
+            }
+            finally { Leave(carver); }
+        }
+
+        [Fact]
+        public void CraftTabHover_takes_the_hover_shade_off_when_the_panel_hides_under_the_pointer()
+        {
+            CraftingStation bench = Station("$piece_workbench");
+            try
+            {
+                Transform inv = Host.OpenInventory();
+                Pointer.Enter(inv.Find("craft/tab1").gameObject);
+                Assert.True(inv.Find("craft/tab1").GetComponent<Image>().enabled);
+                InventoryGui.instance.Hide();
+                Engine.Frames(2);
+                Assert.False(inv.Find("craft/tab1").GetComponent<Image>().enabled);
+            }
+            finally { Leave(bench); }
+        }
+
+        [Fact]
+        public void PadHints_name_the_pages_own_keys_and_pad_buttons_without_Craft_and_Search()
+        {
+            CraftingStation carver = Station("$piece_runecarver");
+            try
+            {
+                Transform inv = Host.OpenInventory();
+                Transform hints = inv.Find("hints");
+                string Shown() => string.Join(" ", hints.Cast<Transform>().Where(h => h.gameObject.activeSelf).Select(h => Text(h.Find("t"))));
+                Assert.Contains("[Space] Craft", Shown());
+                Host.Click(inv.Find("craft/tab5"));
+                Assert.Equal("[LMB] Take [Shift+LMB] Split [Q] Stack [R] Sort [Ctrl+LMB] Quick move [Esc] Close", Shown());
+                Pad.On = true;
+                Engine.Frames(2);
+                Assert.Equal("[A] Place [DpadUpDown] Place [DpadRight/DpadLeft] Tab [RB/LB] Panels [B] Close", Shown());
+            }
+            finally { Pad.On = false; Leave(carver); }
+        }
+    
+        [Fact]
+        public void Beside_another_recycle_mod_its_own_tab_is_not_listed_again_and_Salvage_is_a_page()
+        {
+            string run = Isolated.Run("recycle");
+            Assert.Contains("tabs: Craft, Upgrade, Recycle, Cook, Build, Salvage", run);
+            Assert.Contains("salvage page: [item_sword_bronze]", run);
+            Assert.Contains("salvaged: True, wood 2", run);
+        }
+    }
+}
