@@ -1,11 +1,11 @@
-// The start: plays BepInEx's and the game's part. It sets up a small world (the item database, the
-// inventory screen, a local player with a few items), loads SeneaL UI and Path of Valheiman through
-// the loader, then the bridge (so its Awake runs), opens the inventory for a few frames and exits.
+// The start: plays BepInEx's and the game's part. It sets up the game (the inventory screen, a local
+// player with a few items), loads SeneaL UI, Path of Valheiman, the soft dependencies installed
+// here (VNEI, Hunter Legacy) and the bridge through the loader (so its Awake runs), then the world
+// (its item database), opens the inventory for a few frames and exits.
 using BepInEx.Bootstrap;
 using UnityEngine;
 
 var world = new GameObject("_GameMain");
-world.AddComponent<ObjectDB>();
 world.AddComponent<InventoryGui>();
 var player = new GameObject("Player").AddComponent<Player>();
 foreach (var (name, stack) in new[] { ("$item_wood", 20), ("$item_stone", 12), ("$item_resin", 5) })
@@ -13,7 +13,10 @@ foreach (var (name, stack) in new[] { ("$item_wood", 20), ("$item_stone", 12), (
 
 Chainloader.Load(typeof(LanlaNia.Plugin));
 Chainloader.Load(typeof(PassiveTree.Plugin));
+Chainloader.Load(typeof(VNEI.Plugin));
+Chainloader.Load(typeof(Hunter_Legacy.Plugin));
 Chainloader.Load(typeof(LanlaNia.PovSkills.Plugin));
+new GameObject("_World").AddComponent<ObjectDB>();
 
 InventoryGui.instance.Show(null);
 Engine.Frames(5);

@@ -48,7 +48,7 @@ namespace LanlaNia.PovSkills
         /// </summary>
         static bool _broken = true;
 
-        static readonly Action ReadPov = () => _pov = WelteraModel.Pov;
+        static readonly Action ReadPov = () => _pov = AzuModel.Pov;
         static readonly Action CellAt = () => _cellAt = Equipment.GridPosition(_cellPlayer, _cellId);
 
         struct NewCell
@@ -133,7 +133,7 @@ namespace LanlaNia.PovSkills
         /// __result arrives as the number of slots the original filled. New slots are appended to
         /// into, reusing pool entries starting at that index.
         /// </summary>
-        static void ReadPostfix(Player player, List<WelteraSlot> into, List<WelteraSlot> pool, ref int __result)
+        static void ReadPostfix(Player player, List<AzuSlot> into, List<AzuSlot> pool, ref int __result)
         {
             int i = __result;
             // If the original produced no slots, or there is no player, nothing is added.
@@ -155,7 +155,7 @@ namespace LanlaNia.PovSkills
                     if (!open && inv.GetItemAt(at.x, at.y) == null) continue;
                     // Grows the pool by one when i reaches its end. With 3 pooled slots and i = 3,
                     // a new slot is added and then taken as pool[3].
-                    if (pool.Count <= i) pool.Add(new WelteraSlot());
+                    if (pool.Count <= i) pool.Add(new AzuSlot());
                     var slot = pool[i++];
                     slot.Index = c.Slot;
                     slot.Name = PovGear.Word(c.Word);

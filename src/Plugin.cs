@@ -80,7 +80,6 @@ namespace LanlaNia.PovSkills
             Part(harmony, "GemCutting", "Gem cutting window", GemCutDialog.Patch,
                 "Path of Valheiman's gem cutting window (right-click an uncut gem) as a SeneaL UI " +
                 "dialog. Off: Path of Valheiman's own wooden window shows over SeneaL UI's panels.");
-#if PENDING
             // However long, a description becomes only the config file's comment for this key,
             // with Part's restart note added at the end. Part itself reads nothing but the
             // switch's bool value.
@@ -106,7 +105,6 @@ namespace LanlaNia.PovSkills
                 "and only hides that cell. Off: Hunter Legacy's own behaviour, its quivers as cape-type items in its Quiver cell.");
             Part(harmony, "SocketIcons", "item sockets on cells", SocketIcons.Patch,
                 "Path of Valheiman's sockets (and the sigils in them) drawn on the item icons in SeneaL UI's cells. Off: the cells show no sockets.");
-#endif
             Part(harmony, "CellEffects", "PoV's effects on cells", CellEffects.Patch,
                 "Path of Valheiman's own effects on inventory cells, which SeneaL UI's rarity drawing switches off: with a rune or boss Mark on the cursor the items it cannot " +
                 "be used on are faded, and influenced items show their background, mist and sparks. Off: SeneaL UI's cells show neither.");
@@ -144,8 +142,10 @@ namespace LanlaNia.PovSkills
                 "Shows materials in nearby chests (and the chest icon) on SeneaL UI's crafting and building chips when unlocked through Path of Valheiman's " +
                 "per-category chest talents (building, weapons, armour, ammo, cooking, brewing) instead of the single From Nearby Chests talent, while " +
                 "SeneaL UI does not count chests itself. Off: crafting and building still work through Path of Valheiman, but the chips count only bag and backpack.");
+#endif
             Part(harmony, "TrashCellPlace", "trash cell place", TrashCell.Patch,
                 "Moves the trash cell down to the arrows row while the equipment block is folded away. Off: with the block folded, the trash cell sits on the last tool cell.");
+#if PENDING
             Part(harmony, "HallsPins", "PoV map icons", HallsPins.Patch,
                 "Path of Valheiman's own artwork for its map pins (Halls gates, burial ships, Ragn, the wanderer, Sigrid) on SeneaL UI's map. Off: those pins use SeneaL UI's pin icons.");
 #endif
@@ -210,12 +210,10 @@ namespace LanlaNia.PovSkills
             // call above it.
             Part(harmony, "PadHints", "hints on crafting panel pages", CraftHost.PatchHints,
                 "SeneaL UI's hint bar under the inventory names what the keys and the pad do on the Runic Anvil, Enchant, Salvage, merchant and Book of the Halls pages; with mouse and keyboard it drops Craft and Search, which those pages do not have, and adds the page's own clicks. Off: the bar shows SeneaL UI's crafting hints there, whose keys do something else on those pages.");
-#if PENDING
             Part(harmony, "RuneVaultTooltips", "rune vault tooltips", RuneChestTips.Patch,
                 "SeneaL UI's item tooltip on the cells of Path of Valheiman's rune vault. Off: Path of Valheiman's own tooltip shows there.");
             Part(harmony, "RuneVaultCells", "rune vault cells", RuneVaultCells.Patch,
                 "SeneaL UI's slot frames behind the cells of Path of Valheiman's rune vault (Runic Chest), lit under the pointer, with SeneaL UI's marks on the item placed in it. Off: the vault shows bare icons.");
-#endif
             // The range the quick stack patch below reads, beside a part's switch.
             QuickStackStations.Range = Config.Bind("QuickStack", "StationRange", 35f,
                 new ConfigDescription("How far, in metres, SeneaL UI's quick stack reaches for Path of Valheiman's Runic Anvils and rune vaults (part QuickStackStations); not limited by SeneaL UI's server range. " +
@@ -280,12 +278,14 @@ namespace LanlaNia.PovSkills
                 "When Worldhalla is installed, its New World dialog (generator choice, generator settings, map preview) is drawn as a SeneaL UI dialog. " +
                 "Riverheim appears there when it is registered with Worldhalla. " +
                 "Off: SeneaL UI's compact name-and-seed dialog, which cannot choose a generator.");
+#endif
             Part(harmony, "VneiWindow", "VNEI's own window kept shut", VneiWindow.Patch,
                 "While SeneaL UI draws VNEI's item browser itself, VNEI's own window (shown when VNEI's «Attach To Crafting» is off) stays shut instead of " +
                 "lying behind SeneaL UI's panels. Off: VNEI's window shows there again.");
             Part(harmony, "GameInventoryHints", "the game's inventory key hints switched off", GameKeyHints.Patch,
                 "While SeneaL UI draws the inventory, the game's own inventory key hints (which SeneaL UI copies to the bottom right) are switched off, " +
                 "so SeneaL UI's hint bar under the inventory stands alone; hints other mods add there still show. Off: at a chest and on SeneaL Recycle's tab the two hint bars show over each other.");
+#if PENDING
             Part(harmony, "FoodSlots", "more than three eaten foods, and snacks", FoodSlots.Patch,
                 "SeneaL UI's eaten-food column shows every food group a mod allows past the game's three (FineDining: up to 9), one more circle per extra food, in SeneaL UI's own look, " +
                 "then Path of Valheiman's running snacks with their time left (instead of Path of Valheiman's own snack badges, which sit " +

@@ -63,6 +63,18 @@ namespace PassiveTree
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(UpdateCraftingPanel)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), "Show"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(Show)));
             harmony.Patch(AccessTools.Method(typeof(InventoryGui), "Hide"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(Hide)));
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), "Update"), postfix: new HarmonyMethod(typeof(GamePatches), nameof(Update)));
+            harmony.Patch(AccessTools.Method(typeof(Container), "StackAll"), prefix: new HarmonyMethod(typeof(GamePatches), nameof(StackAll)));
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"), prefix: new HarmonyMethod(typeof(QuiverSlot.Equip), nameof(QuiverSlot.Equip.Prefix)));
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), "UnequipItem"), postfix: new HarmonyMethod(typeof(QuiverSlot.Check), nameof(QuiverSlot.Check.Postfix)));
+            harmony.Patch(AccessTools.Method(typeof(ItemDrop.ItemData), "GetTooltip"), postfix: new HarmonyMethod(typeof(Quivers.Tooltip), nameof(Quivers.Tooltip.Postfix)));
+        }
+
+        static void Update(InventoryGui __instance) => UI.RuneChestWindow.Refresh(__instance);
+
+        static void StackAll(Container __instance)
+        {
+            if (RuneChest.Is(__instance)) RuneChest.StackCurrency(__instance);
         }
 
         /// <summary>An uncut stone is not used up: it opens the cutting window.</summary>

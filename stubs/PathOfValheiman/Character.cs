@@ -25,10 +25,68 @@ namespace Valheiman.Api
         public static string Get(string key, string fallback) => key != null && Words.TryGetValue(key, out string w) ? w : fallback;
     }
 
-    /// <summary>Where PoV's equipment is hosted: another UI's name, or null for PoV's own sheet.</summary>
+    /// <summary>
+    /// PoV's equipment: where it is hosted (another UI's name, or null for PoV's own sheet), and its
+    /// cells, each at a place in the bag's extended rows, open or not yet, taking the items it fits.
+    /// An item put in a cell is worn; a registered quiver is worn through its own mod.
+    /// </summary>
     public static class Equipment
     {
+        public sealed class CellDef
+        {
+            public string Id;
+            public Vector2i At;
+            public bool Open = true;
+            public Func<ItemDrop.ItemData, bool> Takes;
+        }
+
+        static bool Is(ItemDrop.ItemData item, ItemDrop.ItemData.ItemType type, string word) =>
+            item.m_shared.m_itemType == type && item.m_shared.m_name.Contains(word);
+
+        static readonly Dictionary<string, CellDef> Cells = new Dictionary<string, CellDef>();
+
+        static Equipment()
+        {
+            void Add(string id, int x, int y, Func<ItemDrop.ItemData, bool> takes, bool open = true) =>
+                Cells[id] = new CellDef { Id = id, At = new Vector2i(x, y), Takes = takes, Open = open };
+            Add("wisp", 0, 4, i => Is(i, ItemDrop.ItemData.ItemType.Utility, "wisp"));
+            Add("wishbone", 1, 4, i => Is(i, ItemDrop.ItemData.ItemType.Utility, "wishbone"));
+            for (int r = 1; r <= 6; r++) Add("ring" + r, r + 1, 4, i => Is(i, ItemDrop.ItemData.ItemType.Utility, "ring"), r <= 2);
+            Add("quiver", 0, 5, PassiveTree.Quivers.Is);
+            Add("belt.lantern", 1, 5, i => Is(i, ItemDrop.ItemData.ItemType.Torch, "lantern"));
+        }
+
         public static string HostedBy => Adapters.EquipmentHost.Name;
+        public static CellDef Cell(string id) => Cells.TryGetValue(id, out CellDef c) ? c : null;
+        public static Vector2i GridPosition(Player p, string id) => Cells.TryGetValue(id, out CellDef c) ? c.At : new Vector2i(-1, -1);
+        public static bool IsOpen(Player p, string id) => Cells.TryGetValue(id, out CellDef c) && c.Open;
+        public static bool Accepts(string id, ItemDrop.ItemData item) => Cells.TryGetValue(id, out CellDef c) && item != null && c.Takes(item);
+
+        /// <summary>Puts the item in the cell (the item there goes to the item's old place) and wears it.</summary>
+        public static bool Put(Player p, string id, ItemDrop.ItemData item)
+        {
+            if (!Accepts(id, item) || !IsOpen(p, id)) return false;
+            Inventory inv = p.GetInventory();
+            Vector2i at = Cells[id].At;
+            ItemDrop.ItemData there = inv.GetItemAt(at.x, at.y);
+            if (there == item) return true;
+            if (there != null) { p.UnequipItem(there, true); there.m_gridPos = item.m_gridPos; }
+            if (inv.ContainsItem(item)) item.m_gridPos = at; else inv.AddItem(item, at);
+            if (!PassiveTree.Gear.EquipmentApi.Equip(p, item)) p.EquipItem(item, true);
+            return true;
+        }
+
+        /// <summary>Takes the cell's item off and back into the bag.</summary>
+        public static bool TakeOut(Player p, string id)
+        {
+            Vector2i at = GridPosition(p, id);
+            ItemDrop.ItemData item = at.x < 0 ? null : p.GetInventory().GetItemAt(at.x, at.y);
+            if (item == null) return false;
+            p.GetInventory().RemoveItem(item);
+            bool back = p.GetInventory().AddItem(item);
+            p.UnequipItem(item, true);
+            return back;
+        }
     }
 }
 

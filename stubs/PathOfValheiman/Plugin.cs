@@ -21,6 +21,29 @@ namespace PassiveTree
         public static readonly List<string> Currencies = new List<string> { "$pov_rune_shard" };
         public static bool Is(Container c) => c && c.GetComponent<RuneChest>();
         public static bool Currency(ItemDrop.ItemData item) => item != null && Currencies.Contains(item.m_shared.m_name);
+
+        /// <summary>One of the vault's runes of that kind, as a new item.</summary>
+        public static ItemDrop.ItemData Sample(Container c, string rune)
+        {
+            ItemDrop.ItemData held = c.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_name == rune);
+            if (held == null) return null;
+            ItemDrop.ItemData one = held.Clone();
+            one.m_stack = 1;
+            return one;
+        }
+
+        /// <summary>PoV's stacking into a vault: its currency goes in whether the vault holds some or not (the game's stacking does the rest).</summary>
+        internal static void StackCurrency(Container c)
+        {
+            Inventory bag = Player.m_localPlayer.GetInventory();
+            foreach (ItemDrop.ItemData item in bag.GetAllItems().Where(i => Currency(i) && !i.m_equipped).ToList())
+            {
+                ItemDrop.ItemData copy = item.Clone();
+                int had = item.m_stack;
+                int put = c.GetInventory().AddItem(copy) ? had : had - copy.m_stack;
+                if (put > 0) bag.RemoveItem(item, put);
+            }
+        }
     }
 }
 

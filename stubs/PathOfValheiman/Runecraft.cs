@@ -136,7 +136,7 @@ namespace PassiveTree.Loot
     }
 
     /// <summary>What sits in an item's sockets (custom data "pov.sockets", comma list; empty sockets blank).</summary>
-    public static class ItemSockets
+    public static partial class ItemSockets
     {
         public static IEnumerable<string> Contents(ItemDrop.ItemData item) =>
             item.m_customData.TryGetValue("pov.sockets", out string s) ? s.Split(',') : Enumerable.Empty<string>();

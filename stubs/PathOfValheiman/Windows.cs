@@ -71,12 +71,6 @@ namespace PassiveTree.UI
         public static void Toggle() => IsOpen = !IsOpen;
     }
 
-    /// <summary>PoV's rune vault window.</summary>
-    public static class RuneChestWindow
-    {
-        static RectTransform window;
-    }
-
     /// <summary>Which item PoV's tooltip bubbles show.</summary>
     public static partial class ItemTooltip
     {

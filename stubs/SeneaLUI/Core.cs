@@ -46,7 +46,8 @@ namespace LanlaNia.Core
         {
             ["TabCraft"] = "Craft", ["TabUpgrade"] = "Upgrade", ["TabRecycle"] = "Recycle", ["TabCook"] = "Cook", ["TabBuild"] = "Build",
             ["RecycleBtn"] = "Recycle", ["RecycleGives"] = "Recycling returns:", ["RecycleAsk"] = "Recycle it anyway?",
-            ["NoRecipes"] = "Nothing to recycle", ["NoRecipesHint"] = "Items made at this station appear here."
+            ["NoRecipes"] = "Nothing to recycle", ["NoRecipesHint"] = "Items made at this station appear here.",
+            ["Quiver"] = "Quiver", ["BeltLantern"] = "Belt lantern"
         };
 
         /// <summary>SeneaL UI's own words by key; a key it has no word for reads as itself.</summary>
@@ -127,6 +128,22 @@ namespace LanlaNia.Core
 
 namespace LanlaNia.Mods
 {
+    /// <summary>One slot of the bag's extended rows as SeneaL UI reads it.</summary>
+    public sealed class AzuSlot
+    {
+        public int Index, Linear, Kind, Pov, KindIndex, Our, QuickIndex;
+        public string Name, Original;
+        public bool Quick, Equip, Custom, Occupied, Closed;
+        public Vector2i Grid;
+        public ItemDrop.ItemData Item;
+    }
+
+    /// <summary>SeneaL UI's view of VNEI: it draws VNEI's item browser itself while VNEI is installed.</summary>
+    public static class Vnei
+    {
+        public static bool Native => Chainloader.PluginInfos.ContainsKey("com.maxsch.valheim.vnei");
+    }
+
     /// <summary>SeneaL UI's view of Path of Valheiman.</summary>
     public static class Pov
     {
@@ -168,6 +185,12 @@ namespace LanlaNia.Components
     /// <summary>Restyles the game's own images in SeneaL UI's glass.</summary>
     public static class VanillaSkin
     {
+        /// <summary>SeneaL UI's font size on the game's texts under <paramref name="root"/>.</summary>
+        public static void Fonts(Transform root)
+        {
+            foreach (TMP_Text t in root.GetComponentsInChildren<TMP_Text>(true)) t.fontSize = TextStyles.StatLabel.Size;
+        }
+
         public static void Glass(Image img)
         {
             img.sprite = Skin.Sliced(48, Styles.Glass);

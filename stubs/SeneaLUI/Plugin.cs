@@ -59,7 +59,8 @@ namespace LanlaNia.Core
         public static readonly Elem Store = new Elem("Store");
         public static readonly Elem Craft = new Elem("Craft");
         public static readonly Elem Recycle = new Elem("Recycle");
-        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store, Craft, Recycle };
+        public static readonly Elem Inventory = new Elem("Inventory");
+        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store, Craft, Recycle, Inventory };
 
         internal static void Bind(ConfigFile config)
         {
@@ -77,6 +78,9 @@ namespace LanlaNia.Hud
         public static RectTransform Root { get; private set; }
         public static MessageView Messages { get; private set; }
         public static HotbarView Hotbar { get; private set; }
+
+        /// <summary>The inventory screen is open.</summary>
+        public static bool InventoryOpen => InventoryGui.IsVisible();
 
         /// <summary>Whether the whole HUD shows (Tab held, or the inventory open).</summary>
         public static bool TabOn { [MethodImpl(MethodImplOptions.NoInlining)] get => _tabAll || InventoryGui.IsVisible(); }
@@ -125,7 +129,7 @@ namespace LanlaNia.Hud
             {
                 ItemDrop.ItemData item = player.GetInventory().GetItemAt(i, 0);
                 _used[i] = item != null;
-                _slots[i].SetIcon(item?.GetIcon(), false);
+                if (item != null) _slots[i].Set(item); else _slots[i].Clear();
                 if (_slots[i].Root.gameObject.activeSelf != (!_heS || _used[i])) _slots[i].Root.gameObject.SetActive(!_heS || _used[i]);
             }
         }

@@ -135,7 +135,7 @@ namespace LanlaNia.Theme
         static readonly HashSet<string> Names = new HashSet<string>
         {
             "hexagon", "diamond", "spark", "chart-bar", "list", "rows", "funnel", "shield", "shield-check", "sword",
-            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset"
+            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset", "ring", "circle", "lock"
         };
         static readonly Dictionary<string, Sprite> Loaded = new Dictionary<string, Sprite>();
 
@@ -161,5 +161,14 @@ namespace LanlaNia.Theme
     public static class Icons
     {
         public static Sprite Get(string name) => Phosphor.Get(name);
+
+        /// <summary>A PNG's picture, at the size its header gives.</summary>
+        public static Sprite Decode(byte[] png)
+        {
+            if (png == null || png.Length < 24) return null;
+            int Read(int at) => png[at] << 24 | png[at + 1] << 16 | png[at + 2] << 8 | png[at + 3];
+            int w = Read(16), h = Read(20);
+            return Sprite.Create(new Texture2D(w, h), new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f));
+        }
     }
 }

@@ -3,6 +3,7 @@
 // reacts to the pointer and keys as SeneaL UI's does; nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using LanlaNia.Core;
 using LanlaNia.Theme;
 using TMPro;
@@ -394,25 +395,41 @@ namespace LanlaNia.Components
         }
     }
 
-    /// <summary>An item cell: a frame, an icon and a count.</summary>
+    /// <summary>An item cell: a frame, an icon, a hover light, a ghost for an empty cell, and an overlay host for marks on the item.</summary>
     public sealed class Slot
     {
-        readonly Image _icon;
+        readonly Image _icon, _hover, _frame, _ghost;
+        readonly RectTransform _ovHost;
+        readonly bool _own;
 
         public RectTransform Root { get; }
 
         public Slot(RectTransform parent, string name, float x, float y, int size, int iconSize = 40, Sprite icon = null, bool lit = false)
+            : this(Ui.TL(parent, name, x, y, size, size), size, iconSize, icon, lit, false, false) { _own = true; }
+
+        /// <summary>A slot drawn on a rect that already stands (another's cell).</summary>
+        public Slot(RectTransform rt, int size, int iconSize, Sprite icon, bool lit, bool count, bool dark)
         {
-            Root = Ui.TL(parent, name, x, y, size, size);
-            Ui.Img(Root, Skin.Sliced(size, lit ? Styles.SlotEq : Styles.SlotHas), Color.white).type = Image.Type.Sliced;
-            _icon = Ui.Icon(Root, "icon", icon, Color.white, 0.5f, 0.5f, 0f, 0f, iconSize);
+            Root = rt;
+            _frame = Ui.Img(Ui.Stretch(rt, "frame"), Skin.Sliced(size, lit ? Styles.SlotEq : Styles.SlotHas), Color.white);
+            _frame.type = Image.Type.Sliced;
+            _frame.transform.SetAsFirstSibling();
+            _hover = Ui.Img(Ui.Stretch(rt, "hover"), Skin.Sliced(size, Styles.RowHover), Color.white);
+            _hover.enabled = false;
+            _ghost = Ui.Icon(rt, "ghost", null, new Color(1f, 1f, 1f, 0.3f), 0.5f, 0.5f, 0f, 0f, 24f);
+            _ghost.enabled = false;
+            _icon = Ui.Icon(rt, "icon", icon, Color.white, 0.5f, 0.5f, 0f, 0f, iconSize);
             _icon.enabled = icon;
+            _ovHost = Ui.Stretch(rt, "ov");
         }
 
         public Sprite Icon => _icon.sprite;
 
-        /// <summary>Shows the item's icon (none for no item).</summary>
+        /// <summary>Shows the item's icon.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Set(ItemDrop.ItemData item) => SetIcon(item?.GetIcon(), false);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Clear() => SetIcon(null, false);
 
         public void SetIcon(Sprite sprite, bool dim)
@@ -423,5 +440,23 @@ namespace LanlaNia.Components
         }
 
         public void SetTint(Color c) => _icon.color = c;
+        public void SetHover(bool on) => _hover.enabled = on;
+
+        /// <summary>A faint picture for the empty cell (a lock on a closed one), or none.</summary>
+        public void Ghost(Sprite sprite, float size, Color color)
+        {
+            _ghost.sprite = sprite;
+            _ghost.enabled = sprite;
+            _ghost.color = color;
+            _ghost.rectTransform.sizeDelta = new Vector2(size, size);
+        }
+
+        /// <summary>Takes the slot off: the whole cell when it made it, else only what it drew on the rect.</summary>
+        public void Destroy()
+        {
+            if (_own) { UnityEngine.Object.Destroy(Root.gameObject); return; }
+            foreach (Component c in new Component[] { _frame, _hover, _ghost, _icon, _ovHost })
+                if (c) UnityEngine.Object.Destroy(c.gameObject);
+        }
     }
 }

@@ -99,7 +99,8 @@ public class Tameable : MonoBehaviour { }
 public class Inventory
 {
     readonly string m_name;
-    readonly int m_width, m_height;
+    readonly int m_width;
+    int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
@@ -315,7 +316,17 @@ public class ObjectDB : MonoBehaviour
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() => instance = this;
+
+    /// <summary>Takes over another database's items and recipes (as the game does when a world loads).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CopyOtherDB(ObjectDB other)
+    {
+        if (other == this) return;
+        m_items = new List<GameObject>(other.m_items);
+        m_recipes = new List<Recipe>(other.m_recipes);
+    }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(g => g && g.name == name);
 }

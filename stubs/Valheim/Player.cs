@@ -22,6 +22,20 @@ public class Humanoid : Character
         (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon ||
          i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool));
 
+    /// <summary>Wears the item; true when it is worn.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !m_inventory.ContainsItem(item)) return false;
+        item.m_equipped = true;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { if (item != null) item.m_equipped = false; }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
+
     /// <summary>Uses an item from an inventory: a consumable is eaten (one of the stack goes). Mods add their own uses.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
@@ -75,6 +89,8 @@ public partial class InventoryGui : MonoBehaviour
     public Toggle m_pvp;
     public GameObject m_skillsDialog;
     public InventoryGrid m_playerGrid;
+    /// <summary>The inventory screen's player panel (the bag's side).</summary>
+    public RectTransform m_player;
     /// <summary>Which part the gamepad works in: 0 the bag, 1 the container, 2 crafting, 3 more.</summary>
     public int ActiveGroup { get; set; }
 
@@ -91,6 +107,7 @@ public partial class InventoryGui : MonoBehaviour
         m_pvp = Child(transform, "PVP").gameObject.AddComponent<Toggle>();
         m_skillsDialog = Child(transform, "SkillsDialog").gameObject;
         m_skillsDialog.SetActive(false);
+        m_player = Child(transform, "Player");
         m_playerGrid = Child(transform, "PlayerGrid").gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.m_onRightClick = OnRightClickItem;
         m_playerGrid.m_onSelected = OnSelectedItem;
@@ -312,5 +329,53 @@ public class Terminal : MonoBehaviour
         if (words.Length > 0 && commands.TryGetValue(words[0].ToLowerInvariant(), out ConsoleCommand command))
             command.Action(new ConsoleEventArgs { Args = words, Context = this });
         else AddString("unknown command");
+    }
+}
+
+/// <summary>The game's key hints: groups of rows of hints, shown with the inventory (and with a container's too).</summary>
+public class KeyHints : MonoBehaviour
+{
+    public static KeyHints instance;
+    public GameObject m_inventoryHints, m_inventoryWithContainerHints;
+    public GameObject[] m_equipButtons = new GameObject[0];
+
+    /// <summary>
+    /// The HUD's key hints as its prefab makes them: the two inventory groups, a row each with the
+    /// game's hints in it (the first the equip button), filled in before the object wakes.
+    /// </summary>
+    public static KeyHints Spawn()
+    {
+        var go = new GameObject("KeyHints", typeof(RectTransform));
+        go.SetActive(false);
+        var hints = go.AddComponent<KeyHints>();
+        hints.m_inventoryHints = Group(go.transform, "Inventory", "Equip", "Drop", "Split");
+        hints.m_inventoryWithContainerHints = Group(go.transform, "InventoryWithContainer", "Equip", "Move", "TakeAll");
+        hints.m_equipButtons = new[] { hints.m_inventoryHints.transform.GetChild(0).GetChild(0).gameObject, hints.m_inventoryWithContainerHints.transform.GetChild(0).GetChild(0).gameObject };
+        go.SetActive(true);
+        return hints;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake() => instance = this;
+
+    static GameObject Group(Transform parent, string name, params string[] hints)
+    {
+        var group = new GameObject(name, typeof(RectTransform));
+        group.transform.SetParent(parent, false);
+        var row = new GameObject("row", typeof(RectTransform));
+        row.transform.SetParent(group.transform, false);
+        foreach (string hint in hints) new GameObject(hint, typeof(RectTransform)).transform.SetParent(row.transform, false);
+        return group;
+    }
+
+    void Update() => UpdateHints();
+
+    /// <summary>Each group shows while its screen is open.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void UpdateHints()
+    {
+        bool open = InventoryGui.IsVisible(), container = open && InventoryGui.instance.IsContainerOpen();
+        m_inventoryHints.SetActive(open && !container);
+        m_inventoryWithContainerHints.SetActive(container);
     }
 }

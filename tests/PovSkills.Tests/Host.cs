@@ -44,13 +44,15 @@ namespace PovSkills.Tests
         {
             BepInEx.Logging.Logger.Listeners.Add(new Lines());
             var world = new GameObject("_GameMain");
-            world.AddComponent<ObjectDB>();
             world.AddComponent<InventoryGui>();
             new GameObject("Player").AddComponent<Player>();
             Chainloader.Load(typeof(LanlaNia.Plugin));
             Chainloader.Load(typeof(PassiveTree.Plugin));
+            Chainloader.Load(typeof(VNEI.Plugin));
+            Chainloader.Load(typeof(Hunter_Legacy.Plugin));
             foreach (Type t in before) Chainloader.Load(t);
             Chainloader.Load(typeof(LanlaNia.PovSkills.Plugin));
+            new GameObject("_World").AddComponent<ObjectDB>();
             Engine.Frame();
         }
 
