@@ -17,7 +17,7 @@ namespace LanlaNia.PovSkills;
 internal static class BeyondChat
 {
 	private const string Name = "Beyond chat TalmeVik look";
-	private const string BeyondGuid = "modmaker.beyond";
+	private const string BeyondGuid = "brom8.beyond";
 	private const string Ns = "Beyond.Plugin.Integration.";
 	private const float AutoMin = 8, RuleInset = 12, RuleY = 35;
 	private static AccessTools.FieldRef<object, GameObject> _panelOf, _conversationOf;

@@ -15,7 +15,7 @@ namespace LanlaNia.PovSkills;
 internal static class BeyondTravel
 {
 	private const string Name = "Beyond travel screen lettering";
-	private const string BeyondGuid = "modmaker.beyond";
+	private const string BeyondGuid = "brom8.beyond";
 	private const float DestSize = 26, DestSpacing = 8, StatusSize = 19;
 	private static AccessTools.FieldRef<UI.Text> _destField, _statusField;
 	private static UI.Text _title, _dest, _status;
@@ -30,7 +30,7 @@ internal static class BeyondTravel
 		var screen = Reflect.Type("Beyond.Plugin.Runtime.BeyondTravelScreen");
 		// Checked early because the lookups below need the type.
 		if (Reflect.Missing != null) return Reflect.Missing;
-		var update = Reflect.Method(screen, "Update", [typeof(Hud), typeof(Player)]);
+		var update = Reflect.Method(screen, "Update", [typeof(global::Hud), typeof(Player)]);
 		_destField = Reflect.Static<UI.Text>(screen, "_destination");
 		_statusField = Reflect.Static<UI.Text>(screen, "_status");
 		if (Reflect.Missing != null) return Reflect.Missing;

@@ -915,7 +915,7 @@ internal static class BeyondWindow {
             // left in place and restored.
             bool open = _beyondTrader && gui != null && gui.m_rootPanel.activeSelf
                 && _trader(gui) == _beyondTrader
-                && Plugin.Active && !ZInput.IsGamepadActive();
+                && LanlaNia.Plugin.Active && !ZInput.IsGamepadActive();
 
             if (open && _dlg == null) {
                 Build(gui);

@@ -172,10 +172,12 @@ namespace LanlaNia.PovSkills
 #if PENDING
             Part(harmony, "MerchantWindow", "Merchant window", ShopView.Patch,
                 "Path of Valheiman's merchant window (the Halls merchant and its other shops) drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
+#endif
             Part(harmony, "BeyondTrader", "Beyond's trader window", BeyondStore.Patch,
                 "While Beyond's own trader (its shop) is open, SeneaL UI's store panel stands down so Beyond's window shows alone, and SeneaL UI's HUD fades as it does at SeneaL UI's own store; every other trader keeps SeneaL UI's panel. Off: SeneaL UI's store panel shows on top of Beyond's window.");
             Part(harmony, "BeyondTraderWindow", "Beyond trader SeneaL window", BeyondWindow.Patch,
                 "Beyond's trader (Ruby) drawn as a window of SeneaL UI's: its tabs, list, bank, Buy and Buy 10 press Beyond's own buttons. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
+#if PENDING
             Part(harmony, "BeyondStoneWindow", "Beyond Stone SeneaL window", BeyondStoneWindow.Patch,
                 "Beyond's menu at the Beyond Stone (challenge floors, records, the Astral Rifts choice and its rift view, the settings and their confirmations, the visit information) drawn as a window of SeneaL UI's: its floors, buttons and Close press Beyond's own. With a gamepad, Beyond's own menu shows. Off: Beyond's own menu shows.");
             Part(harmony, "BeyondProphecyWindow", "Beyond Prophecies SeneaL window", ProphecyWindow.Patch,
@@ -184,18 +186,18 @@ namespace LanlaNia.PovSkills
                 "Beyond's The Last Ember quest journal (Professor Elian in the trader refuge, or the beyond_quests command) drawn as a window of SeneaL UI's: the quest, its brief and status, Open quest portal / Return safely / Cancel preparation, each retained mine's Recover and Dismiss loose items and the dismissal confirmation, which press Beyond's own. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
             Part(harmony, "BeyondMarketWindow", "Beyond Market SeneaL window", MarketWindow.Patch,
                 "Beyond's Market (Hallvard's service on Beyond's island) drawn as a window of SeneaL UI's: its four tabs, the item table, the selected item's card and details, paging, refresh and Steam sign-in, the search field (Beyond's own) and the rarity, type and sort filters, the backpack with drag into the sale slot, the price field (Beyond's own) and the listing confirmation press Beyond's own; the selected item's card and the hover card are in SeneaL's tooltip look. SeneaL UI's HUD fades while it shows. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
+#endif
             Part(harmony, "BeyondTravelScreen", "Beyond travel screen lettering", BeyondTravel.Patch,
                 "The three lines on Beyond's travel picture (shown while travelling from the Beyond Stone): its title, the destination and the travel status, in SeneaL UI's fonts and colours. Off: Beyond's own lettering.");
-#endif
             Part(harmony, "BeyondRiftText", "Beyond's rift warm-up text", RiftText.Patch,
                 "Beyond's Astral Rifts preparation text (shown for about a minute after a world loads) drawn as a SeneaL UI card under SeneaL UI's message column. Off: Beyond's own white text shows top left, over SeneaL UI's hotbar.");
-#if PENDING
             Part(harmony, "BeyondChat", "Beyond chat SeneaL look", BeyondChat.Patch,
                 "Beyond's chat box (top left in Beyond's realm and Astral Rifts) in SeneaL UI's frame, fonts and colours; its messages and key hint fit their box. While typing, Beyond's own input and buttons show. Off: Beyond's own look.");
             Part(harmony, "BeyondRealmTitle", "Beyond realm title", RealmTitle.Patch,
                 "Beyond's BEYOND title in its trader realm (top centre, over SeneaL UI's compass) drawn in SeneaL UI's lettering at the top right, in the place of SeneaL UI's minimap, which the realm does not have. With SeneaL UI's minimap element off or hidden, Beyond's own title shows. Off: Beyond's own orange title shows top centre.");
             Part(harmony, "BeyondQuestMap", "Beyond quest map SeneaL look", QuestMap.Patch,
                 "Beyond's quest minimap (The Last Ember, top right; Map key for the overview) in SeneaL UI's glass panel, brass frame and lettering; Beyond keeps drawing the map and its markers. Off: Beyond's own look.");
+#if PENDING
             Part(harmony, "HaldorShopExtras", "Haldor shop extras", HaldorExtras.Patch,
                 "At Haldor, Hildir and the Bog Witch, a card left of SeneaL UI's store with Path of Valheiman's Goods, Finds and Sell tabs, its details text, the merchant's purse and its Buy or Sell button; on Finds and Sell SeneaL UI's own Buy is hidden. With a gamepad, SeneaL UI's store as it is. Off: SeneaL UI's store shows the Goods only, and Path of Valheiman's Finds and Sell cannot be reached while SeneaL UI draws the store.");
             Part(harmony, "HallsBook", "Book of the Halls", BookView.Patch,

@@ -26,7 +26,7 @@ namespace LanlaNia.PovSkills {
   // Tick, so the copies are refreshed right after it.
   internal static class QuestMap {
     private const string Name = "Beyond quest map TalmeVik look";
-    private const string BeyondGuid = "hollowpine.beyond";
+    private const string BeyondGuid = "brom8.beyond";
     private const float AutoMin = 8f;
     private const float RuleInset = 12f;
     private const float RuleY = 36f;

@@ -23,7 +23,7 @@ namespace LanlaNia.PovSkills {
   // hold, or the minimap stops ticking, Beyond's text is put back.
   internal static class RealmTitle {
     private const string Name = "Beyond realm title";
-    private const string BeyondGuid = "hollowpine.beyond";
+    private const string BeyondGuid = "brom8.beyond";
     private const string Ns = "Beyond.Plugin.Runtime.";
     private const float Height = 56f;
     private const float TitleSize = 36f;

@@ -63,6 +63,26 @@ namespace LanlaNia.Components
             return rt;
         }
 
+        /// <summary>A child placed from its parent's top right corner, x left and y down.</summary>
+        public static RectTransform TR(Transform parent, string name, float x, float y, float w, float h)
+        {
+            RectTransform rt = Place(Node(parent, name), 1f, 1f, -x, -y, w, h);
+            return rt;
+        }
+
+        /// <summary>A label filling <paramref name="rt"/>, in the style.</summary>
+        public static TextMeshProUGUI Text(RectTransform rt, TextStyle style, TextAlignmentOptions align)
+        {
+            var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
+            t.font = Fonts.Body;
+            t.fontSize = style.Size;
+            t.color = style.Color;
+            t.fontStyle = style.Heavy ? FontStyles.Bold : FontStyles.Normal;
+            t.alignment = align;
+            t.raycastTarget = false;
+            return t;
+        }
+
         /// <summary>A child placed from its parent's bottom left corner, x right and y up.</summary>
         public static RectTransform BL(Transform parent, string name, float x, float y, float w, float h) =>
             Place(Node(parent, name), 0f, 0f, x, y, w, h);
@@ -72,7 +92,7 @@ namespace LanlaNia.Components
             Place(Node(parent, name), 0.5f, 0.5f, x, y, w, h);
 
         /// <summary>A child that covers its parent, <paramref name="inset"/> in from each edge.</summary>
-        public static RectTransform Stretch(RectTransform parent, string name, float inset = 0f)
+        public static RectTransform Stretch(Transform parent, string name, float inset = 0f)
         {
             var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
             rt.SetParent(parent, false);
@@ -107,13 +127,7 @@ namespace LanlaNia.Components
             var rt = TL(parent, name, x, y, w, style.Size * 1.3f);
             rt.anchorMin = rt.anchorMax = new Vector2(anchorX, 1f);
             rt.pivot = new Vector2(anchorX, 1f);
-            var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
-            t.fontSize = style.Size;
-            t.color = style.Color;
-            t.fontStyle = style.Bold ? FontStyles.Bold : FontStyles.Normal;
-            t.alignment = align;
-            t.raycastTarget = false;
-            return t;
+            return Text(rt, style, align);
         }
 
         /// <summary>A bare child at its parent's centre.</summary>
@@ -175,6 +189,8 @@ namespace LanlaNia.Components
     {
         public static Image Img(this RectTransform rt, Sprite sprite = null, Color color = default) => Ui.Img(rt, sprite, color);
         public static Image Panel(this RectTransform rt, Sprite sprite, BoxStyle style, bool blocks = true) => Ui.Panel(rt, sprite, style, blocks);
+        public static RectTransform Stretch(this Transform parent, string name, float inset = 0f) => Ui.Stretch(parent, name, inset);
+        public static TextMeshProUGUI Text(this RectTransform rt, TextStyle style, TextAlignmentOptions align) => Ui.Text(rt, style, align);
     }
 
     /// <summary>A requirement chip: an item's icon and name, and an amount (needed and held, or gained).</summary>
@@ -503,6 +519,7 @@ namespace LanlaNia.Components
             Tip tip = _provider == null ? null : _provider();
             if (tip == null) return;
             if (!_root) Init(HudRoot.Root, 1f);
+            else if (!_root.parent.gameObject.activeInHierarchy) Attach(HudRoot.Root);
             if (!_shown || tip != _tip || tip.Version != _version) Build(tip);
             _version = tip.Version;
             _shown = true;

@@ -18,9 +18,16 @@ namespace LanlaNia
     [BepInPlugin("seneaL.valheim.ui", "SeneaL UI", "3.2.0")]
     public class Plugin : BaseUnityPlugin
     {
+        static ConfigEntry<bool> _enabled;
+
+        /// <summary>SeneaL UI draws the game's screens and HUD (its master switch).</summary>
+        public static bool Active => _enabled != null && _enabled.Value;
+
         void Awake()
         {
+            _enabled = Config.Bind("General", "Enabled", true, "SeneaL UI draws the game's screens and HUD.");
             Prefs.Bind(Config);
+            Theme.Fonts.Load();
             Mods.Stack.Range = Config.Bind("Chests", "StackRange", 10f, "How far quick stack reaches, in metres.");
             HudRoot.Build();
         }
@@ -32,6 +39,8 @@ namespace LanlaNia
             Tooltip.Tick(false);
             HudRoot.Messages.Tick(Time.deltaTime, 120f);
             if (Player.m_localPlayer) HudRoot.Hotbar.Tick(Player.m_localPlayer);
+            if (Player.m_localPlayer) HudRoot.Minimap.Tick(Player.m_localPlayer);
+            Inv.StoreView.TickAll();
         }
     }
 }
@@ -60,7 +69,8 @@ namespace LanlaNia.Core
         public static readonly Elem Craft = new Elem("Craft");
         public static readonly Elem Recycle = new Elem("Recycle");
         public static readonly Elem Inventory = new Elem("Inventory");
-        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store, Craft, Recycle, Inventory };
+        public static readonly Elem Minimap = new Elem("Minimap");
+        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store, Craft, Recycle, Inventory, Minimap };
 
         internal static void Bind(ConfigFile config)
         {
@@ -78,6 +88,9 @@ namespace LanlaNia.Hud
         public static RectTransform Root { get; private set; }
         public static MessageView Messages { get; private set; }
         public static HotbarView Hotbar { get; private set; }
+        public static MinimapView Minimap { get; private set; }
+        /// <summary>The HUD's scale.</summary>
+        public static float Scale { get; set; } = 1f;
 
         /// <summary>The inventory screen is open.</summary>
         public static bool InventoryOpen => InventoryGui.IsVisible();
@@ -94,6 +107,7 @@ namespace LanlaNia.Hud
             Root = Canvas("SeneaL HUD", 10);
             Messages = new MessageView(Ui.TL(Root, "messages", 32f, 120f, 480f, 0f));
             Hotbar = new HotbarView(Ui.TL(Root, "hotbar", 32f, 980f, 8 * 70f, 64f));
+            Minimap = new MinimapView(Ui.TL(Root, "minimap", 1620f, 32f, 268f, 268f));
         }
 
         /// <summary>A screen-covering canvas of SeneaL UI's.</summary>
@@ -132,6 +146,26 @@ namespace LanlaNia.Hud
                 if (item != null) _slots[i].Set(item); else _slots[i].Clear();
                 if (_slots[i].Root.gameObject.activeSelf != (!_heS || _used[i])) _slots[i].Root.gameObject.SetActive(!_heS || _used[i]);
             }
+        }
+    }
+
+    /// <summary>The minimap at the top right: the map in its frame, shown while the «Minimap» element is on.</summary>
+    public sealed class MinimapView
+    {
+        readonly RectTransform _root;
+        readonly RectTransform _map;
+
+        public MinimapView(RectTransform root)
+        {
+            _root = root;
+            Ui.Panel(root, Skin.Sliced(48, Styles.Glass), Styles.Glass, false);
+            _map = Ui.Stretch(root, "map", 8f);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Tick(Player player)
+        {
+            if (_root.gameObject.activeSelf != Prefs.Minimap.Active) _root.gameObject.SetActive(Prefs.Minimap.Active);
         }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for SeneaL UI: its look (colours, box styles, text styles, icons and the sprites made
 // from them). Plain values; every sprite is a blank placeholder with a name and a size.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace LanlaNia.Core
@@ -14,6 +15,7 @@ namespace LanlaNia.Core
         public static readonly Color Brass = new Color(0.80f, 0.64f, 0.36f);
         public static readonly Color BrassLine14 = new Color(0.80f, 0.64f, 0.36f, 0.14f);
         public static readonly Color Ash = new Color(0.62f, 0.60f, 0.56f);
+        public static readonly Color Brass55 = new Color(0.80f, 0.64f, 0.36f, 0.55f);
 
         public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
         /// <summary>The dark behind a dialog, at <paramref name="a"/>.</summary>
@@ -24,19 +26,32 @@ namespace LanlaNia.Core
 
 namespace LanlaNia.Theme
 {
+    /// <summary>SeneaL UI's fonts, loaded when the plug-in wakes.</summary>
+    public static class Fonts
+    {
+        public static TMPro.TMP_FontAsset Body { get; private set; }
+        public static bool Ready => Body;
+        internal static void Load() => Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" };
+    }
+
     /// <summary>A drop shadow under a box.</summary>
     public sealed class Shadow
     {
         public Vector2 Offset;
-        public float Blur;
+        public float Blur, Spread;
         public Color Color;
+
+        /// <summary>A ring of <paramref name="width"/> around the box.</summary>
+        public static Shadow Ring(float width, Color color) => new Shadow { Spread = width, Color = color };
+        /// <summary>A shadow dropped by (<paramref name="x"/>, <paramref name="y"/>), blurred.</summary>
+        public static Shadow Drop(float x, float y, float blur, Color color) => new Shadow { Offset = new Vector2(x, -y), Blur = blur, Color = color };
     }
 
     /// <summary>A rounded box: corner radius, fill, border colour and border width, inner padding and shadows.</summary>
     public sealed class BoxStyle
     {
         public float Radius, Border, Pad;
-        public Color Fill, Line;
+        public Color Fill, FillBottom, Line;
         public Shadow[] Shadows = new Shadow[0];
 
         public BoxStyle(float radius, Color fill, Color line, float border, float pad = 0f)
@@ -46,6 +61,19 @@ namespace LanlaNia.Theme
             Line = line;
             Border = border;
             Pad = pad;
+            FillBottom = fill;
+        }
+
+        /// <summary>A box whose fill runs from <paramref name="top"/> to <paramref name="bottom"/>.</summary>
+        public BoxStyle(float radius, Color top, Color bottom, Color line, float border) : this(radius, top, line, border) => FillBottom = bottom;
+
+        /// <summary>A copy with these shadows added; its padding takes the widest in.</summary>
+        public BoxStyle With(params Shadow[] shadows)
+        {
+            BoxStyle copy = Clone();
+            copy.Shadows = Shadows.Concat(shadows).ToArray();
+            copy.Pad = copy.Shadows.Max(s => s.Spread + s.Blur);
+            return copy;
         }
 
         public BoxStyle Clone()
@@ -60,6 +88,7 @@ namespace LanlaNia.Theme
     {
         static readonly Color Dark = new Color(0.08f, 0.07f, 0.06f, 0.86f), Rim = new Color(0.55f, 0.45f, 0.28f, 0.6f);
         public static readonly BoxStyle Glass = new BoxStyle(10f, Dark, Rim, 1f);
+        public static readonly BoxStyle Glass78 = new BoxStyle(10f, new Color(Dark.r, Dark.g, Dark.b, 0.78f), Rim, 1f);
         public static readonly BoxStyle Panel = new BoxStyle(12f, Dark, Rim, 1.5f, 4f) { Shadows = new[] { new Shadow { Offset = new Vector2(0, -4), Blur = 12f, Color = new Color(0, 0, 0, 0.5f) } } };
         public static readonly BoxStyle RowHover = new BoxStyle(6f, new Color(1f, 1f, 1f, 0.06f), Core.Palette.Clear, 0f);
         public static readonly BoxStyle RowOn = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.14f), Rim, 1f);
@@ -75,11 +104,26 @@ namespace LanlaNia.Theme
     {
         public readonly float Size;
         public readonly Color Color;
-        public readonly bool Bold;
+        public readonly bool Heavy;
         public readonly float Spacing;
-        public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Bold = bold; Spacing = spacing; }
+        public Color ShadowColor;
+        public float ShadowOffset, ShadowBlur, ShadowSpread;
+        public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Heavy = bold; Spacing = spacing; }
         public static TextStyle Body(float size, Color color) => new TextStyle(size, color);
         public static TextStyle Medium(float size, Color color) => new TextStyle(size, color);
+        public static TextStyle SemiBold(float size, Color color, float spacing) => new TextStyle(size, color, true, spacing);
+        public static TextStyle Bold(float size, Color color) => new TextStyle(size, color, true);
+
+        /// <summary>This style with a shadow under its letters.</summary>
+        public TextStyle Shadow(Color color, float offset, float blur, float spread)
+        {
+            var copy = (TextStyle)MemberwiseClone();
+            copy.ShadowColor = color;
+            copy.ShadowOffset = offset;
+            copy.ShadowBlur = blur;
+            copy.ShadowSpread = spread;
+            return copy;
+        }
         public static TextStyle Display(float size, Color color, float spacing) => new TextStyle(size, color, true, spacing);
         /// <summary>How far below the line's top the baseline sits, for a line of <paramref name="lineHeight"/> font sizes.</summary>
         public float Baseline(float lineHeight = 1.3f) => Size * (lineHeight - 1f) * 0.5f;
@@ -107,10 +151,22 @@ namespace LanlaNia.Theme
         public static readonly TextStyle Tab = TextStyle.Medium(15f, Core.Palette.Ash);
         public static readonly TextStyle TabOn = TextStyle.Medium(15f, Core.Palette.Gold);
         public static readonly TextStyle DialogTitle = TextStyle.Display(24f, Core.Palette.Gold, 1f);
+        public static readonly TextStyle Banner = TextStyle.Display(30f, Core.Palette.Gold, 4f);
+        public static readonly TextStyle MapTitle = TextStyle.Display(18f, Core.Palette.Gold, 2f);
+        public static readonly TextStyle MapSub = TextStyle.Medium(14f, Core.Palette.Parchment);
+        public static readonly TextStyle RowSub = TextStyle.Medium(13f, Core.Palette.Gold);
+        public static readonly TextStyle TextBody = TextStyle.Body(14f, Core.Palette.Linen);
+        public static readonly TextStyle PanelDesc = TextStyle.Body(13f, Core.Palette.Ash);
+        public static readonly TextStyle Desc = TextStyle.Body(13f, Core.Palette.Parchment);
+        public static readonly TextStyle Hint = TextStyle.Body(12f, Core.Palette.Ash);
+        public static readonly TextStyle Compass = TextStyle.Display(13f, Core.Palette.Gold, 1f);
     }
 
     public static class Skin
     {
+        /// <summary>The pixels a unit of SeneaL UI's sprites holds.</summary>
+        public const float Ppu = 100f;
+
         static readonly Dictionary<string, Sprite> Made = new Dictionary<string, Sprite>();
 
         static Sprite Blank(string key, int w, int h, float border)
@@ -126,6 +182,8 @@ namespace LanlaNia.Theme
         /// <summary>A nine-sliced box sprite of the given size and style.</summary>
         public static Sprite Sliced(int size, BoxStyle style, int inset = 0) => Blank(Key("sliced", size, size, style, inset), size, size, style.Radius + style.Border);
         public static Sprite Box(int w, int h, BoxStyle style) => Blank(Key("box", w, h, style, 0), w, h, 0f);
+        /// <summary>A gradient from left to right, <paramref name="size"/> wide.</summary>
+        public static Sprite HGradient(int size, Color from, Color to) => Blank("hgrad" + size + from + to, size, 1, 0f);
         public static Sprite Circle(int size, BoxStyle style, int inset = 0) => Blank(Key("circle", size, size, style, inset), size, size, 0f);
     }
 

@@ -17,7 +17,18 @@ namespace TMPro
     [Flags]
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
 
-    public class TMP_FontAsset : UnityEngine.Object { }
+    /// <summary>A font: the characters it has glyphs for (none listed: every character).</summary>
+    public class TMP_FontAsset : UnityEngine.Object
+    {
+        public System.Collections.Generic.HashSet<char> characters;
+
+        public bool HasCharacters(string text, out System.Collections.Generic.List<char> missingCharacters, bool searchFallbacks = false, bool tryAddCharacter = false)
+        {
+            missingCharacters = new System.Collections.Generic.List<char>();
+            foreach (char c in text) if (characters != null && !characters.Contains(c)) missingCharacters.Add(c);
+            return missingCharacters.Count == 0;
+        }
+    }
 
     public abstract class TMP_Text : MaskableGraphic
     {

@@ -92,6 +92,23 @@ namespace UnityEngine.UI
         public Color color = Color.white;
         public bool raycastTarget = true;
         public RectTransform rectTransform => transform as RectTransform;
+        /// <summary>The canvas it is drawn on.</summary>
+        public Canvas canvas => GetComponentInParent<Canvas>(true);
+        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+    }
+
+    /// <summary>What draws a graphic: here only its alpha.</summary>
+    public sealed class CanvasRenderer : Component
+    {
+        float _alpha = 1f;
+        public void SetAlpha(float alpha) => _alpha = alpha;
+        public float GetAlpha() => _alpha;
+    }
+
+    public struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, disabledColor;
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, disabledColor = Color.white };
     }
 
     public abstract class MaskableGraphic : Graphic { }
@@ -102,6 +119,7 @@ namespace UnityEngine.UI
         public Sprite sprite;
         public Type type;
         public bool preserveAspect;
+        public float pixelsPerUnitMultiplier = 1f;
     }
 
     public class Text : MaskableGraphic
@@ -113,6 +131,7 @@ namespace UnityEngine.UI
     {
         public bool interactable = true;
         public Image image;
+        public ColorBlock colors = ColorBlock.defaultColorBlock;
 
         protected bool Usable()
         {

@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -45,16 +47,24 @@ namespace PovSkills.Tests
             BepInEx.Logging.Logger.Listeners.Add(new Lines());
             var world = new GameObject("_GameMain");
             world.AddComponent<InventoryGui>();
+            world.AddComponent<StoreGui>();
+            world.AddComponent<Hud>();
             new GameObject("Player").AddComponent<Player>();
             Chainloader.Load(typeof(LanlaNia.Plugin));
             Chainloader.Load(typeof(PassiveTree.Plugin));
             Chainloader.Load(typeof(VNEI.Plugin));
             Chainloader.Load(typeof(Hunter_Legacy.Plugin));
+            // A start may bring a Beyond of its own (another build of it) instead.
+            if (!before.Any(t => System.Reflection.CustomAttributeExtensions.GetCustomAttribute<BepInPlugin>(t)?.GUID == "brom8.beyond")) LoadBeyond();
             foreach (Type t in before) Chainloader.Load(t);
             Chainloader.Load(typeof(LanlaNia.PovSkills.Plugin));
             new GameObject("_World").AddComponent<ObjectDB>();
             Engine.Frame();
         }
+
+        /// <summary>Beyond's stand-in; apart, so that a start with another Beyond never loads its assembly.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void LoadBeyond() => Chainloader.Load(typeof(Beyond.Plugin.BeyondPlugin));
 
         /// <summary>SeneaL UI's inventory screen, opened fresh (every window of the bridge closed first).</summary>
         internal static Transform OpenInventory()
