@@ -289,7 +289,7 @@ namespace LanlaNia.PovSkills
             const string type = "Beyond.Plugin.Integration.PrivateAnvilPurchaseView";
             // Without the plugin every Beyond delegate stays null, and Beyond() then shows none of
             // its widgets.
-            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("modder.beyond")) return;
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("brom8.beyond")) return;
             Type owner = Reflect.Type(type, false);
             if (owner == null)
             {

@@ -202,8 +202,10 @@ namespace LanlaNia.PovSkills
                 "At Haldor, Hildir and the Bog Witch, a card left of SeneaL UI's store with Path of Valheiman's Goods, Finds and Sell tabs, its details text, the merchant's purse and its Buy or Sell button; on Finds and Sell SeneaL UI's own Buy is hidden. With a gamepad, SeneaL UI's store as it is. Off: SeneaL UI's store shows the Goods only, and Path of Valheiman's Finds and Sell cannot be reached while SeneaL UI draws the store.");
             Part(harmony, "HallsBook", "Book of the Halls", BookView.Patch,
                 "Path of Valheiman's Book of the Halls drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
+#endif
             Part(harmony, "RunicAnvil", "Runic Anvil", AnvilView.Patch,
                 "Path of Valheiman's Runic Anvil drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
+#if PENDING
             Part(harmony, "LookingGlassAnvil", "Looking-Glass Anvil", GlassAnvilView.Patch,
                 "Path of Valheiman 7.1's Looking-Glass Anvil drawn in SeneaL UI's crafting panel; SeneaL UI's chest panel stays hidden there. Not in Path of Valheiman before 7.1. Off: Path of Valheiman's own window shows, with SeneaL UI's chest panel beside it.");
 #endif

@@ -13,7 +13,7 @@ using static PassiveTree.UI.Parts;
 
 namespace PassiveTree
 {
-    public static class Identify
+    public static partial class Identify
     {
         /// <summary>The rune or Mark armed to go on an item, or null.</summary>
         public static ItemDrop.ItemData armed;
@@ -70,7 +70,11 @@ namespace PassiveTree
             harmony.Patch(AccessTools.Method(typeof(ItemDrop.ItemData), "GetTooltip"), postfix: new HarmonyMethod(typeof(Quivers.Tooltip), nameof(Quivers.Tooltip.Postfix)));
         }
 
-        static void Update(InventoryGui __instance) => UI.RuneChestWindow.Refresh(__instance);
+        static void Update(InventoryGui __instance)
+        {
+            UI.RuneChestWindow.Refresh(__instance);
+            UI.RunicAnvilWindow.Refresh();
+        }
 
         static void StackAll(Container __instance)
         {

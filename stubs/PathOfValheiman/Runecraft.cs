@@ -2,8 +2,8 @@
 // station taken back into part of its materials) and, at the Runecarver, Disenchant (an item of
 // magic rarity or better turned into dust); Enchant at the Runecarver (a catalog of enchantments
 // by item kind, each with tiers that the player has unlocked, paid in dust, written into the
-// item's custom data "pt.enchant"); and the Runic Anvil's window. PoV puts its own Salvage and
-// Enchant tab buttons on the game's crafting panel, and draws its windows in that panel.
+// item's custom data "pt.enchant"). PoV puts its own Salvage and Enchant tab buttons on the game's
+// crafting panel.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -331,34 +331,6 @@ namespace PassiveTree.UI
             target.m_customData["pt.enchant"] = pickRow.Id + ":" + pickTier;
             builtKey = null;
             Toast("Enchanted: " + pickRow.Name, Color.white);
-        }
-    }
-
-    /// <summary>PoV's Runic Anvil window, drawn in the game's crafting panel while the inventory is open at an anvil.</summary>
-    public static class RunicAnvilWindow
-    {
-        static RectTransform window;
-        static Container shown;
-        static Button forge;
-
-        internal static void Open(InventoryGui gui, Container anvil)
-        {
-            if (!window)
-            {
-                window = Make(gui.m_crafting, "PT_RunicAnvil");
-                RectTransform button = Make(window, "PT_AnvilButton");
-                forge = button.gameObject.AddComponent<Button>();
-                forge.image = button.gameObject.AddComponent<Image>();
-            }
-            shown = anvil;
-            forge.interactable = anvil.GetInventory().NrOfItems() > 0;
-            window.gameObject.SetActive(true);
-        }
-
-        internal static void Close()
-        {
-            shown = null;
-            if (window) window.gameObject.SetActive(false);
         }
     }
 }

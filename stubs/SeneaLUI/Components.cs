@@ -83,6 +83,13 @@ namespace LanlaNia.Components
             return t;
         }
 
+        /// <summary>A one-style label hung from its parent's bottom, <paramref name="y"/> up.</summary>
+        public static TextMeshProUGUI LabelBottom(Transform parent, string name, TextStyle style, float anchorX, float x, float y, float w, TextAlignmentOptions align)
+        {
+            RectTransform rt = Place(Node(parent, name), anchorX, 0f, x, y, w, style.Size * 1.3f);
+            return Text(rt, style, align);
+        }
+
         /// <summary>A child placed from its parent's bottom left corner, x right and y up.</summary>
         public static RectTransform BL(Transform parent, string name, float x, float y, float w, float h) =>
             Place(Node(parent, name), 0f, 0f, x, y, w, h);
@@ -224,8 +231,11 @@ namespace LanlaNia.Components
             Layout(_textX);
         }
 
+        /// <summary>The chip's width: its icon, name and amount.</summary>
+        public float Width => _count.rectTransform.anchoredPosition.x + Ui.Measure(_count, _count.text).x + 8f;
+
         /// <summary>A need: the item and «held / needed», red while too few are held.</summary>
-        public void Fill(Sprite icon, string name, int need, int have, bool ok, bool big, string haveWord)
+        public void Fill(Sprite icon, string name, int need, int have, bool ok, bool big, string haveWord, int extra = 0)
         {
             Set(icon, name);
             _count.text = have + " / " + need;

@@ -16,6 +16,9 @@ namespace LanlaNia.Core
         public static readonly Color BrassLine14 = new Color(0.80f, 0.64f, 0.36f, 0.14f);
         public static readonly Color Ash = new Color(0.62f, 0.60f, 0.56f);
         public static readonly Color Brass55 = new Color(0.80f, 0.64f, 0.36f, 0.55f);
+        public static readonly Color Black60 = new Color(0f, 0f, 0f, 0.6f);
+        public static readonly Color Ink = new Color(0.12f, 0.09f, 0.05f);
+        public static readonly Color Moss = new Color(0.55f, 0.75f, 0.45f);
 
         public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
         /// <summary>The dark behind a dialog, at <paramref name="a"/>.</summary>
@@ -127,6 +130,8 @@ namespace LanlaNia.Theme
         public static TextStyle Display(float size, Color color, float spacing) => new TextStyle(size, color, true, spacing);
         /// <summary>How far below the line's top the baseline sits, for a line of <paramref name="lineHeight"/> font sizes.</summary>
         public float Baseline(float lineHeight = 1.3f) => Size * (lineHeight - 1f) * 0.5f;
+        /// <summary>How far above the line's bottom the baseline sits.</summary>
+        public float BaselineFromBottom(float lineHeight = 1.3f) => Size * (lineHeight - 1f) * 0.5f + Size * 0.2f;
     }
 
     public static class TextStyles
@@ -146,6 +151,7 @@ namespace LanlaNia.Theme
         public static readonly TextStyle SkillLevel = TextStyle.Display(24f, Core.Palette.Linen, 0f);
         public static readonly TextStyle SkillNext = TextStyle.Body(12f, Core.Palette.Ash);
         public static readonly TextStyle SlotNum = TextStyle.Body(11f, Core.Palette.Linen);
+        public static readonly TextStyle SlotCount = TextStyle.Medium(12f, Core.Palette.Linen);
         public static readonly TextStyle StatLabel = TextStyle.Body(15f, Core.Palette.Parchment);
         public static readonly TextStyle StatValue = TextStyle.Medium(15f, Core.Palette.Linen);
         public static readonly TextStyle Tab = TextStyle.Medium(15f, Core.Palette.Ash);

@@ -404,7 +404,7 @@ namespace LanlaNia.Components
 
         public RectTransform Root { get; }
 
-        public Slot(RectTransform parent, string name, float x, float y, int size, int iconSize = 40, Sprite icon = null, bool lit = false)
+        public Slot(Transform parent, string name, float x, float y, int size, int iconSize = 40, Sprite icon = null, bool lit = false)
             : this(Ui.TL(parent, name, x, y, size, size), size, iconSize, icon, lit, false, false) { _own = true; }
 
         /// <summary>A slot drawn on a rect that already stands (another's cell).</summary>

@@ -129,6 +129,7 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public Vector2 min => new Vector2(x, y);
+        public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
         public Vector2 max => new Vector2(x + width, y + height);
         public Vector2 size => new Vector2(width, height);
         public Vector2 position => new Vector2(x, y);

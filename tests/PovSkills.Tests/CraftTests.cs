@@ -188,37 +188,46 @@ namespace PovSkills.Tests
         }
 
         [Fact]
-        public void CraftPanelWindows_show_PoVs_anvil_and_book_in_the_game_panel_of_the_craft_column()
+        public void CraftPanelWindows_show_PoVs_anvil_and_book_in_the_game_panel_of_the_craft_column_while_their_pages_are_off()
         {
+            string run = Isolated.Run("fallback");
+            Assert.Contains("anvil: vanilla 1, own page False, window True, button RGBA(0.550, 0.550, 0.550, 1.000)", run);
+            Assert.Contains("book: vanilla 1", run);
+            Assert.Contains("closed: vanilla 0, own page True", run);
+        }
+
+        [Fact]
+        public void RunicAnvil_draws_the_anvil_in_the_crafting_panel_and_forges_the_chosen_rune_into_the_item()
+        {
+            ItemDrop rune = Prefab("PT_RuneFire", "$item_rune_fire"), dust = Prefab("PT_AzuriteDust", "$item_azuritedust");
+            ItemDrop sword = Prefab("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             var anvil = new GameObject("RunicAnvil");
             var box = anvil.AddComponent<Container>();
             anvil.AddComponent<Anvil>();
-            box.GetInventory().AddItem(Prefab("PT_AzuriteDust", "$item_azuritedust").m_itemData.Clone());
+            box.GetInventory().AddItem(Put(rune, 0, 0, 2), new Vector2i(1, 0));
+            box.GetInventory().AddItem(Put(dust, 1, 0, 10), new Vector2i(2, 0));
+            Bag.GetAllItems().Clear();
+            var blade = Put(sword, 1, 2);
             Transform inv = Host.OpenInventory();
             try
             {
                 InventoryGui.instance.Hide();
                 Engine.Frames(2);
                 InventoryGui.instance.Show(box);
-                Engine.Frames(2);
-                Assert.Equal(1f, inv.Find("craft/vanilla").GetComponent<CanvasGroup>().alpha);
-                Assert.False(inv.Find("craft/list").gameObject.activeSelf);
-                Transform window = inv.Find("craft/vanilla/Crafting/PT_RunicAnvil");
-                Assert.True(window.gameObject.activeInHierarchy);
-                Assert.Equal(new Color(1f, 0.8f, 0.42f), window.Find("PT_AnvilButton").GetComponent<Image>().color);
+                Engine.Frames(3);
+                Transform page = inv.Find("craft/povanvil");
+                Assert.False(page.Find("forge").GetComponent<Button>().interactable);
 
-                InventoryGui.instance.Hide();
-                Engine.Frames(2);
-                PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = true;
-                InventoryGui.instance.Show(null);
-                Engine.Frames(2);
-                Assert.Equal(1f, inv.Find("craft/vanilla").GetComponent<CanvasGroup>().alpha);
-                PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = false;
-                Engine.Frames(2);
-                Assert.Equal(0f, inv.Find("craft/vanilla").GetComponent<CanvasGroup>().alpha);
-                Assert.True(inv.Find("craft/list").gameObject.activeSelf);
+                Host.Click(inv.Find("bag/PlayerGrid/cell1_2"));
+                Host.Click(page.Find("target"));
+                Assert.Same(blade, box.GetInventory().GetItemAt(0, 0));
+                Host.Click(page.Find("stock/s0"));
+                Host.Click(page.Find("forge"));
+                Assert.Equal("Fire|+10", blade.m_customData["pov.affixes"]);
+                Assert.Equal(1, box.GetInventory().CountItems("$item_rune_fire"));
+                Assert.Equal(8, box.GetInventory().CountItems("$item_azuritedust"));
             }
-            finally { PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = false; Object.Destroy(anvil); InventoryGui.instance.Hide(); Engine.Frames(2); }
+            finally { Object.Destroy(anvil); InventoryGui.instance.Hide(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
         }
 
         [Fact]

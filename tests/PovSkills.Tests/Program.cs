@@ -18,6 +18,7 @@ namespace PovSkills.Tests
         {
             if (args.Length == 1 && args[0] == "sheet-fault") return SheetFault();
             if (args.Length == 1 && args[0] == "recycle") return BesideRecycle();
+            if (args.Length == 1 && args[0] == "fallback") return Fallback();
             if (args.Length == 0 || args[0] != "off") return 2;
             // TooltipDelay switched off, both sliders past their range, and a Beyond build without its rift hud.
             Directory.CreateDirectory(Paths.ConfigPath);
@@ -46,6 +47,36 @@ namespace PovSkills.Tests
         }
 
         static void Throw() => throw new InvalidOperationException("the sheet broke");
+
+        /// <summary>PoV's Runic Anvil and Book of the Halls with their own pages off: the game's panel in the craft column.</summary>
+        static int Fallback()
+        {
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Host.ConfigFile, "[Parts]\nRunicAnvil = false\nHallsBook = false\nMerchantWindow = false\n");
+            Host.Load();
+            var anvil = new UnityEngine.GameObject("RunicAnvil");
+            var box = anvil.AddComponent<Container>();
+            anvil.AddComponent<PassiveTree.RunicCraft.Anvil>();
+            box.GetInventory().AddItem(CraftTests.Prefab("PT_AzuriteDust", "$item_azuritedust").m_itemData.Clone(), new Vector2i(0, 0));
+            UnityEngine.Transform inv = Host.OpenInventory();
+            InventoryGui.instance.Hide();
+            UnityEngine.Engine.Frames(2);
+            InventoryGui.instance.Show(box);
+            UnityEngine.Engine.Frames(2);
+            UnityEngine.Transform window = inv.Find("craft/vanilla/Crafting/PT_RunicAnvil");
+            Console.WriteLine("anvil: vanilla " + inv.Find("craft/vanilla").GetComponent<UnityEngine.CanvasGroup>().alpha + ", own page " + inv.Find("craft/list").gameObject.activeSelf
+                + ", window " + window.gameObject.activeInHierarchy + ", button " + window.Find("PT_AnvilButton").GetComponent<UnityEngine.UI.Image>().color);
+            InventoryGui.instance.Hide();
+            UnityEngine.Engine.Frames(2);
+            PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = true;
+            InventoryGui.instance.Show(null);
+            UnityEngine.Engine.Frames(2);
+            Console.WriteLine("book: vanilla " + inv.Find("craft/vanilla").GetComponent<UnityEngine.CanvasGroup>().alpha);
+            PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = false;
+            UnityEngine.Engine.Frames(2);
+            Console.WriteLine("closed: vanilla " + inv.Find("craft/vanilla").GetComponent<UnityEngine.CanvasGroup>().alpha + ", own page " + inv.Find("craft/list").gameObject.activeSelf);
+            return 0;
+        }
 
         /// <summary>Another recycle mod fills SeneaL UI's Recycle tab: PoV's Salvage is a page of the crafting panel.</summary>
         static int BesideRecycle()
