@@ -169,10 +169,8 @@ namespace LanlaNia.PovSkills
                 "When SeneaL UI's crafting panel hides (the station closes, a container opens, or another mod's tab is chosen) with the pointer on one of its tabs, that tab's hover shade is taken off; SeneaL UI leaves it on until the pointer next enters and leaves the tab. Off: the tab is still shaded when the panel shows again.");
             Part(harmony, "StationMaxLevel", "true station level ceiling", StationLevel.Patch,
                 "The highest level in SeneaL UI's crafting station header (level line, pips, pips tooltip) counts a station's raised base level, as Dreanegade's stations have (base 4 plus extensions). Off: such a station reads as already at its highest level.");
-#if PENDING
             Part(harmony, "MerchantWindow", "Merchant window", ShopView.Patch,
                 "Path of Valheiman's merchant window (the Halls merchant and its other shops) drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
-#endif
             Part(harmony, "BeyondTrader", "Beyond's trader window", BeyondStore.Patch,
                 "While Beyond's own trader (its shop) is open, SeneaL UI's store panel stands down so Beyond's window shows alone, and SeneaL UI's HUD fades as it does at SeneaL UI's own store; every other trader keeps SeneaL UI's panel. Off: SeneaL UI's store panel shows on top of Beyond's window.");
             Part(harmony, "BeyondTraderWindow", "Beyond trader SeneaL window", BeyondWindow.Patch,
@@ -200,9 +198,9 @@ namespace LanlaNia.PovSkills
 #if PENDING
             Part(harmony, "HaldorShopExtras", "Haldor shop extras", HaldorExtras.Patch,
                 "At Haldor, Hildir and the Bog Witch, a card left of SeneaL UI's store with Path of Valheiman's Goods, Finds and Sell tabs, its details text, the merchant's purse and its Buy or Sell button; on Finds and Sell SeneaL UI's own Buy is hidden. With a gamepad, SeneaL UI's store as it is. Off: SeneaL UI's store shows the Goods only, and Path of Valheiman's Finds and Sell cannot be reached while SeneaL UI draws the store.");
+#endif
             Part(harmony, "HallsBook", "Book of the Halls", BookView.Patch,
                 "Path of Valheiman's Book of the Halls drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
-#endif
             Part(harmony, "RunicAnvil", "Runic Anvil", AnvilView.Patch,
                 "Path of Valheiman's Runic Anvil drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
 #if PENDING

@@ -103,18 +103,3 @@ namespace PassiveTree.UI
         }
     }
 }
-
-namespace PassiveTree.Encounters.HallMaps
-{
-    /// <summary>PoV's Book of the Halls.</summary>
-    public static class HallMapWindow
-    {
-        public static bool IsOpen { get; set; }
-    }
-
-    /// <summary>PoV's Halls shop.</summary>
-    public static class HallMapShopWindow
-    {
-        public static bool IsOpen { get; set; }
-    }
-}

@@ -38,6 +38,10 @@ namespace LanlaNia.Core
         public static string Have => "Have";
         public static string Take => "Take";
         public static string HintQuickMove => "Quick move";
+        public static string HintMove => "Move";
+        public static string StoreTrader => "Trader";
+        public static string StoreGoods => "Goods";
+        public static string StoreSell => "Sell";
         public static string LMB => "LMB";
         public static string RMB => "RMB";
         public static string Item(string key) => Localization.instance.Localize(key);
@@ -73,7 +77,7 @@ namespace LanlaNia.Core
     /// <summary>The gamepad: whether it is in use, and the buttons pressed this frame (set by the caller).</summary>
     public static class Pad
     {
-        public enum Btn { A, B, X, Y, LB, RB, DpadLeft, DpadRight, DpadUp, DpadDown, DpadUpDown }
+        public enum Btn { A, B, X, Y, LB, RB, LT, RT, DpadLeft, DpadRight, DpadUp, DpadDown, DpadUpDown }
         /// <summary>The d-pad's up and down together, as one hint.</summary>
         public const Btn UpDown = Btn.DpadUpDown;
 

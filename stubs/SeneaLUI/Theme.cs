@@ -23,7 +23,7 @@ namespace LanlaNia.Core
         public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
         /// <summary>The dark behind a dialog, at <paramref name="a"/>.</summary>
         public static Color Shade(float a) => new Color(0.04f, 0.03f, 0.02f, a);
-        public static Color Hex(int rgb, float a) => Rgba((rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255, a);
+        public static Color Hex(int rgb, float a = 1f) => Rgba((rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255, a);
     }
 }
 
@@ -187,7 +187,7 @@ namespace LanlaNia.Theme
 
         /// <summary>A nine-sliced box sprite of the given size and style.</summary>
         public static Sprite Sliced(int size, BoxStyle style, int inset = 0) => Blank(Key("sliced", size, size, style, inset), size, size, style.Radius + style.Border);
-        public static Sprite Box(int w, int h, BoxStyle style) => Blank(Key("box", w, h, style, 0), w, h, 0f);
+        public static Sprite Box(int w, int h, BoxStyle style, float inset = 0) => Blank(Key("box", w, h, style, (int)inset), w, h, 0f);
         /// <summary>A gradient from left to right, <paramref name="size"/> wide.</summary>
         public static Sprite HGradient(int size, Color from, Color to) => Blank("hgrad" + size + from + to, size, 1, 0f);
         public static Sprite Circle(int size, BoxStyle style, int inset = 0) => Blank(Key("circle", size, size, style, inset), size, size, 0f);

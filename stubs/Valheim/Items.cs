@@ -340,3 +340,13 @@ public class Localization
     public string Localize(string text) =>
         System.Text.RegularExpressions.Regex.Replace(text ?? "", @"\$([\w.]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string w) ? w : "[" + m.Groups[1].Value + "]");
 }
+
+/// <summary>A networked object's id; none is zero.</summary>
+public struct ZDOID
+{
+    public long UserID;
+    public uint ID;
+    public ZDOID(long user, uint id) { UserID = user; ID = id; }
+    public static ZDOID None => default;
+    public bool IsNone() => UserID == 0 && ID == 0;
+}

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using LanlaNia.Core;
+using PassiveTree.Encounters;
+using PassiveTree.Encounters.HallMaps;
 using PassiveTree.RunicCraft;
 using TMPro;
 using UnityEngine;
@@ -228,6 +230,69 @@ namespace PovSkills.Tests
                 Assert.Equal(8, box.GetInventory().CountItems("$item_azuritedust"));
             }
             finally { Object.Destroy(anvil); InventoryGui.instance.Hide(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
+        }
+
+        [Fact]
+        public void HallsBook_lays_rooms_packs_the_board_into_a_map_page_and_launches()
+        {
+            try
+            {
+                HallMapWindow.Open();
+                Engine.Frames(3);
+                Transform page = GameObject.Find("SeneaL Inventory").transform.Find("craft/povbook");
+                Assert.False(page.Find("pack").GetComponent<Button>().interactable);
+                Host.Click(page.Find("board/c4"));
+                Host.Click(page.Find("board/c8"));
+                Assert.Equal("2 rooms laid", page.Find("summary").GetComponent<TMP_Text>().text);
+                Host.Click(page.Find("pack"), 3);
+                Assert.False(page.Find("board").gameObject.activeSelf);
+                Assert.Equal("A map of 2 rooms", page.Find("map/lines").GetComponent<TMP_Text>().text);
+                Host.Click(page.Find("map/launch"), 3);
+                Assert.Equal("The halls open", page.Find("map/status").GetComponent<TMP_Text>().text);
+                Assert.True(page.Find("map/fresh").gameObject.activeSelf);
+            }
+            finally { HallMapWindow.IsOpen = false; InventoryGui.instance.Hide(); Engine.Frames(2); }
+        }
+
+        [Fact]
+        public void MerchantWindow_buys_with_the_bags_coins_refuses_a_short_purse_and_sells_gear_for_coins()
+        {
+            ItemDrop coins = Prefab("Coins", "$item_coins"), axe = Prefab("AxeBronze", "$item_axe_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            axe.m_itemData.m_shared.m_maxStackSize = 1;
+            Bag.GetAllItems().Clear();
+            Put(coins, 0, 0, 30);
+            var gear = Put(axe, 1, 0);
+            gear.m_customData["pov.rarity"] = "Rare";
+            var purse = new ZDOID(7, 1);
+            Merchants.Purses[purse] = 100;
+            var src = new ShopSource { Title = "Odd merchant", PurseZid = purse };
+            src.Goods.Add(new ShopRow { Name = "Bronze axe", Item = axe.m_itemData, Price = "20", Cost = 20 });
+            src.Goods.Add(new ShopRow { Name = "Iron axe", Item = axe.m_itemData, Price = "50", Cost = 50 });
+            try
+            {
+                HallMapShopWindow.Open(src);
+                Engine.Frames(3);
+                Transform page = GameObject.Find("SeneaL Inventory").transform.Find("craft/povshop");
+                Host.Click(page.Find("store/list/content/rows/r1"));
+                Host.Click(page.Find("card/go"));
+                Assert.Equal(30, Bag.CountItems("$item_coins"));
+                Assert.Equal("Not enough coins", page.Find("card/details/content/status/text").GetComponent<TMP_Text>().text);
+
+                Host.Click(page.Find("store/list/content/rows/r0"));
+                Host.Click(page.Find("card/go"));
+                Assert.Equal(10, Bag.CountItems("$item_coins"));
+                Assert.Equal(2, Bag.CountItems("$item_axe_bronze"));
+
+                Host.Click(page.Find("card/modes/chip1"));
+                Host.Click(page.Find("store/list/content/rows/r0"));
+                Host.Click(page.Find("card/go"));
+                Assert.Equal("Merchant's purse: 100", page.Find("card/purse").GetComponent<TMP_Text>().text);
+                Host.Click(page.Find("card/go"));
+                Assert.Equal(30, Bag.CountItems("$item_coins"));
+                Assert.Equal(80, Merchants.PurseOf(purse));
+                Assert.Equal("Merchant's purse: 80", page.Find("card/purse").GetComponent<TMP_Text>().text);
+            }
+            finally { HallMapShopWindow.Close(); InventoryGui.instance.Hide(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
         }
 
         [Fact]
