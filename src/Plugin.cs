@@ -203,10 +203,8 @@ namespace LanlaNia.PovSkills
                 "Path of Valheiman's Book of the Halls drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
             Part(harmony, "RunicAnvil", "Runic Anvil", AnvilView.Patch,
                 "Path of Valheiman's Runic Anvil drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
-#if PENDING
             Part(harmony, "LookingGlassAnvil", "Looking-Glass Anvil", GlassAnvilView.Patch,
                 "Path of Valheiman 7.1's Looking-Glass Anvil drawn in SeneaL UI's crafting panel; SeneaL UI's chest panel stays hidden there. Not in Path of Valheiman before 7.1. Off: Path of Valheiman's own window shows, with SeneaL UI's chest panel beside it.");
-#endif
             // The fifth separate CraftHost switch. Its place after the window parts sets its row
             // position in Options, and it is applied at this point in the sequence, after every
             // call above it.

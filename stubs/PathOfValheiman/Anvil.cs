@@ -214,22 +214,7 @@ namespace PassiveTree.UI
         {
             if (!box) return;
             Inventory inv = box.GetInventory();
-            if (cell == targetCell)
-            {
-                ItemDrop.ItemData held = (ItemDrop.ItemData)typeof(InventoryGui).GetField("m_dragItem", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(InventoryGui.instance);
-                ItemDrop.ItemData there = inv.GetItemAt(0, 0);
-                if (held != null && there == null && button == PointerEventData.InputButton.Left && !toBag)
-                {
-                    Player.m_localPlayer.GetInventory().RemoveItem(held);
-                    inv.AddItem(held, new Vector2i(0, 0));
-                    InventoryGui.instance.SetupDragItem(null, null, 1);
-                }
-                else if (there != null && (toBag || button == PointerEventData.InputButton.Right))
-                {
-                    inv.RemoveItem(there);
-                    Player.m_localPlayer.GetInventory().AddItem(there);
-                }
-            }
+            if (cell == targetCell) PutOrTake(inv, new Vector2i(0, 0), button, toBag);
             else if (slotCells.Contains(cell)) chosen[slotCells.IndexOf(cell)] = null;
             else if (Defs.IsModifier(cell.Id) && button == PointerEventData.InputButton.Left)
             {

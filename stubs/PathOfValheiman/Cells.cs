@@ -74,6 +74,7 @@ namespace PassiveTree
         {
             UI.RuneChestWindow.Refresh(__instance);
             UI.RunicAnvilWindow.Refresh();
+            Encounters.Mirror.GreatAnvilWindow.Refresh();
         }
 
         static void StackAll(Container __instance)
@@ -97,13 +98,18 @@ namespace PassiveTree
             UI.EnchantWindow.Tab(__instance, station);
         }
 
-        /// <summary>The inventory opened at a Runic Anvil opens its window.</summary>
+        /// <summary>The inventory opened at a Runic Anvil or a Looking-Glass Anvil opens its window.</summary>
         static void Show(InventoryGui __instance, Container container)
         {
             if (RunicCraft.Anvil.Is(container)) UI.RunicAnvilWindow.Open(__instance, container);
+            if (container && container.GetComponent<Encounters.Mirror.GreatAnvil>()) Encounters.Mirror.GreatAnvilWindow.Open(__instance, container);
         }
 
-        static void Hide() => UI.RunicAnvilWindow.Close();
+        static void Hide()
+        {
+            UI.RunicAnvilWindow.Close();
+            Encounters.Mirror.GreatAnvilWindow.Close();
+        }
 
         static void UpdateGui(InventoryGrid __instance)
         {

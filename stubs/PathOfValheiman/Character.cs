@@ -132,6 +132,24 @@ namespace PassiveTree.UI
             return rt;
         }
 
+        /// <summary>A station cell's click: a left click puts the held item in the empty cell, a right click (or one to the bag) gives its item back.</summary>
+        internal static void PutOrTake(Inventory inv, Vector2i pos, UnityEngine.EventSystems.PointerEventData.InputButton button, bool toBag)
+        {
+            ItemDrop.ItemData held = (ItemDrop.ItemData)typeof(InventoryGui).GetField("m_dragItem", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(InventoryGui.instance);
+            ItemDrop.ItemData there = inv.GetItemAt(pos.x, pos.y);
+            if (held != null && there == null && button == UnityEngine.EventSystems.PointerEventData.InputButton.Left && !toBag)
+            {
+                Player.m_localPlayer.GetInventory().RemoveItem(held);
+                inv.AddItem(held, pos);
+                InventoryGui.instance.SetupDragItem(null, null, 1);
+            }
+            else if (there != null && (toBag || button == UnityEngine.EventSystems.PointerEventData.InputButton.Right))
+            {
+                inv.RemoveItem(there);
+                Player.m_localPlayer.GetInventory().AddItem(there);
+            }
+        }
+
         internal static TMP_Text Text(Transform parent, string name, TMP_FontAsset font)
         {
             var t = Make(parent, name).gameObject.AddComponent<TextMeshProUGUI>();

@@ -127,7 +127,7 @@ namespace PassiveTree.UI
             foreach (string[] s in Lines(item, "pov.stats"))
                 m.Main.Add(new Core { Token = "pov_" + s[0].ToLowerInvariant().Replace(' ', '_'), Label = s[0], Value = Second(s) });
             foreach (string[] s in Lines(item, "pov.implicits")) m.Implicits.Add(new Affix { Name = s[0], Effect = Second(s) });
-            foreach (string[] s in Lines(item, "pov.affixes")) m.Affixes.Add(new Affix { Name = s[0], Effect = Second(s) });
+            foreach (string[] s in Lines(item, "pov.affixes")) m.Affixes.Add(new Affix { Name = s[0], Effect = Second(s), Source = s[0] });
             if (probeDetails && item.m_customData.TryGetValue("pov.tags", out string tags)) m.AttackTags.AddRange(tags.Split(','));
             return m;
         }

@@ -45,8 +45,16 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour { }
 
+    /// <summary>The scene's event system; the stand-in keeps none, so current stays null.</summary>
+    public class EventSystem : MonoBehaviour
+    {
+        public static EventSystem current { get; set; }
+    }
+
     public class PointerEventData
     {
+        public PointerEventData() { }
+        public PointerEventData(EventSystem eventSystem) { }
         public enum InputButton { Left, Right, Middle }
         public InputButton button;
         public Vector2 position;

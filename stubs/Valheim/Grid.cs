@@ -13,6 +13,7 @@ public class InventoryElement : MonoBehaviour
     public Image m_icon;
     public TMPro.TextMeshProUGUI m_amount;
     public Vector2i Position;
+    public UITooltip m_tooltip;
 }
 
 public class InventoryGrid : MonoBehaviour

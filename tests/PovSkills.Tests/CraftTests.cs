@@ -296,6 +296,46 @@ namespace PovSkills.Tests
         }
 
         [Fact]
+        public void LookingGlassAnvil_strikes_the_picked_property_of_the_unique_item_onto_the_rare_one()
+        {
+            ItemDrop shard = Prefab("PT_MirrorShard", "$item_pov_mirrorshard"), sword = Prefab("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            var anvil = new GameObject("LookingGlassAnvil");
+            var box = anvil.AddComponent<Container>();
+            anvil.AddComponent<PassiveTree.Encounters.Mirror.GreatAnvil>();
+            var rare = sword.m_itemData.Clone();
+            rare.m_customData["pov.rarity"] = "Rare";
+            var unique = sword.m_itemData.Clone();
+            unique.m_customData["pov.rarity"] = "Legendary";
+            unique.m_customData["pov.affixes"] = "Frost|+20\nLife|+30";
+            box.GetInventory().AddItem(rare, new Vector2i(0, 0));
+            box.GetInventory().AddItem(unique, new Vector2i(1, 0));
+            Bag.GetAllItems().Clear();
+            Put(shard, 0, 0, 4);
+            Transform inv = Host.OpenInventory();
+            try
+            {
+                InventoryGui.instance.Hide();
+                Engine.Frames(2);
+                Input.Hold(KeyCode.LeftShift, true);
+                InventoryGui.instance.Show(box);
+                Engine.Frames(3);
+                Transform page = inv.Find("craft/povglass");
+                Assert.False(inv.Find("chest").gameObject.activeInHierarchy);
+                Assert.False(page.Find("strike").GetComponent<Button>().interactable);
+                Assert.Equal("Strike", page.Find("strike/label").GetComponent<TMP_Text>().text);
+                for (int i = 0; i < 3; i++) Host.Click(page.Find("more"));
+                Assert.Equal("Odds 100%", page.Find("odds").GetComponent<TMP_Text>().text);
+                Host.Click(page.Find("cards/LanlaNia_GlassUnique/panel/glass pick"), 6);
+                Assert.Equal("Reflect Frost", page.Find("note").GetComponent<TMP_Text>().text);
+                Host.Click(page.Find("strike"), 3);
+                Assert.Equal("Frost|+20", rare.m_customData["pov.affixes"]);
+                Assert.Equal(0, Bag.CountItems("$item_pov_mirrorshard"));
+                Assert.Equal("The reflection holds", page.Find("note").GetComponent<TMP_Text>().text);
+            }
+            finally { Input.Hold(KeyCode.LeftShift, false); Object.Destroy(anvil); InventoryGui.instance.Hide(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
+        }
+
+        [Fact]
         public void CraftTabAfterClose_opens_the_station_on_Craft_after_closing_on_a_mod_tab()
         {
             CraftingStation carver = Station("$piece_runecarver");
