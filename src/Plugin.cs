@@ -195,10 +195,8 @@ namespace LanlaNia.PovSkills
                 "Beyond's BEYOND title in its trader realm (top centre, over SeneaL UI's compass) drawn in SeneaL UI's lettering at the top right, in the place of SeneaL UI's minimap, which the realm does not have. With SeneaL UI's minimap element off or hidden, Beyond's own title shows. Off: Beyond's own orange title shows top centre.");
             Part(harmony, "BeyondQuestMap", "Beyond quest map SeneaL look", QuestMap.Patch,
                 "Beyond's quest minimap (The Last Ember, top right; Map key for the overview) in SeneaL UI's glass panel, brass frame and lettering; Beyond keeps drawing the map and its markers. Off: Beyond's own look.");
-#if PENDING
             Part(harmony, "HaldorShopExtras", "Haldor shop extras", HaldorExtras.Patch,
                 "At Haldor, Hildir and the Bog Witch, a card left of SeneaL UI's store with Path of Valheiman's Goods, Finds and Sell tabs, its details text, the merchant's purse and its Buy or Sell button; on Finds and Sell SeneaL UI's own Buy is hidden. With a gamepad, SeneaL UI's store as it is. Off: SeneaL UI's store shows the Goods only, and Path of Valheiman's Finds and Sell cannot be reached while SeneaL UI draws the store.");
-#endif
             Part(harmony, "HallsBook", "Book of the Halls", BookView.Patch,
                 "Path of Valheiman's Book of the Halls drawn in SeneaL UI's crafting panel. Off: Path of Valheiman's own window shows in SeneaL UI's craft column.");
             Part(harmony, "RunicAnvil", "Runic Anvil", AnvilView.Patch,

@@ -68,6 +68,7 @@ namespace PassiveTree
             harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"), prefix: new HarmonyMethod(typeof(QuiverSlot.Equip), nameof(QuiverSlot.Equip.Prefix)));
             harmony.Patch(AccessTools.Method(typeof(Humanoid), "UnequipItem"), postfix: new HarmonyMethod(typeof(QuiverSlot.Check), nameof(QuiverSlot.Check.Postfix)));
             harmony.Patch(AccessTools.Method(typeof(ItemDrop.ItemData), "GetTooltip"), postfix: new HarmonyMethod(typeof(Quivers.Tooltip), nameof(Quivers.Tooltip.Postfix)));
+            Encounters.MerchantsUi.Apply(harmony);
         }
 
         static void Update(InventoryGui __instance)

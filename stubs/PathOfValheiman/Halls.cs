@@ -22,13 +22,16 @@ namespace PassiveTree.Encounters
         public static int PurseOf(ZDOID purse) => Purses.TryGetValue(purse, out int coins) ? coins : -1;
     }
 
-    /// <summary>What a merchant pays for the player's gear: ten coins a rarity step, for gear of a rarity.</summary>
-    public static class MerchantSale
+    /// <summary>What a merchant pays for the player's items: ten coins a rarity step for gear of a rarity, five a rune; nothing for what is worn.</summary>
+    public static partial class MerchantSale
     {
-        public sealed class Quote { public int Total; }
+        public sealed class Quote { public int Unit, Total; }
 
-        public static Quote Of(Player p, ItemDrop.ItemData item) =>
-            item != null && Rarity.Of(item) > ItemRarity.Normal && !item.m_equipped ? new Quote { Total = 10 * (int)Rarity.Of(item) * item.m_stack } : null;
+        public static Quote Of(Player p, ItemDrop.ItemData item)
+        {
+            int unit = item == null || item.m_equipped ? 0 : Rarity.Of(item) > ItemRarity.Normal ? 10 * (int)Rarity.Of(item) : item.m_shared.m_name.StartsWith("$pov_rune") ? 5 : 0;
+            return unit > 0 ? new Quote { Unit = unit, Total = unit * item.m_stack } : null;
+        }
 
         public static string NameOf(ItemDrop.ItemData item) => Localization.instance.Localize(item.m_shared.m_name);
     }

@@ -42,6 +42,7 @@ namespace LanlaNia.Core
         public static string StoreTrader => "Trader";
         public static string StoreGoods => "Goods";
         public static string StoreSell => "Sell";
+        public static string StoreMax => "Max";
         public static string LMB => "LMB";
         public static string RMB => "RMB";
         public static string Item(string key) => Localization.instance.Localize(key);
@@ -222,6 +223,12 @@ namespace LanlaNia.Components
 
 namespace LanlaNia.Core
 {
+    /// <summary>How far a step button moves: ten at a time while Shift is held.</summary>
+    public static class StepKeys
+    {
+        public static int Mult => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? 10 : 1;
+    }
+
     /// <summary>Whether a text field has the keys, so the game's own key bindings keep out.</summary>
     public static class TypingPatches
     {

@@ -40,7 +40,7 @@ namespace LanlaNia
             HudRoot.Messages.Tick(Time.deltaTime, 120f);
             if (Player.m_localPlayer) HudRoot.Hotbar.Tick(Player.m_localPlayer);
             if (Player.m_localPlayer) HudRoot.Minimap.Tick(Player.m_localPlayer);
-            Inv.StoreView.TickAll();
+            Hud.StoreView.TickAll();
         }
     }
 }

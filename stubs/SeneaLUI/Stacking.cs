@@ -14,6 +14,8 @@ namespace LanlaNia.Inv
         static readonly HashSet<(int, int)> Locks = new HashSet<(int, int)>();
         public static bool Locked(int x, int y) => Locks.Contains((x, y));
         public static void Lock(int x, int y, bool on) { if (on) Locks.Add((x, y)); else Locks.Remove((x, y)); }
+        /// <summary>Tells the inventory's listeners that its items changed.</summary>
+        public static void Changed(Inventory inv) => inv.m_onChanged?.Invoke();
     }
 
 }

@@ -156,6 +156,8 @@ namespace LanlaNia.Components
             Clamp();
         }
 
+        public void SetActive(bool on) => Root.gameObject.SetActive(on);
+
         public void SetContentHeight(float h)
         {
             _contentH = h;

@@ -68,6 +68,23 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
+    /// <summary>A rotation; it turns a vector by the quaternion's rule.</summary>
+    public struct Quaternion
+    {
+        public float x, y, z, w;
+        public static Quaternion identity => new Quaternion { w = 1 };
+
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            // v + 2w(u × v) + 2u × (u × v), with u the quaternion's vector part.
+            Vector3 u = new Vector3(q.x, q.y, q.z);
+            Vector3 t = 2f * Cross(u, v);
+            return v + q.w * t + Cross(u, t);
+        }
+
+        static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+    }
+
     public struct Vector4
     {
         public float x, y, z, w;

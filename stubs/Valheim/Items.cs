@@ -23,6 +23,18 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    /// <summary>Drops <paramref name="amount"/> of the item into the world at the given place.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        var go = new GameObject(item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name);
+        go.transform.position = position;
+        go.transform.rotation = rotation;
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        return drop;
+    }
+
     public class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hidden, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket, Trophy }

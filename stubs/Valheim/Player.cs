@@ -71,6 +71,24 @@ public class Player : Humanoid
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public string GetPlayerName() => m_playerName;
+
+    /// <summary>The player's frame; the stand-in has nothing of its own to do in it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update() { }
+
+    /// <summary>The player as saved: the bag's items come back as they were written.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.GetAllItems().Clear();
+        foreach (ItemDrop.ItemData item in pkg.Items) m_inventory.AddItem(item.Clone(), item.m_gridPos);
+    }
+}
+
+/// <summary>A saved package; the stand-in keeps the player's items as they were written.</summary>
+public class ZPackage
+{
+    public readonly List<ItemDrop.ItemData> Items = new List<ItemDrop.ItemData>();
 }
 
 /// <summary>The game's inventory screen: shown over the world, with the container it has open, its crafting

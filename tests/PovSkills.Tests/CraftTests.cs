@@ -296,6 +296,48 @@ namespace PovSkills.Tests
         }
 
         [Fact]
+        public void HaldorShopExtras_buys_a_find_and_sells_part_of_a_stack_from_the_card_beside_SeneaLs_store()
+        {
+            ItemDrop coins = Prefab("Coins", "$item_coins"), rune = Prefab("PT_RuneIce", "$pov_rune_ice"), cape = Prefab("CapeLox", "$item_cape_lox", ItemDrop.ItemData.ItemType.Shoulder);
+            var haldor = new GameObject("Haldor").AddComponent<Trader>();
+            haldor.m_name = "$npc_haldor";
+            haldor.m_items.Add(new Trader.TradeItem { m_prefab = coins, m_price = 1 });
+            MerchantsUi.Finds.Add(new Trader.TradeItem { m_prefab = cape, m_price = 30 });
+            MerchantsUi.Finds.Add(new Trader.TradeItem { m_prefab = cape, m_price = 500 });
+            Bag.GetAllItems().Clear();
+            Put(coins, 0, 0, 100);
+            Put(rune, 1, 0, 6);
+            try
+            {
+                StoreGui.instance.Show(haldor);
+                Engine.Frames(3);
+                Transform store = GameObject.Find("SeneaL Store").transform.Find("store"), card = store.Find("LanlaNia_PovHaldor");
+                Assert.True(card.gameObject.activeSelf);
+                Assert.Equal("Purse: 1000 coins", card.Find("purse").GetComponent<TMP_Text>().text);
+
+                Host.Click(card.Find("tabs/chip1"), 6);
+                Assert.Equal(0f, store.Find("buy").GetComponent<CanvasGroup>().alpha);
+                Host.Click(store.Find("rows/r0"), 6);
+                Host.Click(card.Find("act"), 6);
+                Assert.Equal(70, Bag.CountItems("$item_coins"));
+                Assert.Equal(1, Bag.CountItems("$item_cape_lox"));
+                Assert.Single(MerchantsUi.Finds);
+
+                Host.Click(card.Find("tabs/chip2"), 6);
+                Host.Click(store.Find("rows/r0"), 6);
+                Assert.Equal("6", card.Find("count/plate/v").GetComponent<TMP_Text>().text);
+                Host.Click(card.Find("count/m"));
+                Host.Click(card.Find("count/m"), 6);
+                Assert.Equal("Sell 4 for 20 coins", card.Find("act/label").GetComponent<TMP_Text>().text);
+                Host.Click(card.Find("act"), 6);
+                Assert.Equal(90, Bag.CountItems("$item_coins"));
+                Assert.Equal(2, Bag.CountItems("$pov_rune_ice"));
+                Assert.Equal("Purse: 980 coins", card.Find("purse").GetComponent<TMP_Text>().text);
+            }
+            finally { StoreGui.instance.Hide(); MerchantsUi.Finds.Clear(); Object.Destroy(haldor.gameObject); Bag.GetAllItems().Clear(); Engine.Frames(2); }
+        }
+
+        [Fact]
         public void LookingGlassAnvil_strikes_the_picked_property_of_the_unique_item_onto_the_rare_one()
         {
             ItemDrop shard = Prefab("PT_MirrorShard", "$item_pov_mirrorshard"), sword = Prefab("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
