@@ -322,6 +322,10 @@ namespace PovSkills.Tests
                 Assert.Equal(70, Bag.CountItems("$item_coins"));
                 Assert.Equal(1, Bag.CountItems("$item_cape_lox"));
                 Assert.Single(MerchantsUi.Finds);
+                Host.Click(store.Find("rows/r0"), 6);
+                Host.Click(card.Find("act"), 6);
+                Assert.Equal(70, Bag.CountItems("$item_coins"));
+                Assert.Single(MerchantsUi.Finds);
 
                 Host.Click(card.Find("tabs/chip2"), 6);
                 Host.Click(store.Find("rows/r0"), 6);
