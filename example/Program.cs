@@ -8,6 +8,7 @@ using UnityEngine;
 var world = new GameObject("_GameMain");
 world.AddComponent<InventoryGui>();
 world.AddComponent<StoreGui>();
+world.AddComponent<Minimap>();
 world.AddComponent<Hud>();
 var player = new GameObject("Player").AddComponent<Player>();
 foreach (var (name, stack) in new[] { ("$item_wood", 20), ("$item_stone", 12), ("$item_resin", 5) })

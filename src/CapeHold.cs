@@ -33,7 +33,7 @@ internal static class CapeHold {
         if (Reflect.Missing != null) return Reflect.Missing;
         harmony.Patch(equip,
             prefix: new HarmonyMethod(typeof(CapeHold), nameof(EquipPrefix))
-                { priority = Priority.First, before = new[] { "talmeVik.valheim.ui" } });
+                { priority = Priority.First, before = new[] { "seneaL.valheim.ui" } });
         return null;
     }
 

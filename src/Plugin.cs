@@ -145,10 +145,8 @@ namespace LanlaNia.PovSkills
 #endif
             Part(harmony, "TrashCellPlace", "trash cell place", TrashCell.Patch,
                 "Moves the trash cell down to the arrows row while the equipment block is folded away. Off: with the block folded, the trash cell sits on the last tool cell.");
-#if PENDING
             Part(harmony, "HallsPins", "PoV map icons", HallsPins.Patch,
                 "Path of Valheiman's own artwork for its map pins (Halls gates, burial ships, Ragn, the wanderer, Sigrid) on SeneaL UI's map. Off: those pins use SeneaL UI's pin icons.");
-#endif
             // The patch method is named differently from the key. Only the key appears in the
             // config file's Parts section, so renaming the method leaves users' settings in place,
             // but renaming the key does not.
@@ -288,6 +286,7 @@ namespace LanlaNia.PovSkills
                 "SeneaL UI's eaten-food column shows every food group a mod allows past the game's three (FineDining: up to 9), one more circle per extra food, in SeneaL UI's own look, " +
                 "then Path of Valheiman's running snacks with their time left (instead of Path of Valheiman's own snack badges, which sit " +
                 "apart beside the game's hidden food bar); the column grows upwards. Off: SeneaL UI shows three foods and Path of Valheiman draws its snack badges itself.");
+#endif
             // Part only sees what the patch method returns: null is logged as on, and a string is
             // logged as off with that string as the reason. Whether this part stands down for the
             // standalone fix is decided inside the patch method and is reported however that
@@ -311,7 +310,6 @@ namespace LanlaNia.PovSkills
                 "bonuses (updating set effects when the held cape changes). " +
                 "Off: quivers can displace the held cape when not converted to Utility, and a set's held " +
                 "cape is left out of its set bonus.");
-#endif
             // Like every part, the command is registered only through this patch method. With the
             // switch off, nothing of it is applied for the whole session.
             Part(harmony, "TestCommand", "tooltip dump command", TestCommands.Patch,

@@ -16,7 +16,7 @@ namespace Hunter_Legacy
         void Awake()
         {
             CustomSlotSystem.LocalSlotPrefabs["quiver"] = new HashSet<string> { "HL_QuiverHunter" };
-            CustomSlots.Add("AzuEPI.emulated", new SlotDef { Id = "$quiver_DO" });
+            CustomSlots.Add("AzuEPI.emulated", new SlotDef { Id = "$quiver_DO", Takes = item => item.m_dropPrefab && CustomSlotSystem.LocalSlotPrefabs["quiver"].Contains(item.m_dropPrefab.name) });
             var harmony = new Harmony("Dreanegade.Hunter_Legacy");
             harmony.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), postfix: new HarmonyMethod(typeof(Plugin), nameof(AddPrefabs)));
             harmony.Patch(AccessTools.Method(typeof(ObjectDB), "CopyOtherDB"), postfix: new HarmonyMethod(typeof(Plugin), nameof(AddPrefabs)));

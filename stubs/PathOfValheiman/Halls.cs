@@ -2,7 +2,7 @@
 // out; Pack turns the board into a map page, Launch opens the halls, New board starts again) and
 // the merchants met there (goods for coins, and a purse that buys the player's gear of a rarity).
 // Both are drawn in the game's crafting panel; using the book or meeting a merchant opens them
-// with the inventory.
+// with the inventory. PoV's own pins on the map (the Halls gates and the like) carry its art.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +20,20 @@ namespace PassiveTree.Encounters
         public static readonly Dictionary<ZDOID, int> Purses = new Dictionary<ZDOID, int>();
         public static int Coins(Player p) => p.GetInventory().CountItems("$item_coins");
         public static int PurseOf(ZDOID purse) => Purses.TryGetValue(purse, out int coins) ? coins : -1;
+    }
+
+    /// <summary>PoV's own pins on the map (Halls gates, burial ships, Ragn, the wanderer, Sigrid), by key: unsaved, with PoV's art.</summary>
+    public static class Pins
+    {
+        static readonly Dictionary<string, Minimap.PinData> shown = new Dictionary<string, Minimap.PinData>();
+
+        public static void Show(string key, string name, Vector3 pos, Sprite art)
+        {
+            if (!Minimap.instance) return;
+            if (!shown.TryGetValue(key, out Minimap.PinData pin)) shown[key] = pin = Minimap.instance.AddPin(pos, Minimap.PinType.Icon3, name, false, false);
+            pin.m_icon = art;
+            pin.m_pos = pos;
+        }
     }
 
     /// <summary>What a merchant pays for the player's items: ten coins a rarity step for gear of a rarity, five a rune; nothing for what is worn.</summary>

@@ -241,6 +241,18 @@ namespace LanlaNia.Inv
     /// <summary>SeneaL UI's gamepad routing on the inventory screen.</summary>
     public static class PadNav
     {
+        /// <summary>The focus rings of the bag, the crafting column and the tabs, kept while the pad steers the screen.</summary>
+        static RectTransform _ring, _craftRing, _tabsScope;
+
+        /// <summary>The pad's focus on the inventory screen: its three rings, taken while the pad is in use.</summary>
+        internal static void Focus(RectTransform bag, RectTransform craft, RectTransform tabs)
+        {
+            if (!Core.Pad.On) return;
+            _ring = bag;
+            _craftRing = craft;
+            _tabsScope = tabs;
+        }
+
         /// <summary>Whether the bag's dialogs hold the pad: a dialog is shown.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool Dialogs(InventoryGui gui) => gui && Core.Pad.On && Components.Dialog.Top != null;

@@ -30,6 +30,7 @@ namespace LanlaNia
             Theme.Fonts.Load();
             Mods.Stack.Range = Config.Bind("Chests", "StackRange", 10f, "How far quick stack reaches, in metres.");
             HudRoot.Build();
+            Mods.CapeSlot.Apply(new HarmonyLib.Harmony("seneaL.valheim.ui"));
         }
 
         void Update()
@@ -166,6 +167,7 @@ namespace LanlaNia.Hud
         public void Tick(Player player)
         {
             if (_root.gameObject.activeSelf != Prefs.Minimap.Active) _root.gameObject.SetActive(Prefs.Minimap.Active);
+            Map.MapPins.Sync();
         }
     }
 

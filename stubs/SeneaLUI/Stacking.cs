@@ -18,6 +18,16 @@ namespace LanlaNia.Inv
         public static void Changed(Inventory inv) => inv.m_onChanged?.Invoke();
     }
 
+    /// <summary>SeneaL UI's row of the cells other mods add: read again when the inventory opens, and the cell a use of an item reaches.</summary>
+    public static class CustomStore
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Resync() => LanlaNia.Patches.InventoryGuiPatches.View?.Custom(TalmeVik.API.CustomSlots.Snapshot());
+
+        /// <summary>The cell a use of the item puts it in, or null.</summary>
+        public static TalmeVik.API.SlotDef UseTarget(ItemDrop.ItemData item) => TalmeVik.API.CustomSlots.Snapshot().Find(d => d.Takes != null && d.Takes(item));
+    }
+
 }
 
 namespace LanlaNia.Net

@@ -199,7 +199,7 @@ namespace LanlaNia.Theme
         static readonly HashSet<string> Names = new HashSet<string>
         {
             "hexagon", "diamond", "spark", "chart-bar", "list", "rows", "funnel", "shield", "shield-check", "sword",
-            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset", "ring", "circle", "lock"
+            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset", "ring", "circle", "lock", "map-pin", "map-pin-line"
         };
         static readonly Dictionary<string, Sprite> Loaded = new Dictionary<string, Sprite>();
 

@@ -48,6 +48,9 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public Sprite[] m_icons = new Sprite[0];
             public string m_setName = "";
+            /// <summary>How many pieces of the set give its effect, and the effect's name.</summary>
+            public int m_setSize;
+            public string m_setStatusEffect = "";
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
         }

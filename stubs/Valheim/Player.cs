@@ -22,17 +22,47 @@ public class Humanoid : Character
         (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon ||
          i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool));
 
-    /// <summary>Wears the item; true when it is worn.</summary>
+    /// <summary>The shoulder slot's item (a cape), and the set effects the worn items give.</summary>
+    protected ItemDrop.ItemData m_shoulderItem;
+    public readonly HashSet<string> m_equipmentStatusEffects = new HashSet<string>();
+
+    /// <summary>Wears the item; true when it is worn. A shoulder item takes the shoulder slot from the one there.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !m_inventory.ContainsItem(item)) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shoulder)
+        {
+            if (m_shoulderItem != null) m_shoulderItem.m_equipped = false;
+            m_shoulderItem = item;
+        }
         item.m_equipped = true;
+        UpdateEquipmentStatusEffects();
         return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { if (item != null) item.m_equipped = false; }
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        item.m_equipped = false;
+        if (item == m_shoulderItem) m_shoulderItem = null;
+        UpdateEquipmentStatusEffects();
+    }
+
+    /// <summary>How many worn items belong to the set; of the shoulder items, only the one in the shoulder slot.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int GetSetCount(string setName) => m_inventory.GetAllItems().FindAll(i => i.m_shared.m_setName == setName &&
+        (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shoulder ? i == m_shoulderItem : i.m_equipped)).Count;
+
+    /// <summary>The set effects of the worn items whose set is complete.</summary>
+    void UpdateEquipmentStatusEffects()
+    {
+        m_equipmentStatusEffects.Clear();
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            if (item.m_equipped && item.m_shared.m_setStatusEffect.Length > 0 && GetSetCount(item.m_shared.m_setName) >= item.m_shared.m_setSize)
+                m_equipmentStatusEffects.Add(item.m_shared.m_setStatusEffect);
+    }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 
@@ -71,6 +101,10 @@ public class Player : Humanoid
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public string GetPlayerName() => m_playerName;
+
+    /// <summary>Makes this player the one the game is played with (on spawn and login).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetLocalPlayer() => m_localPlayer = this;
 
     /// <summary>The player's frame; the stand-in has nothing of its own to do in it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -48,6 +48,7 @@ namespace PovSkills.Tests
             var world = new GameObject("_GameMain");
             world.AddComponent<InventoryGui>();
             world.AddComponent<StoreGui>();
+            world.AddComponent<Minimap>();
             world.AddComponent<Hud>();
             new GameObject("Player").AddComponent<Player>();
             Chainloader.Load(typeof(LanlaNia.Plugin));

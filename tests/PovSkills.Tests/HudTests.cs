@@ -1,0 +1,110 @@
+using System.Reflection;
+using LanlaNia.Core;
+using LanlaNia.Inv;
+using LanlaNia.Map;
+using LanlaNia.Mods;
+using LanlaNia.Patches;
+using PassiveTree.Encounters;
+using UnityEngine;
+using Xunit;
+
+namespace PovSkills.Tests
+{
+    public class HudTests
+    {
+        public HudTests() => Host.Start();
+
+        static Inventory Bag => Player.m_localPlayer.GetInventory();
+
+        static ItemDrop.ItemData Gear(Player who, string name, ItemDrop.ItemData.ItemType type, string set = "")
+        {
+            var item = new ItemDrop.ItemData { m_shared = { m_name = name, m_itemType = type, m_setName = set } };
+            who.GetInventory().AddItem(item);
+            return item;
+        }
+
+        [Fact]
+        public void HallsPins_keeps_PoVs_art_on_its_own_pins_and_SeneaLs_icon_on_the_others()
+        {
+            var art = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
+            art.name = "pov_halls_gate";
+            Pins.Show("halls_gate", "Halls gate", new Vector3(10, 0, 5), art);
+            Minimap.PinData home = Minimap.instance.AddPin(Vector3.zero, Minimap.PinType.Icon3, "home", true, false);
+            try
+            {
+                Engine.Frames(2);
+                Minimap.PinData gate = Minimap.instance.m_pins.Find(p => p.m_name == "Halls gate");
+                Assert.Same(art, MapPins.Drawn[gate]);
+                Assert.Equal("map-pin-line", MapPins.Drawn[home].name);
+            }
+            finally { Minimap.instance.m_pins.Clear(); }
+        }
+
+        [Fact]
+        public void SeneaLRelogSafety_clears_old_marks_on_login_and_puts_slot_counts_and_pad_rings_back_at_the_title()
+        {
+            LiveMarks.Mark(new ZDOID(3, 1), "Portal", new Vector3(1, 0, 1));
+            Assert.Single(Minimap.instance.m_pins);
+            try
+            {
+                Pad.On = true;
+                Host.OpenInventory();
+                Player.m_localPlayer.SetLocalPlayer();
+                Assert.Equal(0, LiveMarks.Count);
+                Assert.Empty(Minimap.instance.m_pins);
+                Assert.Equal(Bag.GetWidth(), PlayerSlotPatches.Quick);
+                FieldInfo ring = typeof(PadNav).GetField("_ring", BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.NotNull(ring.GetValue(null));
+
+                new GameObject("FejdStartup").AddComponent<FejdStartup>();
+                Assert.Equal(0, PlayerSlotPatches.Quick);
+                Assert.Null(ring.GetValue(null));
+            }
+            finally { Pad.On = false; InventoryGui.instance.Hide(); Minimap.instance.m_pins.Clear(); Engine.Frames(2); }
+        }
+
+        [Fact]
+        public void CapeHoldReset_drops_the_dead_characters_hold_so_the_new_one_holds_its_cape()
+        {
+            Player old = new GameObject("OldPlayer").AddComponent<Player>();
+            old.EquipItem(Gear(old, "$item_backpack_adventure", ItemDrop.ItemData.ItemType.Shoulder));
+            old.EquipItem(Gear(old, "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder));
+            Object.Destroy(old.gameObject);
+            Engine.Frames(1);
+            Bag.GetAllItems().Clear();
+            try
+            {
+                Player me = Player.m_localPlayer;
+                me.EquipItem(Gear(me, "$item_backpack_adventure", ItemDrop.ItemData.ItemType.Shoulder));
+                ItemDrop.ItemData cape = Gear(me, "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder);
+                Assert.True(me.EquipItem(cape));
+                Assert.Same(cape, CapeSlot.Item);
+            }
+            finally { CapeSlot.Clear(Player.m_localPlayer, false); Bag.GetAllItems().Clear(); }
+        }
+
+        [Fact]
+        public void CapeSlotFixes_counts_the_held_cape_toward_its_set_and_keeps_a_quiver_out_of_the_hold()
+        {
+            Player me = Player.m_localPlayer;
+            Bag.GetAllItems().Clear();
+            try
+            {
+                me.EquipItem(Gear(me, "$item_backpack_adventure", ItemDrop.ItemData.ItemType.Shoulder));
+                me.EquipItem(Gear(me, "$item_helmet_lox", ItemDrop.ItemData.ItemType.Helmet, "lox"));
+                ItemDrop.ItemData cape = Gear(me, "$item_cape_lox", ItemDrop.ItemData.ItemType.Shoulder, "lox");
+                cape.m_shared.m_setSize = 2;
+                cape.m_shared.m_setStatusEffect = "SetEffect_Lox";
+                me.EquipItem(cape);
+                Assert.Same(cape, CapeSlot.Item);
+                Assert.Contains("SetEffect_Lox", me.m_equipmentStatusEffects);
+
+                ItemDrop.ItemData quiver = ObjectDB.instance.GetItemPrefab("HL_QuiverHunter").GetComponent<ItemDrop>().m_itemData.Clone();
+                Bag.AddItem(quiver);
+                me.EquipItem(quiver);
+                Assert.Same(cape, CapeSlot.Item);
+            }
+            finally { CapeSlot.Clear(me, false); Bag.GetAllItems().Clear(); }
+        }
+    }
+}
