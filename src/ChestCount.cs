@@ -227,7 +227,7 @@ internal static class ChestCount
     private static bool HasPrefix(MethodBase m, Type owner)
     {
         // A method with no patches gives null and counts as unpatched.
-        Patches info = Harmony.GetPatchInfo(m);
+        HarmonyLib.Patches info = Harmony.GetPatchInfo(m);
         if (info == null) return false;
         foreach (var patch in info.Prefixes)
         {

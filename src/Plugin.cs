@@ -130,7 +130,6 @@ namespace LanlaNia.PovSkills
                 "as a SeneaL UI window: the skills and auras on the gem board, auras first, each aura with its «Visual effects» switch (off: nobody " +
                 "sees its particles, light and glow; you alone keep the thin line of its radius; the aura works the same). Path of Valheiman keeps " +
                 "each gem's setting. Off: no button, and those settings cannot be reached while SeneaL UI draws the Appearance window.");
-#if PENDING
             // Like every call in Awake, this one leaves on at its default of true. A call passing
             // on: false would make that the value written for a new key; a value already in the
             // file always wins over it.
@@ -142,7 +141,6 @@ namespace LanlaNia.PovSkills
                 "Shows materials in nearby chests (and the chest icon) on SeneaL UI's crafting and building chips when unlocked through Path of Valheiman's " +
                 "per-category chest talents (building, weapons, armour, ammo, cooking, brewing) instead of the single From Nearby Chests talent, while " +
                 "SeneaL UI does not count chests itself. Off: crafting and building still work through Path of Valheiman, but the chips count only bag and backpack.");
-#endif
             Part(harmony, "TrashCellPlace", "trash cell place", TrashCell.Patch,
                 "Moves the trash cell down to the arrows row while the equipment block is folded away. Off: with the block folded, the trash cell sits on the last tool cell.");
             Part(harmony, "HallsPins", "PoV map icons", HallsPins.Patch,

@@ -69,6 +69,7 @@ namespace PassiveTree
             harmony.Patch(AccessTools.Method(typeof(Humanoid), "UnequipItem"), postfix: new HarmonyMethod(typeof(QuiverSlot.Check), nameof(QuiverSlot.Check.Postfix)));
             harmony.Patch(AccessTools.Method(typeof(ItemDrop.ItemData), "GetTooltip"), postfix: new HarmonyMethod(typeof(Quivers.Tooltip), nameof(Quivers.Tooltip.Postfix)));
             Encounters.MerchantsUi.Apply(harmony);
+            Conveniences.Apply(harmony);
         }
 
         static void Update(InventoryGui __instance)

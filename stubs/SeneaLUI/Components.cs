@@ -238,7 +238,7 @@ namespace LanlaNia.Components
         public void Fill(Sprite icon, string name, int need, int have, bool ok, bool big, string haveWord, int extra = 0)
         {
             Set(icon, name);
-            _count.text = have + " / " + need;
+            _count.text = have + " / " + need + (extra > 0 ? " (" + extra + " in chests)" : "");
             _count.color = ok ? TextStyles.StatValue.Color : Alerts.RedTint;
             Layout(_textX);
         }

@@ -50,7 +50,7 @@ namespace LanlaNia.Core
         static readonly Dictionary<string, string> Words = new Dictionary<string, string>
         {
             ["TabCraft"] = "Craft", ["TabUpgrade"] = "Upgrade", ["TabRecycle"] = "Recycle", ["TabCook"] = "Cook", ["TabBuild"] = "Build",
-            ["RecycleBtn"] = "Recycle", ["RecycleGives"] = "Recycling returns:", ["RecycleAsk"] = "Recycle it anyway?",
+            ["RecycleBtn"] = "Recycle", ["RecycleGives"] = "Recycling returns:", ["RecycleAsk"] = "Recycle it anyway?", ["MissingMaterials"] = "Missing materials",
             ["NoRecipes"] = "Nothing to recycle", ["NoRecipesHint"] = "Items made at this station appear here.",
             ["Quiver"] = "Quiver", ["BeltLantern"] = "Belt lantern"
         };

@@ -14,10 +14,41 @@ using UnityEngine.UI;
 
 namespace LanlaNia.Mods
 {
-    /// <summary>The backpack mods' items.</summary>
+    /// <summary>The backpack mods' items, and what each backpack holds.</summary>
     public static class Backpacks
     {
+        static readonly Dictionary<ItemDrop.ItemData, Inventory> Held = new Dictionary<ItemDrop.ItemData, Inventory>();
+        static readonly AccessTools.FieldRef<Humanoid, ItemDrop.ItemData> Shoulder = AccessTools.FieldRefAccess<Humanoid, ItemDrop.ItemData>("m_shoulderItem");
+
         public static bool IsBackpack(ItemDrop.ItemData item) => item != null && item.m_shared.m_name.IndexOf("backpack", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>The backpack's own inventory.</summary>
+        public static Inventory Of(ItemDrop.ItemData pack)
+        {
+            if (!Held.TryGetValue(pack, out Inventory inv)) Held[pack] = inv = new Inventory("Backpack", null, 6, 3);
+            return inv;
+        }
+
+        /// <summary>The inventory of the backpack on the character's shoulder, or null.</summary>
+        public static Inventory Worn(Humanoid h) => h && IsBackpack(Shoulder(h)) ? Of(Shoulder(h)) : null;
+
+        /// <summary>With a backpack that holds items worn, a craft is paid from the bag and then the backpack (BackpackCraft), instead of the game's bag-only payment.</summary>
+        static bool PayPrefix(Player __instance, Piece.Requirement[] requirements, int multiplier)
+        {
+            Inventory pack = Worn(__instance);
+            if (pack == null || pack.NrOfItems() == 0) return true;
+            foreach (Piece.Requirement r in requirements)
+            {
+                string name = r.m_resItem.m_itemData.m_shared.m_name;
+                int need = r.m_amount * multiplier, fromBag = Mathf.Min(need, __instance.GetInventory().CountItems(name));
+                __instance.GetInventory().RemoveItem(name, fromBag);
+                pack.RemoveItem(name, Mathf.Min(need - fromBag, pack.CountItems(name)));
+            }
+            return false;
+        }
+
+        internal static void Apply(Harmony harmony) =>
+            harmony.Patch(AccessTools.Method(typeof(Player), "ConsumeResources"), prefix: new HarmonyMethod(typeof(Backpacks), nameof(PayPrefix)));
     }
 
     /// <summary>The cape held beside a backpack worn on the shoulder, and the character that holds it.</summary>
@@ -52,6 +83,7 @@ namespace LanlaNia.Mods
         {
             harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"), prefix: new HarmonyMethod(typeof(CapeSlot), nameof(EquipPrefix)));
             harmony.Patch(AccessTools.Method(typeof(Player), "SetLocalPlayer"), postfix: new HarmonyMethod(typeof(Patches.PlayerSlotPatches), nameof(Patches.PlayerSlotPatches.Share)));
+            Backpacks.Apply(harmony);
         }
 
         /// <summary>A cape put on while a backpack is on the shoulder is held beside it; a hold that belongs to another character holds nothing new.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for SeneaL UI: its quick stack (Stack, QuickStack), the server policy that allows it,
-// the container registry (Stock) and the locked bag slots.
+// the container registry (Stock) with what the player has for a craft (bag, worn backpack and, with
+// its own chest crafting on, the chests in reach), and the locked bag slots.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -47,6 +48,38 @@ namespace LanlaNia.Core
         public static IEnumerable<Container> All => Object.FindObjectsOfType<Container>();
         public static ZNetView Nview(Container c) => c.GetComponent<ZNetView>();
         public static bool CanAccess(Container c, long player) => c.CheckAccess(player);
+
+        /// <summary>SeneaL UI counts and takes from the chests in reach itself (its own chest crafting).</summary>
+        public static bool On { get; set; }
+        /// <summary>Another mod's chest crafting (Crafty Boxes, or PoV's own counting) is in charge of the counts.</summary>
+        public static bool CraftyWins { get; set; }
+        public static bool PovWins { get; set; }
+        /// <summary>The counts asked for are the build menu's.</summary>
+        public static bool Build { get; set; }
+
+        /// <summary>The worn backpack's inventory, or null.</summary>
+        public static Inventory Pack(Player p) => Mods.Backpacks.Worn(p);
+
+        /// <summary>How many of the item the player has for a craft: the bag, the backpack and, with its chest crafting on, the chests; at most <paramref name="cap"/> when it is not negative.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static int Count(Player p, string name, int cap)
+        {
+            int n = p.GetInventory().CountItems(name) + (Pack(p)?.CountItems(name) ?? 0) + InReach(p, name);
+            return cap >= 0 ? Mathf.Min(n, cap) : n;
+        }
+
+        /// <summary>How many of the item the chests in reach give, while SeneaL UI's chest crafting is on.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static int FromChests(Player p, string name) => InReach(p, name);
+
+        static int InReach(Player p, string name)
+        {
+            if (!On) return 0;
+            int n = 0;
+            foreach (Container c in All)
+                if (Vector3.Distance(c.transform.position, p.transform.position) <= Mods.Stack.Range.Value) n += c.GetInventory().CountItems(name);
+            return n;
+        }
     }
 }
 

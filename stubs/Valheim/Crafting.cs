@@ -77,10 +77,8 @@ public partial class InventoryGui
     {
         Recipe recipe = m_selectedRecipe.Key;
         Inventory bag = player.GetInventory();
-        if (!recipe || !recipe.m_item) return;
-        foreach (Piece.Requirement need in recipe.m_resources)
-            if (bag.CountItems(need.m_resItem.m_itemData.m_shared.m_name) < need.m_amount) return;
-        foreach (Piece.Requirement need in recipe.m_resources) bag.RemoveItem(need.m_resItem.m_itemData.m_shared.m_name, need.m_amount);
+        if (!recipe || !recipe.m_item || !player.HaveRequirementItems(recipe, false, 1)) return;
+        player.ConsumeResources(recipe.m_resources, 1);
         ItemDrop.ItemData made = recipe.m_item.m_itemData.Clone();
         made.m_stack = recipe.m_amount;
         bag.AddItem(made);

@@ -58,6 +58,8 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public int m_quality = 1;
+        /// <summary>The world level the item was made at; the game counts only items of its level and above.</summary>
+        public int m_worldLevel;
         public int m_variant;
         public bool m_equipped;
         public Vector2i m_gridPos;
@@ -134,7 +136,8 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItemByName(string name) => m_inventory.Any(i => i.m_shared.m_name == name);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) => m_inventory
+        .Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality) && (!matchWorldLevel || i.m_worldLevel >= Game.m_worldLevel)).Sum(i => i.m_stack);
 
     /// <summary>Takes <paramref name="amount"/> of the named item from its stacks.</summary>
     public void RemoveItem(string name, int amount)
@@ -272,6 +275,7 @@ public class Piece : MonoBehaviour
 
     public long m_creator;
     public string m_name = "";
+    public Requirement[] m_resources = new Requirement[0];
     public bool IsPlacedByPlayer() => m_creator != 0;
 }
 

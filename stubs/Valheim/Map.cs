@@ -1,5 +1,5 @@
-// Stand-in for the game, Valheim: the map's pins (added, removed, listed) and the title screen,
-// which wakes when the game starts and again after leaving a world.
+// Stand-in for the game, Valheim: the map's pins (added, removed, listed), the game's world level,
+// and the title screen, which wakes when the game starts and again after leaving a world.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -30,6 +30,12 @@ public class Minimap : MonoBehaviour
     }
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
+}
+
+/// <summary>The game being played: its world level.</summary>
+public class Game : MonoBehaviour
+{
+    public static int m_worldLevel;
 }
 
 /// <summary>The title screen.</summary>

@@ -102,6 +102,25 @@ public class Player : Humanoid
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public string GetPlayerName() => m_playerName;
 
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+
+    /// <summary>The bag holds what the recipe takes, <paramref name="amount"/> times.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1) =>
+        Array.TrueForAll(piece.m_resources, r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount * amount);
+
+    /// <summary>The bag holds what the piece takes to build.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Piece piece, RequirementMode mode) =>
+        Array.TrueForAll(piece.m_resources, r => m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount);
+
+    /// <summary>Takes what a craft or a build costs from the bag.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement r in requirements) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount * multiplier);
+    }
+
     /// <summary>Makes this player the one the game is played with (on spawn and login).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLocalPlayer() => m_localPlayer = this;

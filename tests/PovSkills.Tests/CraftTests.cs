@@ -382,6 +382,75 @@ namespace PovSkills.Tests
         }
 
         [Fact]
+        public void ChestPayment_takes_what_the_bag_and_backpack_lack_from_the_chest_when_crafting_with_a_backpack()
+        {
+            ItemDrop wood = Prefab("WoodCP", "$item_wood_cp"), club = Prefab("ClubCP", "$item_club_cp", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            var recipe = new Recipe { m_item = club, m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 10 } } };
+            CraftingStation bench = Station("$piece_workbench");
+            Container chest = new GameObject("ChestCP").AddComponent<Container>();
+            chest.GetInventory().AddItem(Put(wood, 0, 0, 10).Clone());
+            Bag.GetAllItems().Clear();
+            Put(wood, 0, 0, 2);
+            var pack = new ItemDrop.ItemData { m_shared = { m_name = "$item_backpack_adventure", m_itemType = ItemDrop.ItemData.ItemType.Shoulder } };
+            Bag.AddItem(pack);
+            Player.m_localPlayer.EquipItem(pack);
+            LanlaNia.Mods.Backpacks.Of(pack).AddItem(wood.m_itemData.Clone());
+            LanlaNia.Mods.Backpacks.Of(pack).GetAllItems()[0].m_stack = 3;
+            PassiveTree.Character.Of(Player.m_localPlayer).Stats["ChestsWeapons"] = 1f;
+            try
+            {
+                Host.OpenInventory();
+                InventoryGui.instance.m_selectedRecipe = new KeyValuePair<Recipe, ItemDrop.ItemData>(recipe, null);
+                InventoryGui.instance.m_craftTimer = 0f;
+                Engine.Frames(110);
+                Assert.Equal(1, Bag.CountItems("$item_club_cp"));
+                Assert.Equal(0, Bag.CountItems("$item_wood_cp") + LanlaNia.Mods.Backpacks.Of(pack).CountItems("$item_wood_cp"));
+                Assert.Equal(5, chest.GetInventory().CountItems("$item_wood_cp"));
+            }
+            finally
+            {
+                PassiveTree.Character.Of(Player.m_localPlayer).Stats.Remove("ChestsWeapons");
+                Player.m_localPlayer.UnequipItem(pack);
+                Object.Destroy(chest.gameObject);
+                Leave(bench);
+            }
+        }
+
+        [Fact]
+        public void ChestCount_counts_the_chests_on_the_recipe_chips_only_with_the_recipes_chest_talent()
+        {
+            ItemDrop iron = Prefab("IronCC", "$item_iron_cc"), sword = Prefab("SwordCC", "$item_sword_cc", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            var recipe = new Recipe { m_item = sword, m_resources = new[] { new Piece.Requirement { m_resItem = iron, m_amount = 10 } } };
+            CraftingStation forge = Station("$piece_forge");
+            Container chest = new GameObject("ChestCC").AddComponent<Container>();
+            Bag.GetAllItems().Clear();
+            chest.GetInventory().AddItem(Put(iron, 0, 0, 10).Clone());
+            Bag.GetAllItems().Clear();
+            Put(iron, 0, 0, 2);
+            PassiveTree.Character.Of(Player.m_localPlayer).Stats["ChestsWeapons"] = 1f;
+            try
+            {
+                Transform list = Host.OpenInventory().Find("craft/list");
+                InventoryGui.instance.m_selectedRecipe = new KeyValuePair<Recipe, ItemDrop.ItemData>(recipe, null);
+                Engine.Frames(2);
+                Assert.Equal("12 / 10 (10 in chests)", Text(list.Find("req0/c")));
+                Assert.Equal("", Text(list.Find("reason")));
+
+                PassiveTree.Character.Of(Player.m_localPlayer).Stats.Remove("ChestsWeapons");
+                Engine.Frames(2);
+                Assert.Equal("2 / 10", Text(list.Find("req0/c")));
+                Assert.Equal("Missing materials", Text(list.Find("reason")));
+            }
+            finally
+            {
+                PassiveTree.Character.Of(Player.m_localPlayer).Stats.Remove("ChestsWeapons");
+                InventoryGui.instance.m_selectedRecipe = default;
+                Object.Destroy(chest.gameObject);
+                Leave(forge);
+            }
+        }
+
+        [Fact]
         public void CraftTabAfterClose_opens_the_station_on_Craft_after_closing_on_a_mod_tab()
         {
             CraftingStation carver = Station("$piece_runecarver");

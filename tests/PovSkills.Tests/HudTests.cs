@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using LanlaNia.Core;
 using LanlaNia.Inv;
@@ -21,6 +22,13 @@ namespace PovSkills.Tests
             var item = new ItemDrop.ItemData { m_shared = { m_name = name, m_itemType = type, m_setName = set } };
             who.GetInventory().AddItem(item);
             return item;
+        }
+
+        static void Undress()
+        {
+            CapeSlot.Clear(Player.m_localPlayer, false);
+            foreach (ItemDrop.ItemData item in Bag.GetAllItems().ToArray()) Player.m_localPlayer.UnequipItem(item);
+            Bag.GetAllItems().Clear();
         }
 
         [Fact]
@@ -80,7 +88,7 @@ namespace PovSkills.Tests
                 Assert.True(me.EquipItem(cape));
                 Assert.Same(cape, CapeSlot.Item);
             }
-            finally { CapeSlot.Clear(Player.m_localPlayer, false); Bag.GetAllItems().Clear(); }
+            finally { Undress(); }
         }
 
         [Fact]
@@ -104,7 +112,7 @@ namespace PovSkills.Tests
                 me.EquipItem(quiver);
                 Assert.Same(cape, CapeSlot.Item);
             }
-            finally { CapeSlot.Clear(me, false); Bag.GetAllItems().Clear(); }
+            finally { Undress(); }
         }
     }
 }
