@@ -9,6 +9,7 @@ var world = new GameObject("_GameMain");
 world.AddComponent<InventoryGui>();
 world.AddComponent<StoreGui>();
 world.AddComponent<Minimap>();
+world.AddComponent<EnemyHud>();
 world.AddComponent<Hud>();
 var player = new GameObject("Player").AddComponent<Player>();
 foreach (var (name, stack) in new[] { ("$item_wood", 20), ("$item_stone", 12), ("$item_resin", 5) })

@@ -236,12 +236,12 @@ namespace LanlaNia.PovSkills
                 "Path of Valheiman's effect strip drawn in SeneaL UI's style: harmful and good frames, the last-seconds blink, the fill gauge, counters and hover, " +
                 "as a SeneaL UI HUD element you can move. Path of Valheiman's own strip is hidden and SeneaL UI's status pills leave out what the strip shows, so " +
                 "each effect shows once. Off: Path of Valheiman's strip and SeneaL UI's pills both show.");
+#endif
             Part(harmony, "BossModifiers", "boss modifiers under the boss card", BossMods.Patch,
                 "Path of Valheiman's modifier icons of a boss shown under SeneaL UI's boss card (SeneaL UI hides the game's boss HUD that holds them). " +
                 "Off: a boss's modifiers are not shown while SeneaL UI draws the boss bar.");
             Part(harmony, "BallistaCount", "ballista count in the build panel", BallistaInfo.Patch,
                 "The «Ballistas n/m» line in SeneaL UI's build panel. Off: the line is not shown.");
-#endif
             Part(harmony, "TooltipRows", "PoV rows in item tooltips", ItemFacts.Patch,
                 "The Path of Valheiman section in item tooltips while Shift is held. Off: tooltips show only what SeneaL UI itself lists.");
             // The wait, in seconds, before SeneaL UI's item tooltip shows (the tooltip patch

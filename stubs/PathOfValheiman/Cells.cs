@@ -47,10 +47,36 @@ namespace PassiveTree
         public static bool IsMarked(ItemDrop.ItemData item) => item.m_customData.ContainsKey("pov.quickswap");
     }
 
-    /// <summary>A marker of PoV 7.1.1's HUD: the row its rarity marks go in.</summary>
+    /// <summary>A boss's PoV modifiers (rarity marks), shown in a row on its enemy HUD.</summary>
+    public class BossModifiers : MonoBehaviour
+    {
+        public List<string> Names = new List<string>();
+    }
+
+    /// <summary>PoV 7.1.1's HUD: the row its rarity marks go in, on an enemy's HUD.</summary>
     public static class RarityHud
     {
-        public static Transform RowRoot(GameObject hud) => hud.transform;
+        const string Row = "PT_RarityModifiers";
+
+        public static RectTransform RowRoot(GameObject hud) => hud ? hud.transform.Find(Row) as RectTransform : null;
+
+        /// <summary>An enemy with modifiers gets their row on its HUD: a mark a modifier.</summary>
+        internal static void Shown(EnemyHud __instance, global::Character c)
+        {
+            var mods = c.GetComponent<BossModifiers>();
+            var huds = (System.Collections.IDictionary)AccessTools.Field(typeof(EnemyHud), "m_huds").GetValue(__instance);
+            if (!mods || !huds.Contains(c)) return;
+            GameObject gui = ((EnemyHud.HudData)huds[c]).m_gui;
+            if (RowRoot(gui)) return;
+            RectTransform row = Make(gui.transform, Row);
+            row.sizeDelta = new Vector2(24f * mods.Names.Count, 24f);
+            for (int i = 0; i < mods.Names.Count; i++)
+            {
+                Image mark = Make(row, mods.Names[i]).gameObject.AddComponent<Image>();
+                mark.rectTransform.anchoredPosition = new Vector2(24f * i, 0f);
+                mark.rectTransform.sizeDelta = new Vector2(24f, 24f);
+            }
+        }
     }
 
     /// <summary>PoV's patches on the game.</summary>
@@ -70,6 +96,7 @@ namespace PassiveTree
             harmony.Patch(AccessTools.Method(typeof(ItemDrop.ItemData), "GetTooltip"), postfix: new HarmonyMethod(typeof(Quivers.Tooltip), nameof(Quivers.Tooltip.Postfix)));
             Encounters.MerchantsUi.Apply(harmony);
             Conveniences.Apply(harmony);
+            harmony.Patch(AccessTools.Method(typeof(EnemyHud), "ShowHud"), postfix: new HarmonyMethod(typeof(RarityHud), nameof(RarityHud.Shown)));
         }
 
         static void Update(InventoryGui __instance)

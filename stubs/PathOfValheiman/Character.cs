@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -16,6 +17,14 @@ namespace Valheiman.Api
     {
         static readonly HashSet<string> Features = new HashSet<string> { "gems", "lootfilter", "charsheet", "ballistas" };
         public static bool Has(string feature) => Features.Contains(feature);
+    }
+
+    /// <summary>The ballistas the player has built, and how many PoV's talents allow.</summary>
+    public static class Ballistas
+    {
+        public static int Count => Player.m_localPlayer ? UnityEngine.Object.FindObjectsOfType<Piece>()
+            .Count(p => p.name.StartsWith("PT_Ballista") && p.m_creator == Player.m_localPlayer.GetPlayerID()) : 0;
+        public static int Limit => 1 + (Player.m_localPlayer ? (int)PassiveTree.Character.Of(Player.m_localPlayer).Get("Ballistas") : 0);
     }
 
     /// <summary>PoV's words by key; a key it has no word for gives the caller's own.</summary>

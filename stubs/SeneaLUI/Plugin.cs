@@ -41,6 +41,7 @@ namespace LanlaNia
             HudRoot.Messages.Tick(Time.deltaTime, 120f);
             if (Player.m_localPlayer) HudRoot.Hotbar.Tick(Player.m_localPlayer);
             if (Player.m_localPlayer) HudRoot.Minimap.Tick(Player.m_localPlayer);
+            if (Player.m_localPlayer) HudRoot.BuildInfo.Tick(Player.m_localPlayer);
             Hud.StoreView.TickAll();
         }
     }
@@ -90,6 +91,9 @@ namespace LanlaNia.Hud
         public static MessageView Messages { get; private set; }
         public static HotbarView Hotbar { get; private set; }
         public static MinimapView Minimap { get; private set; }
+        public static BuildInfoView BuildInfo { get; private set; }
+        static BossBarView _bosses;
+        internal static BossBarView Bosses => _bosses;
         /// <summary>The HUD's scale.</summary>
         public static float Scale { get; set; } = 1f;
 
@@ -109,6 +113,8 @@ namespace LanlaNia.Hud
             Messages = new MessageView(Ui.TL(Root, "messages", 32f, 120f, 480f, 0f));
             Hotbar = new HotbarView(Ui.TL(Root, "hotbar", 32f, 980f, 8 * 70f, 64f));
             Minimap = new MinimapView(Ui.TL(Root, "minimap", 1620f, 32f, 268f, 268f));
+            _bosses = new BossBarView(Ui.TL(Root, "bosses", 720f, 40f, 480f, 0f));
+            BuildInfo = new BuildInfoView(Ui.TL(Root, "buildinfo", 1540f, 400f, 360f, 120f));
         }
 
         /// <summary>A screen-covering canvas of SeneaL UI's.</summary>

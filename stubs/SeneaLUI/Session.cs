@@ -84,6 +84,7 @@ namespace LanlaNia.Mods
             harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"), prefix: new HarmonyMethod(typeof(CapeSlot), nameof(EquipPrefix)));
             harmony.Patch(AccessTools.Method(typeof(Player), "SetLocalPlayer"), postfix: new HarmonyMethod(typeof(Patches.PlayerSlotPatches), nameof(Patches.PlayerSlotPatches.Share)));
             Backpacks.Apply(harmony);
+            harmony.Patch(AccessTools.Method(typeof(EnemyHud), "UpdateHuds"), postfix: new HarmonyMethod(typeof(Hud.BossBarView), nameof(Hud.BossBarView.After)));
         }
 
         /// <summary>A cape put on while a backpack is on the shoulder is held beside it; a hold that belongs to another character holds nothing new.</summary>

@@ -275,6 +275,7 @@ public class Piece : MonoBehaviour
 
     public long m_creator;
     public string m_name = "";
+    public string m_description = "";
     public Requirement[] m_resources = new Requirement[0];
     public bool IsPlacedByPlayer() => m_creator != 0;
 }

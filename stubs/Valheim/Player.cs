@@ -9,6 +9,8 @@ using UnityEngine.UI;
 public class Character : MonoBehaviour
 {
     public string m_name = "";
+    public bool m_boss;
+    public bool IsBoss() => m_boss;
     public float m_health = 10f;
 }
 
@@ -103,6 +105,10 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
 
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+
+    /// <summary>The piece chosen on the hammer to build.</summary>
+    public Piece m_buildPiece;
+    public Piece GetSelectedPiece() => m_buildPiece;
 
     /// <summary>The bag holds what the recipe takes, <paramref name="amount"/> times.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -49,6 +49,7 @@ namespace PovSkills.Tests
             world.AddComponent<InventoryGui>();
             world.AddComponent<StoreGui>();
             world.AddComponent<Minimap>();
+            world.AddComponent<EnemyHud>();
             world.AddComponent<Hud>();
             new GameObject("Player").AddComponent<Player>();
             Chainloader.Load(typeof(LanlaNia.Plugin));

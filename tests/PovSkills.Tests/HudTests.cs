@@ -114,5 +114,64 @@ namespace PovSkills.Tests
             }
             finally { Undress(); }
         }
+
+        [Fact]
+        public void BossModifiers_puts_PoVs_modifier_row_under_the_bosss_card_and_fades_it_with_the_card()
+        {
+            var boss = new GameObject("Eikthyr").AddComponent<Character>();
+            boss.m_name = "Eikthyr";
+            boss.m_boss = true;
+            boss.gameObject.AddComponent<PassiveTree.BossModifiers>().Names.AddRange(new[] { "Hasted", "Armoured" });
+            try
+            {
+                EnemyHud.instance.ShowHud(boss, false);
+                Engine.Frames(2);
+                RectTransform row = (RectTransform)GameObject.Find("EnemyHud Eikthyr").transform.Find("PT_RarityModifiers");
+                Transform card = GameObject.Find("SeneaL HUD").transform.Find("bosses/boss0");
+                var corners = new Vector3[4];
+                ((RectTransform)card.Find("track")).GetWorldCorners(corners);
+                var marks = new Vector3[4];
+                ((RectTransform)row.Find("Armoured")).GetWorldCorners(marks);
+                Assert.Equal(corners[3].x, marks[2].x, 2);
+                Assert.Equal(corners[3].y - 2f, marks[2].y, 2);
+                Assert.True(row.GetComponent<CanvasGroup>().ignoreParentGroups);
+
+                card.GetComponent<CanvasGroup>().alpha = 0f;
+                Engine.Frames(2);
+                Assert.Equal(0f, row.GetComponent<CanvasGroup>().alpha);
+            }
+            finally { Object.Destroy(boss.gameObject); Engine.Frames(2); }
+        }
+
+        [Fact]
+        public void BallistaCount_adds_the_ballistas_built_and_allowed_to_the_build_hover()
+        {
+            var prefab = new GameObject("PT_Ballista").AddComponent<Piece>();
+            prefab.m_name = "Ballista";
+            prefab.m_description = "Shoots bolts.";
+            var built = new GameObject("PT_Ballista(Clone)").AddComponent<Piece>();
+            built.m_creator = Player.m_localPlayer.GetPlayerID();
+            PassiveTree.Character.Of(Player.m_localPlayer).Stats["Ballistas"] = 2f;
+            try
+            {
+                Player.m_localPlayer.m_buildPiece = prefab;
+                Engine.Frames(3);
+                var desc = GameObject.Find("SeneaL HUD").transform.Find("buildinfo/desc").GetComponent<TMPro.TMP_Text>();
+                Assert.Equal("Shoots bolts.\n<color=#E0B53F>Ballistas 1/3</color>", desc.text);
+
+                Player.m_localPlayer.m_buildPiece = new GameObject("Workbench").AddComponent<Piece>();
+                Engine.Frames(2);
+                Assert.DoesNotContain("Ballistas", desc.text);
+            }
+            finally
+            {
+                PassiveTree.Character.Of(Player.m_localPlayer).Stats.Remove("Ballistas");
+                Object.Destroy(Player.m_localPlayer.m_buildPiece.gameObject);
+                Player.m_localPlayer.m_buildPiece = null;
+                Object.Destroy(prefab.gameObject);
+                Object.Destroy(built.gameObject);
+                Engine.Frames(2);
+            }
+        }
     }
 }
