@@ -26,7 +26,7 @@ namespace LanlaNia.PovSkills {
     /// <summary>
     /// CompareRoot is the canvas child that UnderTips keeps above this window.
     /// </summary>
-    const string Name = "Beyond Stone TalmeVik window", BeyondGuid = "modauthor.beyond", Ns = "Beyond.Plugin.Runtime.", CompareRoot = "LanlaNia_TooltipCompare";
+    const string Name = "Beyond Stone TalmeVik window", BeyondGuid = "brom8.beyond", Ns = "Beyond.Plugin.Runtime.", CompareRoot = "LanlaNia_TooltipCompare";
     /// <summary>
     /// W and H are the unscaled window size. Fit scales it to the canvas less Margin, keeps InvGap
     /// from the inventory and EdgeR from the right edge, and never goes below MinScale.
@@ -128,9 +128,9 @@ namespace LanlaNia.PovSkills {
       if (!Chainloader.PluginInfos.ContainsKey(BeyondGuid)) return null;
       Reflect.Begin();
       var client = Reflect.Type(Ns + "TrialClient");
-      var pres = Reflect.Type(Ns + "TrialPresentation"), view = Reflect.Type(Ns + "BeyondMenuView"), frame = Reflect.Type(Ns + "MenuChoiceFrame");
+      Type pres = Reflect.Type(Ns + "TrialPresentation"), view = Reflect.Type(Ns + "BeyondMenuView"), frame = Reflect.Type(Ns + "MenuChoiceFrame");
       if (Reflect.Missing != null) return Reflect.Missing;
-      var tick = Reflect.Method(client, "Tick", Type.EmptyTypes), pressed = Reflect.Method(client, "PollMenuShortcut", Type.EmptyTypes);
+      System.Reflection.MethodInfo tick = Reflect.Method(client, "Tick", Type.EmptyTypes), pressed = Reflect.Method(client, "PollMenuShortcut", Type.EmptyTypes);
       _presentationRef = Reflect.Field<object>(client, "_presentation");
       _menuRef = Reflect.Field<object>(pres, "_menu");
       _closeRef = Reflect.Field<Action>(pres, "_close");
@@ -543,7 +543,7 @@ namespace LanlaNia.PovSkills {
       _rankStyle = new TextStyle(Fonts.Forum, RankMax, Palette.Parchment, 0, false);
       // Makes the next Refresh set the title on the new dialog.
       _titleText = null;
-      var subStyle = TextStyle.Body(SubFont, Palette.Ash), smallStyle = TextStyle.Body(SmallFont, Palette.Ash), cardHeadStyle = TextStyle.SemiBold(CardHeadFont, Palette.Gold);
+      TextStyle subStyle = TextStyle.Body(SubFont, Palette.Ash), smallStyle = TextStyle.Body(SmallFont, Palette.Ash), cardHeadStyle = TextStyle.SemiBold(CardHeadFont, Palette.Gold);
       _labels = new TextMeshProUGUI[TextFields.Length]; _staticLabels = new TextMeshProUGUI[Statics]; _btnUi = new GoldButton[Buttons];
       _staticLabels[SSub] = Put(_page, "sub", TextStyle.SemiBold(SubFont, Palette.Ash, SubSpacing), 0, SubY, cw, SubH, false, Mid);
       _staticLabels[SFloors] = Put(_page, "head", TextStyle.SemiBold(HeadFont, Palette.Gold), 0, HeadY, LeftW, HeadH, false);

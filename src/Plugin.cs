@@ -175,11 +175,11 @@ namespace LanlaNia.PovSkills
                 "While Beyond's own trader (its shop) is open, SeneaL UI's store panel stands down so Beyond's window shows alone, and SeneaL UI's HUD fades as it does at SeneaL UI's own store; every other trader keeps SeneaL UI's panel. Off: SeneaL UI's store panel shows on top of Beyond's window.");
             Part(harmony, "BeyondTraderWindow", "Beyond trader SeneaL window", BeyondWindow.Patch,
                 "Beyond's trader (Ruby) drawn as a window of SeneaL UI's: its tabs, list, bank, Buy and Buy 10 press Beyond's own buttons. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
-#if PENDING
             Part(harmony, "BeyondStoneWindow", "Beyond Stone SeneaL window", BeyondStoneWindow.Patch,
                 "Beyond's menu at the Beyond Stone (challenge floors, records, the Astral Rifts choice and its rift view, the settings and their confirmations, the visit information) drawn as a window of SeneaL UI's: its floors, buttons and Close press Beyond's own. With a gamepad, Beyond's own menu shows. Off: Beyond's own menu shows.");
             Part(harmony, "BeyondProphecyWindow", "Beyond Prophecies SeneaL window", ProphecyWindow.Patch,
                 "Beyond's Prophecies windows drawn as windows of SeneaL UI's: the Beyond Stone's Active Prophecies (Favor, the four cards, the help column) and the Völva's editor (the four cards to pick a slot, the target tabs and grid, the lifetime-Favor lens rail, Equip selection and Previous targets). Hovering shows Beyond's own help; every button presses Beyond's own. The rail is drawn without Beyond's shimmer. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
+#if PENDING
             Part(harmony, "BeyondQuestJournal", "Beyond quest journal SeneaL window", QuestJournal.Patch,
                 "Beyond's The Last Ember quest journal (Professor Elian in the trader refuge, or the beyond_quests command) drawn as a window of SeneaL UI's: the quest, its brief and status, Open quest portal / Return safely / Cancel preparation, each retained mine's Recover and Dismiss loose items and the dismissal confirmation, which press Beyond's own. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
             Part(harmony, "BeyondMarketWindow", "Beyond Market SeneaL window", MarketWindow.Patch,

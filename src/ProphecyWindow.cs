@@ -38,7 +38,7 @@ namespace LanlaNia.PovSkills
         /// Key looked up in the BepInEx chainloader's plugin table; when it is absent, Patch does
         /// nothing.
         /// </summary>
-        private const string BeyondGuid = "example.beyond";
+        private const string BeyondGuid = "brom8.beyond";
         /// <summary>
         /// Prefix joined to the short type names of the view and the unique-reward marker in Patch.
         /// </summary>

@@ -18,6 +18,7 @@ namespace Beyond.Plugin
         Runtime.RiftLoadingHud _rift;
         Runtime.TrialPresentation _trial;
         Runtime.RiftMapHud _map;
+        Runtime.TrialClient _client;
 
         void Awake()
         {
@@ -28,6 +29,7 @@ namespace Beyond.Plugin
             _rift = new Runtime.RiftLoadingHud(Hud);
             _trial = new Runtime.TrialPresentation(Hud);
             _map = new Runtime.RiftMapHud(Hud);
+            _client = new Runtime.TrialClient(_trial);
             Integration.BeyondShop.Patch(new Harmony("brom8.beyond"));
             var ruby = new GameObject("modmaker.beyond.trader-data").AddComponent<Trader>();
             ruby.m_name = "$npc_ruby";
@@ -41,6 +43,9 @@ namespace Beyond.Plugin
             _trial.Update(Runtime.Session.Hub, Time.deltaTime, Runtime.Session.LocalPreparing, Player.m_localPlayer);
             _map.Tick(Runtime.Session.QuestRoom != null);
             _globalChatView.Tick(Runtime.Session.Typing);
+            _client.Tick();
+            _client.PollMenuShortcut();
+            Runtime.ProphecyView.Tick();
         }
     }
 

@@ -55,7 +55,7 @@ namespace Beyond.Plugin.Runtime
         public string preparation;
     }
 
-    public class TrialPresentation
+    public partial class TrialPresentation
     {
         Text _objective;
 

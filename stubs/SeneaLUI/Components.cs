@@ -74,7 +74,7 @@ namespace LanlaNia.Components
         public static TextMeshProUGUI Text(RectTransform rt, TextStyle style, TextAlignmentOptions align)
         {
             var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
-            t.font = Fonts.Body;
+            t.font = style.Font ?? Fonts.Body;
             t.fontSize = style.Size;
             t.color = style.Color;
             t.fontStyle = style.Heavy ? FontStyles.Bold : FontStyles.Normal;
@@ -162,7 +162,7 @@ namespace LanlaNia.Components
         }
 
         /// <summary>A sliced skin behind the rect, reaching <paramref name="pad"/> past its edges.</summary>
-        public static Image Skinned(RectTransform rt, Sprite sprite, float pad, bool raycast)
+        public static Image Skinned(RectTransform rt, Sprite sprite, float pad, bool raycast = false)
         {
             Image img = Img(Stretch(rt, "skin", -pad), sprite, Color.white);
             img.type = Image.Type.Sliced;

@@ -19,6 +19,7 @@ namespace LanlaNia.Core
         public static readonly Color Black60 = new Color(0f, 0f, 0f, 0.6f);
         public static readonly Color Ink = new Color(0.12f, 0.09f, 0.05f);
         public static readonly Color Moss = new Color(0.55f, 0.75f, 0.45f);
+        public static readonly Color Teal = new Color(0.36f, 0.72f, 0.70f);
 
         public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
         /// <summary>The dark behind a dialog, at <paramref name="a"/>.</summary>
@@ -33,8 +34,10 @@ namespace LanlaNia.Theme
     public static class Fonts
     {
         public static TMPro.TMP_FontAsset Body { get; private set; }
+        /// <summary>The serif face of numerals and ranks.</summary>
+        public static TMPro.TMP_FontAsset Forum { get; private set; }
         public static bool Ready => Body;
-        internal static void Load() => Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" };
+        internal static void Load() { Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" }; Forum = new TMPro.TMP_FontAsset { name = "SeneaL Forum" }; }
     }
 
     /// <summary>A drop shadow under a box.</summary>
@@ -94,6 +97,7 @@ namespace LanlaNia.Theme
         public static readonly BoxStyle Glass78 = new BoxStyle(10f, new Color(Dark.r, Dark.g, Dark.b, 0.78f), Rim, 1f);
         public static readonly BoxStyle Panel = new BoxStyle(12f, Dark, Rim, 1.5f, 4f) { Shadows = new[] { new Shadow { Offset = new Vector2(0, -4), Blur = 12f, Color = new Color(0, 0, 0, 0.5f) } } };
         public static readonly BoxStyle RowHover = new BoxStyle(6f, new Color(1f, 1f, 1f, 0.06f), Core.Palette.Clear, 0f);
+        public static readonly BoxStyle ToolOn = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.22f), Core.Palette.Gold, 1f);
         public static readonly BoxStyle RowOn = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.14f), Rim, 1f);
         public static readonly BoxStyle SkillRow = new BoxStyle(8f, new Color(0f, 0f, 0f, 0.35f), Rim, 1f, 2f);
         public static readonly BoxStyle SkillIcon = new BoxStyle(17f, new Color(0f, 0f, 0f, 0.5f), Rim, 1f, 3f);
@@ -111,10 +115,13 @@ namespace LanlaNia.Theme
         public readonly float Spacing;
         public Color ShadowColor;
         public float ShadowOffset, ShadowBlur, ShadowSpread;
+        public readonly TMPro.TMP_FontAsset Font;
         public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Heavy = bold; Spacing = spacing; }
+        /// <summary>A style in its own <paramref name="font"/>.</summary>
+        public TextStyle(TMPro.TMP_FontAsset font, float size, Color color, float spacing, bool bold) : this(size, color, bold, spacing) => Font = font;
         public static TextStyle Body(float size, Color color) => new TextStyle(size, color);
         public static TextStyle Medium(float size, Color color) => new TextStyle(size, color);
-        public static TextStyle SemiBold(float size, Color color, float spacing) => new TextStyle(size, color, true, spacing);
+        public static TextStyle SemiBold(float size, Color color, float spacing = 0f) => new TextStyle(size, color, true, spacing);
         public static TextStyle Bold(float size, Color color) => new TextStyle(size, color, true);
 
         /// <summary>This style with a shadow under its letters.</summary>

@@ -45,10 +45,12 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour { }
 
-    /// <summary>The scene's event system; the stand-in keeps none, so current stays null.</summary>
+    /// <summary>The scene's event system; the stand-in keeps none, so current stays null. It holds the selected object.</summary>
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
 
     public class PointerEventData
@@ -68,6 +70,22 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+
+    /// <summary>Sends an event to the handlers of one object.</summary>
+    public static class ExecuteEvents
+    {
+        public delegate void EventFunction<T1>(T1 handler, PointerEventData eventData);
+        public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, e) => h.OnPointerEnter(e);
+        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, e) => h.OnPointerExit(e);
+
+        /// <summary>True when the object had a handler.</summary>
+        public static bool Execute<T>(GameObject target, PointerEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        {
+            T[] handlers = target.GetComponents<T>();
+            foreach (T h in handlers) functor(h, eventData);
+            return handlers.Length > 0;
+        }
+    }
 
     /// <summary>Hands a pointer event to the handlers, as Unity's input module would.</summary>
     public static class Pointer

@@ -96,6 +96,12 @@ namespace UnityEngine
             list.Remove(this);
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
+        /// <summary>This transform is <paramref name="parent"/> or lies under it.</summary>
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform t = this; t != null; t = t.ParentTransform) if (t == parent) return true;
+            return false;
+        }
         public int GetSiblingIndex() => ParentTransform == null ? 0 : ParentTransform.Children.IndexOf(this);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public void SetAsFirstSibling() => SetSiblingIndex(0);

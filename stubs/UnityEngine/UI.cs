@@ -127,15 +127,21 @@ namespace UnityEngine.UI
         public string text = "";
     }
 
+    /// <summary>An outline drawn around a graphic while enabled.</summary>
+    public class Outline : UIBehaviour { }
+
     public class Selectable : UIBehaviour
     {
         public bool interactable = true;
         public Image image;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
 
-        protected bool Usable()
+        protected bool Usable() => isActiveAndEnabled && IsInteractable();
+
+        /// <summary>Interactable, and no canvas group above it forbids it.</summary>
+        public bool IsInteractable()
         {
-            if (!interactable || !isActiveAndEnabled) return false;
+            if (!interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
             {
                 var g = t.GetComponent<CanvasGroup>();
@@ -192,6 +198,12 @@ namespace UnityEngine.UI
             }
         }
         public void SetValueWithoutNotify(float v) => _value = Mathf.Clamp(v, minValue, maxValue);
+    }
+
+    /// <summary>A scrolled view: only the content it scrolls.</summary>
+    public class ScrollRect : UIBehaviour
+    {
+        public RectTransform content;
     }
 
     public class CanvasScaler : UIBehaviour
