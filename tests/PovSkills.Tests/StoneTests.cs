@@ -53,5 +53,40 @@ namespace PovSkills.Tests
             }
             finally { Trials.Best = Trials.Runs = 0; TraderBankView.Balance = 0; Session.Hub = null; Session.LocalPreparing = false; Engine.Frames(2); }
         }
+
+        [Fact]
+        public void BeyondProphecyWindow_equips_a_target_through_the_Volvas_own_buttons_and_shows_its_help()
+        {
+            Prophecies.Lifetime = 150;
+            try
+            {
+                ProphecyView.Open(false);
+                Engine.Frames(3);
+                Transform window = GameObject.Find("LanlaNia_PovProphecies/LanlaNia_PovProphecies/panel").transform;
+                Transform page = window.Find("page"), mid = page.Find("middle");
+                Assert.Equal("The Völva's prophecies", Text(window.Find("title")));
+
+                Host.Click(page.Find("card1"));
+                Host.Click(mid.Find("tabs").GetChild(1));
+                Host.Click(mid.Find("grid/content/c2"));
+                Assert.Equal("Eikthyr: 1 to fulfil", Text(mid.Find("help")));
+                Host.Click(page.Find("rail/lens1"));
+                Host.Click(page.Find("rail/lens2"));
+                Host.Click(mid.Find("equip"));
+
+                Assert.Equal("Eikthyr", Prophecies.Slots[1].Target.Name);
+                Assert.Equal("Amber", Prophecies.Slots[1].Lens.Name);
+                Assert.Equal("Eikthyr", Text(page.Find("card1/title")));
+                Assert.True(page.Find("card1/marker").gameObject.activeSelf);
+                Assert.Equal("Slot 2 now foretells Eikthyr through the Amber lens", Text(page.Find("status")));
+                Prophecies.Record("Eikthyr");
+                Engine.Frames(12);
+                Assert.Equal("Favor: 7", Text(page.Find("favor")));
+
+                Host.Click(window.Find("close"));
+                Assert.False(ProphecyView.Shown);
+            }
+            finally { Prophecies.Slots[1] = new Prophecies.Slot(); Prophecies.Previous.Clear(); Prophecies.Favor = Prophecies.Lifetime = 0; Engine.Frames(2); }
+        }
     }
 }
