@@ -229,14 +229,12 @@ namespace LanlaNia.PovSkills
                 "Shift over an item shows the worn item it would replace in a second tooltip beside it. Off: no second tooltip.");
             Part(harmony, "LegendaryGlow", "Legendary frame light on tooltips", LegendaryGlow.Patch,
                 "On Path of Valheiman 7.1, a Legendary item's tooltip (and the compare tooltip) carries Path of Valheiman's light running along its frame. Off: no light.");
-#if PENDING
             Part(harmony, "MinionPanel", "minion panel", MinionPanel.Patch,
                 "Path of Valheiman's minion count and life bars, shown below SeneaL UI's hotbar. Off: the panel is not shown while SeneaL UI's hotbar is on.");
             Part(harmony, "EffectStrip", "effect strip in SeneaL's style", EffectStrip.Patch,
                 "Path of Valheiman's effect strip drawn in SeneaL UI's style: harmful and good frames, the last-seconds blink, the fill gauge, counters and hover, " +
                 "as a SeneaL UI HUD element you can move. Path of Valheiman's own strip is hidden and SeneaL UI's status pills leave out what the strip shows, so " +
                 "each effect shows once. Off: Path of Valheiman's strip and SeneaL UI's pills both show.");
-#endif
             Part(harmony, "BossModifiers", "boss modifiers under the boss card", BossMods.Patch,
                 "Path of Valheiman's modifier icons of a boss shown under SeneaL UI's boss card (SeneaL UI hides the game's boss HUD that holds them). " +
                 "Off: a boss's modifiers are not shown while SeneaL UI draws the boss bar.");

@@ -13,6 +13,19 @@ namespace PassiveTree
     public class Plugin : BaseUnityPlugin
     {
         void Awake() => GamePatches.Apply(new HarmonyLib.Harmony("treextr.pathofvalheiman"));
+
+        /// <summary>PoV's HUD pieces, drawn every frame of play.</summary>
+        void Update()
+        {
+            if (!Player.m_localPlayer || !Hud.instance) return;
+            HudTick(Player.m_localPlayer, Hud.instance);
+        }
+
+        static void HudTick(Player p, Hud hud)
+        {
+            typeof(UI.MinionHud).GetMethod("Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { p });
+            typeof(UI.BuffStrip).GetMethod("Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { hud });
+        }
     }
 
     /// <summary>The rune vault: a chest for runes, which also takes its currency.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for SeneaL UI: its boss bars (a card for each boss near the player, with its health
-// track, fading with the card) and its build hover (the name and description of the piece chosen
-// on the hammer), both on its HUD.
+// track, fading with the card), its build hover (the name and description of the piece chosen on
+// the hammer), its effect pills (the effects the game's HUD lists), all on its HUD, and the HUD
+// elements other mods offer (each shown by its own switch).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
@@ -92,6 +93,72 @@ namespace LanlaNia.Hud
             if (_descH >= 0f) return;
             _descH = Ui.Measure(_desc, _desc.text, 336f).y;
             _root.sizeDelta = new Vector2(360f, 48f + _descH);
+        }
+    }
+}
+
+namespace LanlaNia.Hud
+{
+    /// <summary>The pills of the effects on the player that the game's HUD lists.</summary>
+    public sealed class StatusEffectsView
+    {
+        readonly RectTransform _root;
+        readonly List<StatusEffect> _list = new List<StatusEffect>();
+        readonly List<TextMeshProUGUI> _pills = new List<TextMeshProUGUI>();
+
+        public StatusEffectsView(RectTransform root) { _root = root; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Tick(Player player)
+        {
+            _list.Clear();
+            player.GetSEMan().GetHUDStatusEffects(_list);
+            for (int i = 0; i < Mathf.Max(_list.Count, _pills.Count); i++)
+            {
+                if (i == _pills.Count) _pills.Add(Ui.Label(_root, "pill" + i, TextStyles.Legend, 0f, i * 60f, 0f, 56f));
+                _pills[i].gameObject.SetActive(i < _list.Count);
+                if (i < _list.Count) _pills[i].text = Localization.instance.Localize(_list[i].m_name);
+            }
+        }
+    }
+}
+
+namespace TalmeVik.API
+{
+    /// <summary>A HUD piece another mod offers to SeneaL UI's HUD: shown by its switch, and placed by the player.</summary>
+    public sealed class HudElement
+    {
+        public RectTransform Rect { get; internal set; }
+        /// <summary>The player has moved it in SeneaL UI's HUD editor.</summary>
+        public bool Placed { get; internal set; }
+        internal bool Removed;
+        internal Prefs.Elem Pref;
+        public bool Alive => !Removed && Rect;
+    }
+
+    public static class HudElements
+    {
+        static readonly List<HudElement> Offered = new List<HudElement>();
+
+        /// <summary>Offers the rect as the element «x.owner.id»; its switch is made on the first offer.</summary>
+        public static HudElement Add(string owner, string id, string name, RectTransform rect)
+        {
+            var e = new HudElement { Rect = rect, Pref = Prefs.Offered("x." + owner + "." + id, name) };
+            Offered.Add(e);
+            return e;
+        }
+
+        public static void Remove(HudElement e)
+        {
+            e.Removed = true;
+            Offered.Remove(e);
+        }
+
+        /// <summary>Each element shows while its switch is on.</summary>
+        internal static void Tick()
+        {
+            foreach (HudElement e in Offered)
+                if (e.Alive && e.Rect.gameObject.activeSelf != e.Pref.On.Value) e.Rect.gameObject.SetActive(e.Pref.On.Value);
         }
     }
 }

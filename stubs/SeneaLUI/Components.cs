@@ -63,6 +63,9 @@ namespace LanlaNia.Components
             return rt;
         }
 
+        /// <summary>A child placed from its parent's top centre, x right and y down.</summary>
+        public static RectTransform TC(Transform parent, string name, float x, float y, float w, float h) => Place(Node(parent, name), 0.5f, 1f, x, -y, w, h);
+
         /// <summary>A child placed from its parent's top right corner, x left and y down.</summary>
         public static RectTransform TR(Transform parent, string name, float x, float y, float w, float h)
         {

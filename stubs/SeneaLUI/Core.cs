@@ -43,6 +43,7 @@ namespace LanlaNia.Core
         public static string StoreGoods => "Goods";
         public static string StoreSell => "Sell";
         public static string StoreMax => "Max";
+        public static string PovStrip => "Path of Valheiman effects";
         public static string LMB => "LMB";
         public static string RMB => "RMB";
         public static string Item(string key) => Localization.instance.Localize(key);
@@ -155,6 +156,27 @@ namespace LanlaNia.Mods
         public static bool On => Chainloader.PluginInfos.ContainsKey("treextr.pathofvalheiman");
         /// <summary>PoV's setting that freezes the game's own skills.</summary>
         public static bool SkillsFrozen { get; set; }
+    }
+
+    /// <summary>Other mods' effects that SeneaL UI shows in its own chips: Magic Supremacy's inspiration, the seasons of Seasons and Seasonality, and Passive Powers, which draws the Guardian power itself.</summary>
+    public static class MagicSupremacy
+    {
+        public static bool IsInspiration(StatusEffect se) => se && se.name == "SE_Inspiration";
+    }
+
+    public static class Seasons
+    {
+        public static bool IsSeason(StatusEffect se) => se && se.name.StartsWith("Season_");
+    }
+
+    public static class Seasonality
+    {
+        public static bool IsSeason(StatusEffect se) => se && se.name.StartsWith("SE_Season");
+    }
+
+    public static class PassivePowers
+    {
+        public static bool On => Chainloader.PluginInfos.ContainsKey("PassivePowers");
     }
 
     /// <summary>The Runeforging mod's skill, when that mod is installed (not here).</summary>

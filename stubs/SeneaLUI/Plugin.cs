@@ -20,6 +20,10 @@ namespace LanlaNia
     {
         static ConfigEntry<bool> _enabled;
 
+        /// <summary>Where the season shows: on the clock, or among the effect pills.</summary>
+        public enum SeasonSpot { Clock, Pills }
+        public static ConfigEntry<SeasonSpot> SeasonPlace;
+
         /// <summary>SeneaL UI draws the game's screens and HUD (its master switch).</summary>
         public static bool Active => _enabled != null && _enabled.Value;
 
@@ -27,6 +31,7 @@ namespace LanlaNia
         {
             _enabled = Config.Bind("General", "Enabled", true, "SeneaL UI draws the game's screens and HUD.");
             Prefs.Bind(Config);
+            SeasonPlace = Config.Bind("Hud", "SeasonPlace", SeasonSpot.Clock, "Where the season shows.");
             Theme.Fonts.Load();
             Mods.Stack.Range = Config.Bind("Chests", "StackRange", 10f, "How far quick stack reaches, in metres.");
             HudRoot.Build();
@@ -42,6 +47,9 @@ namespace LanlaNia
             if (Player.m_localPlayer) HudRoot.Hotbar.Tick(Player.m_localPlayer);
             if (Player.m_localPlayer) HudRoot.Minimap.Tick(Player.m_localPlayer);
             if (Player.m_localPlayer) HudRoot.BuildInfo.Tick(Player.m_localPlayer);
+            if (Player.m_localPlayer) HudRoot.Effects.Tick(Player.m_localPlayer);
+            HudRoot.PovStrip();
+            TalmeVik.API.HudElements.Tick();
             Hud.StoreView.TickAll();
         }
     }
@@ -56,10 +64,12 @@ namespace LanlaNia.Core
 
         public sealed class Elem
         {
-            public readonly string Name;
+            public readonly string Name, Key;
             public ConfigEntry<Mode> Entry;
+            /// <summary>The switch of an element another mod offers (HudElements).</summary>
+            public ConfigEntry<bool> On;
             public float Scale = 1f;
-            internal Elem(string name) { Name = name; }
+            internal Elem(string name, string key = null) { Name = name; Key = key ?? name; }
             Mode Now => Entry == null ? Mode.On : Entry.Value;
             public bool Active { [MethodImpl(MethodImplOptions.NoInlining)] get => Now == Mode.On; }
             public bool Hidden { [MethodImpl(MethodImplOptions.NoInlining)] get => Now == Mode.Nothing; }
@@ -72,11 +82,29 @@ namespace LanlaNia.Core
         public static readonly Elem Recycle = new Elem("Recycle");
         public static readonly Elem Inventory = new Elem("Inventory");
         public static readonly Elem Minimap = new Elem("Minimap");
-        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store, Craft, Recycle, Inventory, Minimap };
+        public static readonly Elem Vitals = new Elem("Vitals");
+        public static readonly Elem Power = new Elem("Power");
+        public static readonly Elem Abilities = new Elem("Abilities");
+        public static readonly Elem Info = new Elem("Info");
+        /// <summary>Path of Valheiman's buff strip, which SeneaL UI places and hides on its HUD.</summary>
+        public static readonly Elem PovStrip = new Elem("PovStrip", "x.talmeVik.valheim.ui.pov.pt_buffstrip");
+        public static readonly List<Elem> All = new List<Elem> { Tooltips, Store, Craft, Recycle, Inventory, Minimap, Vitals, Power, Abilities, Info, PovStrip };
+        static ConfigFile _config;
 
         internal static void Bind(ConfigFile config)
         {
+            _config = config;
             foreach (Elem e in All) e.Entry = config.Bind("Elements", e.Name, Mode.On, "On, Off, or Nothing (show nothing at all).");
+        }
+
+        /// <summary>An element another mod offers, with its switch.</summary>
+        internal static Elem Offered(string key, string name)
+        {
+            Elem e = All.Find(x => x.Key == key);
+            if (e != null) return e;
+            e = new Elem(name, key) { On = _config.Bind("HudElements", key, true, "Show " + name + ".") };
+            All.Add(e);
+            return e;
         }
     }
 }
@@ -89,7 +117,9 @@ namespace LanlaNia.Hud
         static bool _tabAll;
         public static RectTransform Root { get; private set; }
         public static MessageView Messages { get; private set; }
-        public static HotbarView Hotbar { get; private set; }
+        static HotbarView _hotbar;
+        public static HotbarView Hotbar => _hotbar;
+        public static StatusEffectsView Effects { get; private set; }
         public static MinimapView Minimap { get; private set; }
         public static BuildInfoView BuildInfo { get; private set; }
         static BossBarView _bosses;
@@ -107,11 +137,22 @@ namespace LanlaNia.Hud
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void TabScan() => _tabAll = Input.GetKey(KeyCode.Tab);
 
+        /// <summary>Path of Valheiman's buff strip: faded out while its element shows nothing.</summary>
+        internal static void PovStrip()
+        {
+            if (!global::Hud.instance) return;
+            Transform strip = global::Hud.instance.m_rootObject.transform.Find("PT_BuffStrip");
+            if (!strip) return;
+            CanvasGroup group = strip.GetComponent<CanvasGroup>() ?? strip.gameObject.AddComponent<CanvasGroup>();
+            group.alpha = Prefs.PovStrip.Hidden ? 0f : 1f;
+        }
+
         internal static void Build()
         {
             Root = Canvas("SeneaL HUD", 10);
             Messages = new MessageView(Ui.TL(Root, "messages", 32f, 120f, 480f, 0f));
-            Hotbar = new HotbarView(Ui.TL(Root, "hotbar", 32f, 980f, 8 * 70f, 64f));
+            _hotbar = new HotbarView(Ui.TL(Root, "hotbar", 32f, 980f, 8 * 70f, 64f));
+            Effects = new StatusEffectsView(Ui.TL(Root, "effects", 1300f, 40f, 300f, 40f));
             Minimap = new MinimapView(Ui.TL(Root, "minimap", 1620f, 32f, 268f, 268f));
             _bosses = new BossBarView(Ui.TL(Root, "bosses", 720f, 40f, 480f, 0f));
             BuildInfo = new BuildInfoView(Ui.TL(Root, "buildinfo", 1540f, 400f, 360f, 120f));
@@ -138,14 +179,21 @@ namespace LanlaNia.Hud
         readonly bool[] _used = new bool[8];
         bool _heS;
 
+        /// <summary>The row of slots.</summary>
+        public RectTransform RefSlots { get; }
+
         public HotbarView(RectTransform root)
         {
+            RefSlots = root;
             for (int i = 0; i < _slots.Length; i++) _slots[i] = new Slot(root, "slot" + i, i * 70f, 0f, 64, 48, null, false);
         }
 
+        /// <summary>One frame: the slots follow the bag's top row, and the game's own hotbar is hidden.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Tick(Player player)
         {
+            HotkeyBar game = global::Hud.instance ? global::Hud.instance.GetComponentInChildren<HotkeyBar>(true) : null;
+            if (game && game.gameObject.activeSelf) game.gameObject.SetActive(false);
             for (int i = 0; i < _slots.Length; i++)
             {
                 ItemDrop.ItemData item = player.GetInventory().GetItemAt(i, 0);

@@ -37,6 +37,8 @@ namespace LanlaNia.Net
     {
         /// <summary>The server allows quick stack (the Tidy Pack mastery).</summary>
         public static bool CanQuickStack { get; set; } = true;
+        /// <summary>The server lets the season show on the clock.</summary>
+        public static bool CanClock { get; set; } = true;
     }
 }
 

@@ -14,6 +14,7 @@ namespace LanlaNia.Core
         public static readonly Color Gold = new Color(0.95f, 0.78f, 0.38f);
         public static readonly Color Brass = new Color(0.80f, 0.64f, 0.36f);
         public static readonly Color BrassLine14 = new Color(0.80f, 0.64f, 0.36f, 0.14f);
+        public static readonly Color BrassLine40 = new Color(0.80f, 0.64f, 0.36f, 0.40f);
         public static readonly Color Ash = new Color(0.62f, 0.60f, 0.56f);
         public static readonly Color Brass55 = new Color(0.80f, 0.64f, 0.36f, 0.55f);
         public static readonly Color Black60 = new Color(0f, 0f, 0f, 0.6f);
@@ -36,8 +37,9 @@ namespace LanlaNia.Theme
         public static TMPro.TMP_FontAsset Body { get; private set; }
         /// <summary>The serif face of numerals and ranks.</summary>
         public static TMPro.TMP_FontAsset Forum { get; private set; }
+        public static TMPro.TMP_FontAsset SemiBold { get; private set; }
         public static bool Ready => Body;
-        internal static void Load() { Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" }; Forum = new TMPro.TMP_FontAsset { name = "SeneaL Forum" }; }
+        internal static void Load() { Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" }; Forum = new TMPro.TMP_FontAsset { name = "SeneaL Forum" }; SemiBold = new TMPro.TMP_FontAsset { name = "SeneaL SemiBold" }; }
     }
 
     /// <summary>A drop shadow under a box.</summary>
@@ -94,6 +96,9 @@ namespace LanlaNia.Theme
     {
         static readonly Color Dark = new Color(0.08f, 0.07f, 0.06f, 0.86f), Rim = new Color(0.55f, 0.45f, 0.28f, 0.6f);
         public static readonly BoxStyle Glass = new BoxStyle(10f, Dark, Rim, 1f);
+        /// <summary>The HUD's cards, and the round chips on them.</summary>
+        public static readonly BoxStyle Card = new BoxStyle(10f, Dark, Rim, 1f, 4f);
+        public static readonly BoxStyle Circ40 = new BoxStyle(18f, new Color(0f, 0f, 0f, 0.4f), Rim, 1f);
         public static readonly BoxStyle Glass78 = new BoxStyle(10f, new Color(Dark.r, Dark.g, Dark.b, 0.78f), Rim, 1f);
         public static readonly BoxStyle Panel = new BoxStyle(12f, Dark, Rim, 1.5f, 4f) { Shadows = new[] { new Shadow { Offset = new Vector2(0, -4), Blur = 12f, Color = new Color(0, 0, 0, 0.5f) } } };
         public static readonly BoxStyle RowHover = new BoxStyle(6f, new Color(1f, 1f, 1f, 0.06f), Core.Palette.Clear, 0f);
@@ -154,6 +159,8 @@ namespace LanlaNia.Theme
         public static readonly TextStyle TipValue = TextStyle.Medium(14f, Core.Palette.Parchment);
         public static readonly TextStyle Heading = TextStyle.Display(22f, Core.Palette.Gold, 0.5f);
         public static readonly TextStyle Legend = TextStyle.Body(14f, Core.Palette.Ash);
+        /// <summary>The time left under an effect chip.</summary>
+        public static readonly TextStyle StatusTime = TextStyle.Medium(12f, Core.Palette.Linen);
         public static readonly TextStyle BtnDarkText = new TextStyle(15f, new Color(0.12f, 0.09f, 0.05f), true);
         public static readonly TextStyle SkillLevel = TextStyle.Display(24f, Core.Palette.Linen, 0f);
         public static readonly TextStyle SkillNext = TextStyle.Body(12f, Core.Palette.Ash);

@@ -116,9 +116,14 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite;
         public Type type;
         public bool preserveAspect;
+        /// <summary>A filled image shows this share of itself, from its origin by its method.</summary>
+        public float fillAmount = 1f;
+        public FillMethod fillMethod;
+        public int fillOrigin;
         public float pixelsPerUnitMultiplier = 1f;
     }
 

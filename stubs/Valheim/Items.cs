@@ -110,7 +110,11 @@ public class SpawnAbility : MonoBehaviour
     public Skills.SkillType m_copySkill;
 }
 
-public class Tameable : MonoBehaviour { }
+/// <summary>A tamed or summoned creature; a summon goes when the player is this far away (0: never).</summary>
+public class Tameable : MonoBehaviour
+{
+    public float m_unsummonDistance;
+}
 
 /// <summary>A grid of items.</summary>
 public class Inventory

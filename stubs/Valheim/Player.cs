@@ -8,10 +8,35 @@ using UnityEngine.UI;
 
 public class Character : MonoBehaviour
 {
+    static readonly List<Character> s_characters = new List<Character>();
+    readonly SEMan m_seman = new SEMan();
     public string m_name = "";
     public bool m_boss;
     public bool IsBoss() => m_boss;
     public float m_health = 10f;
+    public float m_maxHealth = 10f;
+
+    protected virtual void Awake() => s_characters.Add(this);
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    public static List<Character> GetAllCharacters() => s_characters;
+    public SEMan GetSEMan() => m_seman;
+    public float GetHealth() => m_health;
+    public float GetMaxHealth() => m_maxHealth;
+    public bool IsDead() => m_health <= 0f;
+}
+
+/// <summary>A creature's mind: the character it follows.</summary>
+public class MonsterAI : MonoBehaviour
+{
+    public GameObject m_follow;
+    public GameObject GetFollowTarget() => m_follow;
+}
+
+/// <summary>The game's hotbar on its HUD.</summary>
+public class HotkeyBar : MonoBehaviour
+{
+    public float m_elementSpace = 70f;
 }
 
 public class Humanoid : Character
@@ -85,14 +110,16 @@ public class Player : Humanoid
     CraftingStation m_currentStation;
     public string m_playerName = "Player";
 
-    void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         s_players.Add(this);
         if (m_localPlayer == null) m_localPlayer = this;
     }
 
-    void OnDestroy()
+    protected override void OnDestroy()
     {
+        base.OnDestroy();
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }

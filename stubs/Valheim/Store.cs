@@ -9,7 +9,18 @@ using UnityEngine.UI;
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
-    void Awake() => instance = this;
+    /// <summary>The HUD's root, with the game's hotbar under it.</summary>
+    public GameObject m_rootObject;
+
+    void Awake()
+    {
+        instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+        var bar = new GameObject("HotKeyBar", typeof(RectTransform));
+        bar.transform.SetParent(m_rootObject.transform, false);
+        bar.AddComponent<HotkeyBar>();
+    }
 }
 
 public class Trader : MonoBehaviour

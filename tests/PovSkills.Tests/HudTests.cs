@@ -173,5 +173,53 @@ namespace PovSkills.Tests
                 Engine.Frames(2);
             }
         }
+
+        static Character Follower(string name, bool minion)
+        {
+            var c = new GameObject(name).AddComponent<Character>();
+            c.m_health = 5f;
+            c.gameObject.AddComponent<MonsterAI>().m_follow = Player.m_localPlayer.gameObject;
+            if (minion) c.gameObject.AddComponent<PassiveTree.Minion>().Owner = Player.m_localPlayer;
+            return c;
+        }
+
+        [Fact]
+        public void MinionPanel_stands_the_minion_bars_under_SeneaLs_hotbar_with_summons_counted_and_other_followers_apart()
+        {
+            var all = new[] { Follower("Skeleton", true), Follower("Skeleton", true), Follower("BMP_Wraith", false), Follower("Wolf", false) };
+            try
+            {
+                Engine.Frames(3);
+                Transform anchor = GameObject.Find("SeneaL HUD").transform.Find("povminionstand/povminionanchor");
+                Assert.Equal("x3", anchor.Find("PT_Minions/count").GetComponent<TMPro.TMP_Text>().text);
+                Assert.Equal("x1", anchor.Find("povkin/count").GetComponent<TMPro.TMP_Text>().text);
+
+                foreach (Character c in all) Object.Destroy(c.gameObject);
+                Engine.Frames(8);
+                Assert.False(anchor.Find("PT_Minions").gameObject.activeSelf);
+                Assert.False(anchor.Find("povkin").gameObject.activeSelf);
+            }
+            finally { foreach (Character c in all) if (c) Object.Destroy(c.gameObject); Engine.Frames(1); }
+        }
+
+        [Fact]
+        public void EffectStrip_copies_PoVs_strip_into_its_own_element_and_drops_those_effects_from_SeneaLs_pills()
+        {
+            var icon = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
+            SEMan seman = Player.m_localPlayer.GetSEMan();
+            var rage = (PassiveTree.TimedStatus.SE_TreeTimed)seman.AddStatusEffect(new PassiveTree.TimedStatus.SE_TreeTimed { Key = "PT_Rage", m_name = "Rage", m_icon = icon, m_ttl = 10f, m_time = 4f });
+            StatusEffect rested = seman.AddStatusEffect(new StatusEffect { m_name = "Rested", m_icon = icon });
+            try
+            {
+                Engine.Frames(3);
+                Transform copy = Hud.instance.m_rootObject.transform.Find("bridgeeffects/box/effect");
+                Assert.True(copy.gameObject.activeSelf);
+                Assert.Equal("6s", copy.Find("n").GetComponent<TMPro.TMP_Text>().text);
+                Transform pills = GameObject.Find("SeneaL HUD").transform.Find("effects");
+                Assert.Equal(new[] { "Rested" }, pills.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
+                Assert.Equal(0f, Hud.instance.m_rootObject.transform.Find("PT_BuffStrip").GetComponent<CanvasGroup>().alpha);
+            }
+            finally { seman.RemoveStatusEffect(rage); seman.RemoveStatusEffect(rested); Engine.Frames(2); }
+        }
     }
 }
