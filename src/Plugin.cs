@@ -279,12 +279,10 @@ namespace LanlaNia.PovSkills
             Part(harmony, "GameInventoryHints", "the game's inventory key hints switched off", GameKeyHints.Patch,
                 "While SeneaL UI draws the inventory, the game's own inventory key hints (which SeneaL UI copies to the bottom right) are switched off, " +
                 "so SeneaL UI's hint bar under the inventory stands alone; hints other mods add there still show. Off: at a chest and on SeneaL Recycle's tab the two hint bars show over each other.");
-#if PENDING
             Part(harmony, "FoodSlots", "more than three eaten foods, and snacks", FoodSlots.Patch,
                 "SeneaL UI's eaten-food column shows every food group a mod allows past the game's three (FineDining: up to 9), one more circle per extra food, in SeneaL UI's own look, " +
                 "then Path of Valheiman's running snacks with their time left (instead of Path of Valheiman's own snack badges, which sit " +
                 "apart beside the game's hidden food bar); the column grows upwards. Off: SeneaL UI shows three foods and Path of Valheiman draws its snack badges itself.");
-#endif
             // Part only sees what the patch method returns: null is logged as on, and a string is
             // logged as off with that string as the reason. Whether this part stands down for the
             // standalone fix is decided inside the patch method and is reported however that

@@ -42,6 +42,7 @@ namespace LanlaNia
             if (Player.m_localPlayer) HudRoot.Hotbar.Tick(Player.m_localPlayer);
             if (Player.m_localPlayer) HudRoot.Minimap.Tick(Player.m_localPlayer);
             if (Player.m_localPlayer) HudRoot.BuildInfo.Tick(Player.m_localPlayer);
+            if (Player.m_localPlayer) VitalsView.Frame(HudRoot.Root, Player.m_localPlayer);
             Hud.StoreView.TickAll();
         }
     }

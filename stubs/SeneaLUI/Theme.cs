@@ -104,6 +104,9 @@ namespace LanlaNia.Theme
         public static readonly BoxStyle SlotHas = new BoxStyle(6f, new Color(0f, 0f, 0f, 0.4f), Rim, 1f, 2f);
         public static readonly BoxStyle SlotEq = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.25f), Core.Palette.Gold, 1f, 2f);
         public static readonly BoxStyle WeightTrack = new BoxStyle(3f, new Color(0f, 0f, 0f, 0.5f), Core.Palette.Clear, 0f);
+        /// <summary>A round slot of the vitals column, and the gold tag on it.</summary>
+        public static readonly BoxStyle Circ = new BoxStyle(16f, new Color(0f, 0f, 0f, 0.5f), Rim, 1f, 2f);
+        public static readonly BoxStyle CheatMark = new BoxStyle(7f, Core.Palette.Gold, Core.Palette.Clear, 0f, 1f);
     }
 
     /// <summary>A font family, size and colour.</summary>
@@ -173,6 +176,7 @@ namespace LanlaNia.Theme
         public static readonly TextStyle Desc = TextStyle.Body(13f, Core.Palette.Parchment);
         public static readonly TextStyle Hint = TextStyle.Body(12f, Core.Palette.Ash);
         public static readonly TextStyle Compass = TextStyle.Display(13f, Core.Palette.Gold, 1f);
+        public static readonly TextStyle FoodTime = TextStyle.Medium(12f, Core.Palette.Linen);
     }
 
     public static class Skin
@@ -206,7 +210,7 @@ namespace LanlaNia.Theme
         static readonly HashSet<string> Names = new HashSet<string>
         {
             "hexagon", "diamond", "spark", "chart-bar", "list", "rows", "funnel", "shield", "shield-check", "sword",
-            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset", "ring", "circle", "lock", "map-pin", "map-pin-line"
+            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset", "ring", "circle", "lock", "map-pin", "map-pin-line", "fork"
         };
         static readonly Dictionary<string, Sprite> Loaded = new Dictionary<string, Sprite>();
 

@@ -46,6 +46,7 @@ namespace TMPro
 
 
         public Vector2 GetPreferredValues() => GetPreferredValues(text);
+        public float preferredWidth => GetPreferredValues().x;
         public Vector2 GetPreferredValues(string s) => GetPreferredValues(s, float.PositiveInfinity, float.PositiveInfinity);
 
         /// <summary>Width of the longest line and height of all lines, wrapped at <paramref name="width"/> when wrapping is on.</summary>

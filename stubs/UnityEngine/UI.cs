@@ -118,6 +118,8 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite;
         public Type type;
+        /// <summary>How much of a Filled image shows, 0 to 1.</summary>
+        public float fillAmount = 1f;
         public bool preserveAspect;
         public float pixelsPerUnitMultiplier = 1f;
     }

@@ -46,6 +46,8 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
             public float m_weight = 1f;
+            /// <summary>A food's seconds once eaten.</summary>
+            public float m_foodBurnTime;
             public Sprite[] m_icons = new Sprite[0];
             public string m_setName = "";
             /// <summary>How many pieces of the set give its effect, and the effect's name.</summary>

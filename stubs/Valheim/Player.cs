@@ -110,6 +110,17 @@ public class Player : Humanoid
     public Piece m_buildPiece;
     public Piece GetSelectedPiece() => m_buildPiece;
 
+    /// <summary>An eaten food and its seconds left.</summary>
+    public class Food
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+    }
+
+    /// <summary>The foods eaten (the game's three, or more where a mod allows); each burns down in the player's frame.</summary>
+    public readonly List<Food> m_foods = new List<Food>();
+    public List<Food> GetFoods() => m_foods;
+
     /// <summary>The bag holds what the recipe takes, <paramref name="amount"/> times.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1) =>
@@ -131,9 +142,13 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLocalPlayer() => m_localPlayer = this;
 
-    /// <summary>The player's frame; the stand-in has nothing of its own to do in it.</summary>
+    /// <summary>The player's frame: the eaten foods burn down, and those burnt out go.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Update() { }
+    void Update()
+    {
+        foreach (Food f in m_foods) f.m_time -= Time.deltaTime;
+        m_foods.RemoveAll(f => f.m_time <= 0f);
+    }
 
     /// <summary>The player as saved: the bag's items come back as they were written.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
