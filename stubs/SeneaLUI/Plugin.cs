@@ -50,6 +50,7 @@ namespace LanlaNia
             if (Player.m_localPlayer) HudRoot.Effects.Tick(Player.m_localPlayer);
             HudRoot.PovStrip();
             TalmeVik.API.HudElements.Tick();
+            if (Player.m_localPlayer) VitalsView.Frame(HudRoot.Root, Player.m_localPlayer);
             Hud.StoreView.TickAll();
         }
     }

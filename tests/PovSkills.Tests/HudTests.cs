@@ -189,7 +189,7 @@ namespace PovSkills.Tests
             var all = new[] { Follower("Skeleton", true), Follower("Skeleton", true), Follower("BMP_Wraith", false), Follower("Wolf", false) };
             try
             {
-                Engine.Frames(3);
+                Engine.Frames(6);
                 Transform anchor = GameObject.Find("SeneaL HUD").transform.Find("povminionstand/povminionanchor");
                 Assert.Equal("x3", anchor.Find("PT_Minions/count").GetComponent<TMPro.TMP_Text>().text);
                 Assert.Equal("x1", anchor.Find("povkin/count").GetComponent<TMPro.TMP_Text>().text);
