@@ -31,7 +31,7 @@ namespace LanlaNia.PovSkills
     {
         const string Name = "Beyond quest journal TalmeVik window";
 
-        const string BeyondGuid = "examplemodder.beyond";
+        const string BeyondGuid = "brom8.beyond";
         const string Ns = "Beyond.Plugin.Runtime.";
         const string Root = "LanlaNia_PovQuestJournal";
 

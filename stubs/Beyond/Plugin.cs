@@ -32,6 +32,7 @@ namespace Beyond.Plugin
             var ruby = new GameObject("modmaker.beyond.trader-data").AddComponent<Trader>();
             ruby.m_name = "$npc_ruby";
             new Integration.BeyondShop(ruby);
+            Runtime.QuestPreviewService.Register();
         }
 
         void Update()
@@ -41,6 +42,7 @@ namespace Beyond.Plugin
             _trial.Update(Runtime.Session.Hub, Time.deltaTime, Runtime.Session.LocalPreparing, Player.m_localPlayer);
             _map.Tick(Runtime.Session.QuestRoom != null);
             _globalChatView.Tick(Runtime.Session.Typing);
+            Runtime.QuestPreviewService.Tick();
         }
     }
 

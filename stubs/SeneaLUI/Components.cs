@@ -162,7 +162,7 @@ namespace LanlaNia.Components
         }
 
         /// <summary>A sliced skin behind the rect, reaching <paramref name="pad"/> past its edges.</summary>
-        public static Image Skinned(RectTransform rt, Sprite sprite, float pad, bool raycast)
+        public static Image Skinned(RectTransform rt, Sprite sprite, float pad = 0f, bool raycast = false)
         {
             Image img = Img(Stretch(rt, "skin", -pad), sprite, Color.white);
             img.type = Image.Type.Sliced;

@@ -114,7 +114,7 @@ namespace LanlaNia.Theme
         public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Heavy = bold; Spacing = spacing; }
         public static TextStyle Body(float size, Color color) => new TextStyle(size, color);
         public static TextStyle Medium(float size, Color color) => new TextStyle(size, color);
-        public static TextStyle SemiBold(float size, Color color, float spacing) => new TextStyle(size, color, true, spacing);
+        public static TextStyle SemiBold(float size, Color color, float spacing = 0f) => new TextStyle(size, color, true, spacing);
         public static TextStyle Bold(float size, Color color) => new TextStyle(size, color, true);
 
         /// <summary>This style with a shadow under its letters.</summary>
@@ -186,7 +186,7 @@ namespace LanlaNia.Theme
         static string Key(string kind, int w, int h, BoxStyle style, int inset) => kind + w + "x" + h + "/" + style.GetHashCode() + "/" + inset;
 
         /// <summary>A nine-sliced box sprite of the given size and style.</summary>
-        public static Sprite Sliced(int size, BoxStyle style, int inset = 0) => Blank(Key("sliced", size, size, style, inset), size, size, style.Radius + style.Border);
+        public static Sprite Sliced(int size, BoxStyle style, int innerInset = 0) => Blank(Key("sliced", size, size, style, innerInset), size, size, style.Radius + style.Border);
         public static Sprite Box(int w, int h, BoxStyle style, float inset = 0) => Blank(Key("box", w, h, style, (int)inset), w, h, 0f);
         /// <summary>A gradient from left to right, <paramref name="size"/> wide.</summary>
         public static Sprite HGradient(int size, Color from, Color to) => Blank("hgrad" + size + from + to, size, 1, 0f);

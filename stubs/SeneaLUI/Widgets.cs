@@ -39,7 +39,8 @@ namespace LanlaNia.Components
 
         /// <param name="separate">a scrim of its own that catches clicks around the panel</param>
         /// <param name="fill">the panel fills its layer's height</param>
-        public Dialog(RectTransform parent, string id, float w, float h, Action onClose, bool separate = true, bool fill = false)
+        /// <param name="header">a rule under the title, and <paramref name="resume"/> the game resumed on Close: drawing and pausing, not kept here</param>
+        public Dialog(RectTransform parent, string id, float w, float h, Action onClose, bool separate = true, bool fill = false, bool header = true, bool resume = true)
         {
             _onClose = onClose;
             Root = Ui.Stretch(parent, id, 0f);

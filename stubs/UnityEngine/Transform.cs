@@ -37,6 +37,12 @@ namespace UnityEngine
             return new Vector3(s.x == 0 ? 0 : d.x / s.x, s.y == 0 ? 0 : d.y / s.y, s.z == 0 ? 0 : d.z / s.z);
         }
 
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.ParentTransform) if (t == p) return true;
+            return false;
+        }
+
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {

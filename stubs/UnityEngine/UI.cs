@@ -133,9 +133,12 @@ namespace UnityEngine.UI
         public Image image;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
 
-        protected bool Usable()
+        protected bool Usable() => isActiveAndEnabled && IsInteractable();
+
+        /// <summary>Interactable, and no canvas group above it says otherwise.</summary>
+        public bool IsInteractable()
         {
-            if (!interactable || !isActiveAndEnabled) return false;
+            if (!interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
             {
                 var g = t.GetComponent<CanvasGroup>();
