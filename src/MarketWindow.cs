@@ -46,7 +46,7 @@ internal static class MarketWindow
     /// BepInEx GUID of the upstream plugin; when Chainloader has not loaded it, Patch returns null
     /// and hooks nothing.
     /// </summary>
-    private const string BeyondGuid = "mellarel.beyond";
+    private const string BeyondGuid = "brom8.beyond";
     /// <summary>
     /// Namespace prefix for the upstream view, style and button-visual types looked up in Patch.
     /// </summary>

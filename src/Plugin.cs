@@ -183,10 +183,8 @@ namespace LanlaNia.PovSkills
 #endif
             Part(harmony, "BeyondQuestJournal", "Beyond quest journal SeneaL window", QuestJournal.Patch,
                 "Beyond's The Last Ember quest journal (Professor Elian in the trader refuge, or the beyond_quests command) drawn as a window of SeneaL UI's: the quest, its brief and status, Open quest portal / Return safely / Cancel preparation, each retained mine's Recover and Dismiss loose items and the dismissal confirmation, which press Beyond's own. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
-#if PENDING
             Part(harmony, "BeyondMarketWindow", "Beyond Market SeneaL window", MarketWindow.Patch,
                 "Beyond's Market (Hallvard's service on Beyond's island) drawn as a window of SeneaL UI's: its four tabs, the item table, the selected item's card and details, paging, refresh and Steam sign-in, the search field (Beyond's own) and the rarity, type and sort filters, the backpack with drag into the sale slot, the price field (Beyond's own) and the listing confirmation press Beyond's own; the selected item's card and the hover card are in SeneaL's tooltip look. SeneaL UI's HUD fades while it shows. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
-#endif
             Part(harmony, "BeyondTravelScreen", "Beyond travel screen lettering", BeyondTravel.Patch,
                 "The three lines on Beyond's travel picture (shown while travelling from the Beyond Stone): its title, the destination and the travel status, in SeneaL UI's fonts and colours. Off: Beyond's own lettering.");
             Part(harmony, "BeyondRiftText", "Beyond's rift warm-up text", RiftText.Patch,

@@ -43,6 +43,7 @@ namespace Beyond.Plugin
             _map.Tick(Runtime.Session.QuestRoom != null);
             _globalChatView.Tick(Runtime.Session.Typing);
             Runtime.QuestPreviewService.Tick();
+            Runtime.MarketplaceView.Tick();
         }
     }
 

@@ -74,7 +74,7 @@ namespace LanlaNia.Components
         public static TextMeshProUGUI Text(RectTransform rt, TextStyle style, TextAlignmentOptions align)
         {
             var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
-            t.font = Fonts.Body;
+            t.font = style.Font ?? Fonts.Body;
             t.fontSize = style.Size;
             t.color = style.Color;
             t.fontStyle = style.Heavy ? FontStyles.Bold : FontStyles.Normal;

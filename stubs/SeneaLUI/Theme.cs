@@ -17,6 +17,9 @@ namespace LanlaNia.Core
         public static readonly Color Ash = new Color(0.62f, 0.60f, 0.56f);
         public static readonly Color Brass55 = new Color(0.80f, 0.64f, 0.36f, 0.55f);
         public static readonly Color Black60 = new Color(0f, 0f, 0f, 0.6f);
+        public static readonly Color Black55 = new Color(0f, 0f, 0f, 0.55f);
+        public static readonly Color Brass50 = new Color(0.80f, 0.64f, 0.36f, 0.5f);
+        public static readonly Color Brass30 = new Color(0.80f, 0.64f, 0.36f, 0.3f);
         public static readonly Color Ink = new Color(0.12f, 0.09f, 0.05f);
         public static readonly Color Moss = new Color(0.55f, 0.75f, 0.45f);
 
@@ -33,8 +36,13 @@ namespace LanlaNia.Theme
     public static class Fonts
     {
         public static TMPro.TMP_FontAsset Body { get; private set; }
+        public static TMPro.TMP_FontAsset Italic { get; private set; }
         public static bool Ready => Body;
-        internal static void Load() => Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" };
+        internal static void Load()
+        {
+            Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" };
+            Italic = new TMPro.TMP_FontAsset { name = "SeneaL Italic" };
+        }
     }
 
     /// <summary>A drop shadow under a box.</summary>
@@ -43,6 +51,18 @@ namespace LanlaNia.Theme
         public Vector2 Offset;
         public float Blur, Spread;
         public Color Color;
+        public bool Inset;
+
+        public Shadow() { }
+        /// <summary>A shadow dropped by (<paramref name="x"/>, <paramref name="y"/>), blurred and spread; <paramref name="inset"/> inside the box.</summary>
+        public Shadow(float x, float y, float blur, float spread, Color color, bool inset)
+        {
+            Offset = new Vector2(x, -y);
+            Blur = blur;
+            Spread = spread;
+            Color = color;
+            Inset = inset;
+        }
 
         /// <summary>A ring of <paramref name="width"/> around the box.</summary>
         public static Shadow Ring(float width, Color color) => new Shadow { Spread = width, Color = color };
@@ -98,6 +118,10 @@ namespace LanlaNia.Theme
         public static readonly BoxStyle SkillRow = new BoxStyle(8f, new Color(0f, 0f, 0f, 0.35f), Rim, 1f, 2f);
         public static readonly BoxStyle SkillIcon = new BoxStyle(17f, new Color(0f, 0f, 0f, 0.5f), Rim, 1f, 3f);
         public static readonly BoxStyle SlotHas = new BoxStyle(6f, new Color(0f, 0f, 0f, 0.4f), Rim, 1f, 2f);
+        public static readonly BoxStyle SlotHasHover = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.12f), Core.Palette.Gold, 1f, 2f);
+        public static readonly BoxStyle ReqSlot = new BoxStyle(6f, new Color(0f, 0f, 0f, 0.35f), Rim, 1f, 2f);
+        public static readonly BoxStyle Search = new BoxStyle(8f, new Color(0f, 0f, 0f, 0.45f), Rim, 1f, 2f);
+        public static readonly BoxStyle SearchFocus = new BoxStyle(8f, new Color(0f, 0f, 0f, 0.55f), Core.Palette.Gold, 1.5f, 2f);
         public static readonly BoxStyle SlotEq = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.25f), Core.Palette.Gold, 1f, 2f);
         public static readonly BoxStyle WeightTrack = new BoxStyle(3f, new Color(0f, 0f, 0f, 0.5f), Core.Palette.Clear, 0f);
     }
@@ -109,9 +133,13 @@ namespace LanlaNia.Theme
         public readonly Color Color;
         public readonly bool Heavy;
         public readonly float Spacing;
+        /// <summary>The font, SeneaL UI's body font when null; its ascender, in font sizes.</summary>
+        public readonly TMPro.TMP_FontAsset Font;
+        public readonly float Asc = 0.8f;
         public Color ShadowColor;
         public float ShadowOffset, ShadowBlur, ShadowSpread;
         public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Heavy = bold; Spacing = spacing; }
+        public TextStyle(TMPro.TMP_FontAsset font, float size, Color color, float spacing, bool bold) : this(size, color, bold, spacing) => Font = font;
         public static TextStyle Body(float size, Color color) => new TextStyle(size, color);
         public static TextStyle Medium(float size, Color color) => new TextStyle(size, color);
         public static TextStyle SemiBold(float size, Color color, float spacing = 0f) => new TextStyle(size, color, true, spacing);
@@ -141,6 +169,8 @@ namespace LanlaNia.Theme
         public static readonly TextStyle PickupAmount = TextStyle.Body(13f, Core.Palette.Gold);
         public static readonly TextStyle TipTitle = new TextStyle(20f, Core.Palette.Gold, true);
         public static readonly TextStyle TipRow = TextStyle.Body(15f, Core.Palette.Linen);
+        public static readonly TextStyle TipSub = TextStyle.Body(14f, Core.Palette.Ash);
+        public static readonly TextStyle TipSmall = TextStyle.Body(12f, Core.Palette.Ash);
         public static readonly TextStyle CardTitle = new TextStyle(17f, Core.Palette.Linen, true);
         public static readonly TextStyle RowName = TextStyle.Medium(16f, Core.Palette.Linen);
         public static readonly TextStyle Placeholder = TextStyle.Body(14f, Core.Palette.Ash);
@@ -186,7 +216,7 @@ namespace LanlaNia.Theme
         static string Key(string kind, int w, int h, BoxStyle style, int inset) => kind + w + "x" + h + "/" + style.GetHashCode() + "/" + inset;
 
         /// <summary>A nine-sliced box sprite of the given size and style.</summary>
-        public static Sprite Sliced(int size, BoxStyle style, int innerInset = 0) => Blank(Key("sliced", size, size, style, innerInset), size, size, style.Radius + style.Border);
+        public static Sprite Sliced(int size, BoxStyle style, float innerInset = 0) => Blank(Key("sliced", size, size, style, (int)innerInset), size, size, style.Radius + style.Border);
         public static Sprite Box(int w, int h, BoxStyle style, float inset = 0) => Blank(Key("box", w, h, style, (int)inset), w, h, 0f);
         /// <summary>A gradient from left to right, <paramref name="size"/> wide.</summary>
         public static Sprite HGradient(int size, Color from, Color to) => Blank("hgrad" + size + from + to, size, 1, 0f);

@@ -46,7 +46,8 @@ namespace LanlaNia.Components
             Root = Ui.Stretch(parent, id, 0f);
             Ui.Img(Root, null, separate ? new Color(0f, 0f, 0f, 0.5f) : Palette.Clear).raycastTarget = separate;
             Panel = Ui.Place(Ui.Node(Root, "panel"), 0.5f, 0.5f, 0f, 0f, w, fill && parent.rect.height > 0 ? Mathf.Min(h, parent.rect.height) : h);
-            Ui.Panel(Panel, Skin.Sliced(64, Styles.Panel), Styles.Panel);
+            Root.gameObject.AddComponent<CanvasGroup>();
+            Ui.Panel(Ui.Stretch(Panel, "bg", 0f), Skin.Sliced(64, Styles.Panel), Styles.Panel);
             _title = Ui.Label(Panel, "title", TextStyles.DialogTitle, 0f, 28f, 22f, w - 56f);
             Close = new GoldButton(Panel, "close", 120f, () => _onClose?.Invoke(), 40, true, TextStyles.BtnDarkText);
             LayoutFooter(Close, 16f);

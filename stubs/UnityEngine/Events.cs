@@ -53,7 +53,9 @@ namespace UnityEngine.EventSystems
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
 
-    public class PointerEventData
+    public class BaseEventData { }
+
+    public class PointerEventData : BaseEventData
     {
         public PointerEventData() { }
         public PointerEventData(EventSystem eventSystem) { }
@@ -62,6 +64,7 @@ namespace UnityEngine.EventSystems
         public Vector2 position;
         public GameObject pointerEnter;
         public GameObject pointerPress;
+        public GameObject pointerDrag;
     }
 
     public interface IEventSystemHandler { }
@@ -70,6 +73,35 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
+
+    /// <summary>Hands an event to one object's own handlers, as Unity's event system does.</summary>
+    public static class ExecuteEvents
+    {
+        public delegate void EventFunction<T>(T handler, BaseEventData eventData);
+        public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter((PointerEventData)d);
+        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit((PointerEventData)d);
+        public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown((PointerEventData)d);
+        public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp((PointerEventData)d);
+        public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, d) => h.OnPointerClick((PointerEventData)d);
+        public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, d) => h.OnBeginDrag((PointerEventData)d);
+        public static readonly EventFunction<IDragHandler> dragHandler = (h, d) => h.OnDrag((PointerEventData)d);
+        public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, d) => h.OnEndDrag((PointerEventData)d);
+        public static readonly EventFunction<IDropHandler> dropHandler = (h, d) => h.OnDrop((PointerEventData)d);
+
+        /// <summary>Runs <paramref name="functor"/> on the target's active handlers; true when it had one.</summary>
+        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        {
+            if (!target) return false;
+            bool any = false;
+            foreach (T h in target.GetComponents<T>())
+                if (h is Behaviour b && b.isActiveAndEnabled) { functor(h, eventData); any = true; }
+            return any;
+        }
+    }
 
     /// <summary>Hands a pointer event to the handlers, as Unity's input module would.</summary>
     public static class Pointer
@@ -113,6 +145,20 @@ namespace UnityEngine.EventSystems
             Handler<IPointerDownHandler>(target)?.OnPointerDown(Data(target, button));
             Handler<IPointerUpHandler>(target)?.OnPointerUp(Data(target, button));
             Handler<IPointerClickHandler>(target)?.OnPointerClick(Data(target, button));
+        }
+
+        /// <summary>A drag from one object dropped on another: begin, drag, drop, end, as the input module runs them.</summary>
+        public static void Drag(GameObject from, GameObject to)
+        {
+            Enter(from);
+            PointerEventData data = Data(from, PointerEventData.InputButton.Left);
+            data.pointerDrag = (Handler<IDragHandler>(from) as Component)?.gameObject;
+            if (!data.pointerDrag) return;
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
+            Enter(to);
+            if (Handler<IDropHandler>(to) is Component drop) ExecuteEvents.Execute(drop.gameObject, data, ExecuteEvents.dropHandler);
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
         }
 
         static Vector3 Centre(GameObject g)

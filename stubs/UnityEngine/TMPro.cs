@@ -43,6 +43,7 @@ namespace TMPro
         public bool richText = true;
         public bool enableAutoSizing;
         public float fontSizeMin, fontSizeMax;
+        public Vector4 margin;
 
 
         public Vector2 GetPreferredValues() => GetPreferredValues(text);

@@ -17,6 +17,8 @@ namespace UnityEngine
         public int sortingLayerID;
         public Camera worldCamera;
         public float referencePixelsPerUnit = 100f;
+        /// <summary>Its pixels per unit of its rect; nothing scales the screen here.</summary>
+        public float scaleFactor = 1f;
         public Canvas rootCanvas
         {
             get
@@ -195,6 +197,31 @@ namespace UnityEngine.UI
             }
         }
         public void SetValueWithoutNotify(float v) => _value = Mathf.Clamp(v, minValue, maxValue);
+    }
+
+    /// <summary>A text field: its text (setting it tells onValueChanged and its text component), and the graphics it draws with.</summary>
+    public class InputField : Selectable
+    {
+        public class OnChangeEvent : UnityEvent<string> { }
+        public OnChangeEvent onValueChanged = new OnChangeEvent();
+        public Text textComponent;
+        public Graphic placeholder;
+        public Color selectionColor = new Color(0.66f, 0.81f, 1f, 0.75f);
+        /// <summary>Whether it has the keys; the caller sets it, as it sets Input.</summary>
+        public bool isFocused { get; set; }
+        string _text = "";
+        public string text
+        {
+            get => _text;
+            set
+            {
+                value ??= "";
+                if (_text == value) return;
+                _text = value;
+                if (textComponent) textComponent.text = value;
+                onValueChanged.Invoke(value);
+            }
+        }
     }
 
     public class CanvasScaler : UIBehaviour
