@@ -37,6 +37,7 @@ namespace PovSkills.Tests
             Bag.AddItem(new ItemDrop.ItemData { m_shared = { m_name = "$item_coins", m_maxStackSize = 999 }, m_stack = 200 });
             (SteamSignIn.SignedIn, SteamSignIn.Name) = (false, "Viking");
             bool near = true;
+            InventoryGui.instance.Hide();
             try
             {
                 Assert.True(MarketplaceView.Open(() => near));
