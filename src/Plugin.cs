@@ -130,7 +130,6 @@ namespace LanlaNia.PovSkills
                 "as a SeneaL UI window: the skills and auras on the gem board, auras first, each aura with its «Visual effects» switch (off: nobody " +
                 "sees its particles, light and glow; you alone keep the thin line of its radius; the aura works the same). Path of Valheiman keeps " +
                 "each gem's setting. Off: no button, and those settings cannot be reached while SeneaL UI draws the Appearance window.");
-#if PENDING
             // Like every call in Awake, this one leaves on at its default of true. A call passing
             // on: false would make that the value written for a new key; a value already in the
             // file always wins over it.
@@ -142,13 +141,10 @@ namespace LanlaNia.PovSkills
                 "Shows materials in nearby chests (and the chest icon) on SeneaL UI's crafting and building chips when unlocked through Path of Valheiman's " +
                 "per-category chest talents (building, weapons, armour, ammo, cooking, brewing) instead of the single From Nearby Chests talent, while " +
                 "SeneaL UI does not count chests itself. Off: crafting and building still work through Path of Valheiman, but the chips count only bag and backpack.");
-#endif
             Part(harmony, "TrashCellPlace", "trash cell place", TrashCell.Patch,
                 "Moves the trash cell down to the arrows row while the equipment block is folded away. Off: with the block folded, the trash cell sits on the last tool cell.");
-#if PENDING
             Part(harmony, "HallsPins", "PoV map icons", HallsPins.Patch,
                 "Path of Valheiman's own artwork for its map pins (Halls gates, burial ships, Ragn, the wanderer, Sigrid) on SeneaL UI's map. Off: those pins use SeneaL UI's pin icons.");
-#endif
             // The patch method is named differently from the key. Only the key appears in the
             // config file's Parts section, so renaming the method leaves users' settings in place,
             // but renaming the key does not.
@@ -175,12 +171,10 @@ namespace LanlaNia.PovSkills
                 "While Beyond's own trader (its shop) is open, SeneaL UI's store panel stands down so Beyond's window shows alone, and SeneaL UI's HUD fades as it does at SeneaL UI's own store; every other trader keeps SeneaL UI's panel. Off: SeneaL UI's store panel shows on top of Beyond's window.");
             Part(harmony, "BeyondTraderWindow", "Beyond trader SeneaL window", BeyondWindow.Patch,
                 "Beyond's trader (Ruby) drawn as a window of SeneaL UI's: its tabs, list, bank, Buy and Buy 10 press Beyond's own buttons. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
-#if PENDING
             Part(harmony, "BeyondStoneWindow", "Beyond Stone SeneaL window", BeyondStoneWindow.Patch,
                 "Beyond's menu at the Beyond Stone (challenge floors, records, the Astral Rifts choice and its rift view, the settings and their confirmations, the visit information) drawn as a window of SeneaL UI's: its floors, buttons and Close press Beyond's own. With a gamepad, Beyond's own menu shows. Off: Beyond's own menu shows.");
             Part(harmony, "BeyondProphecyWindow", "Beyond Prophecies SeneaL window", ProphecyWindow.Patch,
                 "Beyond's Prophecies windows drawn as windows of SeneaL UI's: the Beyond Stone's Active Prophecies (Favor, the four cards, the help column) and the Völva's editor (the four cards to pick a slot, the target tabs and grid, the lifetime-Favor lens rail, Equip selection and Previous targets). Hovering shows Beyond's own help; every button presses Beyond's own. The rail is drawn without Beyond's shimmer. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
-#endif
             Part(harmony, "BeyondQuestJournal", "Beyond quest journal SeneaL window", QuestJournal.Patch,
                 "Beyond's The Last Ember quest journal (Professor Elian in the trader refuge, or the beyond_quests command) drawn as a window of SeneaL UI's: the quest, its brief and status, Open quest portal / Return safely / Cancel preparation, each retained mine's Recover and Dismiss loose items and the dismissal confirmation, which press Beyond's own. With a gamepad, Beyond's own window shows. Off: Beyond's own window shows.");
             Part(harmony, "BeyondMarketWindow", "Beyond Market SeneaL window", MarketWindow.Patch,
@@ -240,12 +234,12 @@ namespace LanlaNia.PovSkills
                 "Path of Valheiman's effect strip drawn in SeneaL UI's style: harmful and good frames, the last-seconds blink, the fill gauge, counters and hover, " +
                 "as a SeneaL UI HUD element you can move. Path of Valheiman's own strip is hidden and SeneaL UI's status pills leave out what the strip shows, so " +
                 "each effect shows once. Off: Path of Valheiman's strip and SeneaL UI's pills both show.");
+#endif
             Part(harmony, "BossModifiers", "boss modifiers under the boss card", BossMods.Patch,
                 "Path of Valheiman's modifier icons of a boss shown under SeneaL UI's boss card (SeneaL UI hides the game's boss HUD that holds them). " +
                 "Off: a boss's modifiers are not shown while SeneaL UI draws the boss bar.");
             Part(harmony, "BallistaCount", "ballista count in the build panel", BallistaInfo.Patch,
                 "The «Ballistas n/m» line in SeneaL UI's build panel. Off: the line is not shown.");
-#endif
             Part(harmony, "TooltipRows", "PoV rows in item tooltips", ItemFacts.Patch,
                 "The Path of Valheiman section in item tooltips while Shift is held. Off: tooltips show only what SeneaL UI itself lists.");
             // The wait, in seconds, before SeneaL UI's item tooltip shows (the tooltip patch
@@ -288,6 +282,7 @@ namespace LanlaNia.PovSkills
                 "SeneaL UI's eaten-food column shows every food group a mod allows past the game's three (FineDining: up to 9), one more circle per extra food, in SeneaL UI's own look, " +
                 "then Path of Valheiman's running snacks with their time left (instead of Path of Valheiman's own snack badges, which sit " +
                 "apart beside the game's hidden food bar); the column grows upwards. Off: SeneaL UI shows three foods and Path of Valheiman draws its snack badges itself.");
+#endif
             // Part only sees what the patch method returns: null is logged as on, and a string is
             // logged as off with that string as the reason. Whether this part stands down for the
             // standalone fix is decided inside the patch method and is reported however that
@@ -311,7 +306,6 @@ namespace LanlaNia.PovSkills
                 "bonuses (updating set effects when the held cape changes). " +
                 "Off: quivers can displace the held cape when not converted to Utility, and a set's held " +
                 "cape is left out of its set bonus.");
-#endif
             // Like every part, the command is registered only through this patch method. With the
             // switch off, nothing of it is applied for the whole session.
             Part(harmony, "TestCommand", "tooltip dump command", TestCommands.Patch,

@@ -26,6 +26,8 @@ namespace Beyond.Plugin.Runtime
     {
         public const string Quest = "The Last Ember";
         public static readonly List<RetainedMine> Mines = new List<RetainedMine>();
+        /// <summary>The quest portal stands open while the quest is prepared.</summary>
+        public static bool Preparing;
 
         internal static void Register() => new Terminal.ConsoleCommand("beyond_quests", "Beyond's quest journal", _ => QuestPreviewView.Open());
 
@@ -96,7 +98,7 @@ namespace Beyond.Plugin.Runtime
                 DismissButtons[i] = Button(row, "dismiss", "Dismiss loose items", () => { _dismissing = QuestPreviewService.Mines[at]; Refresh(); });
             }
             _hint = Text(page, "hint", "Esc: close");
-            _open = Button(page, "open", "Open quest portal", () => Session.LocalPreparing = true);
+            _open = Button(page, "open", "Open quest portal", () => QuestPreviewService.Preparing = true);
             _return = Button(page, "return", "Return safely", Return);
             _confirmation = Make(_panel.transform, "confirmation").gameObject;
             Transform card = _confirmation.transform;
@@ -110,7 +112,7 @@ namespace Beyond.Plugin.Runtime
         /// <summary>Ends the preparation, or leaves the quest under way with the player safe.</summary>
         static void Return()
         {
-            Session.LocalPreparing = false;
+            QuestPreviewService.Preparing = false;
             Session.QuestRoom = null;
             Session.QuestObjective = null;
         }
@@ -129,7 +131,7 @@ namespace Beyond.Plugin.Runtime
             bool confirm = _dismissing != null;
             _content.SetActive(!confirm);
             _confirmation.SetActive(confirm);
-            bool inQuest = Session.QuestRoom != null, busy = inQuest || Session.LocalPreparing;
+            bool inQuest = Session.QuestRoom != null, busy = inQuest || QuestPreviewService.Preparing;
             _open.gameObject.SetActive(!busy);
             _return.gameObject.SetActive(busy);
             _return.GetComponentInChildren<Text>(true).text = inQuest ? "Return safely" : "Cancel preparation";

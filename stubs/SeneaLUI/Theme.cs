@@ -22,6 +22,7 @@ namespace LanlaNia.Core
         public static readonly Color Brass30 = new Color(0.80f, 0.64f, 0.36f, 0.3f);
         public static readonly Color Ink = new Color(0.12f, 0.09f, 0.05f);
         public static readonly Color Moss = new Color(0.55f, 0.75f, 0.45f);
+        public static readonly Color Teal = new Color(0.36f, 0.72f, 0.70f);
 
         public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
         /// <summary>The dark behind a dialog, at <paramref name="a"/>.</summary>
@@ -36,13 +37,11 @@ namespace LanlaNia.Theme
     public static class Fonts
     {
         public static TMPro.TMP_FontAsset Body { get; private set; }
+        /// <summary>The serif face of numerals and ranks.</summary>
+        public static TMPro.TMP_FontAsset Forum { get; private set; }
         public static TMPro.TMP_FontAsset Italic { get; private set; }
         public static bool Ready => Body;
-        internal static void Load()
-        {
-            Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" };
-            Italic = new TMPro.TMP_FontAsset { name = "SeneaL Italic" };
-        }
+        internal static void Load() { Body = new TMPro.TMP_FontAsset { name = "SeneaL Body" }; Forum = new TMPro.TMP_FontAsset { name = "SeneaL Forum" }; Italic = new TMPro.TMP_FontAsset { name = "SeneaL Italic" }; }
     }
 
     /// <summary>A drop shadow under a box.</summary>
@@ -114,6 +113,7 @@ namespace LanlaNia.Theme
         public static readonly BoxStyle Glass78 = new BoxStyle(10f, new Color(Dark.r, Dark.g, Dark.b, 0.78f), Rim, 1f);
         public static readonly BoxStyle Panel = new BoxStyle(12f, Dark, Rim, 1.5f, 4f) { Shadows = new[] { new Shadow { Offset = new Vector2(0, -4), Blur = 12f, Color = new Color(0, 0, 0, 0.5f) } } };
         public static readonly BoxStyle RowHover = new BoxStyle(6f, new Color(1f, 1f, 1f, 0.06f), Core.Palette.Clear, 0f);
+        public static readonly BoxStyle ToolOn = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.22f), Core.Palette.Gold, 1f);
         public static readonly BoxStyle RowOn = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.14f), Rim, 1f);
         public static readonly BoxStyle SkillRow = new BoxStyle(8f, new Color(0f, 0f, 0f, 0.35f), Rim, 1f, 2f);
         public static readonly BoxStyle SkillIcon = new BoxStyle(17f, new Color(0f, 0f, 0f, 0.5f), Rim, 1f, 3f);
@@ -133,12 +133,13 @@ namespace LanlaNia.Theme
         public readonly Color Color;
         public readonly bool Heavy;
         public readonly float Spacing;
-        /// <summary>The font, SeneaL UI's body font when null; its ascender, in font sizes.</summary>
-        public readonly TMPro.TMP_FontAsset Font;
-        public readonly float Asc = 0.8f;
         public Color ShadowColor;
         public float ShadowOffset, ShadowBlur, ShadowSpread;
+        public readonly TMPro.TMP_FontAsset Font;
+        /// <summary>The font's ascender, in font sizes.</summary>
+        public readonly float Asc = 0.8f;
         public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Heavy = bold; Spacing = spacing; }
+        /// <summary>A style in its own <paramref name="font"/>.</summary>
         public TextStyle(TMPro.TMP_FontAsset font, float size, Color color, float spacing, bool bold) : this(size, color, bold, spacing) => Font = font;
         public static TextStyle Body(float size, Color color) => new TextStyle(size, color);
         public static TextStyle Medium(float size, Color color) => new TextStyle(size, color);
@@ -229,7 +230,7 @@ namespace LanlaNia.Theme
         static readonly HashSet<string> Names = new HashSet<string>
         {
             "hexagon", "diamond", "spark", "chart-bar", "list", "rows", "funnel", "shield", "shield-check", "sword",
-            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset", "ring", "circle", "lock"
+            "tunic", "valknut", "x", "play", "plus", "search", "gear", "reset", "ring", "circle", "lock", "map-pin", "map-pin-line"
         };
         static readonly Dictionary<string, Sprite> Loaded = new Dictionary<string, Sprite>();
 

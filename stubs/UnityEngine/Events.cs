@@ -45,7 +45,7 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour { }
 
-    /// <summary>The scene's event system; the stand-in keeps none, so current stays null.</summary>
+    /// <summary>The scene's event system; the stand-in keeps none, so current stays null. It holds the selected object.</summary>
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; set; }
@@ -53,9 +53,7 @@ namespace UnityEngine.EventSystems
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
 
-    public class BaseEventData { }
-
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public PointerEventData() { }
         public PointerEventData(EventSystem eventSystem) { }
@@ -78,28 +76,26 @@ namespace UnityEngine.EventSystems
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
     public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
 
-    /// <summary>Hands an event to one object's own handlers, as Unity's event system does.</summary>
+    /// <summary>Sends an event to the handlers of one object.</summary>
     public static class ExecuteEvents
     {
-        public delegate void EventFunction<T>(T handler, BaseEventData eventData);
-        public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, d) => h.OnPointerEnter((PointerEventData)d);
-        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit((PointerEventData)d);
-        public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown((PointerEventData)d);
-        public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp((PointerEventData)d);
-        public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, d) => h.OnPointerClick((PointerEventData)d);
-        public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, d) => h.OnBeginDrag((PointerEventData)d);
-        public static readonly EventFunction<IDragHandler> dragHandler = (h, d) => h.OnDrag((PointerEventData)d);
-        public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, d) => h.OnEndDrag((PointerEventData)d);
-        public static readonly EventFunction<IDropHandler> dropHandler = (h, d) => h.OnDrop((PointerEventData)d);
+        public delegate void EventFunction<T1>(T1 handler, PointerEventData eventData);
+        public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, e) => h.OnPointerEnter(e);
+        public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, e) => h.OnPointerExit(e);
+        public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, e) => h.OnPointerDown(e);
+        public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, e) => h.OnPointerUp(e);
+        public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, e) => h.OnPointerClick(e);
+        public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, e) => h.OnBeginDrag(e);
+        public static readonly EventFunction<IDragHandler> dragHandler = (h, e) => h.OnDrag(e);
+        public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, e) => h.OnEndDrag(e);
+        public static readonly EventFunction<IDropHandler> dropHandler = (h, e) => h.OnDrop(e);
 
-        /// <summary>Runs <paramref name="functor"/> on the target's active handlers; true when it had one.</summary>
-        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        /// <summary>True when the object had a handler.</summary>
+        public static bool Execute<T>(GameObject target, PointerEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
         {
-            if (!target) return false;
-            bool any = false;
-            foreach (T h in target.GetComponents<T>())
-                if (h is Behaviour b && b.isActiveAndEnabled) { functor(h, eventData); any = true; }
-            return any;
+            T[] handlers = target.GetComponents<T>();
+            foreach (T h in handlers) functor(h, eventData);
+            return handlers.Length > 0;
         }
     }
 

@@ -37,12 +37,6 @@ namespace UnityEngine
             return new Vector3(s.x == 0 ? 0 : d.x / s.x, s.y == 0 ? 0 : d.y / s.y, s.z == 0 ? 0 : d.z / s.z);
         }
 
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t.ParentTransform) if (t == p) return true;
-            return false;
-        }
-
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -101,6 +95,12 @@ namespace UnityEngine
             var list = ParentTransform.Children;
             list.Remove(this);
             list.Insert(Math.Clamp(index, 0, list.Count), this);
+        }
+        /// <summary>This transform is <paramref name="parent"/> or lies under it.</summary>
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform t = this; t != null; t = t.ParentTransform) if (t == parent) return true;
+            return false;
         }
         public int GetSiblingIndex() => ParentTransform == null ? 0 : ParentTransform.Children.IndexOf(this);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);

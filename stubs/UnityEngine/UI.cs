@@ -129,6 +129,9 @@ namespace UnityEngine.UI
         public string text = "";
     }
 
+    /// <summary>An outline drawn around a graphic while enabled.</summary>
+    public class Outline : UIBehaviour { }
+
     public class Selectable : UIBehaviour
     {
         public bool interactable = true;
@@ -137,7 +140,7 @@ namespace UnityEngine.UI
 
         protected bool Usable() => isActiveAndEnabled && IsInteractable();
 
-        /// <summary>Interactable, and no canvas group above it says otherwise.</summary>
+        /// <summary>Interactable, and no canvas group above it forbids it.</summary>
         public bool IsInteractable()
         {
             if (!interactable) return false;
@@ -197,6 +200,12 @@ namespace UnityEngine.UI
             }
         }
         public void SetValueWithoutNotify(float v) => _value = Mathf.Clamp(v, minValue, maxValue);
+    }
+
+    /// <summary>A scrolled view: only the content it scrolls.</summary>
+    public class ScrollRect : UIBehaviour
+    {
+        public RectTransform content;
     }
 
     /// <summary>A text field: its text (setting it tells onValueChanged and its text component), and the graphics it draws with.</summary>

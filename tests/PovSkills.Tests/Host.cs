@@ -48,6 +48,8 @@ namespace PovSkills.Tests
             var world = new GameObject("_GameMain");
             world.AddComponent<InventoryGui>();
             world.AddComponent<StoreGui>();
+            world.AddComponent<Minimap>();
+            world.AddComponent<EnemyHud>();
             world.AddComponent<Hud>();
             new GameObject("Player").AddComponent<Player>();
             Chainloader.Load(typeof(LanlaNia.Plugin));

@@ -40,7 +40,7 @@ namespace PovSkills.Tests
                 Assert.Equal(0f, GameObject.Find("Beyond HUD").transform.Find("quest journal").GetComponent<CanvasGroup>().alpha);
 
                 Host.Click(panel.Find("act"));
-                Assert.True(Session.LocalPreparing);
+                Assert.True(QuestPreviewService.Preparing);
                 Assert.Equal("Cancel preparation", Text(panel.Find("act/label")));
 
                 Host.Click(rows.Find("row1/recover"));
@@ -64,7 +64,7 @@ namespace PovSkills.Tests
                 Host.Click(panel.Find("close"));
                 Assert.False(panel.gameObject.activeInHierarchy);
             }
-            finally { QuestPreviewService.Mines.Clear(); Session.LocalPreparing = false; Session.QuestRoom = null; Bag.GetAllItems().Clear(); Engine.Frames(2); }
+            finally { QuestPreviewService.Mines.Clear(); QuestPreviewService.Preparing = false; Session.QuestRoom = null; Bag.GetAllItems().Clear(); Engine.Frames(2); }
         }
     }
 }
