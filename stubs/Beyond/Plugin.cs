@@ -34,6 +34,7 @@ namespace Beyond.Plugin
             var ruby = new GameObject("modmaker.beyond.trader-data").AddComponent<Trader>();
             ruby.m_name = "$npc_ruby";
             new Integration.BeyondShop(ruby);
+            Runtime.QuestPreviewService.Register();
         }
 
         void Update()
@@ -46,6 +47,8 @@ namespace Beyond.Plugin
             _client.Tick();
             _client.PollMenuShortcut();
             Runtime.ProphecyView.Tick();
+            Runtime.QuestPreviewService.Tick();
+            Runtime.MarketplaceView.Tick();
         }
     }
 

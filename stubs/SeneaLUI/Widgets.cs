@@ -39,13 +39,15 @@ namespace LanlaNia.Components
 
         /// <param name="separate">a scrim of its own that catches clicks around the panel</param>
         /// <param name="fill">the panel fills its layer's height</param>
-        public Dialog(RectTransform parent, string id, float w, float h, Action onClose, bool separate = true, bool fill = false)
+        /// <param name="header">a rule under the title, and <paramref name="resume"/> the game resumed on Close: drawing and pausing, not kept here</param>
+        public Dialog(RectTransform parent, string id, float w, float h, Action onClose, bool separate = true, bool fill = false, bool header = true, bool resume = true)
         {
             _onClose = onClose;
             Root = Ui.Stretch(parent, id, 0f);
             Ui.Img(Root, null, separate ? new Color(0f, 0f, 0f, 0.5f) : Palette.Clear).raycastTarget = separate;
             Panel = Ui.Place(Ui.Node(Root, "panel"), 0.5f, 0.5f, 0f, 0f, w, fill && parent.rect.height > 0 ? Mathf.Min(h, parent.rect.height) : h);
-            Ui.Panel(Panel, Skin.Sliced(64, Styles.Panel), Styles.Panel);
+            Root.gameObject.AddComponent<CanvasGroup>();
+            Ui.Panel(Ui.Stretch(Panel, "bg", 0f), Skin.Sliced(64, Styles.Panel), Styles.Panel);
             _title = Ui.Label(Panel, "title", TextStyles.DialogTitle, 0f, 28f, 22f, w - 56f);
             Close = new GoldButton(Panel, "close", 120f, () => _onClose?.Invoke(), 40, true, TextStyles.BtnDarkText);
             LayoutFooter(Close, 16f);

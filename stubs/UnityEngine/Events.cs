@@ -62,6 +62,7 @@ namespace UnityEngine.EventSystems
         public Vector2 position;
         public GameObject pointerEnter;
         public GameObject pointerPress;
+        public GameObject pointerDrag;
     }
 
     public interface IEventSystemHandler { }
@@ -70,6 +71,10 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
 
     /// <summary>Sends an event to the handlers of one object.</summary>
     public static class ExecuteEvents
@@ -77,6 +82,13 @@ namespace UnityEngine.EventSystems
         public delegate void EventFunction<T1>(T1 handler, PointerEventData eventData);
         public static readonly EventFunction<IPointerEnterHandler> pointerEnterHandler = (h, e) => h.OnPointerEnter(e);
         public static readonly EventFunction<IPointerExitHandler> pointerExitHandler = (h, e) => h.OnPointerExit(e);
+        public static readonly EventFunction<IPointerDownHandler> pointerDownHandler = (h, e) => h.OnPointerDown(e);
+        public static readonly EventFunction<IPointerUpHandler> pointerUpHandler = (h, e) => h.OnPointerUp(e);
+        public static readonly EventFunction<IPointerClickHandler> pointerClickHandler = (h, e) => h.OnPointerClick(e);
+        public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, e) => h.OnBeginDrag(e);
+        public static readonly EventFunction<IDragHandler> dragHandler = (h, e) => h.OnDrag(e);
+        public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, e) => h.OnEndDrag(e);
+        public static readonly EventFunction<IDropHandler> dropHandler = (h, e) => h.OnDrop(e);
 
         /// <summary>True when the object had a handler.</summary>
         public static bool Execute<T>(GameObject target, PointerEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -129,6 +141,20 @@ namespace UnityEngine.EventSystems
             Handler<IPointerDownHandler>(target)?.OnPointerDown(Data(target, button));
             Handler<IPointerUpHandler>(target)?.OnPointerUp(Data(target, button));
             Handler<IPointerClickHandler>(target)?.OnPointerClick(Data(target, button));
+        }
+
+        /// <summary>A drag from one object dropped on another: begin, drag, drop, end, as the input module runs them.</summary>
+        public static void Drag(GameObject from, GameObject to)
+        {
+            Enter(from);
+            PointerEventData data = Data(from, PointerEventData.InputButton.Left);
+            data.pointerDrag = (Handler<IDragHandler>(from) as Component)?.gameObject;
+            if (!data.pointerDrag) return;
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
+            Enter(to);
+            if (Handler<IDropHandler>(to) is Component drop) ExecuteEvents.Execute(drop.gameObject, data, ExecuteEvents.dropHandler);
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
         }
 
         static Vector3 Centre(GameObject g)
