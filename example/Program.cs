@@ -1,6 +1,6 @@
 // The start: plays BepInEx's and the game's part. It sets up the game (the inventory screen, a local
 // player with a few items), loads SeneaL UI, Path of Valheiman, the soft dependencies installed
-// here (VNEI, Hunter Legacy, Beyond) and the bridge through the loader (so its Awake runs), then the world
+// here (VNEI, Hunter Legacy, Beyond, Worldhalla) and the bridge through the loader (so its Awake runs), then the world
 // (its item database), opens the inventory for a few frames and exits.
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -20,6 +20,7 @@ Chainloader.Load(typeof(PassiveTree.Plugin));
 Chainloader.Load(typeof(VNEI.Plugin));
 Chainloader.Load(typeof(Hunter_Legacy.Plugin));
 Chainloader.Load(typeof(Beyond.Plugin.BeyondPlugin));
+Chainloader.Load(typeof(Worldhalla.WorldhallaPlugin));
 Chainloader.Load(typeof(LanlaNia.PovSkills.Plugin));
 new GameObject("_World").AddComponent<ObjectDB>();
 

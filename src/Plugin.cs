@@ -267,12 +267,10 @@ namespace LanlaNia.PovSkills
                 "The shorter wait before a tooltip shows (see Tooltips / ShowDelay). Off: SeneaL UI's own 0.12 seconds.");
             Part(harmony, "PvpIcon", "PvP tab icon", TabTiles.PatchPvp,
                 "The shield on the PvP tab while PvP is off. Off: the tab keeps SeneaL UI's sword either way.");
-#if PENDING
             Part(harmony, "WorldhallaNewWorld", "Worldhalla New World dialog", WorldhallaNewWorld.Patch,
                 "When Worldhalla is installed, its New World dialog (generator choice, generator settings, map preview) is drawn as a SeneaL UI dialog. " +
                 "Riverheim appears there when it is registered with Worldhalla. " +
                 "Off: SeneaL UI's compact name-and-seed dialog, which cannot choose a generator.");
-#endif
             Part(harmony, "VneiWindow", "VNEI's own window kept shut", VneiWindow.Patch,
                 "While SeneaL UI draws VNEI's item browser itself, VNEI's own window (shown when VNEI's «Attach To Crafting» is off) stays shut instead of " +
                 "lying behind SeneaL UI's panels. Off: VNEI's window shows there again.");

@@ -11,7 +11,7 @@ using LanlaNia.Components;
 using LanlaNia.Core;
 using LanlaNia.Hud;
 using LanlaNia.Theme;
-using Kit = LanlaNia.Components.Ui;
+using UiKit = LanlaNia.Components.Ui;
 
 namespace LanlaNia.PovSkills
 {
@@ -131,7 +131,7 @@ namespace LanlaNia.PovSkills
 
         private static TextMeshProUGUI Head(RectTransform parent, string name, float w)
         {
-            TextMeshProUGUI t = Kit.Text(Kit.TL(parent, name, 28f, 0f, w, 18f), TextStyle.SemiBold(13f, Palette.Ash, 3f), TextAlignmentOptions.Left);
+            TextMeshProUGUI t = UiKit.Text(UiKit.TL(parent, name, 28f, 0f, w, 18f), TextStyle.SemiBold(13f, Palette.Ash, 3f), TextAlignmentOptions.Left);
             t.textWrappingMode = TextWrappingModes.NoWrap;
             return t;
         }
@@ -164,9 +164,9 @@ namespace LanlaNia.PovSkills
             public Card(RectTransform parent, string name, float w)
             {
                 _w = w;
-                Root = Kit.TL(parent, name, 28f, 0f, w, 38f);
-                Kit.Img(Root, null, Palette.Rgba(0, 0, 0, 0.28f));
-                Text = Kit.Text(Kit.Stretch(Root, "t", 0f), TextStyle.Medium(14f, Palette.Linen), TextAlignmentOptions.TopLeft);
+                Root = UiKit.TL(parent, name, 28f, 0f, w, 38f);
+                UiKit.Img(Root, null, Palette.Rgba(0, 0, 0, 0.28f));
+                Text = UiKit.Text(UiKit.Stretch(Root, "t", 0f), TextStyle.Medium(14f, Palette.Linen), TextAlignmentOptions.TopLeft);
                 Text.rectTransform.offsetMin = new Vector2(14f, 8f);
                 Text.rectTransform.offsetMax = new Vector2(-14f, -8f);
                 Text.textWrappingMode = TextWrappingModes.Normal;
@@ -178,7 +178,7 @@ namespace LanlaNia.PovSkills
                 // The text is measured 28 narrower to match the 14 inset on each side, and 18 is
                 // added for the vertical padding; a measured 40.3 gives ceil 41 plus 18, so 59,
                 // and never less than 38.
-                float h = Mathf.Max(38f, Mathf.Ceil(Kit.Measure(Text, Text.text, _w - 28f, 0f).y) + 18f);
+                float h = Mathf.Max(38f, Mathf.Ceil(UiKit.Measure(Text, Text.text, _w - 28f, 0f).y) + 18f);
                 Root.sizeDelta = new Vector2(_w, h);
                 return h;
             }
@@ -206,7 +206,7 @@ namespace LanlaNia.PovSkills
             {
                 _w = w;
                 _pick = pick;
-                Root = Kit.TL(parent, name, 28f, 0f, w, 0f);
+                Root = UiKit.TL(parent, name, 28f, 0f, w, 0f);
             }
 
             public bool Fill(List<TMP_Dropdown.OptionData> options)
@@ -233,13 +233,13 @@ namespace LanlaNia.PovSkills
             private Row Make(int i)
             {
                 Row r = new Row();
-                r.Root = Kit.TL(Root, "o" + i, 0f, i * (RowH + Gap), _w, RowH);
-                r.Bg = Kit.Skinned(r.Root, Skin.Sliced(36, Styles.Tb, Styles.TbHover.Pad), Styles.TbHover.Pad, true);
-                Kit.Img(r.Root, null, Palette.Clear).raycastTarget = true;
-                r.Text = Kit.Text(Kit.Stretch(r.Root, "t", 0f), TextStyle.Medium(15f, Palette.Parchment), TextAlignmentOptions.Left);
+                r.Root = UiKit.TL(Root, "o" + i, 0f, i * (RowH + Gap), _w, RowH);
+                r.Bg = UiKit.Skinned(r.Root, Skin.Sliced(36, Styles.Tb, Styles.TbHover.Pad), Styles.TbHover.Pad, true);
+                UiKit.Img(r.Root, null, Palette.Clear).raycastTarget = true;
+                r.Text = UiKit.Text(UiKit.Stretch(r.Root, "t", 0f), TextStyle.Medium(15f, Palette.Parchment), TextAlignmentOptions.Left);
                 r.Text.rectTransform.offsetMin = new Vector2(14f, 0f);
                 r.Text.rectTransform.offsetMax = new Vector2(-14f, 0f);
-                Kit.OneLine(r.Text);
+                UiKit.OneLine(r.Text);
                 UIInputHandler ih = r.Root.gameObject.AddComponent<UIInputHandler>();
                 ih.m_onPointerEnter = delegate { r.Hover = true; };
                 ih.m_onPointerExit = delegate { r.Hover = false; };
@@ -311,7 +311,7 @@ namespace LanlaNia.PovSkills
                 _dlg = new Dialog(host, "whSettings", W, 300f, delegate { Press(_cancel); }, separate: false, fill: true);
                 _dlg.PadManual = true;
                 _accept = new GoldButton(_dlg.Panel, "ok", 160f, delegate { Press(_ok); });
-                _warn = Kit.Text(Kit.TL(_dlg.Panel, "error", 28f, 0f, _dlg.InnerW, 36f), TextStyle.Medium(13f, Palette.Blood), TextAlignmentOptions.Top);
+                _warn = UiKit.Text(UiKit.TL(_dlg.Panel, "error", 28f, 0f, _dlg.InnerW, 36f), TextStyle.Medium(13f, Palette.Blood), TextAlignmentOptions.Top);
                 _warn.textWrappingMode = TextWrappingModes.Normal;
             }
 
@@ -346,7 +346,7 @@ namespace LanlaNia.PovSkills
                     _dlg.SetTitle(t, Txt(_cancel));
                     _accept.SetLabel(ok);
                     // The button is the label's width plus 72, and never narrower than 140.
-                    _accept.SetWidth(Mathf.Max(140f, Kit.Measure(_accept.Text, ok).x + 72f));
+                    _accept.SetWidth(Mathf.Max(140f, UiKit.Measure(_accept.Text, ok).x + 72f));
                     _dlg.LayoutFooter(_accept, 16f);
                 }
                 // Each built row keeps itself matched to its host widget every frame.
@@ -361,7 +361,7 @@ namespace LanlaNia.PovSkills
                 // A rebuild replaces the whole body, which drops every control built for the
                 // host's previous rows.
                 if (_body) { UnityEngine.Object.Destroy(_body.gameObject); }
-                _body = Kit.TL(_dlg.Panel, "body", 0f, 0f, W, 0f);
+                _body = UiKit.TL(_dlg.Panel, "body", 0f, 0f, W, 0f);
                 float y = _dlg.ContentTop;
                 float inner = _dlg.InnerW;
                 for (int i = 0; i < _rows.childCount; i++)
@@ -534,7 +534,7 @@ namespace LanlaNia.PovSkills
                     RectTransform p = _dlg.Panel;
                     _lName = Head(p, "ln", LeftW);
                     _name = Box(p, "name", LeftW, f.m_newWorldName);
-                    _tip = Kit.Text(Kit.TL(p, "tip", 30f, 0f, LeftW, 18f), TextStyle.Medium(13f, Palette.Blood), TextAlignmentOptions.Left);
+                    _tip = UiKit.Text(UiKit.TL(p, "tip", 30f, 0f, LeftW, 18f), TextStyle.Medium(13f, Palette.Blood), TextAlignmentOptions.Left);
 
                     _lSeed = Head(p, "ls", LeftW);
                     _seed = Box(p, "seed", 410f, f.m_newWorldSeed);
@@ -552,22 +552,22 @@ namespace LanlaNia.PovSkills
                     // The preview stands alone at the right.
                     float x = 512f;
                     float y = _dlg.ContentTop;
-                    RectTransform pv = Kit.TL(p, "preview", x, y, Prev, Prev);
-                    _map = Raw(Kit.Stretch(pv, "map", 0f), _prevSrc.texture);
+                    RectTransform pv = UiKit.TL(p, "preview", x, y, Prev, Prev);
+                    _map = Raw(UiKit.Stretch(pv, "map", 0f), _prevSrc.texture);
                     Transform ringSrc = wh.Find("Preview/Ring");
-                    Raw(Kit.Stretch(pv, "ring", 0f), ringSrc ? ringSrc.GetComponent<RawImage>().texture : null);
-                    _spin = Raw(Kit.Center(pv, "spin", 0f, 32f, 32f, 32f), _spinSrc.GetComponent<RawImage>().texture);
-                    _prog = Kit.Center(pv, "prog", 0f, 48f, 48f, 48f);
+                    Raw(UiKit.Stretch(pv, "ring", 0f), ringSrc ? ringSrc.GetComponent<RawImage>().texture : null);
+                    _spin = Raw(UiKit.Center(pv, "spin", 0f, 32f, 32f, 32f), _spinSrc.GetComponent<RawImage>().texture);
+                    _prog = UiKit.Center(pv, "prog", 0f, 48f, 48f, 48f);
                     Transform trackSrc = _progSrc.Find("Track");
-                    Raw(Kit.Stretch(_prog, "track", 0f), trackSrc ? trackSrc.GetComponent<RawImage>().texture : null);
-                    _fill = Kit.Img(Kit.Stretch(_prog, "fill", 0f), _fillSrc.sprite, Color.white);
+                    Raw(UiKit.Stretch(_prog, "track", 0f), trackSrc ? trackSrc.GetComponent<RawImage>().texture : null);
+                    _fill = UiKit.Img(UiKit.Stretch(_prog, "fill", 0f), _fillSrc.sprite, Color.white);
                     _fill.type = Image.Type.Filled;
                     _fill.fillMethod = _fillSrc.fillMethod;
                     _fill.fillOrigin = _fillSrc.fillOrigin;
                     _fill.fillClockwise = _fillSrc.fillClockwise;
-                    _percent = Kit.Text(Kit.Stretch(_prog, "pct", 0f), TextStyle.Medium(12f, Palette.Parchment), TextAlignmentOptions.Center);
-                    _prevLabel = Kit.Text(Kit.Stretch(pv, "label", 0f), TextStyle.Medium(16f, Palette.Gold), TextAlignmentOptions.Center);
-                    Kit.Clicks(pv).m_onLeftClick = delegate { Click.Play(); Press(_prevBtn); };
+                    _percent = UiKit.Text(UiKit.Stretch(_prog, "pct", 0f), TextStyle.Medium(12f, Palette.Parchment), TextAlignmentOptions.Center);
+                    _prevLabel = UiKit.Text(UiKit.Stretch(pv, "label", 0f), TextStyle.Medium(16f, Palette.Gold), TextAlignmentOptions.Center);
+                    UiKit.Clicks(pv).m_onLeftClick = delegate { Click.Play(); Press(_prevBtn); };
 
                     _hide = new Tb(p, "hide", "eyeoff", delegate { Press(_hideBtn); });
                     _hide.SetLabel(null);
@@ -778,7 +778,7 @@ namespace LanlaNia.PovSkills
                 {
                     _doneLabel = label;
                     _done.SetLabel(label);
-                    _done.SetWidth(Mathf.Max(140f, Kit.Measure(_done.Text, label).x + 72f));
+                    _done.SetWidth(Mathf.Max(140f, UiKit.Measure(_done.Text, label).x + 72f));
                     _dlg.LayoutFooter(_done, 16f);
                 }
                 _done.SetEnabled(ok);

@@ -179,6 +179,20 @@ namespace LanlaNia.Components
             return img;
         }
 
+        /// <summary>Keeps the label on one line, cut with an ellipsis.</summary>
+        public static void OneLine(TMP_Text label)
+        {
+            label.textWrappingMode = TextWrappingModes.NoWrap;
+            label.overflowMode = TextOverflowModes.Ellipsis;
+        }
+
+        /// <summary>The rect's pointer handler, added when it has none; it makes the rect catch the pointer.</summary>
+        public static UIInputHandler Clicks(RectTransform rt)
+        {
+            Img(rt, null, Palette.Clear).raycastTarget = true;
+            return rt.GetComponent<UIInputHandler>() ?? rt.gameObject.AddComponent<UIInputHandler>();
+        }
+
         /// <summary>The size of <paramref name="s"/> in the label's style: unwrapped, or wrapped at <paramref name="width"/> when one is given.</summary>
         public static Vector2 Measure(TMP_Text label, string s, float width = 0f, float height = 0f)
         {
@@ -265,6 +279,7 @@ namespace LanlaNia.Components
     {
         public RectTransform Root { get; }
         public TextMeshProUGUI Label { get; }
+        public TextMeshProUGUI Text => Label;
         readonly Button _button;
 
         public GoldButton(RectTransform parent, string name, float width, Action click, int height = 40, bool dark = false, TextStyle style = null)
@@ -279,6 +294,12 @@ namespace LanlaNia.Components
 
         public void SetEnabled(bool on) => _button.interactable = on;
         public void SetLabel(string text) => Label.text = text;
+
+        public void SetWidth(float w)
+        {
+            Root.sizeDelta = new Vector2(w, Root.sizeDelta.y);
+            Label.rectTransform.sizeDelta = new Vector2(w, Label.rectTransform.sizeDelta.y);
+        }
 
         /// <summary>A fill across the button from the left, <paramref name="f"/> of its width; below 0 none.</summary>
         public void SetProgress(float f)

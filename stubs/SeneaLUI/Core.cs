@@ -18,6 +18,7 @@ namespace LanlaNia.Core
         /// <summary>Changes whenever the language changes.</summary>
         public static string Stamp { get; set; } = "English";
         public static string CloseBtn => "Close";
+        public static string Cancel => "Cancel";
         public static string HintClose => "Close";
         public static string HintPlace => "Place";
         public static string HintPadTab => "Tab";
@@ -194,6 +195,12 @@ namespace LanlaNia.Components
         public static void Fonts(Transform root)
         {
             foreach (TMP_Text t in root.GetComponentsInChildren<TMP_Text>(true)) t.fontSize = TextStyles.StatLabel.Size;
+        }
+
+        /// <summary>SeneaL UI's glass on the game's images under <paramref name="root"/>.</summary>
+        public static void Apply(Transform root)
+        {
+            foreach (Image img in root.GetComponentsInChildren<Image>(true)) Glass(img);
         }
 
         public static void Glass(Image img)

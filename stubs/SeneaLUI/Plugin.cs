@@ -31,6 +31,7 @@ namespace LanlaNia
             Mods.Stack.Range = Config.Bind("Chests", "StackRange", 10f, "How far quick stack reaches, in metres.");
             HudRoot.Build();
             Mods.CapeSlot.Apply(new HarmonyLib.Harmony("seneaL.valheim.ui"));
+            MenuDialogs.Apply(new HarmonyLib.Harmony("seneaL.valheim.ui"));
         }
 
         void Update()

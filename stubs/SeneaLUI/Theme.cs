@@ -20,6 +20,7 @@ namespace LanlaNia.Core
         public static readonly Color Ink = new Color(0.12f, 0.09f, 0.05f);
         public static readonly Color Moss = new Color(0.55f, 0.75f, 0.45f);
         public static readonly Color Teal = new Color(0.36f, 0.72f, 0.70f);
+        public static readonly Color Blood = new Color(0.80f, 0.30f, 0.26f);
 
         public static Color Rgba(int r, int g, int b, float a) => new Color(r / 255f, g / 255f, b / 255f, a);
         /// <summary>The dark behind a dialog, at <paramref name="a"/>.</summary>
@@ -103,6 +104,9 @@ namespace LanlaNia.Theme
         public static readonly BoxStyle SkillIcon = new BoxStyle(17f, new Color(0f, 0f, 0f, 0.5f), Rim, 1f, 3f);
         public static readonly BoxStyle SlotHas = new BoxStyle(6f, new Color(0f, 0f, 0f, 0.4f), Rim, 1f, 2f);
         public static readonly BoxStyle SlotEq = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.25f), Core.Palette.Gold, 1f, 2f);
+        /// <summary>A tool button's plate, idle and under the pointer (or chosen).</summary>
+        public static readonly BoxStyle Tb = new BoxStyle(6f, new Color(0f, 0f, 0f, 0.3f), Rim, 1f, 1f);
+        public static readonly BoxStyle TbHover = new BoxStyle(6f, new Color(0.85f, 0.72f, 0.43f, 0.14f), Core.Palette.Gold, 1f, 1f);
         public static readonly BoxStyle WeightTrack = new BoxStyle(3f, new Color(0f, 0f, 0f, 0.5f), Core.Palette.Clear, 0f);
     }
 
@@ -115,10 +119,12 @@ namespace LanlaNia.Theme
         public readonly float Spacing;
         public Color ShadowColor;
         public float ShadowOffset, ShadowBlur, ShadowSpread;
-        public readonly TMPro.TMP_FontAsset Font;
+        readonly TMPro.TMP_FontAsset _font;
+        /// <summary>Its own face, or else SeneaL UI's body face.</summary>
+        public TMPro.TMP_FontAsset Font => _font ?? Fonts.Body;
         public TextStyle(float size, Color color, bool bold = false, float spacing = 0f) { Size = size; Color = color; Heavy = bold; Spacing = spacing; }
         /// <summary>A style in its own <paramref name="font"/>.</summary>
-        public TextStyle(TMPro.TMP_FontAsset font, float size, Color color, float spacing, bool bold) : this(size, color, bold, spacing) => Font = font;
+        public TextStyle(TMPro.TMP_FontAsset font, float size, Color color, float spacing, bool bold) : this(size, color, bold, spacing) => _font = font;
         public static TextStyle Body(float size, Color color) => new TextStyle(size, color);
         public static TextStyle Medium(float size, Color color) => new TextStyle(size, color);
         public static TextStyle SemiBold(float size, Color color, float spacing = 0f) => new TextStyle(size, color, true, spacing);
@@ -193,7 +199,7 @@ namespace LanlaNia.Theme
         static string Key(string kind, int w, int h, BoxStyle style, int inset) => kind + w + "x" + h + "/" + style.GetHashCode() + "/" + inset;
 
         /// <summary>A nine-sliced box sprite of the given size and style.</summary>
-        public static Sprite Sliced(int size, BoxStyle style, int inset = 0) => Blank(Key("sliced", size, size, style, inset), size, size, style.Radius + style.Border);
+        public static Sprite Sliced(int size, BoxStyle style, float inset = 0) => Blank(Key("sliced", size, size, style, (int)inset), size, size, style.Radius + style.Border);
         public static Sprite Box(int w, int h, BoxStyle style, float inset = 0) => Blank(Key("box", w, h, style, (int)inset), w, h, 0f);
         /// <summary>A gradient from left to right, <paramref name="size"/> wide.</summary>
         public static Sprite HGradient(int size, Color from, Color to) => Blank("hgrad" + size + from + to, size, 1, 0f);

@@ -39,12 +39,12 @@ namespace LanlaNia.Components
 
         /// <param name="separate">a scrim of its own that catches clicks around the panel</param>
         /// <param name="fill">the panel fills its layer's height</param>
-        public Dialog(RectTransform parent, string id, float w, float h, Action onClose, bool separate = true, bool fill = false)
+        public Dialog(Transform parent, string id, float w, float h, Action onClose, bool separate = true, bool fill = false)
         {
             _onClose = onClose;
             Root = Ui.Stretch(parent, id, 0f);
             Ui.Img(Root, null, separate ? new Color(0f, 0f, 0f, 0.5f) : Palette.Clear).raycastTarget = separate;
-            Panel = Ui.Place(Ui.Node(Root, "panel"), 0.5f, 0.5f, 0f, 0f, w, fill && parent.rect.height > 0 ? Mathf.Min(h, parent.rect.height) : h);
+            Panel = Ui.Place(Ui.Node(Root, "panel"), 0.5f, 0.5f, 0f, 0f, w, fill && parent is RectTransform p && p.rect.height > 0 ? Mathf.Min(h, p.rect.height) : h);
             Ui.Panel(Panel, Skin.Sliced(64, Styles.Panel), Styles.Panel);
             _title = Ui.Label(Panel, "title", TextStyles.DialogTitle, 0f, 28f, 22f, w - 56f);
             Close = new GoldButton(Panel, "close", 120f, () => _onClose?.Invoke(), 40, true, TextStyles.BtnDarkText);
@@ -95,6 +95,7 @@ namespace LanlaNia.Components
         const float H = 36f, Icon = 20f, Pad = 10f;
         readonly TextMeshProUGUI _label;
         readonly Image _bg;
+        bool _off;
 
         public RectTransform Root { get; }
         public float Width => Root.sizeDelta.x;
@@ -110,7 +111,7 @@ namespace LanlaNia.Components
             Ui.Icon(Root, "i", Phosphor.Get(icon), Palette.Linen, 0f, 0.5f, Pad, 0f, Icon);
             _label = Ui.Label(Root, "l", TextStyles.Tab, 0f, Pad + Icon + 6f, (H - TextStyles.Tab.Size * 1.3f) * 0.5f, 200f);
             var input = Root.gameObject.AddComponent<UIInputHandler>();
-            input.m_onLeftClick = _ => { Click.Play(); click(); };
+            input.m_onLeftClick = _ => { if (_off) return; Click.Play(); click(); };
             if (title != null) Tooltip.Bind(input, Root, title, false);
             SetLabel(label);
         }
@@ -121,6 +122,13 @@ namespace LanlaNia.Components
             _label.text = text ?? "";
             float w = string.IsNullOrEmpty(text) ? H : Pad + Icon + 6f + Ui.Measure(_label, _label.text).x + Pad;
             Root.sizeDelta = new Vector2(Mathf.Ceil(w), H);
+        }
+
+        /// <summary>A disabled button is drawn dim and takes no clicks.</summary>
+        public void SetEnabled(bool on)
+        {
+            _off = !on;
+            _label.color = on ? TextStyles.Tab.Color : Palette.Ash * 0.6f;
         }
 
         public void SetLit(bool lit)
@@ -253,6 +261,13 @@ namespace LanlaNia.Components
         }
 
         public void SetLimit(int n) => _limit = n;
+
+        /// <summary>Takes a game field's limit and text, so that what is typed here fits there.</summary>
+        public void Mimic(TMP_InputField field)
+        {
+            if (field.characterLimit > 0) _limit = field.characterLimit;
+            SetText(field.text);
+        }
         public void SetPlaceholder(string text) => _placeholder.text = text;
         public void Focus() => Focused = true;
         public void Blur() => Focused = false;

@@ -17,8 +17,14 @@ namespace TMPro
     [Flags]
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
 
+    /// <summary>A TextMeshPro asset and the material it is drawn with.</summary>
+    public class TMP_Asset : UnityEngine.Object
+    {
+        public Material material;
+    }
+
     /// <summary>A font: the characters it has glyphs for (none listed: every character).</summary>
-    public class TMP_FontAsset : UnityEngine.Object
+    public class TMP_FontAsset : TMP_Asset
     {
         public System.Collections.Generic.HashSet<char> characters;
 
@@ -35,7 +41,9 @@ namespace TMPro
         string _text = "";
         public virtual string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font;
+        public Material fontSharedMaterial;
         public float fontSize = 36f;
+        public float characterSpacing;
         public FontStyles fontStyle;
         public TextAlignmentOptions alignment;
         public TextOverflowModes overflowMode;
@@ -74,4 +82,41 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    /// <summary>A one-line text box: its text (each change reported) and its placeholder.</summary>
+    public class TMP_InputField : Selectable
+    {
+        public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
+        public OnChangeEvent onValueChanged = new OnChangeEvent();
+        public Graphic placeholder;
+        /// <summary>The most characters it takes (0: no limit).</summary>
+        public int characterLimit;
+        string _text = "";
+        public string text
+        {
+            get => _text;
+            set { value ??= ""; if (_text == value) return; _text = value; onValueChanged.Invoke(value); }
+        }
+    }
+
+    /// <summary>A drop-down list: its options and the chosen one (each change reported).</summary>
+    public class TMP_Dropdown : Selectable
+    {
+        public class OptionData { public string text; public OptionData(string text) { this.text = text; } }
+        public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
+        public DropdownEvent onValueChanged = new DropdownEvent();
+        public System.Collections.Generic.List<OptionData> options = new System.Collections.Generic.List<OptionData>();
+        int _value;
+        public int value
+        {
+            get => _value;
+            set
+            {
+                int v = Math.Max(0, Math.Min(value, options.Count - 1));
+                if (v == _value) return;
+                _value = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+    }
 }

@@ -28,6 +28,7 @@ namespace UnityEngine
             set => localPosition = ParentTransform == null ? value : ParentTransform.InverseTransformPoint(value);
         }
         public Quaternion rotation { get; set; } = Quaternion.identity;
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 forward => rotation * new Vector3(0, 0, 1);
         public Vector3 lossyScale => ParentTransform == null ? localScale : Vector3.Scale(ParentTransform.lossyScale, localScale);
         public Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(lossyScale, p);

@@ -45,6 +45,9 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
 
+    /// <summary>What a graphic is drawn with: only its name.</summary>
+    public class Material : Object { }
+
     public class Texture : Object
     {
         public int width, height;
@@ -116,10 +119,22 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite;
         public Type type;
+        /// <summary>A filled image's share drawn, from 0 to 1, and how it fills.</summary>
+        public float fillAmount = 1f;
+        public FillMethod fillMethod = FillMethod.Radial360;
+        public int fillOrigin;
+        public bool fillClockwise = true;
         public bool preserveAspect;
         public float pixelsPerUnitMultiplier = 1f;
+    }
+
+    /// <summary>A texture drawn as it is.</summary>
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture;
     }
 
     public class Text : MaskableGraphic

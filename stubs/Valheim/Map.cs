@@ -1,5 +1,6 @@
 // Stand-in for the game, Valheim: the map's pins (added, removed, listed), the game's world level,
-// and the title screen, which wakes when the game starts and again after leaving a world.
+// and the title screen, which wakes when the game starts and again after leaving a world, with its
+// New World panel (a name, a seed, Create) that makes a world.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -80,6 +81,66 @@ public class Game : MonoBehaviour
 /// <summary>The title screen.</summary>
 public class FejdStartup : MonoBehaviour
 {
+    public GameObject m_createWorldPanel;
+    public TMPro.TMP_InputField m_newWorldName, m_newWorldSeed;
+    public UnityEngine.UI.Button m_newWorldDone;
+    /// <summary>The world made last on this screen.</summary>
+    public World m_world;
+
+    /// <summary>Builds the New World panel as the scene holds it, shut until a new world is asked for.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Awake() { }
+    void Awake()
+    {
+        m_createWorldPanel = new GameObject("CreateWorld", typeof(RectTransform));
+        m_createWorldPanel.transform.SetParent(transform, false);
+        m_createWorldPanel.SetActive(false);
+        m_newWorldName = Child<TMPro.TMP_InputField>("Name", "Name of the world");
+        m_newWorldName.placeholder = m_newWorldName.GetComponentInChildren<TMPro.TMP_Text>(true);
+        m_newWorldSeed = Child<TMPro.TMP_InputField>("Seed", "");
+        m_newWorldDone = Child<UnityEngine.UI.Button>("Done", "Create");
+        // A world is made only with a name.
+        m_newWorldDone.interactable = false;
+        m_newWorldName.onValueChanged.AddListener(name => m_newWorldDone.interactable = name.Trim().Length > 0);
+        m_newWorldDone.onClick.AddListener(OnNewWorldDone);
+        m_newWorldSeed.text = World.GenerateSeed();
+    }
+
+    T Child<T>(string name, string label) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(m_createWorldPanel.transform, false);
+        var text = new GameObject("Text", typeof(RectTransform));
+        text.transform.SetParent(go.transform, false);
+        text.AddComponent<TMPro.TextMeshProUGUI>().text = label;
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>Makes the world from the panel's name and seed (a new seed when none is given) and shuts the panel.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void OnNewWorldDone()
+    {
+        string name = m_newWorldName.text.Trim();
+        if (name.Length == 0) return;
+        m_world = new World(name, m_newWorldSeed.text.Length > 0 ? m_newWorldSeed.text : World.GenerateSeed());
+        m_createWorldPanel.SetActive(false);
+    }
+
+    public void OnNewWorldBack() => m_createWorldPanel.SetActive(false);
+}
+
+/// <summary>A world: its name and the seed it grows from.</summary>
+public class World
+{
+    public string m_name, m_seedName;
+    public World(string name, string seedName) { m_name = name; m_seedName = seedName; }
+    static readonly System.Random Dice = new System.Random();
+
+    /// <summary>A new seed of ten letters and digits.</summary>
+    public static string GenerateSeed()
+    {
+        const string chars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+        var seed = new char[10];
+        for (int i = 0; i < seed.Length; i++) seed[i] = chars[Dice.Next(chars.Length)];
+        return new string(seed);
+    }
 }

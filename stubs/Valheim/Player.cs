@@ -280,6 +280,7 @@ public static class ZInput
     static int _frame = -1;
 
     public static bool GetButtonDown(string name) => _frame == Time.frameCount && Down.Contains(name);
+    public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
     /// <summary>The gamepad was the last input used (set by the caller).</summary>
     public static bool m_gamepadActive;
     public static bool IsGamepadActive() => m_gamepadActive;
@@ -349,6 +350,9 @@ public class UIInputHandler : MonoBehaviour, IPointerClickHandler, IPointerEnter
     public void OnPointerEnter(PointerEventData e) => m_onPointerEnter?.Invoke(this);
     public void OnPointerExit(PointerEventData e) => m_onPointerExit?.Invoke(this);
 }
+
+/// <summary>Colours a button's text by its state (here only present).</summary>
+public class ButtonTextColor : MonoBehaviour { }
 
 /// <summary>The game's own tooltip text on a UI object.</summary>
 public class UITooltip : MonoBehaviour

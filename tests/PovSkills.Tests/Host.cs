@@ -56,6 +56,7 @@ namespace PovSkills.Tests
             Chainloader.Load(typeof(PassiveTree.Plugin));
             Chainloader.Load(typeof(VNEI.Plugin));
             Chainloader.Load(typeof(Hunter_Legacy.Plugin));
+            Chainloader.Load(typeof(Worldhalla.WorldhallaPlugin));
             // A start may bring a Beyond of its own (another build of it) instead.
             if (!before.Any(t => System.Reflection.CustomAttributeExtensions.GetCustomAttribute<BepInPlugin>(t)?.GUID == "brom8.beyond")) LoadBeyond();
             foreach (Type t in before) Chainloader.Load(t);
