@@ -1,10 +1,12 @@
 // Stand-in for Path of Valheiman: what it shows on the game's bag cells. An armed rune or Mark dims
 // the items it cannot go on (Identify.DimSlot); an influenced item (custom data "pt.influence")
-// carries the influence effect; a quick-swap item ("pov.quickswap") its frame and glow. Gems bound
-// to hotbar slots (HotbarBinds) are bound through PoV's bind squares on the bag's top row while a
-// gem is armed (HotbarBindView). PoV hooks the game as the mod does: a use of an uncut stone opens
-// its cutting window, and each grid update puts the bind squares on the player's bag.
+// carries the influence effect; a quick-swap item ("pov.quickswap") its frame and glow, and its
+// cell's button PoV's QuickSwapMark. Gems bound to hotbar slots (HotbarBinds), greyed once off the
+// player's gem board, are bound through PoV's bind squares on the bag's top row while a gem is
+// armed (HotbarBindView). PoV hooks the game as the mod does: a use of an uncut stone opens its
+// cutting window, and each grid update puts the bind squares on the player's bag.
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using PassiveTree.Gems;
 using UnityEngine;
@@ -152,7 +154,7 @@ namespace PassiveTree.Gems
     /// <summary>The gems bound to the hotbar's slots.</summary>
     public static class HotbarBinds
     {
-        public enum Look { Empty, Lit, NoFit }
+        public enum Look { Empty, Lit, NoFit, Gone }
 
         public struct Bind
         {
@@ -171,11 +173,12 @@ namespace PassiveTree.Gems
             Revision++;
         }
 
-        /// <summary>The slot's bound gem, and whether it fits the item in that slot.</summary>
+        /// <summary>The slot's bound gem, whether it is still on the player's board, and whether it fits the item in that slot.</summary>
         public static Look LookOf(Player player, int slot, ref Bind bind)
         {
             if (!Slots.TryGetValue(slot, out GemInstance gem)) { bind = default; return Look.Empty; }
             bind = new Bind { Def = gem.Def, Gem = gem };
+            if (!SkillBoard.Of(player).Gems.Values.Any(g => GemItems.DefOf(g) == gem.Def)) return Look.Gone;
             ItemDrop.ItemData item = player.GetInventory().GetItemAt(slot, 0);
             return item != null && (gem.Def.Fits == null || System.Array.IndexOf(gem.Def.Fits, item.m_shared.m_itemType) >= 0) ? Look.Lit : Look.NoFit;
         }
@@ -246,12 +249,15 @@ namespace PassiveTree.UI
         public static Image VisibleBackground(InventoryElement e) => e.GetComponent<Image>();
     }
 
-    /// <summary>A quick-swap item's frame and glow on its cell's button.</summary>
-    public static class QuickSwapMark
+    /// <summary>A quick-swap item's frame and glow on its cell's button, which carries this mark while they show.</summary>
+    public class QuickSwapMark : MonoBehaviour
     {
         public static void Sync(GameObject button, Image background, Transform icon, ItemDrop.ItemData item)
         {
             bool on = item != null && QuickSwap.IsMarked(item);
+            QuickSwapMark carried = button.GetComponent<QuickSwapMark>();
+            if (on && !carried) button.AddComponent<QuickSwapMark>();
+            else if (!on && carried) Object.Destroy(carried);
             foreach (string name in new[] { "QuickSwapFrame", "QuickSwapGlow" })
             {
                 Transform mark = button.transform.Find(name);

@@ -152,8 +152,9 @@ namespace PassiveTree.Gems
     {
         static readonly HashSet<string> Hidden = new HashSet<string>();
 
+        /// <summary>The board's gems, auras first, each kind once.</summary>
         public static List<GemDef> OnBoard() =>
-            SkillBoard.Of(Player.m_localPlayer).Gems.Values.Select(GemItems.DefOf).Where(d => d != null).Distinct().ToList();
+            SkillBoard.Of(Player.m_localPlayer).Gems.Values.Select(GemItems.DefOf).Where(d => d != null).Distinct().OrderBy(d => !d.Aura).ToList();
         public static bool IsHidden(string id) => Hidden.Contains(id);
         public static void SetHidden(string id, bool hidden) { if (hidden) Hidden.Add(id); else Hidden.Remove(id); }
         public static bool HasOptions(GemDef def) => def.Aura;

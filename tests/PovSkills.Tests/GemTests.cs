@@ -153,23 +153,23 @@ namespace PovSkills.Tests
                 Host.Click(inv.Find("dialogs/povlooks/panel/povgemlooks"));
                 Engine.Frames(3);
                 Transform list = inv.Find("dialogs/povskillgems/panel/page/rows/content/list");
-                Assert.Equal("Fireball", Text(list.Find("g0/n")));
-                Assert.Equal("No appearance options", Text(list.Find("g0/o")));
-                Assert.Equal("Flame aura", Text(list.Find("g1/n")));
-                Assert.Equal("Visual effects", Text(list.Find("g1/v")));
+                Assert.Equal("Flame aura", Text(list.Find("g0/n")));
+                Assert.Equal("Visual effects", Text(list.Find("g0/v")));
+                Assert.Equal("Fireball", Text(list.Find("g1/n")));
+                Assert.Equal("No appearance options", Text(list.Find("g1/o")));
                 Engine.Frames(10);
-                Assert.Equal(20f, ((RectTransform)list.Find("g1/sw/knob")).anchoredPosition.x);
+                Assert.Equal(20f, ((RectTransform)list.Find("g0/sw/knob")).anchoredPosition.x);
 
-                Host.Click(list.Find("g1/sw"));
+                Host.Click(list.Find("g0/sw"));
                 Assert.True(GemLooks.IsHidden("flameaura"));
                 Engine.Frames(10);
-                Assert.Equal(2f, ((RectTransform)list.Find("g1/sw/knob")).anchoredPosition.x);
+                Assert.Equal(2f, ((RectTransform)list.Find("g0/sw/knob")).anchoredPosition.x);
                 GemLooks.SetHidden("flameaura", false);
                 inv = Host.OpenInventory();
                 Host.Click(inv.Find("bag/looks"));
                 Host.Click(inv.Find("dialogs/povlooks/panel/povgemlooks"));
                 Engine.Frames(10);
-                Assert.Equal(20f, ((RectTransform)inv.Find("dialogs/povskillgems/panel/page/rows/content/list/g1/sw/knob")).anchoredPosition.x);
+                Assert.Equal(20f, ((RectTransform)inv.Find("dialogs/povskillgems/panel/page/rows/content/list/g0/sw/knob")).anchoredPosition.x);
             }
             finally { board.Gems.Clear(); Host.OpenInventory(); }
         }
@@ -187,6 +187,14 @@ namespace PovSkills.Tests
                 Assert.True(Cell(inv, wood).Find("QuickSwapFrame").gameObject.activeSelf);
                 Assert.Null(Cell(inv, sword).Find("QuickSwapFrame"));
                 Assert.Equal(1f, Alpha(Cell(inv, wood)));
+                wood.m_customData.Remove("pov.quickswap");
+                sword.m_customData["pov.quickswap"] = "1";
+                Transform was = Cell(inv, sword);
+                Host.Click(was);
+                Host.Click(inv.Find("bag/PlayerGrid/cell7_3"));
+                Assert.Null(Cell(inv, wood).Find("QuickSwapFrame"));
+                Assert.Null(was.Find("QuickSwapFrame"));
+                Assert.True(Cell(inv, sword).Find("QuickSwapFrame").gameObject.activeSelf);
 
                 PassiveTree.Identify.armed = Put("$pov_rune", ItemDrop.ItemData.ItemType.Material);
                 Engine.Frames(2);
@@ -223,8 +231,10 @@ namespace PovSkills.Tests
         }
 
         [Fact]
-        public void HotbarGemMarks_show_bound_gems_on_the_hotbar_greyed_where_they_do_not_fit()
+        public void HotbarGemMarks_show_bound_gems_on_the_hotbar_greyed_where_they_do_not_fit_or_left_the_board()
         {
+            var board = SkillBoard.Of(Player.m_localPlayer);
+            board.Place("0,-1", GemItems.ItemOf(new GemInstance { Def = Cleave, Rank = 1 }));
             try
             {
                 Put("$item_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, new Vector2i(4, 0));
@@ -241,8 +251,13 @@ namespace PovSkills.Tests
                 Assert.True(not.transform.Find("No fit").GetComponent<Image>().enabled);
                 Assert.Equal(new Color(0.55f, 0.55f, 0.55f, 0.55f), not.color);
                 Assert.Null(hotbar.Find("slot6/PovBind"));
+
+                board.Gems.Remove("0,-1");
+                Engine.Frames(15);
+                Assert.Equal(new Color(0.45f, 0.45f, 0.45f, 0.35f), fits.color);
+                Assert.False(not.transform.Find("No fit").GetComponent<Image>().enabled);
             }
-            finally { Empty(); }
+            finally { board.Gems.Clear(); Empty(); }
         }
     }
 }
