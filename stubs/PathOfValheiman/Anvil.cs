@@ -54,7 +54,9 @@ namespace PassiveTree.RunicCraft
         public static ItemDrop.ItemData Target(Container box) => box ? box.GetInventory().GetItemAt(0, 0) : null;
         public static ItemDrop.ItemData Sample(string id) => CraftSalvage.Drop(id)?.m_itemData.Clone();
         public static int SlotsOf(Container box) => box && box.GetComponent<Anvil>() is Anvil a ? Math.Min(4, 1 + a.Level) : 0;
-        public static int InBoxes(string id) => 0;
+        /// <summary>The dust in the anvils in reach other than the one shown, which Pay takes from too.</summary>
+        public static int InBoxes(string id) => Near(Player.m_localPlayer).Where(a => a.GetComponent<Container>() != UI.RunicAnvilWindow.Shown)
+            .Sum(a => Count(a.GetComponent<Container>().GetInventory(), id));
         public static void Do(Container box, Action act) => act();
 
         /// <summary>The next level's cost: bronze and dust, more each level.</summary>
@@ -87,7 +89,7 @@ namespace PassiveTree.UI
     /// <summary>PoV's Runic Anvil window.</summary>
     public static class RunicAnvilWindow
     {
-        public class Cell : MonoBehaviour
+        public class Cell : MonoBehaviour, IPointerClickHandler
         {
             public string Id;
             public Image Icon;
@@ -95,6 +97,8 @@ namespace PassiveTree.UI
             public UITooltip Tip;
             public Color PopColor;
             public float Pop;
+
+            public void OnPointerClick(PointerEventData eventData) => Click(this, eventData.button);
         }
 
         static RectTransform window;
@@ -107,6 +111,8 @@ namespace PassiveTree.UI
         static Button forge, upgrade, repair;
         static UITooltip forgeTip, upgradeTip, repairTip;
         static List<RectTransform> flying = new List<RectTransform>();
+
+        internal static Container Shown => shown;
 
         static Cell NewCell(Transform parent, string name)
         {
@@ -190,11 +196,13 @@ namespace PassiveTree.UI
                 ((RectTransform)c.transform).anchoredPosition = new Vector2(stockCells.Count * 50f, -300f);
                 stockCells.Add(c);
             }
+            while (stockCells.Count > kinds.Count)
+            {
+                UnityEngine.Object.Destroy(stockCells[kinds.Count].gameObject);
+                stockCells.RemoveAt(kinds.Count);
+            }
             for (int i = 0; i < stockCells.Count; i++)
             {
-                bool on = i < kinds.Count;
-                stockCells[i].gameObject.SetActive(on);
-                if (!on) continue;
                 stockCells[i].Id = kinds[i];
                 stockCells[i].Number.text = shown.GetComponent<Anvil.Store>().Count(kinds[i]).ToString();
                 stockCells[i].Tip.Set(kinds[i], "");

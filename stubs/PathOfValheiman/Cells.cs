@@ -104,6 +104,7 @@ namespace PassiveTree
             UI.RuneChestWindow.Refresh(__instance);
             UI.RunicAnvilWindow.Refresh();
             Encounters.Mirror.GreatAnvilWindow.Refresh();
+            Encounters.HallMaps.HallMapShopWindow.Refresh();
         }
 
         static void StackAll(Container __instance)

@@ -1,8 +1,9 @@
 // Stand-in for Path of Valheiman: its tabs on the store of Haldor, Hildir and the Bog Witch.
 // Goods are the trader's own; Finds are the one-of-a-kind items PoV offers there; Sell lists the
-// player's items the trader buys (gear of a rarity, runes), with the trader's purse. PoV's panel
-// on the game's store shows the chosen row's details; the store's Buy button buys a find or sells
-// the chosen item, marking the stack with the sale before it leaves the bag.
+// player's items the trader buys (gear of a rarity, runes), with the trader's purse; on those two
+// tabs the trader offers the store their rows. PoV's panel on the game's store shows the chosen
+// row's details; the store's Buy button buys a find or sells the chosen item, marking the stack
+// with the sale before it leaves the bag.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -86,6 +87,13 @@ namespace PassiveTree.Encounters
             harmony.Patch(AccessTools.Method(typeof(StoreGui), "SelectItem"), postfix: new HarmonyMethod(typeof(MerchantsUi), nameof(Selected)));
             harmony.Patch(AccessTools.Method(typeof(StoreGui), "CanAfford"), prefix: new HarmonyMethod(typeof(MerchantsUi), nameof(CanAfford)));
             harmony.Patch(AccessTools.Method(typeof(StoreGui), "BuySelectedItem"), prefix: new HarmonyMethod(typeof(MerchantsUi), nameof(Act)));
+            harmony.Patch(AccessTools.Method(typeof(Trader), "GetAvailableItems"), postfix: new HarmonyMethod(typeof(MerchantsUi), nameof(Goods)));
+        }
+
+        /// <summary>On Finds and Sell the store's trader offers the tab's rows.</summary>
+        static void Goods(Trader __instance, ref List<Trader.TradeItem> __result)
+        {
+            if (Haldor && __instance == Haldor && Now != Mode.Buy) __result = new List<Trader.TradeItem>(rows);
         }
 
         static void Shown(StoreGui __instance, Trader trader)

@@ -2,7 +2,8 @@
 // out; Pack turns the board into a map page, Launch opens the halls, New board starts again) and
 // the merchants met there (goods for coins, and a purse that buys the player's gear of a rarity).
 // Both are drawn in the game's crafting panel; using the book or meeting a merchant opens them
-// with the inventory. PoV's own pins on the map (the Halls gates and the like) carry its art.
+// with the inventory, and their cells and rows answer the pointer. PoV's own pins on the map
+// (the Halls gates and the like) carry its art.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -79,7 +80,7 @@ namespace PassiveTree.Encounters.HallMaps
         public static bool HasRune(Player p) => p.GetInventory().GetAllItems().Any(i => i.m_shared.m_name.StartsWith("$pov_rune"));
     }
 
-    /// <summary>A merchant's window: its goods (Buy) or the player's gear it buys (Sell, asked twice).</summary>
+    /// <summary>A merchant's window, in the game's crafting panel: its goods (Buy) or the player's gear it buys (Sell, asked twice), the bag's coins and the merchant's purse.</summary>
     public static class HallMapShopWindow
     {
         public static bool IsOpen { get; set; }
@@ -90,10 +91,25 @@ namespace PassiveTree.Encounters.HallMaps
         static ItemDrop.ItemData armed;
         static string toast;
         static float toastUntil;
+        static RectTransform window;
+        static TMP_Text title, info, coins, purse, note, buyLabel, sellLabel;
+        static Button buy, sell;
+        static List<Button> rows = new List<Button>();
 
         /// <summary>Meeting the merchant: the inventory opens with its window.</summary>
         public static void Open(ShopSource merchant)
         {
+            if (!window)
+            {
+                window = Make(InventoryGui.instance.m_crafting, "PT_HallShop");
+                title = Text(window, "title", null);
+                info = Text(window, "info", null);
+                coins = Text(window, "coins", null);
+                purse = Text(window, "purse", null);
+                note = Text(window, "toast", null);
+                buy = HallMapWindow.NewButton(window, "buy", Buy, out buyLabel);
+                sell = HallMapWindow.NewButton(window, "sell", ToggleSell, out sellLabel);
+            }
             src = merchant;
             selling = false;
             sel = -1;
@@ -104,6 +120,45 @@ namespace PassiveTree.Encounters.HallMaps
         }
 
         public static void Close() { IsOpen = false; src = null; }
+
+        /// <summary>The window's state from the merchant: a row a good or sellable item (a click chooses it), the coins, the purse, Buy or Sell, the last word.</summary>
+        internal static void Refresh()
+        {
+            if (!window) return;
+            bool on = IsOpen && src != null;
+            if (window.gameObject.activeSelf != on) window.gameObject.SetActive(on);
+            if (!on) return;
+            title.text = src.Title;
+            info.text = src.Info;
+            coins.text = "Coins: " + Merchants.Coins(Player.m_localPlayer);
+            int left = Merchants.PurseOf(src.PurseZid);
+            purse.text = left < 0 ? "" : "Merchant's purse: " + left;
+            while (rows.Count < shown.Count)
+            {
+                int at = rows.Count;
+                Button row = HallMapWindow.NewButton(window, "row" + at, () => Pick(at), out _);
+                row.image = row.gameObject.AddComponent<Image>();
+                Text(row.transform, "price", null);
+                rows.Add(row);
+            }
+            while (rows.Count > shown.Count)
+            {
+                UnityEngine.Object.Destroy(rows[shown.Count].gameObject);
+                rows.RemoveAt(shown.Count);
+            }
+            for (int i = 0; i < rows.Count; i++)
+            {
+                rows[i].transform.Find("label").GetComponent<TMP_Text>().text = shown[i].Name;
+                rows[i].transform.Find("price").GetComponent<TMP_Text>().text = shown[i].Sold ? "sold" : shown[i].Price;
+                rows[i].image.color = i == sel ? new Color(1f, 0.85f, 0.4f) : shown[i].Colour ?? Color.white;
+            }
+            buyLabel.text = !selling ? "Buy" : armed != null ? "Sell? Press again" : "Sell";
+            buy.interactable = sel >= 0 && sel < shown.Count && !shown[sel].Sold;
+            sellLabel.text = selling ? "Goods" : "Sell";
+            sell.gameObject.SetActive(!src.PurseZid.IsNone());
+            note.text = Time.unscaledTime < toastUntil ? toast : "";
+            note.color = toastBad ? new Color(1f, 0.4f, 0.4f) : Color.white;
+        }
 
         static void Fill()
         {
@@ -176,10 +231,12 @@ namespace PassiveTree.Encounters.HallMaps
     /// </summary>
     public static class HallMapWindow
     {
-        public class Cell : MonoBehaviour
+        public class Cell : MonoBehaviour, IPointerClickHandler
         {
             public int C, R;
             public Image Icon, Frame;
+
+            public void OnPointerClick(PointerEventData eventData) => Click(this, eventData.button);
         }
 
         public static bool IsOpen { get; set; }
@@ -194,7 +251,7 @@ namespace PassiveTree.Encounters.HallMaps
         static float cs = 64f;
         static Sprite _room;
 
-        static Button NewButton(Transform parent, string name, Action click, out TMP_Text label)
+        internal static Button NewButton(Transform parent, string name, Action click, out TMP_Text label)
         {
             Button b = Make(parent, name).gameObject.AddComponent<Button>();
             b.onClick.AddListener(() => click());

@@ -190,24 +190,37 @@ namespace PovSkills.Tests
         }
 
         [Fact]
-        public void CraftPanelWindows_show_PoVs_anvil_and_book_in_the_game_panel_of_the_craft_column_while_their_pages_are_off()
+        public void CraftPanelWindows_show_PoVs_anvil_book_and_shop_in_the_game_panel_of_the_craft_column_while_their_pages_are_off()
         {
             string run = Isolated.Run("fallback");
             Assert.Contains("anvil: vanilla 1, own page False, window True, button RGBA(0.550, 0.550, 0.550, 1.000)", run);
+            Assert.Contains("anvil slots: PT_RuneFrost, empty", run);
+            Assert.Contains("anvil forged: Frost|+10, Forged, stock cells 0", run);
             Assert.Contains("book: vanilla 1", run);
+            Assert.Contains("book board: 1 rooms laid, pack True", run);
+            Assert.Contains("book packed: A map of 1 rooms", run);
             Assert.Contains("closed: vanilla 0, own page True", run);
+            Assert.Contains("shop: vanilla 1, Hall merchant, Coins: 30, Merchant's purse: 50, rows Flint knife 20/Fine knife 40, ", run);
+            Assert.Contains("shop short: Coins: 30, Merchant's purse: 50, rows Flint knife 20/Fine knife 40, Not enough coins", run);
+            Assert.Contains("shop bought: Coins: 10, Merchant's purse: 50, rows Flint knife sold/Fine knife 40, Bought Flint knife, knives 2", run);
+            Assert.Contains("shop sold: Coins: 30, Merchant's purse: 30, rows , Sold for 20", run);
         }
 
         [Fact]
         public void RunicAnvil_draws_the_anvil_in_the_crafting_panel_and_forges_the_chosen_rune_into_the_item()
         {
             ItemDrop rune = Prefab("PT_RuneFire", "$item_rune_fire"), dust = Prefab("PT_AzuriteDust", "$item_azuritedust");
+            ItemDrop divine = Prefab("PT_DivineAzuriteDust", "$item_divinedust");
             ItemDrop sword = Prefab("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             var anvil = new GameObject("RunicAnvil");
             var box = anvil.AddComponent<Container>();
             anvil.AddComponent<Anvil>();
-            box.GetInventory().AddItem(Put(rune, 0, 0, 2), new Vector2i(1, 0));
-            box.GetInventory().AddItem(Put(dust, 1, 0, 10), new Vector2i(2, 0));
+            var other = new GameObject("RunicAnvil2");
+            Inventory near = other.AddComponent<Container>().GetInventory();
+            near.AddItem(Put(dust, 2, 0, 10), new Vector2i(1, 0));
+            other.AddComponent<Anvil>();
+            box.GetInventory().AddItem(Put(rune, 0, 0, 1), new Vector2i(1, 0));
+            box.GetInventory().AddItem(Put(divine, 1, 0, 5), new Vector2i(2, 0));
             Bag.GetAllItems().Clear();
             var blade = Put(sword, 1, 2);
             Transform inv = Host.OpenInventory();
@@ -224,12 +237,16 @@ namespace PovSkills.Tests
                 Host.Click(page.Find("target"));
                 Assert.Same(blade, box.GetInventory().GetItemAt(0, 0));
                 Host.Click(page.Find("stock/s0"));
-                Host.Click(page.Find("forge"));
+                Host.Click(page.Find("stock/s0"), 6);
+                Assert.Equal("10 / 2", page.Find("dust0/c").GetComponent<TMP_Text>().text);
+                Host.Click(page.Find("forge"), 6);
                 Assert.Equal("Fire|+10", blade.m_customData["pov.affixes"]);
-                Assert.Equal(1, box.GetInventory().CountItems("$item_rune_fire"));
-                Assert.Equal(8, box.GetInventory().CountItems("$item_azuritedust"));
+                Assert.Equal(0, box.GetInventory().CountItems("$item_rune_fire"));
+                Assert.Equal(8, near.CountItems("$item_azuritedust"));
+                Assert.Equal("5", Text(page.Find("stock/s0/cnt")));
+                Assert.False(page.Find("stock/s1").gameObject.activeSelf);
             }
-            finally { Object.Destroy(anvil); InventoryGui.instance.Hide(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
+            finally { Object.Destroy(anvil); Object.Destroy(other); InventoryGui.instance.Hide(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
         }
 
         [Fact]
@@ -322,12 +339,14 @@ namespace PovSkills.Tests
                 Assert.Equal(70, Bag.CountItems("$item_coins"));
                 Assert.Equal(1, Bag.CountItems("$item_cape_lox"));
                 Assert.Single(MerchantsUi.Finds);
+                Assert.Equal("[item_cape_lox]", Text(store.Find("rows/r0/n")));
                 Host.Click(store.Find("rows/r0"), 6);
                 Host.Click(card.Find("act"), 6);
                 Assert.Equal(70, Bag.CountItems("$item_coins"));
                 Assert.Single(MerchantsUi.Finds);
 
                 Host.Click(card.Find("tabs/chip2"), 6);
+                Assert.Equal("[pov_rune_ice]", Text(store.Find("rows/r0/n")));
                 Host.Click(store.Find("rows/r0"), 6);
                 Assert.Equal("6", card.Find("count/plate/v").GetComponent<TMP_Text>().text);
                 Host.Click(card.Find("count/m"));

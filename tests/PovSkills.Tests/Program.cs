@@ -48,7 +48,7 @@ namespace PovSkills.Tests
 
         static void Throw() => throw new InvalidOperationException("the sheet broke");
 
-        /// <summary>PoV's Runic Anvil and Book of the Halls with their own pages off: the game's panel in the craft column.</summary>
+        /// <summary>PoV's Runic Anvil, Book of the Halls and Halls shop with their own pages off: the game's panel in the craft column, PoV's windows in it used by the pointer.</summary>
         static int Fallback()
         {
             Directory.CreateDirectory(Paths.ConfigPath);
@@ -57,7 +57,11 @@ namespace PovSkills.Tests
             var anvil = new UnityEngine.GameObject("RunicAnvil");
             var box = anvil.AddComponent<Container>();
             anvil.AddComponent<PassiveTree.RunicCraft.Anvil>();
-            box.GetInventory().AddItem(CraftTests.Prefab("PT_AzuriteDust", "$item_azuritedust").m_itemData.Clone(), new Vector2i(0, 0));
+            ItemDrop.ItemData sword = CraftTests.Prefab("SwordBlack", "$item_sword_black", ItemDrop.ItemData.ItemType.OneHandedWeapon).m_itemData.Clone();
+            box.GetInventory().AddItem(sword, new Vector2i(0, 0));
+            box.GetInventory().AddItem(CraftTests.Prefab("PT_RuneFrost", "$item_rune_frost").m_itemData.Clone(), new Vector2i(1, 0));
+            Player.m_localPlayer.GetInventory().AddItem(CraftTests.Prefab("PT_AzuriteDust", "$item_azuritedust").m_itemData.Clone(), new Vector2i(0, 3));
+            Player.m_localPlayer.GetInventory().GetItemAt(0, 3).m_stack = 4;
             UnityEngine.Transform inv = Host.OpenInventory();
             InventoryGui.instance.Hide();
             UnityEngine.Engine.Frames(2);
@@ -66,17 +70,70 @@ namespace PovSkills.Tests
             UnityEngine.Transform window = inv.Find("craft/vanilla/Crafting/PT_RunicAnvil");
             Console.WriteLine("anvil: vanilla " + inv.Find("craft/vanilla").GetComponent<UnityEngine.CanvasGroup>().alpha + ", own page " + inv.Find("craft/list").gameObject.activeSelf
                 + ", window " + window.gameObject.activeInHierarchy + ", button " + window.Find("PT_AnvilButton").GetComponent<UnityEngine.UI.Image>().color);
+            Host.Click(window.Find("stock0"));
+            Host.Click(window.Find("stock0"));
+            Console.WriteLine("anvil slots: " + window.Find("slot0").GetComponent<PassiveTree.UI.RunicAnvilWindow.Cell>().Id + ", " + (window.Find("slot1").GetComponent<PassiveTree.UI.RunicAnvilWindow.Cell>().Id ?? "empty"));
+            Host.Click(window.Find("PT_AnvilButton"));
+            Console.WriteLine("anvil forged: " + sword.m_customData["pov.affixes"] + ", " + Text(window.Find("action")) + ", stock cells " + window.Cast<UnityEngine.Transform>().Count(t => t.name.StartsWith("stock")));
             InventoryGui.instance.Hide();
             UnityEngine.Engine.Frames(2);
-            PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = true;
-            InventoryGui.instance.Show(null);
+            PassiveTree.Encounters.HallMaps.HallMapWindow.Open();
             UnityEngine.Engine.Frames(2);
+            UnityEngine.Transform book = inv.Find("craft/vanilla/Crafting/PT_HallMap/board");
             Console.WriteLine("book: vanilla " + inv.Find("craft/vanilla").GetComponent<UnityEngine.CanvasGroup>().alpha);
+            Host.Click(book.Find("cell11"));
+            Host.Click(book.Find("cell22"));
+            UnityEngine.EventSystems.Pointer.Click(book.Find("cell22").gameObject, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+            Console.WriteLine("book board: " + Text(book.Find("summary")) + ", pack " + book.Find("pack").GetComponent<UnityEngine.UI.Button>().interactable);
+            Host.Click(book.Find("pack"));
+            Console.WriteLine("book packed: " + Text(book.parent.Find("map/mapText")));
             PassiveTree.Encounters.HallMaps.HallMapWindow.IsOpen = false;
             UnityEngine.Engine.Frames(2);
             Console.WriteLine("closed: vanilla " + inv.Find("craft/vanilla").GetComponent<UnityEngine.CanvasGroup>().alpha + ", own page " + inv.Find("craft/list").gameObject.activeSelf);
+            InventoryGui.instance.Hide();
+            UnityEngine.Engine.Frames(2);
+            return Shop(inv);
+        }
+
+        /// <summary>The Halls shop in the game's panel: a good the coins cannot pay, one they can, and the player's gear sold to the purse.</summary>
+        static int Shop(UnityEngine.Transform inv)
+        {
+            Inventory bag = Player.m_localPlayer.GetInventory();
+            bag.GetAllItems().Clear();
+            ItemDrop knife = CraftTests.Prefab("KnifeFlint", "$item_knife_flint", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            ItemDrop.ItemData coins = CraftTests.Prefab("Coins", "$item_coins").m_itemData.Clone();
+            coins.m_stack = 30;
+            bag.AddItem(coins, new Vector2i(0, 0));
+            ItemDrop.ItemData gear = knife.m_itemData.Clone();
+            gear.m_customData["pov.rarity"] = "Magic";
+            bag.AddItem(gear, new Vector2i(1, 0));
+            var purse = new ZDOID(9, 1);
+            PassiveTree.Encounters.Merchants.Purses[purse] = 50;
+            var src = new PassiveTree.Encounters.HallMaps.ShopSource { Title = "Hall merchant", PurseZid = purse };
+            src.Goods.Add(new PassiveTree.Encounters.HallMaps.ShopRow { Name = "Flint knife", Item = knife.m_itemData, Price = "20", Cost = 20 });
+            src.Goods.Add(new PassiveTree.Encounters.HallMaps.ShopRow { Name = "Fine knife", Item = knife.m_itemData, Price = "40", Cost = 40 });
+            PassiveTree.Encounters.HallMaps.HallMapShopWindow.Open(src);
+            UnityEngine.Engine.Frames(2);
+            UnityEngine.Transform shop = inv.Find("craft/vanilla/Crafting/PT_HallShop");
+            Func<string> state = () => Text(shop.Find("coins")) + ", " + Text(shop.Find("purse")) + ", rows " + string.Join("/", shop.Cast<UnityEngine.Transform>()
+                .Where(t => t.name.StartsWith("row")).Select(t => Text(t.Find("label")) + " " + Text(t.Find("price")))) + ", " + Text(shop.Find("toast"));
+            Console.WriteLine("shop: vanilla " + inv.Find("craft/vanilla").GetComponent<UnityEngine.CanvasGroup>().alpha + ", " + Text(shop.Find("title")) + ", " + state());
+            Host.Click(shop.Find("row1"));
+            Host.Click(shop.Find("buy"));
+            Console.WriteLine("shop short: " + state());
+            Host.Click(shop.Find("row0"));
+            Host.Click(shop.Find("buy"));
+            Console.WriteLine("shop bought: " + state() + ", knives " + bag.CountItems("$item_knife_flint"));
+            Host.Click(shop.Find("sell"));
+            Host.Click(shop.Find("row0"));
+            Host.Click(shop.Find("buy"));
+            Console.WriteLine("shop selling: " + Text(shop.Find("buy/label")) + ", " + state());
+            Host.Click(shop.Find("buy"));
+            Console.WriteLine("shop sold: " + state());
             return 0;
         }
+
+        static string Text(UnityEngine.Transform t) => t.GetComponent<TMPro.TMP_Text>().text;
 
         /// <summary>Another recycle mod fills SeneaL UI's Recycle tab: PoV's Salvage is a page of the crafting panel.</summary>
         static int BesideRecycle()
