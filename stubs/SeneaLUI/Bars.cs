@@ -1,7 +1,8 @@
 // Stand-in for SeneaL UI: its boss bars (a card for each boss near the player, with its health
 // track, fading with the card), its build hover (the name and description of the piece chosen on
-// the hammer), its effect pills (the effects the game's HUD lists), all on its HUD, and the HUD
-// elements other mods offer (each shown by its own switch).
+// the hammer, and its requirement chips counted for building), its effect pills (the effects the
+// game's HUD lists), all on its HUD, and the HUD elements other mods offer (each shown by its own
+// switch, and moved by the player in the HUD editor).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
@@ -10,6 +11,7 @@ using LanlaNia.Core;
 using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace LanlaNia.Hud
 {
@@ -65,6 +67,7 @@ namespace LanlaNia.Hud
     {
         readonly RectTransform _root;
         readonly TextMeshProUGUI _title, _desc;
+        readonly List<ReqChip> _reqs = new List<ReqChip>();
         Piece _piece;
         float _descH = -1f;
 
@@ -76,7 +79,7 @@ namespace LanlaNia.Hud
             root.gameObject.SetActive(false);
         }
 
-        /// <summary>One frame: shown while a piece is chosen on the hammer; the description is measured again when it changes.</summary>
+        /// <summary>One frame: shown while a piece is chosen on the hammer, with its needs under the description; the description is measured again when it changes.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Tick(Player player)
         {
@@ -90,9 +93,25 @@ namespace LanlaNia.Hud
                 _desc.text = Localization.instance.Localize(piece.m_description);
                 _descH = -1f;
             }
-            if (_descH >= 0f) return;
-            _descH = Ui.Measure(_desc, _desc.text, 336f).y;
-            _root.sizeDelta = new Vector2(360f, 48f + _descH);
+            if (_descH < 0f) _descH = Ui.Measure(_desc, _desc.text, 336f).y;
+            Requirements(player, piece.m_resources);
+            _root.sizeDelta = new Vector2(360f, 48f + _descH + piece.m_resources.Length * 36f);
+        }
+
+        /// <summary>The piece's needs as chips: what the player has of each, counted for building, and what the chests give.</summary>
+        void Requirements(Player player, Piece.Requirement[] needs)
+        {
+            Stock.Build = true;
+            for (int i = 0; i < Mathf.Max(needs.Length, _reqs.Count); i++)
+            {
+                if (i == _reqs.Count) _reqs.Add(new ReqChip(_root, "req" + i));
+                if (i >= needs.Length) { _reqs[i].Show(false); continue; }
+                string name = needs[i].m_resItem.m_itemData.m_shared.m_name;
+                int have = Stock.Count(player, name, -1);
+                _reqs[i].Fill(needs[i].m_resItem.m_itemData.GetIcon(), name, needs[i].m_amount, have, have >= needs[i].m_amount, false, null, Stock.FromChests(player, name));
+                _reqs[i].Root.anchoredPosition = new Vector2(12f, -48f - _descH - i * 36f);
+            }
+            Stock.Build = false;
         }
     }
 }
@@ -136,14 +155,32 @@ namespace TalmeVik.API
         public bool Alive => !Removed && Rect;
     }
 
+    /// <summary>The HUD editor's drag on an element: dropped while the editor is open, the element keeps the place it was dropped on, as placed by the player.</summary>
+    sealed class Mover : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
+    {
+        internal HudElement Element;
+        Vector3 _grab;
+
+        public void OnBeginDrag(PointerEventData data) => _grab = Element.Rect.position - (Vector3)data.position;
+        public void OnDrag(PointerEventData data) { }
+
+        public void OnEndDrag(PointerEventData data)
+        {
+            if (!LanlaNia.Hud.HudEditor.Open) return;
+            Element.Rect.position = Input.mousePosition + _grab;
+            Element.Placed = true;
+        }
+    }
+
     public static class HudElements
     {
         static readonly List<HudElement> Offered = new List<HudElement>();
 
-        /// <summary>Offers the rect as the element «x.owner.id»; its switch is made on the first offer.</summary>
+        /// <summary>Offers the rect as the element «x.owner.id»; its switch is made on the first offer, and the HUD editor can move it.</summary>
         public static HudElement Add(string owner, string id, string name, RectTransform rect)
         {
             var e = new HudElement { Rect = rect, Pref = Prefs.Offered("x." + owner + "." + id, name) };
+            rect.gameObject.AddComponent<Mover>().Element = e;
             Offered.Add(e);
             return e;
         }
@@ -160,5 +197,14 @@ namespace TalmeVik.API
             foreach (HudElement e in Offered)
                 if (e.Alive && e.Rect.gameObject.activeSelf != e.Pref.On.Value) e.Rect.gameObject.SetActive(e.Pref.On.Value);
         }
+    }
+}
+
+namespace LanlaNia.Hud
+{
+    /// <summary>SeneaL UI's HUD editor: while it is open, the player drags the elements other mods offer to places of their own.</summary>
+    public static class HudEditor
+    {
+        public static bool Open { get; set; }
     }
 }

@@ -32,6 +32,7 @@ namespace LanlaNia
             _enabled = Config.Bind("General", "Enabled", true, "SeneaL UI draws the game's screens and HUD.");
             Prefs.Bind(Config);
             SeasonPlace = Config.Bind("Hud", "SeasonPlace", SeasonSpot.Clock, "Where the season shows.");
+            HotbarView.HideEmpty = Config.Bind("Hotbar", "HideEmptySlots", false, "Hide the hotbar's empty slots.");
             Theme.Fonts.Load();
             Mods.Stack.Range = Config.Bind("Chests", "StackRange", 10f, "How far quick stack reaches, in metres.");
             HudRoot.Build();
@@ -181,6 +182,9 @@ namespace LanlaNia.Hud
         readonly bool[] _used = new bool[8];
         bool _heS;
 
+        /// <summary>The setting «hide empty cells», which the bar follows each frame.</summary>
+        public static ConfigEntry<bool> HideEmpty;
+
         /// <summary>The row of slots.</summary>
         public RectTransform RefSlots { get; }
 
@@ -196,6 +200,7 @@ namespace LanlaNia.Hud
         {
             HotkeyBar game = global::Hud.instance ? global::Hud.instance.GetComponentInChildren<HotkeyBar>(true) : null;
             if (game && game.gameObject.activeSelf) game.gameObject.SetActive(false);
+            _heS = HideEmpty.Value;
             for (int i = 0; i < _slots.Length; i++)
             {
                 ItemDrop.ItemData item = player.GetInventory().GetItemAt(i, 0);

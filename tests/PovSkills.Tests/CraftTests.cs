@@ -451,6 +451,43 @@ namespace PovSkills.Tests
         }
 
         [Fact]
+        public void ChestCount_counts_the_chests_on_the_build_panels_chips_only_with_the_building_talent()
+        {
+            ItemDrop stone = Prefab("StoneCCB", "$item_stone_ccb");
+            var wall = new GameObject("stone_wall_ccb").AddComponent<Piece>();
+            wall.m_name = "Stone wall";
+            wall.m_resources = new[] { new Piece.Requirement { m_resItem = stone, m_amount = 10 } };
+            Container chest = new GameObject("ChestCCB").AddComponent<Container>();
+            ItemDrop.ItemData kept = stone.m_itemData.Clone();
+            kept.m_stack = 20;
+            chest.GetInventory().AddItem(kept);
+            Put(stone, 0, 0, 3);
+            var stats = PassiveTree.Character.Of(Player.m_localPlayer).Stats;
+            stats["ChestsWeapons"] = 1f;
+            try
+            {
+                Player.m_localPlayer.m_buildPiece = wall;
+                Engine.Frames(2);
+                Transform chip = LanlaNia.Hud.HudRoot.Root.Find("buildinfo/req0");
+                Assert.Equal("3 / 10", Text(chip.Find("c")));
+
+                stats["ChestsBuilding"] = 1f;
+                Engine.Frames(2);
+                Assert.Equal("23 / 10 (20 in chests)", Text(chip.Find("c")));
+            }
+            finally
+            {
+                stats.Remove("ChestsWeapons");
+                stats.Remove("ChestsBuilding");
+                Player.m_localPlayer.m_buildPiece = null;
+                Object.Destroy(wall.gameObject);
+                Object.Destroy(chest.gameObject);
+                Bag.GetAllItems().Clear();
+                Engine.Frames(2);
+            }
+        }
+
+        [Fact]
         public void CraftTabAfterClose_opens_the_station_on_Craft_after_closing_on_a_mod_tab()
         {
             CraftingStation carver = Station("$piece_runecarver");

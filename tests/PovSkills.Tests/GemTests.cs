@@ -241,8 +241,17 @@ namespace PovSkills.Tests
                 Assert.True(not.transform.Find("No fit").GetComponent<Image>().enabled);
                 Assert.Equal(new Color(0.55f, 0.55f, 0.55f, 0.55f), not.color);
                 Assert.Null(hotbar.Find("slot6/PovBind"));
+
+                HotbarBinds.Set(6, new GemInstance { Def = Cleave, Rank = 1 });
+                LanlaNia.Hud.HotbarView.HideEmpty.Value = true;
+                Engine.Frames(15);
+                Assert.False(hotbar.Find("slot6/PovBind").gameObject.activeSelf);
+                Assert.True(not.gameObject.activeSelf);
+                LanlaNia.Hud.HotbarView.HideEmpty.Value = false;
+                Engine.Frames(15);
+                Assert.True(hotbar.Find("slot6/PovBind").gameObject.activeSelf);
             }
-            finally { Empty(); }
+            finally { LanlaNia.Hud.HotbarView.HideEmpty.Value = false; Empty(); }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using LanlaNia.Core;
+using LanlaNia.Hud;
 using LanlaNia.Inv;
 using LanlaNia.Map;
 using LanlaNia.Mods;
@@ -217,9 +218,23 @@ namespace PovSkills.Tests
                 Assert.Equal("6s", copy.Find("n").GetComponent<TMPro.TMP_Text>().text);
                 Transform pills = GameObject.Find("SeneaL HUD").transform.Find("effects");
                 Assert.Equal(new[] { "Rested" }, pills.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
-                Assert.Equal(0f, Hud.instance.m_rootObject.transform.Find("PT_BuffStrip").GetComponent<CanvasGroup>().alpha);
+                Transform strip = Hud.instance.m_rootObject.transform.Find("PT_BuffStrip");
+                Assert.Equal(0f, strip.GetComponent<CanvasGroup>().alpha);
+
+                Transform moved = copy.parent.parent, minimap = GameObject.Find("SeneaL HUD").transform.Find("minimap");
+                UnityEngine.EventSystems.Pointer.Drag(copy.Find("slot").gameObject, minimap.gameObject);
+                Engine.Frames(2);
+                Assert.Equal(strip.position, moved.position);
+                HudEditor.Open = true;
+                UnityEngine.EventSystems.Pointer.Drag(copy.Find("slot").gameObject, minimap.gameObject);
+                HudEditor.Open = false;
+                Vector3 placed = moved.position;
+                strip.position += new Vector3(0f, 40f, 0f);
+                Engine.Frames(2);
+                Assert.NotEqual(strip.position, placed);
+                Assert.Equal(placed, moved.position);
             }
-            finally { seman.RemoveStatusEffect(rage); seman.RemoveStatusEffect(rested); Engine.Frames(2); }
+            finally { HudEditor.Open = false; seman.RemoveStatusEffect(rage); seman.RemoveStatusEffect(rested); Engine.Frames(2); }
         }
     }
 }
