@@ -180,7 +180,7 @@ namespace Beyond.Plugin.Integration
         internal void Show() => _balance.text = "Bank: " + Balance;
     }
 
-    /// <summary>Beyond's global chat box: the room, the hint, the messages (header and body each).</summary>
+    /// <summary>Beyond's global chat box at the bottom left: the room, the hint, the messages (header and body each).</summary>
     public class GlobalChatView
     {
         public class MessageRow
@@ -201,7 +201,12 @@ namespace Beyond.Plugin.Integration
 
         public GlobalChatView(Transform hud)
         {
-            _panel = Make(hud, "Beyond chat").gameObject;
+            RectTransform box = Make(hud, "Beyond chat");
+            // Bottom left of the screen, as a chat box sits.
+            box.anchorMin = box.anchorMax = box.pivot = Vector2.zero;
+            box.anchoredPosition = new Vector2(20f, 20f);
+            box.sizeDelta = new Vector2(480f, 280f);
+            _panel = box.gameObject;
             _conversation = Make(_panel.transform, "conversation").gameObject;
             _conversation.AddComponent<Image>();
             _room = Text(_panel.transform, "room", "Global");

@@ -145,7 +145,8 @@ namespace UnityEngine
         public Vector2 sizeDelta = new Vector2(100f, 100f);
         float _z;
 
-        bool RootCanvas => ParentTransform == null && GetComponent<Canvas>() != null;
+        /// <summary>A canvas with no canvas above it: it takes the screen's size, wherever it hangs.</summary>
+        bool RootCanvas => GetComponent<Canvas>() != null && (ParentTransform == null || ParentTransform.GetComponentInParent<Canvas>(true) == null);
 
         /// <summary>The parent's rect, in the parent's own space.</summary>
         Rect Outer => ParentTransform is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
@@ -173,7 +174,8 @@ namespace UnityEngine
         {
             get
             {
-                if (RootCanvas) return new Vector3(Screen.width * pivot.x, Screen.height * pivot.y, 0);
+                Vector3 screen = new Vector3(Screen.width * pivot.x, Screen.height * pivot.y, 0);
+                if (RootCanvas) return ParentTransform == null ? screen : ParentTransform.InverseTransformPoint(screen);
                 Vector2 p = AnchorPoint + anchoredPosition;
                 return new Vector3(p.x, p.y, _z);
             }

@@ -1,6 +1,6 @@
 // Stand-in for the game, Valheim: its HUD, traders (their goods: an item prefab, a stack and a
 // price in coins) and the store window: its goods as rows, the selected row, what the player can
-// afford with the coins in the bag, and Buy, which takes the coins and gives the goods.
+// afford with the coins in the bag, and Buy (its button labelled), which takes the coins and gives the goods.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -57,6 +57,9 @@ public class StoreGui : MonoBehaviour
         m_rootPanel.AddComponent<Canvas>();
         var buy = new GameObject("BuyButton", typeof(RectTransform));
         buy.transform.SetParent(m_rootPanel.transform, false);
+        var label = new GameObject("Text", typeof(RectTransform));
+        label.transform.SetParent(buy.transform, false);
+        label.AddComponent<TMPro.TextMeshProUGUI>().text = "Buy";
         m_buyButton = buy.AddComponent<Button>();
         m_buyButton.onClick.AddListener(BuySelectedItem);
         m_rootPanel.SetActive(false);

@@ -41,6 +41,8 @@ namespace PovSkills.Tests
                 Assert.Equal("Runes", Text(page.Find("tab0/l")));
                 Assert.Equal("[item_rune_fire]", Text(page.Find("list/content/rows").GetChild(0).Find("n")));
                 Assert.Equal("Bank: 0", Text(page.Find("side/bank/bal")));
+                Assert.Equal("Buy", Text(page.Find("side/buy/label")));
+                Assert.Equal(1f, page.parent.localScale.x);
 
                 Host.Click(page.Find("list/content/rows").GetChild(0));
                 Host.Click(page.Find("side/buy"));
