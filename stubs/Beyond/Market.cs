@@ -4,7 +4,9 @@
 // Refresh; the search field and the rarity, type and sort filters (each a popup of choices), Apply
 // and Clear; the selected listing's details, stepped through by the details arrows, with Buy or
 // Withdraw; the backpack (the bag's cells) whose item goes into the sale slot by drag or click, the
-// price field, and the listing confirmation. Steam sign-in is a sign-in service: SteamSignIn holds
+// price field, and the listing confirmation. The item cards of the selected listing and of the hover
+// panel (MarketplacePovHoverLifetime) put the damage Beyond works out from the item's own damage by
+// type at the head of the description. Steam sign-in is a sign-in service: SteamSignIn holds
 // its state as plain data, and nothing signs in for real.
 using System;
 using System.Collections.Generic;
@@ -85,6 +87,7 @@ namespace Beyond.Plugin.Runtime
             _page, _checked, _availability, _querySummary, _backpackStatus, _sellBlocker, _salePrompt, _saleItem, _saleAmount, _hoverName, _hoverDescription, _capacity;
         static Button _close, _detailsPrevious, _detailsNext, _action, _previous, _next, _refresh, _signIn, _cancelSignIn, _rarity, _type, _sort, _apply, _clear, _confirmSale, _cancelSale;
         static InputField _search, _sellPrice;
+        static Integration.MarketplacePovHoverLifetime _selectedLife, _hoverLife;
         static List<Button> ChoiceButtons = new List<Button>();
         static int _selected = -1, _backpackBuilt;
 
@@ -203,6 +206,7 @@ namespace Beyond.Plugin.Runtime
             At(d, 940f, 236f, 476f, 590f);
             _selectedPreview = Make(d, "preview").gameObject;
             At(_selectedPreview.transform, 0f, 16f, 476f, 300f);
+            _selectedLife = Integration.MarketplacePovHoverLifetime.On(_selectedPreview);
             _name = Label(d, "name", 16f, 16f, 444f, 32f);
             _selectedKind = Label(d, "kind", 16f, 52f, 444f, 24f);
             _description = Label(d, "description", 16f, 84f, 444f, 220f);
@@ -249,6 +253,7 @@ namespace Beyond.Plugin.Runtime
             _hoverPanel = Make(p, "hover").gameObject;
             _hoverName = Text(_hoverPanel.transform, "name");
             _hoverDescription = Text(_hoverPanel.transform, "description");
+            _hoverLife = Integration.MarketplacePovHoverLifetime.On(_hoverPanel);
             _hoverPanel.SetActive(false);
             _dragGhost = Make(p, "ghost").gameObject;
             _dragGhost.AddComponent<Image>();
@@ -348,7 +353,7 @@ namespace Beyond.Plugin.Runtime
             if (!on || item == null) return;
             _hoverName.gameObject.SetActive(spot.Cell < 0);
             _hoverName.text = item.m_shared.m_name;
-            _hoverDescription.text = spot.Cell >= 0 ? item.GetTooltip() : "Sold by " + _fetched[_pageIndex * PageSize + spot.Row].Seller;
+            _hoverDescription.text = _hoverLife.Describe(spot.Cell >= 0 ? item : null) ?? "Sold by " + _fetched[_pageIndex * PageSize + spot.Row].Seller;
             At(_hoverPanel.transform, Input.mousePosition.x, Input.mousePosition.y, 448f, 200f);
         }
 
@@ -468,7 +473,7 @@ namespace Beyond.Plugin.Runtime
             _name.text = shown?.m_shared.m_name ?? (selling ? "Sale slot" : "Choose a listing");
             _name.color = shown != null && Rarity(shown) != "Common" ? MarketplaceVisualStyle.Gold : MarketplaceVisualStyle.Ink;
             _selectedKind.text = shown == null ? "" : Rarity(shown) + " · " + Kind(shown) + " · level " + shown.m_quality;
-            _description.text = shown?.GetTooltip() ?? "";
+            _description.text = _selectedLife.Describe(shown) ?? "";
             Set(_sellBlocker, selling && shown == null);
             Set(_sellPrice, selling);
             Set(_price, !selling && l != null);
@@ -484,6 +489,82 @@ namespace Beyond.Plugin.Runtime
             _action.GetComponentInChildren<Text>(true).text = new[] { "Buy", "List for sale", "Withdraw", "" }[_tab];
             _action.interactable = signedIn && (_tab == 0 ? l != null && Rows[_selected].interactable && Coins >= l.Price
                 : selling ? _forSale != null && Own < MaxListings : l != null);
+        }
+    }
+}
+
+namespace Beyond.Plugin.Integration
+{
+    /// <summary>What an item's own damage comes to, as the Market's cards show it: one value a damage type, in the game's order, and their total.</summary>
+    public static class MarketplaceDamageProjection
+    {
+        public class Result
+        {
+            float[] _values;
+            public float Total { get; private set; }
+
+            internal Result(float[] values, float total)
+            {
+                _values = values;
+                Total = total;
+            }
+
+            internal float this[int i] => _values[i];
+        }
+
+        static readonly string[] Names = { "Damage", "Blunt", "Slash", "Pierce", "Chop", "Pickaxe", "Fire", "Frost", "Lightning", "Poison", "Spirit" };
+
+        /// <summary>Chop and pickaxe damage fell trees and break rock; they are not shown.</summary>
+        static bool Shown(int type) => type != 4 && type != 5;
+
+        /// <summary>The item's damage by type; null for an item that deals none.</summary>
+        public static Result Project(ItemDrop.ItemData item)
+        {
+            HitData.DamageTypes d = item.m_shared.m_damages;
+            float[] values = { d.m_damage, d.m_blunt, d.m_slash, d.m_pierce, d.m_chop, d.m_pickaxe, d.m_fire, d.m_frost, d.m_lightning, d.m_poison, d.m_spirit };
+            float total = values.Where((v, i) => Shown(i) && v > 0f).Sum();
+            return total > 0f ? new Result(values, total) : null;
+        }
+
+        static string Number(float f) => Math.Round((double)f, MidpointRounding.ToEven).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>The damage block at the head of an item's description: its heading, the total, a line a damage type it deals.</summary>
+        public static string Text(Result r)
+        {
+            string text = L.Text("Item damage (before character effects)") + "\n" + L.Format("Total damage: {0}", new object[] { Number(r.Total) });
+            for (int i = 0; i < Names.Length; i++)
+                if (Shown(i) && r[i] > 0f) text += "\n" + L.Format("{0}: {1}", new object[] { L.Text(Names[i]), Number(r[i]) });
+            return text;
+        }
+    }
+
+    /// <summary>The item card of the selected-item preview and of the hover panel while it shows an item: its description, the item's damage, the language it was written in.</summary>
+    public class MarketplacePovHoverLifetime : MonoBehaviour
+    {
+        public GameObject Card;
+        string _description;
+        MarketplaceDamageProjection.Result _damage;
+        int _language;
+        ItemDrop.ItemData _item;
+
+        internal static MarketplacePovHoverLifetime On(GameObject panel)
+        {
+            var life = panel.AddComponent<MarketplacePovHoverLifetime>();
+            life.Card = Make(panel.transform, "card").gameObject;
+            life.Card.SetActive(false);
+            return life;
+        }
+
+        /// <summary>The item's description with its damage block at the head; null (and no card) for no item.</summary>
+        internal string Describe(ItemDrop.ItemData item)
+        {
+            Card.SetActive(item != null);
+            if (item == _item && _language == L.Language) return _description;
+            _item = item;
+            _damage = item == null ? null : MarketplaceDamageProjection.Project(item);
+            _description = item == null ? null : _damage == null ? item.GetTooltip() : MarketplaceDamageProjection.Text(_damage) + "\n\n" + item.GetTooltip();
+            _language = L.Language;
+            return _description;
         }
     }
 }

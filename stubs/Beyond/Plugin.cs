@@ -56,6 +56,8 @@ namespace Beyond.Plugin
     public static class L
     {
         public static readonly Dictionary<string, string> Words = new Dictionary<string, string>();
+        /// <summary>The language the words are in (0: its own English).</summary>
+        public static int Language;
         public static string Text(string key) => key != null && Words.TryGetValue(key, out string w) ? w : key;
         public static string Format(string key, object[] args) => string.Format(Text(key), args);
     }

@@ -1,6 +1,6 @@
-// Stand-in for the game, Valheim (assembly_valheim): items, inventories, containers and the item
-// database, holding real data (an inventory holds items, a container stacks them). Written from the
-// bridge's calls only.
+// Stand-in for the game, Valheim (assembly_valheim): items (with their damage by type), inventories,
+// containers and the item database, holding real data (an inventory holds items, a container stacks
+// them). Written from the bridge's calls only.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,6 +55,8 @@ public class ItemDrop : MonoBehaviour
             public string m_setStatusEffect = "";
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
+            /// <summary>The damage the item deals, by type.</summary>
+            public HitData.DamageTypes m_damages;
         }
 
         public SharedData m_shared = new SharedData();
@@ -86,6 +88,15 @@ public class ItemDrop : MonoBehaviour
 
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)];
         public override string ToString() => m_shared.m_name + " x" + m_stack;
+    }
+}
+
+/// <summary>A hit's damage, by type.</summary>
+public class HitData
+{
+    public struct DamageTypes
+    {
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
     }
 }
 

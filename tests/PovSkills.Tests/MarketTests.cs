@@ -86,5 +86,44 @@ namespace PovSkills.Tests
             }
             finally { near = false; MarketplaceView.Listings.Clear(); MarketplaceView.Purchases.Clear(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
         }
+
+        [Fact]
+        public void BeyondMarketWindow_cards_draw_the_damage_Beyond_works_out_for_each_item()
+        {
+            var sword = Item("Flint sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, "Rare");
+            sword.m_shared.m_damages = new HitData.DamageTypes { m_slash = 24f, m_fire = 6f };
+            var mace = Item("Flint mace", ItemDrop.ItemData.ItemType.OneHandedWeapon, "Common");
+            mace.m_shared.m_damages = new HitData.DamageTypes { m_blunt = 40f, m_frost = 12.5f, m_spirit = -5f };
+            MarketplaceView.Listings.Add(new MarketListing { Item = Item("Flint cape", ItemDrop.ItemData.ItemType.Shoulder, "Common"), Price = 5, Seller = "Astrid" });
+            MarketplaceView.Listings.Add(new MarketListing { Item = mace, Price = 5, Seller = "Astrid" });
+            MarketplaceView.Listings.Add(new MarketListing { Item = sword, Price = 5, Seller = "Astrid" });
+            var axe = Item("Flint axe", ItemDrop.ItemData.ItemType.OneHandedWeapon, "Common");
+            axe.m_shared.m_damages = new HitData.DamageTypes { m_slash = 10f, m_chop = 30f };
+            Bag.GetAllItems().Clear();
+            Bag.AddItem(axe);
+            (SteamSignIn.SignedIn, SteamSignIn.Name) = (true, "Viking");
+            bool near = true;
+            InventoryGui.instance.Hide();
+            try
+            {
+                Assert.True(MarketplaceView.Open(() => near));
+                Engine.Frames(2);
+                Transform panel = GameObject.Find("LanlaNia_PovMarket").transform.Find("LanlaNia_PovMarket/panel"), card = panel.Find("details/selected card/card");
+                string[] Damage(Transform c) => new[] { "dh", "dv0", "dv1", "dv2", "dv3", "dn" }
+                    .Select(n => c.Find(n) is Transform t && t.gameObject.activeSelf ? Text(t) : null).ToArray();
+                Host.Click(panel.Find("table/row0"), 6);
+                Assert.Equal(new[] { "DAMAGE", "30", "24", "6", null, "[Item values only; character effects are not included.]" }, Damage(card));
+                Host.Click(panel.Find("table/row1"), 6);
+                Assert.Equal(new[] { "DAMAGE", "52", "40", "12", null }, Damage(card).Take(5));
+                Host.Click(panel.Find("table/row2"), 6);
+                Assert.Equal(new string[6], Damage(card));
+
+                Host.Click(panel.Find("tab1"), 4);
+                Pointer.Enter(panel.Find("backpack/cell0").gameObject);
+                Engine.Frames(6);
+                Assert.Equal(new[] { "DAMAGE", "10", "10", null }, Damage(panel.Find("hover card")).Take(4));
+            }
+            finally { Pointer.Exit(); near = false; MarketplaceView.Listings.Clear(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
+        }
     }
 }
