@@ -1,6 +1,8 @@
 // Stand-in for Beyond: its integration views. The trader Ruby's shop (categories and their
 // sub-tabs choosing which of Ruby's goods the game's store lists, Buy 10, the bank that pays
-// for them, deposits and withdrawals), its global chat box, and its private stations' markers.
+// for them, deposits and withdrawals), its global chat box, and its private stations' markers;
+// at a private Runic Anvil, its view (owner, storage, title) and toolbar (Stock, Buy Materials
+// with a [+] on each of Ruby's materials in the stock, bought from the bank into the anvil).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -70,14 +72,15 @@ namespace Beyond.Plugin.Integration
             return false;
         }
 
-        internal static bool BuyOne(Trader.TradeItem item)
+        /// <summary>One of a good, paid from the bank, into the bag or <paramref name="into"/>.</summary>
+        internal static bool BuyOne(Trader.TradeItem item, Inventory into = null)
         {
             if (item == null || TraderBankView.Balance < item.m_price) return false;
             TraderBankView.Balance -= item.m_price;
             Instance._bank?.Show();
             ItemDrop.ItemData bought = item.m_prefab.m_itemData.Clone();
             bought.m_stack = item.m_stack;
-            Player.m_localPlayer.GetInventory().AddItem(bought);
+            (into ?? Player.m_localPlayer.GetInventory()).AddItem(bought);
             return true;
         }
     }
@@ -244,12 +247,102 @@ namespace Beyond.Plugin.Integration
         public static bool IsStation(Container c) => PrivateBeyondAnvil.Service(c) == "runechest";
     }
 
-    /// <summary>The private anvil's view: its owner line, its badge and its title while owned.</summary>
+    /// <summary>The private anvil's view: its owner line, its badge (the storage line) and its title while owned.</summary>
     public static class PrivateBeyondAnvilView
     {
         static Text _owner;
         static RectTransform _badge;
         static string _ownedTitle;
+
+        /// <summary>Whose the anvil is (its island's owner), what it stores beside the item on it, its title.</summary>
+        internal static void Show(Transform view, Container anvil)
+        {
+            if (!_owner)
+            {
+                _owner = Text(view, "owner");
+                _badge = Make(view, "badge");
+                Text(_badge, "storage");
+            }
+            string owner = anvil.GetComponent<ZNetView>().GetZDO().GetString("brom8.beyond.pov6.island.owner", "");
+            _owner.text = owner == "" ? "" : L.Format("Owner: {0}", new object[] { owner });
+            _ownedTitle = owner == "" ? null : L.Format("{0}'s Beyond Anvil", new object[] { owner });
+            ItemDrop.ItemData onIt = PassiveTree.RunicCraft.Anvil.Target(anvil);
+            int stored = anvil.GetInventory().GetAllItems().Where(i => i != onIt).Sum(i => i.m_stack);
+            _badge.GetChild(0).GetComponent<Text>().text = L.Format("Stores {0} materials", new object[] { stored });
+        }
+    }
+
+    /// <summary>The private anvil's toolbar: Stock shows the anvil's own stock; Buy Materials puts a [+] on each
+    /// material of the stock that Ruby sells, which buys it from the bank into the anvil. A hint says what to do.</summary>
+    public static class PrivateAnvilPurchaseView
+    {
+        /// <summary>A stock cell of PoV's anvil window and its [+].</summary>
+        public class MaterialBadge
+        {
+            public PassiveTree.UI.RunicAnvilWindow.Cell Cell;
+            public Button Button;
+        }
+
+        static List<MaterialBadge> Badges = new List<MaterialBadge>();
+        static Button _stockButton, _buyModeButton;
+        static Text _hint;
+        static GameObject _view;
+        static Container _anvil;
+        static bool _buying;
+
+        static Traverse Pov => Traverse.Create(typeof(PassiveTree.UI.RunicAnvilWindow));
+
+        /// <summary>Ruby's good of that item, if she sells it.</summary>
+        static Trader.TradeItem Good(string id) => BeyondShop.Instance?.Trader.m_items.FirstOrDefault(g => g.m_prefab && g.m_prefab.name == id);
+
+        static void Mode(bool buying)
+        {
+            _buying = buying;
+            Tick();
+        }
+
+        static void Buy(MaterialBadge badge)
+        {
+            if (!BeyondShop.BuyOne(Good(badge.Cell.Id), _anvil.GetInventory())) return;
+            Pov.Method("Refresh").GetValue();
+            Tick();
+        }
+
+        /// <summary>One frame: the view follows PoV's anvil window while it shows a private anvil.</summary>
+        internal static void Tick()
+        {
+            _anvil = Pov.Field<Container>("shown").Value;
+            bool on = PrivateBeyondAnvil.IsStation(_anvil);
+            if (!on && !_view) return;
+            if (!_view)
+            {
+                _view = Make(Pov.Field<RectTransform>("window").Value, "Beyond anvil").gameObject;
+                _stockButton = Button(_view.transform, "stock", "Stock", () => Mode(false));
+                _buyModeButton = Button(_view.transform, "buy", "Buy Materials", () => Mode(true));
+                _hint = Text(_view.transform, "hint");
+            }
+            if (_view.activeSelf != on) _view.SetActive(on);
+            foreach (var cell in Pov.Field<List<PassiveTree.UI.RunicAnvilWindow.Cell>>("stockCells").Value)
+                if (!Badges.Any(b => b.Cell == cell))
+                {
+                    var badge = new MaterialBadge { Cell = cell };
+                    badge.Button = Button(cell.transform, "buy", "+", () => Buy(badge));
+                    Badges.Add(badge);
+                }
+            foreach (MaterialBadge b in Badges)
+            {
+                Trader.TradeItem good = Good(b.Cell.Id);
+                bool shown = on && _buying && good != null && b.Cell.gameObject.activeSelf;
+                if (b.Button.gameObject.activeSelf != shown) b.Button.gameObject.SetActive(shown);
+                b.Button.interactable = good != null && TraderBankView.Balance >= good.m_price;
+            }
+            if (!on) return;
+            PrivateBeyondAnvilView.Show(_view.transform, _anvil);
+            _stockButton.interactable = _buying;
+            _buyModeButton.interactable = !_buying;
+            _hint.text = _buying ? L.Format("[+] buys a material from your bank ({0} coins).", new object[] { TraderBankView.Balance })
+                : L.Text("The anvil's own runes and dust. Buy Materials to restock from your bank.");
+        }
     }
 
     /// <summary>The private rune chest's sessions: the frame drawn around each open chest.</summary>

@@ -49,6 +49,7 @@ namespace Beyond.Plugin
             Runtime.ProphecyView.Tick();
             Runtime.QuestPreviewService.Tick();
             Runtime.MarketplaceView.Tick();
+            Integration.PrivateAnvilPurchaseView.Tick();
         }
     }
 

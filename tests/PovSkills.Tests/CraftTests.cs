@@ -233,6 +233,50 @@ namespace PovSkills.Tests
         }
 
         [Fact]
+        public void RunicAnvil_at_Beyonds_personal_anvil_draws_its_owner_and_toolbar_and_buys_Rubys_materials_from_the_bank()
+        {
+            ItemDrop rune = Prefab("PT_RuneFrost", "$item_rune_frost"), bronze = Prefab("PT_BronzeDust", "$item_bronzedust");
+            var anvil = new GameObject("PersonalAnvil");
+            var box = anvil.AddComponent<Container>();
+            anvil.AddComponent<Anvil>();
+            ZDO island = anvil.GetComponent<ZNetView>().GetZDO();
+            island.Set("brom8.beyond.pov6.island.service", "anvil");
+            island.Set("brom8.beyond.pov6.island.owner", "Astrid");
+            ItemDrop.ItemData Stack(ItemDrop drop, int n) { var item = drop.m_itemData.Clone(); item.m_stack = n; return item; }
+            box.GetInventory().AddItem(Stack(rune, 2), new Vector2i(1, 0));
+            box.GetInventory().AddItem(Stack(bronze, 10), new Vector2i(2, 0));
+            var good = new Trader.TradeItem { m_prefab = bronze, m_stack = 5, m_price = 20 };
+            Beyond.Plugin.Integration.BeyondShop.Instance.Trader.m_items.Add(good);
+            Beyond.Plugin.Integration.TraderBankView.Balance = 30;
+            Transform inv = Host.OpenInventory();
+            try
+            {
+                InventoryGui.instance.Hide();
+                Engine.Frames(2);
+                InventoryGui.instance.Show(box);
+                Engine.Frames(3);
+                Transform page = inv.Find("craft/povanvil");
+                string Text(string path) => page.Find(path).GetComponent<TMP_Text>().text;
+                Assert.Equal(("Astrid's Beyond Anvil", "Stores 12 materials", "Owner: Astrid", "Buy Materials"), (Text("title"), Text("storage"), Text("owner"), Text("beyond buy/label")));
+                Assert.Equal("The anvil's own runes and dust. Buy Materials to restock from your bank.", Text("beyond hint"));
+
+                Host.Click(page.Find("beyond buy"));
+                Assert.Equal("[+] buys a material from your bank (30 coins).", Text("beyond hint"));
+                Assert.Null(page.Find("stock/s0/plus"));
+                Host.Click(page.Find("stock/s1/plus"));
+                Assert.Equal((15, 10), (box.GetInventory().CountItems("$item_bronzedust"), Beyond.Plugin.Integration.TraderBankView.Balance));
+                Engine.Frames(2);
+                Assert.Equal("15", Text("stock/s1/cnt"));
+                Host.Click(page.Find("stock/s1/plus"));
+                Assert.Equal((15, 10), (box.GetInventory().CountItems("$item_bronzedust"), Beyond.Plugin.Integration.TraderBankView.Balance));
+
+                Host.Click(page.Find("beyond stock"));
+                Assert.False(page.Find("stock/s1/plus").gameObject.activeSelf);
+            }
+            finally { Object.Destroy(anvil); Beyond.Plugin.Integration.BeyondShop.Instance.Trader.m_items.Remove(good); Beyond.Plugin.Integration.TraderBankView.Balance = 0; InventoryGui.instance.Hide(); Bag.GetAllItems().Clear(); Engine.Frames(2); }
+        }
+
+        [Fact]
         public void HallsBook_lays_rooms_packs_the_board_into_a_map_page_and_launches()
         {
             try
