@@ -1,6 +1,7 @@
 // Stand-in for the game, Valheim: its HUD, traders (their goods: an item prefab, a stack and a
 // price in coins) and the store window: its goods as rows, the selected row, what the player can
-// afford with the coins in the bag, and Buy (its button labelled), which takes the coins and gives the goods.
+// afford with the coins in the bag, and Buy (its button labelled «Buy»), which takes the coins and
+// gives the goods.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
