@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using LanlaNia.Theme;
 using TMPro;
 using UnityEngine;
@@ -258,10 +259,31 @@ namespace LanlaNia.Core
         public static int Mult => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? 10 : 1;
     }
 
-    /// <summary>Whether a text field has the keys, so the game's own key bindings keep out.</summary>
+    /// <summary>Whether a text field has the keys, so the game's own key bindings keep out: while one has them,
+    /// the game's inventory frame reads no key (Escape does not close the screen).</summary>
     public static class TypingPatches
     {
         public static bool Any { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => false; }
+
+        /// <summary>Raised through the game's inventory frame while a text field has the keys.</summary>
+        static bool _held;
+
+        internal static void Apply(Harmony harmony)
+        {
+            harmony.Patch(AccessTools.Method(typeof(InventoryGui), "Update"), prefix: new HarmonyMethod(typeof(TypingPatches), nameof(Hold)),
+                finalizer: new HarmonyMethod(typeof(TypingPatches), nameof(Let)));
+            harmony.Patch(AccessTools.Method(typeof(ZInput), "GetKeyDown"), prefix: new HarmonyMethod(typeof(TypingPatches), nameof(Mute)));
+        }
+
+        static void Hold() => _held = Any;
+        static void Let() => _held = false;
+
+        /// <summary>A key the game reads while held back is not down.</summary>
+        static bool Mute(ref bool __result)
+        {
+            __result = false;
+            return !_held;
+        }
     }
 }
 

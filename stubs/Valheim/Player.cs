@@ -297,7 +297,7 @@ public partial class InventoryGui : MonoBehaviour
             UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
         }
         UpdateRecipeGamepadInput();
-        if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) Hide();
+        if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) Hide();
     }
 
     /// <summary>The gamepad moves through the recipe list.</summary>
@@ -308,8 +308,14 @@ public partial class InventoryGui : MonoBehaviour
     }
     int m_recipeIndex;
 
+    /// <summary>The Craft button: the chosen recipe's craft starts when the player has what it takes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCraftPressed() { }
+    public void OnCraftPressed()
+    {
+        Player player = Player.m_localPlayer;
+        Recipe recipe = m_selectedRecipe.Key;
+        if (player && recipe && player.HaveRequirementItems(recipe, false, 1)) m_craftTimer = 0f;
+    }
 
     /// <summary>Opens the game's own skills dialog.</summary>
     public void OnOpenSkills() => m_skillsDialog.SetActive(true);
@@ -322,6 +328,7 @@ public static class ZInput
     static int _frame = -1;
 
     public static bool GetButtonDown(string name) => _frame == Time.frameCount && Down.Contains(name);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
     /// <summary>The gamepad was the last input used (set by the caller).</summary>
     public static bool m_gamepadActive;

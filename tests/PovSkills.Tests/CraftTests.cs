@@ -396,12 +396,15 @@ namespace PovSkills.Tests
             Player.m_localPlayer.EquipItem(pack);
             LanlaNia.Mods.Backpacks.Of(pack).AddItem(wood.m_itemData.Clone());
             LanlaNia.Mods.Backpacks.Of(pack).GetAllItems()[0].m_stack = 3;
-            PassiveTree.Character.Of(Player.m_localPlayer).Stats["ChestsWeapons"] = 1f;
             try
             {
                 Host.OpenInventory();
                 InventoryGui.instance.m_selectedRecipe = new KeyValuePair<Recipe, ItemDrop.ItemData>(recipe, null);
-                InventoryGui.instance.m_craftTimer = 0f;
+                InventoryGui.instance.OnCraftPressed();
+                Engine.Frames(110);
+                Assert.Equal(0, Bag.CountItems("$item_club_cp"));
+                PassiveTree.Character.Of(Player.m_localPlayer).Stats["ChestsWeapons"] = 1f;
+                InventoryGui.instance.OnCraftPressed();
                 Engine.Frames(110);
                 Assert.Equal(1, Bag.CountItems("$item_club_cp"));
                 Assert.Equal(0, Bag.CountItems("$item_wood_cp") + LanlaNia.Mods.Backpacks.Of(pack).CountItems("$item_wood_cp"));

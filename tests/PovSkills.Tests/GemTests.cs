@@ -93,11 +93,20 @@ namespace PovSkills.Tests
             {
                 var stone = Stone(1);
                 Transform inv = RightClick(stone);
+                Transform search = inv.Find("dialogs/povcut/panel/page/search");
+                Host.Click(search);
+                Input.inputString = "fire";
+                Engine.Frames(2);
+                Input.Press(KeyCode.Escape);
+                Engine.Frames(2);
+                Assert.True(Host.Shown(inv, "povcut"));
+                Assert.Equal("", Text(search.Find("t")));
                 Input.Press(KeyCode.Escape);
                 Engine.Frames(2);
                 Assert.False(Host.Shown(inv, "povcut"));
 
                 inv = RightClick(stone);
+                Assert.Equal("", Text(inv.Find("dialogs/povcut/panel/page/search/t")));
                 Pointer.Enter(inv.Find("dialogs/povcut/panel/title").gameObject);
                 Input.Press(KeyCode.Mouse1);
                 Engine.Frames(2);
@@ -135,6 +144,12 @@ namespace PovSkills.Tests
                 Assert.Equal(0.28f, Alpha(Cell(inv, fire)));
                 Assert.Equal(1f, Alpha(Cell(inv, cleave)));
                 Assert.Equal("All 1", string.Join(" ", bands[0].GetComponentsInChildren<TMP_Text>().Select(t => t.text)));
+
+                Input.Press(KeyCode.Escape);
+                Engine.Frames(10);
+                Assert.True(InventoryGui.IsVisible());
+                Assert.Equal("", Text(row.Find("search/t")));
+                Assert.Equal(1f, Alpha(Cell(inv, fire)));
             }
             finally { Empty(); }
         }
