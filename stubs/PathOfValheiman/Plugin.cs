@@ -45,11 +45,11 @@ namespace PassiveTree
             return one;
         }
 
-        /// <summary>PoV's stacking into a vault: its currency goes in whether the vault holds some or not (the game's stacking does the rest).</summary>
+        /// <summary>PoV's stacking into a vault: its currency goes in whether the vault holds some or not, past PoV's quick stack locks (the game's stacking does the rest).</summary>
         internal static void StackCurrency(Container c)
         {
             Inventory bag = Player.m_localPlayer.GetInventory();
-            foreach (ItemDrop.ItemData item in bag.GetAllItems().Where(i => Currency(i) && !i.m_equipped).ToList())
+            foreach (ItemDrop.ItemData item in bag.GetAllItems().Where(i => Currency(i) && !i.m_equipped && !Valheiman.Api.QuickStack.Locked(Player.m_localPlayer, i.m_gridPos)).ToList())
             {
                 ItemDrop.ItemData copy = item.Clone();
                 int had = item.m_stack;

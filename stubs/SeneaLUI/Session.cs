@@ -85,6 +85,7 @@ namespace LanlaNia.Mods
             harmony.Patch(AccessTools.Method(typeof(Player), "SetLocalPlayer"), postfix: new HarmonyMethod(typeof(Patches.PlayerSlotPatches), nameof(Patches.PlayerSlotPatches.Share)));
             Backpacks.Apply(harmony);
             Core.TypingPatches.Apply(harmony);
+            QuickStack.Apply(harmony);
             harmony.Patch(AccessTools.Method(typeof(EnemyHud), "UpdateHuds"), postfix: new HarmonyMethod(typeof(Hud.BossBarView), nameof(Hud.BossBarView.After)));
         }
 

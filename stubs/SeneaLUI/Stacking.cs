@@ -1,10 +1,12 @@
-// Stand-in for SeneaL UI: its quick stack (Stack, QuickStack), the server policy that allows it,
+// Stand-in for SeneaL UI: its quick stack (Stack, QuickStack, and the game's stacking into a container
+// it was asked about, which takes only the movable items), the server policy that allows it,
 // the container registry (Stock) with what the player has for a craft (bag, worn backpack and, with
 // its own chest crafting on, the chests in reach), and the locked bag slots.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace LanlaNia.Inv
@@ -103,26 +105,40 @@ namespace LanlaNia.Mods
             asked.Clear();
             moved = chests = 0;
             List<ItemDrop.ItemData> items = Movable(player);
-            Inventory bag = player.GetInventory();
             foreach (Container c in Stack.Nearby(player.transform.position))
-            {
-                if (!asked.Add(c)) continue;
-                int before = moved;
-                foreach (var item in items.ToList())
-                {
-                    if (!c.GetInventory().ContainsItemByName(item.m_shared.m_name)) continue;
-                    var copy = item.Clone();
-                    int had = item.m_stack;
-                    int put = c.GetInventory().AddItem(copy) ? had : had - copy.m_stack;
-                    if (put <= 0) continue;
-                    bag.RemoveItem(item, put);
-                    if (item.m_stack <= 0) items.Remove(item);
-                    moved += put;
-                }
-                if (moved > before) chests++;
-            }
+                if (asked.Add(c)) Into(c, player.GetInventory(), items);
             return moved;
         }
+
+        /// <summary>Moves the items onto the stacks the container holds, counted in moved (and the container in chests).</summary>
+        static void Into(Container c, Inventory bag, List<ItemDrop.ItemData> items)
+        {
+            int before = moved;
+            foreach (var item in items.ToList())
+            {
+                if (!c.GetInventory().ContainsItemByName(item.m_shared.m_name)) continue;
+                var copy = item.Clone();
+                int had = item.m_stack;
+                int put = c.GetInventory().AddItem(copy) ? had : had - copy.m_stack;
+                if (put <= 0) continue;
+                bag.RemoveItem(item, put);
+                if (item.m_stack <= 0) items.Remove(item);
+                moved += put;
+            }
+            if (moved > before) chests++;
+        }
+
+        /// <summary>The game's stacking into a container quick stack was asked about takes only the movable items.</summary>
+        static bool StackAllPrefix(Container __instance)
+        {
+            Player p = Player.m_localPlayer;
+            if (!p || !asked.Contains(__instance)) return true;
+            Into(__instance, p.GetInventory(), Movable(p));
+            return false;
+        }
+
+        internal static void Apply(Harmony harmony) =>
+            harmony.Patch(AccessTools.Method(typeof(Container), "StackAll"), prefix: new HarmonyMethod(typeof(QuickStack), nameof(StackAllPrefix)));
     }
 
     /// <summary>SeneaL UI's quick stack: the chests in reach, and the pass over them.</summary>

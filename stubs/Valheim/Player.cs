@@ -93,11 +93,24 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 
-    /// <summary>Uses an item from an inventory: a consumable is eaten (one of the stack goes). Mods add their own uses.</summary>
+    /// <summary>The kinds of item that are worn.</summary>
+    static readonly ItemDrop.ItemData.ItemType[] s_worn =
+    {
+        ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft,
+        ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Tool, ItemDrop.ItemData.ItemType.Torch,
+        ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest, ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder,
+        ItemDrop.ItemData.ItemType.Utility, ItemDrop.ItemData.ItemType.Trinket, ItemDrop.ItemData.ItemType.Ammo
+    };
+
+    /// <summary>Uses an item from an inventory: a consumable is eaten (one of the stack goes), an item that is worn
+    /// is put on (or taken off when worn). Mods add their own uses.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) inventory.RemoveItem(item, 1);
+        else if (Array.IndexOf(s_worn, item.m_shared.m_itemType) < 0) return;
+        else if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
     }
 }
 

@@ -62,6 +62,12 @@ namespace PovSkills.Tests
                 Pointer.Click(Cell(inv, 0, 5).gameObject, PointerEventData.InputButton.Right);
                 Assert.True(quiver.m_gridPos.y < 4);
                 Assert.False(quiver.m_equipped);
+
+                Pointer.Click(Cell(inv, 4, 2).gameObject, PointerEventData.InputButton.Right);
+                Pointer.Click(Cell(inv, quiver.m_gridPos.x, quiver.m_gridPos.y).gameObject, PointerEventData.InputButton.Right);
+                Assert.Equal(new Vector2i(4, 2), wood.m_gridPos);
+                Assert.Equal(new Vector2i(0, 5), quiver.m_gridPos);
+                Assert.True(quiver.m_equipped);
             }
             finally { Empty(); }
         }
@@ -182,14 +188,18 @@ namespace PovSkills.Tests
                 var shards = Put("$pov_rune_shard", ItemDrop.ItemData.ItemType.Material, 1, 3, 6);
                 var fire = Put("$pov_rune_fire", ItemDrop.ItemData.ItemType.Material, 2, 3, 3);
                 var dust = Put("$item_azurite_dust", ItemDrop.ItemData.ItemType.Material, 3, 3, 9);
+                Put("$pov_rune_fire", ItemDrop.ItemData.ItemType.Material, 4, 3, 2);
+                Put("$pov_rune_shard", ItemDrop.ItemData.ItemType.Material, 5, 3, 5);
+                Slots.Lock(4, 3, true);
+                Slots.Lock(5, 3, true);
                 Assert.Equal(3, Stack.QuickStack(Player.m_localPlayer));
                 Assert.Equal(6, vault.GetInventory().CountItems("$pov_rune_shard"));
                 Assert.Equal(4, vault.GetInventory().CountItems("$pov_rune_fire"));
                 Assert.Equal(9, anvil.GetInventory().CountItems("$item_azurite_dust"));
                 Assert.Equal(0, far.GetInventory().NrOfItems());
-                Assert.Equal(0, Bag.NrOfItems());
+                Assert.Equal(2, Bag.NrOfItems());
             }
-            finally { Object.Destroy(vault.gameObject); Object.Destroy(far.gameObject); Object.Destroy(anvil.gameObject); Empty(); Engine.Frames(1); }
+            finally { Slots.Lock(4, 3, false); Slots.Lock(5, 3, false); Object.Destroy(vault.gameObject); Object.Destroy(far.gameObject); Object.Destroy(anvil.gameObject); Empty(); Engine.Frames(1); }
         }
 
         [Fact]

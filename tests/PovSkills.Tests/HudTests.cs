@@ -7,6 +7,7 @@ using LanlaNia.Mods;
 using LanlaNia.Patches;
 using PassiveTree.Encounters;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace PovSkills.Tests
@@ -23,6 +24,10 @@ namespace PovSkills.Tests
             who.GetInventory().AddItem(item);
             return item;
         }
+
+        /// <summary>A right-click on the item's cell in the open inventory's bag.</summary>
+        static void Use(ItemDrop.ItemData item) =>
+            UnityEngine.EventSystems.Pointer.Click(Host.OpenInventory().Find("bag/PlayerGrid/cell" + item.m_gridPos.x + "_" + item.m_gridPos.y).gameObject, PointerEventData.InputButton.Right);
 
         static void Undress()
         {
@@ -83,12 +88,12 @@ namespace PovSkills.Tests
             try
             {
                 Player me = Player.m_localPlayer;
-                me.EquipItem(Gear(me, "$item_backpack_adventure", ItemDrop.ItemData.ItemType.Shoulder));
+                Use(Gear(me, "$item_backpack_adventure", ItemDrop.ItemData.ItemType.Shoulder));
                 ItemDrop.ItemData cape = Gear(me, "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder);
-                Assert.True(me.EquipItem(cape));
+                Use(cape);
                 Assert.Same(cape, CapeSlot.Item);
             }
-            finally { Undress(); }
+            finally { Undress(); InventoryGui.instance.Hide(); }
         }
 
         [Fact]
@@ -98,21 +103,21 @@ namespace PovSkills.Tests
             Bag.GetAllItems().Clear();
             try
             {
-                me.EquipItem(Gear(me, "$item_backpack_adventure", ItemDrop.ItemData.ItemType.Shoulder));
-                me.EquipItem(Gear(me, "$item_helmet_lox", ItemDrop.ItemData.ItemType.Helmet, "lox"));
+                Use(Gear(me, "$item_backpack_adventure", ItemDrop.ItemData.ItemType.Shoulder));
+                Use(Gear(me, "$item_helmet_lox", ItemDrop.ItemData.ItemType.Helmet, "lox"));
                 ItemDrop.ItemData cape = Gear(me, "$item_cape_lox", ItemDrop.ItemData.ItemType.Shoulder, "lox");
                 cape.m_shared.m_setSize = 2;
                 cape.m_shared.m_setStatusEffect = "SetEffect_Lox";
-                me.EquipItem(cape);
+                Use(cape);
                 Assert.Same(cape, CapeSlot.Item);
                 Assert.Contains("SetEffect_Lox", me.m_equipmentStatusEffects);
 
                 ItemDrop.ItemData quiver = ObjectDB.instance.GetItemPrefab("HL_QuiverHunter").GetComponent<ItemDrop>().m_itemData.Clone();
                 Bag.AddItem(quiver);
-                me.EquipItem(quiver);
+                Use(quiver);
                 Assert.Same(cape, CapeSlot.Item);
             }
-            finally { Undress(); }
+            finally { Undress(); InventoryGui.instance.Hide(); }
         }
 
         [Fact]
