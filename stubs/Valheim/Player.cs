@@ -93,11 +93,24 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
 
-    /// <summary>Uses an item from an inventory: a consumable is eaten (one of the stack goes). Mods add their own uses.</summary>
+    /// <summary>The kinds of item that are worn.</summary>
+    static readonly ItemDrop.ItemData.ItemType[] s_worn =
+    {
+        ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft,
+        ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Tool, ItemDrop.ItemData.ItemType.Torch,
+        ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest, ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder,
+        ItemDrop.ItemData.ItemType.Utility, ItemDrop.ItemData.ItemType.Trinket, ItemDrop.ItemData.ItemType.Ammo
+    };
+
+    /// <summary>Uses an item from an inventory: a consumable is eaten (one of the stack goes), an item that is worn
+    /// is put on (or taken off when worn). Mods add their own uses.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) inventory.RemoveItem(item, 1);
+        else if (Array.IndexOf(s_worn, item.m_shared.m_itemType) < 0) return;
+        else if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
     }
 }
 
@@ -297,7 +310,7 @@ public partial class InventoryGui : MonoBehaviour
             UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
         }
         UpdateRecipeGamepadInput();
-        if (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) Hide();
+        if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")) Hide();
     }
 
     /// <summary>The gamepad moves through the recipe list.</summary>
@@ -308,8 +321,14 @@ public partial class InventoryGui : MonoBehaviour
     }
     int m_recipeIndex;
 
+    /// <summary>The Craft button: the chosen recipe's craft starts when the player has what it takes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCraftPressed() { }
+    public void OnCraftPressed()
+    {
+        Player player = Player.m_localPlayer;
+        Recipe recipe = m_selectedRecipe.Key;
+        if (player && recipe && player.HaveRequirementItems(recipe, false, 1)) m_craftTimer = 0f;
+    }
 
     /// <summary>Opens the game's own skills dialog.</summary>
     public void OnOpenSkills() => m_skillsDialog.SetActive(true);
@@ -322,6 +341,7 @@ public static class ZInput
     static int _frame = -1;
 
     public static bool GetButtonDown(string name) => _frame == Time.frameCount && Down.Contains(name);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
     /// <summary>The gamepad was the last input used (set by the caller).</summary>
     public static bool m_gamepadActive;
