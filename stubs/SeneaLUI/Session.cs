@@ -82,6 +82,7 @@ namespace LanlaNia.Mods
         internal static void Apply(Harmony harmony)
         {
             harmony.Patch(AccessTools.Method(typeof(Humanoid), "EquipItem"), prefix: new HarmonyMethod(typeof(CapeSlot), nameof(EquipPrefix)));
+            harmony.Patch(AccessTools.Method(typeof(Humanoid), "UnequipItem"), prefix: new HarmonyMethod(typeof(CapeSlot), nameof(UnequipPrefix)));
             harmony.Patch(AccessTools.Method(typeof(Player), "SetLocalPlayer"), postfix: new HarmonyMethod(typeof(Patches.PlayerSlotPatches), nameof(Patches.PlayerSlotPatches.Share)));
             Backpacks.Apply(harmony);
             Core.TypingPatches.Apply(harmony);
@@ -96,6 +97,12 @@ namespace LanlaNia.Mods
             __result = _owner is null || _owner == __instance;
             if (__result) Set(__instance, item, true);
             return false;
+        }
+
+        /// <summary>The held cape taken off empties the hold; other items are left to the game.</summary>
+        static void UnequipPrefix(Humanoid __instance, ItemDrop.ItemData item)
+        {
+            if (item != null && item == Item) Clear(__instance, true);
         }
     }
 }

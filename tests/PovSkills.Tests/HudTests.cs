@@ -98,7 +98,7 @@ namespace PovSkills.Tests
         }
 
         [Fact]
-        public void CapeSlotFixes_counts_the_held_cape_toward_its_set_and_keeps_a_quiver_out_of_the_hold()
+        public void CapeSlotFixes_counts_the_held_cape_toward_its_set_keeps_a_quiver_out_of_the_hold_and_drops_the_cape_taken_off()
         {
             Player me = Player.m_localPlayer;
             Bag.GetAllItems().Clear();
@@ -116,6 +116,16 @@ namespace PovSkills.Tests
                 ItemDrop.ItemData quiver = ObjectDB.instance.GetItemPrefab("HL_QuiverHunter").GetComponent<ItemDrop>().m_itemData.Clone();
                 Bag.AddItem(quiver);
                 Use(quiver);
+                Assert.Same(cape, CapeSlot.Item);
+
+                Use(cape);
+                Assert.Null(CapeSlot.Item);
+                Assert.Equal(1, me.GetSetCount("lox"));
+                Assert.DoesNotContain("SetEffect_Lox", me.m_equipmentStatusEffects);
+                Use(cape);
+                Assert.Same(cape, CapeSlot.Item);
+                Assert.Contains("SetEffect_Lox", me.m_equipmentStatusEffects);
+                Use(me.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_helmet_lox"));
                 Assert.Same(cape, CapeSlot.Item);
             }
             finally { Undress(); InventoryGui.instance.Hide(); }
