@@ -151,6 +151,7 @@ namespace LanlaNia.PovSkills
             GameObject panel = _panelOf(_view);
             if (!panel || !panel.activeInHierarchy)
             {
+                _lastCount = -1;
                 return;
             }
 
