@@ -214,6 +214,7 @@ internal static class FoodSlots
             // _shown at Band means Draw relays out only once more rows are needed; _snackX at -1
             // never lies within 0.5 of a rounded position, so snacks are placed on the first draw.
             _shown = Band;
+            _rows = Band;
             _snackX = -1f;
             Slots = Cap;
         }, Back);
@@ -311,6 +312,7 @@ internal static class FoodSlots
     private static readonly TextMeshProUGUI[] _snackTime = new TextMeshProUGUI[SnackCap];
     private static readonly int[] _snackSec = new int[SnackCap];
     private static int _shown = Band;
+    private static int _rows = Band;
     private static float _snackX = -1f;
 
     internal static int Slots = Band;
@@ -342,9 +344,11 @@ internal static class FoodSlots
 
         // Rows shown: 2 foods with 5 snacks gives max(3, 5) = 5; 7 foods with 2 snacks gives 7.
         int shown = Mathf.Max(Mathf.Clamp(food, Band, Cap), snacks);
-        if (shown != _shown)
+        int rows = Mathf.Max(food, Band);
+        if (shown != _shown || rows != _rows)
         {
             _shown = shown;
+            _rows = rows;
             float[] tops = _timeY(_vitals);
             for (int i = 0; i < Cap; i++)
             {

@@ -31,6 +31,12 @@ namespace PovSkills.Tests
                 Assert.Equal(new[] { "2m", "45s" }, new[] { 0, 1 }.Select(i => col.Find("snacktime" + i).GetComponent<TMPro.TextMeshProUGUI>().text));
                 Assert.False(col.Find("snack2").gameObject.activeSelf);
                 Assert.Null(GameObject.Find("PoV Snacks"));
+
+                // Two foods run out while three more snacks start: still five rows, but only three food rings.
+                foods.RemoveAll(f => f.m_item.m_shared.m_name == "$ft_d" || f.m_item.m_shared.m_name == "$ft_e");
+                foreach (string n in new[] { "$ft_snack3", "$ft_snack4", "$ft_snack5" }) CraftSnack.Eat(Food(n), 150f);
+                Engine.Frames(2);
+                Assert.Equal(3, Enumerable.Range(0, 9).Count(i => col.Find("food" + i).gameObject.activeSelf));
             }
             finally { foods.Clear(); Engine.Frame(); }
         }
