@@ -154,7 +154,7 @@ namespace LanlaNia.PovSkills
         return;
       }
       List<global::Trader.TradeItem> next = _rows.Invoke();
-      if (next != null && __result != null && __result.Count != next.Count)
+      if (next != null && __result != null)
       {
         // A copy, so the list handed back is not Merchants' own list object.
         __result = new List<global::Trader.TradeItem>(next);
@@ -321,7 +321,7 @@ namespace LanlaNia.PovSkills
       {
         _lastNow = shown;
         _sig.Invoke(view) = int.MinValue;
-        _picked.Invoke(view) = true;
+        _picked.Invoke(view) = false;
         _tabs.SetOn(Array.IndexOf(Modes, shown));
         _next = 0f;
       }
