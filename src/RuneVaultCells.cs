@@ -202,7 +202,7 @@ namespace LanlaNia.PovSkills
 
                         // The vault's own number only goes where
                         // the item stacks.
-                        if (item.m_shared.m_maxStackSize > 1) _count.Hide(amount, false);
+                        if (item.m_shared.m_maxStackSize <= 1) _count.Hide(amount, false);
                         else        _count.Restore();
                     }
                 }
