@@ -360,6 +360,7 @@ namespace LanlaNia.PovSkills
                 }
 
                 ReqChip chip = _chips[c];
+                chip.Show(true);
                 global::ItemDrop.ItemData gain = _gains[c].Key.m_itemData;
 
                 chip.Gain(gain.GetIcon(), gain.m_shared.m_name, _gains[c].Value);
