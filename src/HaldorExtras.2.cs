@@ -123,7 +123,7 @@ internal static class HaldorExtras
         {
             _lastNow = mode;
             _sig(view) = int.MinValue;
-            _picked(view) = true;
+            _picked(view) = false;
             // A mode not in Modes gives -1.
             _tabs.SetOn(Array.IndexOf(Modes, mode));
             _next = 0f;
