@@ -259,6 +259,7 @@ namespace LanlaNia.PovSkills
                     _chips.Add(fresh);
                 }
                 ReqChip chip = _chips[i];
+                chip.Show(true);
                 ItemDrop.ItemData data = _gains[i].Key.m_itemData;
                 chip.Gain(data.GetIcon(), data.m_shared.m_name, _gains[i].Value);
                 chip.Root.anchoredPosition = new Vector2(0f, -chipY);
