@@ -1,4 +1,4 @@
-// Enchanting as a jewel-bench drawer (spec 11.3). Writes to the
+// Enchanting as a jewel-bench drawer. Writes to the
 // PassiveTree.UI.EnchantWindow state, renders with TalmeVik-UI.
 using System;
 using System.Linq;
@@ -188,7 +188,7 @@ internal sealed class EnchantPage : ICraftPage {
         float h3 = warn.Baseline(1.3f);
         _why = Wrapped(Ui.Label(_side, "why", warn, 0f, 0f, BottomH + h3, sw, Mid), sw);
 
-        // Bottom group (spec 11.3): Requires, the two rows, then the button.
+        // Bottom group: Requires, the two rows, then the button.
         const float bh = 190f;
         var bottom = Ui.BL(_side, "bottom", 0f, 0f, sw, bh);
         float h4 = reqCard.Baseline(1.3f);
