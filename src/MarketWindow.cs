@@ -436,7 +436,7 @@ internal static class MarketWindow
 
         // Tick is required; Open is optional, and without it the overlay first appears on the next
         // Tick.
-        MethodInfo load = Reflect.Method(type, "Tick", Type.EmptyTypes, true);
+        MethodInfo tick = Reflect.Method(type, "Tick", Type.EmptyTypes, true);
         MethodInfo open = Reflect.Method(type, "Open",
             new[] { typeof(Func<bool>) }, false);
         // Required upstream statics; every one of these must resolve or Patch returns before
@@ -521,7 +521,7 @@ internal static class MarketWindow
         if (open != null)
             harmony.Patch(open, postfix: new HarmonyMethod(
                 AccessTools.Method(typeof(MarketWindow), nameof(OpenPostfix))));
-        harmony.Patch(load, postfix: new HarmonyMethod(
+        harmony.Patch(tick, postfix: new HarmonyMethod(
             AccessTools.Method(typeof(MarketWindow), nameof(TickPostfix))));
         return null;
     }
@@ -618,8 +618,8 @@ internal static class MarketWindow
         if (_shown && _panel && _panel.activeSelf)
         {
             EventSystem events = EventSystem.current;
-            if (events && !events.currentSelectedGameObject && _btnSrc[0])
-                events.SetSelectedGameObject(_btnSrc[0].gameObject);
+            if (events && !events.currentSelectedGameObject && _btnSrc[BClose])
+                events.SetSelectedGameObject(_btnSrc[BClose].gameObject);
         }
         _beyond.Restore();
         _filterCover.Restore();
