@@ -170,15 +170,15 @@ namespace LanlaNia.PovSkills {
     ShopView(CraftView view, CraftCover cover) {
       // Both faces are parented to the cover's root, whose height Draw follows.
       _root = cover.Root;
-      float W = view.Panel.sizeDelta.x, H = view.Panel.sizeDelta.y;
-      _cardW = W - Gap - StoreW;
+      float panelW = view.Panel.sizeDelta.x, panelH = view.Panel.sizeDelta.y;
+      _cardW = panelW - Gap - StoreW;
       _rowOn = Skin.Sliced(48, Styles.RowOn);
       _rowHover = Skin.Sliced(48, Styles.RowHover);
       // One frame sprite, ActH square, shared by every row's icon backdrop.
       _frame = Skin.Box(ActH, ActH, Styles.SlotHas, 0);
 
       // The merchant's column: title, trader line, coins, the list heading and the rows.
-      _store = PanelAt(_root, "store", W - StoreW, StoreW, H);
+      _store = PanelAt(_root, "store", panelW - StoreW, StoreW, panelH);
       var headS = TextStyle.Display(24f, Palette.Gold, 6f);
       _title = Ui.Label(_store, "t", headS, 0f, Inset, Inset + headS.Baseline(1.1f), 196f, Left);
       Kit.OneLine(_title);
@@ -204,10 +204,10 @@ namespace LanlaNia.PovSkills {
       _rows = Ui.TL(_list.Content, "rows", 0f, 0f, RowW, 0f);
 
       // The purchase card, left of the merchant's column.
-      _card = PanelAt(_root, "card", 0f, _cardW, H);
-      // A 508-wide card gives innerW 464 and boxW 453.
-      float innerW = _cardW - Inset * 2f, boxW = innerW - BarRoom;
-      _boxW = boxW;
+      _card = PanelAt(_root, "card", 0f, _cardW, panelH);
+      // A 508-wide card gives innerW 464 and _boxW 453.
+      float innerW = _cardW - Inset * 2f;
+      _boxW = innerW - BarRoom;
       // (i == 1) != selling is true only when the pressed chip differs from the current mode, so
       // pressing the active chip just marks dirty.
       _modes = new ChipBar(_card, "modes", new string[2], i => { if (i == 1 != _selling()) _toggleSell(); _dirty = true; });
@@ -289,7 +289,7 @@ namespace LanlaNia.PovSkills {
       // at InfoY when info is empty.
       y += FitText(_infoAt, _info, y);
       y += FitText(_statusAt, _status, y);
-      _box.SetContentHeight(y + 4f);
+      _box.SetContentHeight(y + EndPad);
     }
 
     /// <summary>A wrapped text block pinned at <paramref name="y"/>: measured at the box's
@@ -400,8 +400,7 @@ namespace LanlaNia.PovSkills {
       bool toast = Time.unscaledTime < _toastUntil();
       if (toast) { status = _toast(); statusCol = _toastBad() ? Alerts.RedTint : Palette.Moss; _dirty = true; }
       if (selling) {
-        bool debt = chosen != null;
-        var quote = debt ? MerchantSale.Of(p, chosen.Item) : null;
+        var quote = chosen != null ? MerchantSale.Of(p, chosen.Item) : null;
         // Payable when no purse is known or the total fits; a 120 quote against a purse of 100
         // gives the red shortfall line.
         bool payable = quote != null && (purse < 0 || quote.Total <= purse);
