@@ -102,7 +102,7 @@ internal static class ItemPaint
     // takes away; a type the tooltip lacks gets a row after the last found.
     internal static void Bonuses(Tip tip, PovModel model)
     {
-        var modifier = Plain(model.Range);
+        var range = Plain(model.Range);
         // last is the furthest row matched so far, and missing types go in after it in model
         // order. A missing type met before any match, or one with no bonus, is dropped.
         var last = -1;
@@ -111,10 +111,10 @@ internal static class ItemPaint
             var key = row.Token ?? "";
             var mod = Plain(row.Second);
             var elemental = TintOf != null && Elemental.Contains(key);
-            var game = Norm(row.Label);
-            var label = Game(key);
+            var label = Norm(row.Label);
+            var game = Game(key);
             var plain = Plain(row.Value);
-            var at = tip.Rows.FindIndex(r => !r.Head && (Norm(r.Label) == game || Norm(r.Label) == label));
+            var at = tip.Rows.FindIndex(r => !r.Head && (Norm(r.Label) == label || Norm(r.Label) == game));
             if (at < 0)
             {
                 if (last < 0 || mod.Length == 0) continue;
@@ -132,8 +132,8 @@ internal static class ItemPaint
             if (elemental) it.LabelColor = TintOf(key);
             // The range text replaces a row's small text only for a lone damage type; with several
             // it is cleared.
-            if (modifier.Length > 0 && !string.IsNullOrEmpty(it.Small))
-                it.Small = model.Types.Count == 1 ? modifier : null;
+            if (range.Length > 0 && !string.IsNullOrEmpty(it.Small))
+                it.Small = model.Types.Count == 1 ? range : null;
             // The bonus goes right after the base number: value "12 / 20", plain "12" and bonus
             // "+3" give "12 +3 / 20".
             if (mod.Length > 0 && it.Value != null
