@@ -118,27 +118,26 @@ namespace LanlaNia.PovSkills
             _slot  = new Slot(_side, "item", (sideW - 64f) * 0.5f, 6f, 64, 40, null, false);
 
             float textX = 0f;
-            float half  = sideW;
 
             TextStyle name = TextStyles.Heading;
             TextStyle body = TextStyles.CardLabel;
             float nameTop  = 84f;
             float lineTop  = 124f;
             _name  = Label(_side, "name", name, textX, 0f,
-                nameTop + name.Baseline(1.3f), half, Mid);
+                nameTop + name.Baseline(1.3f), sideW, Mid);
             Kit.OneLine(_name);
             _gives = Label(_side, "gives", body, textX, 0f,
-                lineTop + body.Baseline(1.3f), half, Left);
+                lineTop + body.Baseline(1.3f), sideW, Left);
 
             RectTransform bottom = BL(_side, "bottom", 0f, 0f, sideW, BottomH);
 
             // The cost line, above the button.
             TextStyle hint = TextStyle.Body(14f, Alerts.RedTint);
             _ask = Wrapped(Label(bottom, "ask", hint, textX, 0f,
-                hint.Baseline(1.3f), half, Mid), half);
+                hint.Baseline(1.3f), sideW, Mid), sideW);
 
             // Placed 64 below the top of the bottom band, under the cost line.
-            _button = new GoldButton(bottom, "go", half, Press, 50, false, null);
+            _button = new GoldButton(bottom, "go", sideW, Press, 50, false, null);
             _button.Root.anchoredPosition = new Vector2(textX, -64f);
         }
 
@@ -191,7 +190,7 @@ namespace LanlaNia.PovSkills
 
             // f runs from 0 to 1 over half a second; 0.3 s after the press, f is 0.6 and that is
             // what SetProgress gets.
-            float f = (UnityEngine.Time.unscaledTime - _busyFrom) / 0.5f;
+            float f = (UnityEngine.Time.unscaledTime - _busyFrom) / Delay;
 
             // Choosing something else abandons it.
             if (_sel != _busyItem) { StopBusy(); return; }
@@ -348,14 +347,14 @@ namespace LanlaNia.PovSkills
 
             // Chips stack down from 152, each one chip height plus 6 below the last; chips left
             // over from a longer earlier list are hidden, not destroyed.
-            const float Ct = 152f;
-            float y = Ct; float ew = _side.sizeDelta.x;
+            const float ChipsTop = 152f;
+            float y = ChipsTop; float sideW = _side.sizeDelta.x;
             for (int c = 0; c < _gains.Count; c++)
             {
                 if (c == _chips.Count)
                 {
                     ReqChip made = new ReqChip(_side, "chip" + c, false, false);
-                    made.Stretch(ew);
+                    made.Stretch(sideW);
                     _chips.Add(made);
                 }
 
