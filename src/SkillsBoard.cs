@@ -331,15 +331,15 @@ namespace LanlaNia.PovSkills
 
             InventoryGui inv = InventoryGui.instance;
             // The recipe description's parent frame supplies the sprite to match. If the inventory
-            // or that frame is absent, deskBar stays null and only item_background images are
+            // or that frame is absent, frameSprite stays null and only item_background images are
             // matched.
-            Image que = inv && inv.m_recipeDecription ? inv.m_recipeDecription.transform.parent?.GetComponent<Image>() : null;
-            Sprite deskBar = que ? que.sprite : null;
+            Image frame = inv && inv.m_recipeDecription ? inv.m_recipeDecription.transform.parent?.GetComponent<Image>() : null;
+            Sprite frameSprite = frame ? frame.sprite : null;
             foreach (Image image in p.Host.GetComponentsInChildren<Image>(true))
             {
                 Sprite s = image.sprite;
                 if (!s) continue;
-                if (s == deskBar || s.name == "item_background")
+                if (s == frameSprite || s.name == "item_background")
                     VanillaSkin.Glass(image);
             }
         }
