@@ -149,8 +149,8 @@ internal static class SocketIcons
 			if (seen.Empty) { return; }
 			seen.Empty = true; seen.Item = null;
 			seen.Sockets = seen.Sigils = null;
-			Transform host2 = host.Find("PT_Sockets");
-			if (host2 && host2.gameObject.activeSelf) { host2.gameObject.SetActive(false); }
+			Transform socketRow = host.Find("PT_Sockets");
+			if (socketRow && socketRow.gameObject.activeSelf) { socketRow.gameObject.SetActive(false); }
 		}
 		catch (Exception ex) { OnFail(ex); }
 	}
