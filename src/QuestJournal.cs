@@ -327,13 +327,13 @@ namespace LanlaNia.PovSkills
         {
             // Exactly two entries are required, because Build creates two tiles and Refresh
             // indexes 0 and 1 without checks.
-            if (Need(all, what).Length != 2)
+            if (Need(all, what).Length != Recoveries)
                 throw new InvalidOperationException("Beyond's recovery row count changed");
-            var one = new T[2];
+            var copy = new T[Recoveries];
             // Each entry is checked on its own, and the copy keeps later changes to Beyond's array
             // from reaching the tiles.
-            for (int i = 0; i < 2; i++) one[i] = Need(all[i], what + " entry");
-            return one;
+            for (int i = 0; i < Recoveries; i++) copy[i] = Need(all[i], what + " entry");
+            return copy;
         }
 
         // A destroyed Unity object counts as missing too.
@@ -449,20 +449,20 @@ namespace LanlaNia.PovSkills
             _sized = int.MinValue;
 
             _labels = new TextMeshProUGUI[TextFields.Length];
-            _labels[0] = Put(_page, "heading", TextStyle.SemiBold(HeadingFont, Palette.Gold), 0f, 0f, cw, 34f, wrap: false);
-            _labels[1] = Put(_page, "brief", TextStyle.Body(BriefFont, Palette.Parchment), 0f, BriefY, cw, BriefH, wrap: true);
-            Auto(_labels[1], BriefMin, BriefFont);
-            _labels[2] = Put(_page, "status", TextStyle.Body(StatusFont, Palette.Linen), 0f, StatusY, cw, StatusH, wrap: true);
-            Auto(_labels[2], StatusMin, StatusFont);
+            _labels[THeading] = Put(_page, "heading", TextStyle.SemiBold(HeadingFont, Palette.Gold), 0f, 0f, cw, HeadingH, wrap: false);
+            _labels[TBrief] = Put(_page, "brief", TextStyle.Body(BriefFont, Palette.Parchment), 0f, BriefY, cw, BriefH, wrap: true);
+            Auto(_labels[TBrief], BriefMin, BriefFont);
+            _labels[TStatus] = Put(_page, "status", TextStyle.Body(StatusFont, Palette.Linen), 0f, StatusY, cw, StatusH, wrap: true);
+            Auto(_labels[TStatus], StatusMin, StatusFont);
 
             // Two tiles, 12px apart, each with its two buttons on the right.
-            _recArea = Ui.TL(_page, "recovery", 0f, RecY, cw, 2 * RowPitch);
-            _rowCards = new RectTransform[2];
-            _rowTitleUi = new TextMeshProUGUI[2];
-            _rowReasonUi = new TextMeshProUGUI[2];
-            _recUi = new GoldButton[2];
-            _dismissUi = new GoldButton[2];
-            for (int i = 0; i < 2; i++)
+            _recArea = Ui.TL(_page, "recovery", 0f, RecY, cw, Recoveries * RowPitch);
+            _rowCards = new RectTransform[Recoveries];
+            _rowTitleUi = new TextMeshProUGUI[Recoveries];
+            _rowReasonUi = new TextMeshProUGUI[Recoveries];
+            _recUi = new GoldButton[Recoveries];
+            _dismissUi = new GoldButton[Recoveries];
+            for (int i = 0; i < Recoveries; i++)
             {
                 int at = i;
                 // Tiles sit RowPitch apart, so the second starts at 138 and the area's height 2 ×
@@ -486,7 +486,7 @@ namespace LanlaNia.PovSkills
             // side by side across the card.
             _confCard = Ui.TL(_dlg.Panel, "confirm", 28f, _dlg.ContentTop, cw, ConfH);
             Ui.Skinned(_confCard, Skin.Sliced(BoxSprite, new BoxStyle(BoxRadius, CardFill, CardLine, 1f), innerInset: -1));
-            float cfw = cw - 2 * 12f;   // inner
+            float cfw = cw - 2 * Pad;   // inner
             _labels[TCTitle] = Put(_confCard, "head", TextStyle.SemiBold(HeadingFont, Palette.Gold), Pad, ConfHeadY, cfw, ConfHeadH, wrap: false);
             _labels[TCBody] = Put(_confCard, "body", TextStyle.Body(BriefFont, Palette.Parchment), Pad, ConfBodyY, cfw, ConfBodyH, wrap: true);
             Auto(_labels[TCBody], BriefMin, BriefFont);
@@ -532,7 +532,7 @@ namespace LanlaNia.PovSkills
             bool recovery = reading && _recovery.activeSelf;
             Show(_recArea, recovery);
             int rows = 0;
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < Recoveries; i++)
             {
                 bool show = recovery && _rows[i].activeSelf;
                 Show(_rowCards[i], show);
@@ -573,7 +573,7 @@ namespace LanlaNia.PovSkills
             // Rows drop the trailing 12px gap: a status line with two rows gives 210 + 2 × 138 −
             // 12 = 474, and a window 644 tall.
             float content = confirm ? ConfH : rows > 0 ? top + rows * RowPitch - 12f : BodyH + (status ? StatusExtra : 0f);
-            float want = 170f + content;
+            float want = Frame + content;
 
             // A bare page gives 170 + 138 = 308, the height Build started with, so the first
             // layout changes nothing.
