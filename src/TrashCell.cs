@@ -37,8 +37,7 @@ namespace LanlaNia.PovSkills
             _rowTop = Reflect.Call<System.Func<int, float>>(view, "PovRowTop", new[] { typeof(int) });
             _tools = Reflect.Field<InventoryView, int>("_actionN");
             _arrows = Reflect.Field<InventoryView, int>("_arrowN");
-            var bail = Reflect.Missing;
-            if (bail != null) return bail;
+            if (Reflect.Missing != null) return Reflect.Missing;
             harmony.Patch(place, postfix: new HarmonyMethod(typeof(TrashCell), nameof(PlacePostfix)));
             return null;
         }
