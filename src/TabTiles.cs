@@ -131,7 +131,7 @@ namespace LanlaNia.PovSkills {
       }
       var want = gui.m_pvp.isOn ? _pvpOn : _pvpOff;
       // The sprite is written only when it differs, so repeated ticks do not reassign it.
-      if ((UnityEngine.Object)img.sprite != (UnityEngine.Object)want) img.sprite = want;
+      if (img.sprite != want) img.sprite = want;
     };
     /// <summary>
     /// Restores the captured art if it was ever learned and the icon is still there.
