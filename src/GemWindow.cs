@@ -162,8 +162,8 @@ namespace LanlaNia.PovSkills {
             if (why != null) return why;
 
             Type module = Reflect.Type("PassiveTree.Gear.Module", false);
-            MethodInfo sets = module == null ? null : Reflect.Method(module, "ShowSkills", null, false);
-            if (sets != null) harmony.Patch(sets, postfix: new HarmonyMethod(typeof(GemWindow), nameof(ShowSkillsPostfix)));
+            MethodInfo showSkills = module == null ? null : Reflect.Method(module, "ShowSkills", null, false);
+            if (showSkills != null) harmony.Patch(showSkills, postfix: new HarmonyMethod(typeof(GemWindow), nameof(ShowSkillsPostfix)));
             // The postfix BagPad can only clear a true result of PadNav.Dialogs.
             MethodInfo pad = Reflect.Method(typeof(PadNav), "Dialogs", new[] { typeof(InventoryGui) }, false);
             if (pad != null) harmony.Patch(pad, postfix: new HarmonyMethod(typeof(GemWindow), nameof(BagPad)));
@@ -196,12 +196,12 @@ namespace LanlaNia.PovSkills {
             Type sheetType = Reflect.Type("PassiveTree.Gear.Sheet", true);
             Type tutor = Reflect.Type("PassiveTree.Gems.GemTutorial", true);
             // Both Tick methods are looked up with the signature (Player, Sheet).
-            Type[] one = new[] { typeof(Player), sheetType };
-            _starterTick = sheetType == null ? null : Reflect.Method(starter, "Tick", one, true);
+            Type[] tickArgs = new[] { typeof(Player), sheetType };
+            _starterTick = sheetType == null ? null : Reflect.Method(starter, "Tick", tickArgs, true);
             _starterWaiting = Reflect.Call<Func<Player, bool>>(starter, "Waiting", new[] { typeof(Player) }, true);
             _starterHide = Reflect.Call<Action>(starter, "Hide", System.Type.EmptyTypes, true);
             _starterBagClosed = Reflect.Call<Action>(starter, "OnBagClosed", System.Type.EmptyTypes, true);
-            _tutorTick = sheetType == null || tutor == null ? null : Reflect.Method(tutor, "Tick", one, true);
+            _tutorTick = sheetType == null || tutor == null ? null : Reflect.Method(tutor, "Tick", tickArgs, true);
             _tutorDone = tutor == null ? null : Reflect.Call<Func<Player, bool>>(tutor, "Done", new[] { typeof(Player) }, true);
             _tutorHide = tutor == null ? null : Reflect.Call<Action>(tutor, "Hide", System.Type.EmptyTypes, true);
             // OnBagClosed and BindDone are optional; LessonClosed falls back to Hide, and
@@ -384,7 +384,7 @@ namespace LanlaNia.PovSkills {
                 foreach (DictionaryEntry cell in homes) {
                     // HashSet.Add returns false for an icon already padded, so each icon gets its
                     // handlers once.
-                    if (!(cell.Value as Component is Component icon) || !_paddedHomes.Add(icon)) continue;
+                    if (!(cell.Value is Component icon) || !_paddedHomes.Add(icon)) continue;
                     PadCell(icon, cell.Key);
                 }
             }
@@ -426,17 +426,17 @@ namespace LanlaNia.PovSkills {
         private void PadTurn() {
             InventoryGui gui = InventoryGui.instance;
             if (!gui || !Pad.On) { Dlg.PadManual = false; _group = -1; NoRing(); return; }
-            int son = gui.ActiveGroup;
+            int group = gui.ActiveGroup;
             /// The pad starts on the board; from the crafting group it turns to the other side.
-            if (_group < 0) son = SkillsGroup;
-            else if (son == CraftGroup)
-                son = _group == SkillsGroup ? TreeGroup : SkillsGroup;
+            if (_group < 0) group = SkillsGroup;
+            else if (group == CraftGroup)
+                group = _group == SkillsGroup ? TreeGroup : SkillsGroup;
             // SetActiveGroup runs only when the group actually changes.
-            if (son != gui.ActiveGroup) CraftState.SetActiveGroup(gui, son, false);
-            _group = son;
+            if (group != gui.ActiveGroup) CraftState.SetActiveGroup(gui, group, false);
+            _group = group;
             // Outside the board the pad is manual, so the board's default hex and our ring stay
             // out of it.
-            Dlg.PadManual = son != SkillsGroup;
+            Dlg.PadManual = group != SkillsGroup;
             if (Dlg.PadManual) NoRing();
         }
 
@@ -501,39 +501,39 @@ namespace LanlaNia.PovSkills {
             // Without a raised crafting host, the window moves by TabsView.Below - 32.
             float raise = CraftHost.Raised ? 0f : TabsView.Below - 32f;
             /// With the crafting panel open, the window is placed over it.
-            RectTransform apoc = shown && InventoryGuiPatches.Craft != null ? InventoryGuiPatches.Craft.Panel : null;
+            RectTransform under = shown && InventoryGuiPatches.Craft != null ? InventoryGuiPatches.Craft.Panel : null;
             // An inactive crafting panel counts as none, so the fixed spot is used.
-            if (apoc && !apoc.gameObject.activeInHierarchy) apoc = null;
+            if (under && !under.gameObject.activeInHierarchy) under = null;
             CraftHost.CoverCraft(Name, shown);
             // Switching to another crafting panel, or to none, forces a full placement.
-            if (apoc != _placedBy) _placedBy = null;
+            if (under != _placedBy) _placedBy = null;
             if (!shown) return;
             // Sized before placing, since the offset below uses _curW.
             Size();
-            if (!apoc) {
+            if (!under) {
                 Vector2 spot = new Vector2(-32f, -196f + raise);
                 Vector2 at = Dlg.Panel.anchoredPosition;
                 if (at.x != spot.x || at.y != spot.y) Dlg.Panel.anchoredPosition = spot;
                 return;
             }
-            apoc.GetWorldCorners(Corners);
-            float underW = apoc.rect.width;
+            under.GetWorldCorners(Corners);
+            float underW = under.rect.width;
             /// Unchanged inputs skip the transform writes.
             if (_placedBy && Corners[2].Equals(_placedCorner) && underW == _placedUnderW && _curW == _placedW
                 && raise == _placedUp && Dlg.Panel.anchoredPosition.Equals(_placedAt)
-                && ((Transform)Dlg.Panel).position.Equals(_placedWorld)) return;
-            ((Transform)Dlg.Panel).position = Corners[2];
+                && Dlg.Panel.position.Equals(_placedWorld)) return;
+            Dlg.Panel.position = Corners[2];
             // The pivot goes to the crafting panel's top-right corner, then shifts left by half
             // the width difference; a 600-wide panel under a 500-wide window gives 50 left, and a
             // wider window gives no shift.
             Dlg.Panel.anchoredPosition += new Vector2(-Mathf.Max(0f, (underW - _curW) * 0.5f), raise);
-            _placedBy = apoc;
+            _placedBy = under;
             _placedCorner = Corners[2];
             _placedUnderW = underW;
             _placedW = _curW;
             _placedUp = raise;
             _placedAt = Dlg.Panel.anchoredPosition;
-            _placedWorld = ((Transform)Dlg.Panel).position;
+            _placedWorld = Dlg.Panel.position;
         }
 
         /// <summary>
@@ -627,8 +627,8 @@ namespace LanlaNia.PovSkills {
                     if (piece != null && piece) piece.SetParent(_scaler, false);
                 }
                 /// The home caption scales with the board.
-                Component count = _homeCaption?.GetValue(Board) as Component;
-                if (count != null && count) count.transform.SetParent(_scaler, false);
+                Component caption = _homeCaption?.GetValue(Board) as Component;
+                if (caption != null && caption) caption.transform.SetParent(_scaler, false);
                 _scaler.localScale = new Vector3(BoardScale, BoardScale, 1f);
             }
             // The content is taken as at least 400 high; cy is the middle of the area below a 138
