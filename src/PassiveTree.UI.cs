@@ -485,8 +485,8 @@ namespace LanlaNia.PovSkills
         /// </summary>
         private static void Place(RectTransform slots)
         {
-            RectTransform glyph = (RectTransform)_stand.transform;
-            glyph.anchoredPosition = slots.anchoredPosition
+            RectTransform stand = (RectTransform)_stand.transform;
+            stand.anchoredPosition = slots.anchoredPosition
                 + new Vector2(0f, -(slots.sizeDelta.y + Below));
         }
     }
