@@ -100,11 +100,11 @@ namespace LanlaNia.PovSkills
             MethodInfo tick = Reflect.Method(typeof(Tooltip), "Tick", new Type[] { typeof(bool) }, throwOnMissing: true);
             MethodInfo init = Reflect.Method(typeof(Tooltip), "Init", new Type[] { typeof(Transform), typeof(float) }, throwOnMissing: true);
             MethodInfo detailsHeld = Reflect.Getter(typeof(Inv.Tips), "DetailsHeld", throwOnMissing: true);
-            Type patchGrow = Reflect.Inner(typeof(PassiveTree.UI.ItemTooltip), Key, throwOnMissing: true);
+            Type host = Reflect.Inner(typeof(PassiveTree.UI.ItemTooltip), Key, throwOnMissing: true);
             // Reported after each stage because the second stage needs the method and type found
             // in the first.
             if (Reflect.Missing != null) return Reflect.Missing;
-            _wornOf = Reflect.Call<Func<Player, ItemDrop.ItemData, List<ItemDrop.ItemData>>>(patchGrow, "Worn", new Type[] { typeof(Player), typeof(ItemDrop.ItemData) }, throwOnMissing: true);
+            _wornOf = Reflect.Call<Func<Player, ItemDrop.ItemData, List<ItemDrop.ItemData>>>(host, "Worn", new Type[] { typeof(Player), typeof(ItemDrop.ItemData) }, throwOnMissing: true);
             _details = Reflect.Call<Func<bool>>(detailsHeld, throwOnMissing: true);
             _tick = Reflect.Call<Action<bool>>(tick, throwOnMissing: true);
             _init = Reflect.Call<Action<Transform, float>>(init, throwOnMissing: true);
@@ -115,7 +115,7 @@ namespace LanlaNia.PovSkills
             // Constants are skipped. Writable fields are saved by value. Read-only fields are
             // saved only when they hold a list, by contents, since the reference itself cannot be
             // swapped.
-            foreach (FieldInfo f in typeof(Tooltip).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            foreach (FieldInfo f in typeof(Tooltip).GetFields(Statics))
             {
                 if (f.IsLiteral) continue;
                 if (!f.IsInitOnly) vars.Add(f);
@@ -123,7 +123,7 @@ namespace LanlaNia.PovSkills
             }
             _vars = vars.ToArray();
             _lists = lists.ToArray();
-            _tipFields = typeof(Tip).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            _tipFields = typeof(Tip).GetFields(Fields);
             string error = TooltipHost.AfterTick(harmony, 0, TickStep)
                 ?? TooltipHost.AfterItem(harmony, 1, ItemStep);
             // _broken stays true unless both hooks attached, so a partial patch leaves every step
@@ -216,8 +216,8 @@ namespace LanlaNia.PovSkills
                 if (place < 8f) place = saveAt.x + width + 8f;
                 // Keeps 8 px from top and bottom; Max stops the range inverting when the panel is
                 // taller than the root. Root 600 high, panel 200: y 500 is clamped to 392.
-                float pyy = Mathf.Clamp(-saveAt.y, 8f, Mathf.Max(8f, _bRoot.rect.height - ht - 8f));
-                _bPanel.anchoredPosition = new Vector2(place, -pyy);
+                float top = Mathf.Clamp(-saveAt.y, 8f, Mathf.Max(8f, _bRoot.rect.height - ht - 8f));
+                _bPanel.anchoredPosition = new Vector2(place, -top);
                 foreach (FieldInfo a in new FieldInfo[] { _arrow, _arrowIn })
                 {
                     RectTransform rt = a.GetValue(null) as RectTransform;
@@ -297,7 +297,7 @@ namespace LanlaNia.PovSkills
                 _offer = WornFor(_hovered) != null;
             }
             // The footer check keeps the Shift key from being added twice to the same tooltip.
-            if (_offer && !_tip.Footer.Exists(k => k.Text == "Compare")) _tip.AddKey("Shift", "Compare");
+            if (_offer && !_tip.Footer.Exists(k => k.Text == Key)) _tip.AddKey("Shift", Key);
         };
 
         private static readonly Action HidePanel = () =>
