@@ -39,15 +39,15 @@ namespace LanlaNia.PovSkills {
 				throw new System.InvalidOperationException ("TalmeVik pin icon call changed");
 			// The pin local is loaded once more as the new last argument,
 			// taking over the call's labels.
-			var plot = new CodeInstruction (list[call - 3].opcode, list[call - 3].operand);
+			var loadPin = new CodeInstruction (list[call - 3].opcode, list[call - 3].operand);
 			// Jumps that targeted the call must land on the new load, or they would reach the call
 			// one argument short.
-			plot.labels.AddRange (list[call].labels);
+			loadPin.labels.AddRange (list[call].labels);
 			list[call].labels.Clear ();
 			// The replacement keeps IconFor's first two parameters and return type, so only the
 			// added pin argument changes the stack.
 			list[call].operand = ((System.Func<Minimap.PinType, int, Minimap.PinData, string>) IconFor).Method;
-			list.Insert (call, plot);
+			list.Insert (call, loadPin);
 			return list;
 		}
 
