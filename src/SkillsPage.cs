@@ -59,10 +59,10 @@ internal sealed class SkillsPage
 		// only ever shrinks to fit.
 		_chrome = _maxH - contentH;
 		_root = Components.Ui.TL(dlg.Panel, "page", 28f, dlg.ContentTop, w, contentH);
-		TextStyle tgl = TextStyles.Legend;
-		float tgy = (22f - tgl.Size * 1.3f) * 0.5f + tgl.Baseline(1.3f);
-		_total = Components.Ui.Label(_root, "total", tgl, 0f, 0f, tgy, w * 0.5f, TextAlignmentOptions.TopLeft);
-		_note = Components.Ui.Label(_root, "note", tgl, 1f, -11f, tgy, w * 0.5f, TextAlignmentOptions.TopRight);
+		TextStyle legend = TextStyles.Legend;
+		float line = (22f - legend.Size * 1.3f) * 0.5f + legend.Baseline(1.3f);
+		_total = Components.Ui.Label(_root, "total", legend, 0f, 0f, line, w * 0.5f, TextAlignmentOptions.TopLeft);
+		_note = Components.Ui.Label(_root, "note", legend, 1f, -11f, line, w * 0.5f, TextAlignmentOptions.TopRight);
 
 		_list = new(_root, "skills", w - 11f, contentH - HeadH, Step);
 		_list.Place(0f, HeadH, w - 11f, contentH - HeadH, 8f);
