@@ -56,8 +56,8 @@ sealed class GemCutDialog : Window
         // Filled clears it through IList.
         if (!typeof(IList).IsAssignableFrom(_entries!.FieldType))
             return "PoV " + typeof(GemCutWindow).FullName + ".entries (not a list)";
-        var group = WindowGroup.Add(harmony, It);
-        if (group != null) return group;
+        var error = WindowGroup.Add(harmony, It);
+        if (error != null) return error;
         harmony.Patch(fill, postfix: new HarmonyMethod(typeof(GemCutDialog), nameof(FillPostfix)));
         return null;
     }
@@ -140,14 +140,14 @@ sealed class GemCutDialog : Window
 
     protected override void Opened(bool on)
     {
-        var ours = GemCutWindow.IsOpen;
+        var open = GemCutWindow.IsOpen;
         // PoV's own window stays hidden behind this one.
-        if (on && ours) { _hidden.Hide(_root!(_pov!()!).transform); return; }
+        if (on && open) { _hidden.Hide(_root!(_pov!()!).transform); return; }
         try {
             if (on) { Want = false; return; }
             // Closing this dialog also closes PoV's window. Either way the finally shows PoV's
             // window again.
-            if (ours) GemCutWindow.Close();
+            if (open) GemCutWindow.Close();
         } finally { _hidden.Restore(); }
     }
 
@@ -248,7 +248,7 @@ sealed class GemCutDialog : Window
         if (why != null) {
             var reason = Ui.Label(row, "w", TextStyles.Legend, 0f, reach, h - TextStyles.Legend.Size * 1.3f - 4f + TextStyles.Legend.Baseline(1.3f), w - reach - TextPadR, Left);
             reason.text = Kit.Clean(why);
-            reason.color = (Color32)new Color32(255, 138, 106, 255);
+            reason.color = new Color32(255, 138, 106, 255);
             Kit.OneLine(reason);
             // Rows with a reason are dimmed and never get the hover highlight or a click action.
             row.gameObject.AddComponent<CanvasGroup>().alpha = 0.6f;
