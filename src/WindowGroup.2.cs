@@ -60,8 +60,8 @@ namespace LanlaNia.PovSkills
                     harmony.Patch(tick,
                         postfix: new HarmonyMethod(typeof(WindowGroup), nameof(TickPovPostfix)));
                     // the windows close whenever the sheet is hidden
-                    var same = CraftHost.AfterHide(harmony, HideStep);
-                    if (same != null) return _groupFault = "the character windows' hooks: " + same;
+                    var fault = CraftHost.AfterHide(harmony, HideStep);
+                    if (fault != null) return _groupFault = "the character windows' hooks: " + fault;
                     // This lookup is optional; without Update, the pad back press is simply not
                     // handled.
                     var inputUpdate = Reflect.Method(typeof(InventoryGui), "Update", null, false);
@@ -145,8 +145,7 @@ namespace LanlaNia.PovSkills
                     _w = window;
                     // Badge windows take slots 0, 1, 2 in list order; a window without a badge
                     // gets 0 and takes no slot.
-                    var slot = !window.Badge ? 0 : index++;
-                    _slot = slot;
+                    _slot = !window.Badge ? 0 : index++;
                     Plugin.Guard(ref window.Broken, window.Name, TickOne, RetireOne);
                 }
             // Each part is guarded on its own, so a fault disables only that part.
