@@ -265,14 +265,14 @@ internal sealed class BookView : ICraftPage
         _next = Time.unscaledTime + 0.1f;
         _title.text = PassiveTree.L.Id("enc.hmap.book", "Book of the Halls");
         Kit.Copy(_infoText, _info());
-        bool ours = _boardArea().gameObject.activeSelf;
+        bool onBoard = _boardArea().gameObject.activeSelf;
         // The summary and detail follow the board. They are written only when the state changes.
-        if (_board.gameObject.activeSelf != ours) { _board.gameObject.SetActive(ours); _summaryText.gameObject.SetActive(ours); _detail.gameObject.SetActive(ours); }
+        if (_board.gameObject.activeSelf != onBoard) { _board.gameObject.SetActive(onBoard); _summaryText.gameObject.SetActive(onBoard); _detail.gameObject.SetActive(onBoard); }
         // The chart is shown exactly when the board is hidden.
-        if (_map.gameObject.activeSelf == ours) _map.gameObject.SetActive(!ours);
-        Kit.Mirror(_packBtn, _pack(), _packLabel(), ours);
-        Kit.Mirror(_newBtn, _newBoard(), _newLabel(), ours);
-        if (ours) BoardView(height);
+        if (_map.gameObject.activeSelf == onBoard) _map.gameObject.SetActive(!onBoard);
+        Kit.Mirror(_packBtn, _pack(), _packLabel(), onBoard);
+        Kit.Mirror(_newBtn, _newBoard(), _newLabel(), onBoard);
+        if (onBoard) BoardView(height);
         else MapView(height);
     }
 
@@ -351,7 +351,7 @@ internal sealed class BookView : ICraftPage
         {
             if (!src || !src.gameObject.activeSelf) continue;
             // The pool grows as needed.
-            if (n == to.Count) { var img = Ui.Img(Ui.TL(parent, "i" + n, 0, 0, 1, 1), color: Color.white); to.Add(img); }
+            if (n == to.Count) { to.Add(Ui.Img(Ui.TL(parent, "i" + n, 0, 0, 1, 1), color: Color.white)); }
             var dst = to[n++];
             if (!dst.gameObject.activeSelf) dst.gameObject.SetActive(true);
             var s = src.rectTransform; var d = dst.rectTransform;
