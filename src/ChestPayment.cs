@@ -21,7 +21,7 @@ namespace LanlaNia.PovSkills
         internal static string Patch(Harmony harmony)
         {
             Reflect.Begin();
-            var before = Reflect.Method(typeof(Player), "ConsumeResources", null, true);
+            var consume = Reflect.Method(typeof(Player), "ConsumeResources", null, true);
             var host = Reflect.Inner(Reflect.Type("PassiveTree.Conveniences", true), "Player_ConsumeResources_Chests", true);
             var bill = Reflect.Inner(host, "Bill", true);
             // Reflect.Missing is checked after each batch of lookups. A non-null value is returned
@@ -46,7 +46,7 @@ namespace LanlaNia.PovSkills
 
             // Harmony runs higher priorities first. So this prefix runs before default-priority
             // prefixes, and this postfix runs after default-priority postfixes.
-            harmony.Patch(before, prefix: new HarmonyMethod(typeof(ChestPayment), "ConsumePrefix") { priority = 800 },
+            harmony.Patch(consume, prefix: new HarmonyMethod(typeof(ChestPayment), "ConsumePrefix") { priority = 800 },
                 postfix: new HarmonyMethod(typeof(ChestPayment), "ConsumePostfix") { priority = 0 });
             return null;
         }
