@@ -870,7 +870,7 @@ namespace LanlaNia.PovSkills
 
         private static void BuildEditor()
         {
-            var style = LanlaNia.Theme.TextStyle.SemiBold(17f, Palette.Gold, 0f);
+            var style = LanlaNia.Theme.TextStyle.SemiBold(CardTitleFont, Palette.Gold, 0f);
             // Sprites are made once here and shared by every tab, popup row, grid cell and lens
             // node.
             _tabOn = Skin.Sliced(34, Styles.RowOn);
@@ -1091,8 +1091,8 @@ namespace LanlaNia.PovSkills
                 if (_nodeBg[i].sprite != frame) _nodeBg[i].sprite = frame;
                 Icon(_nodeIcon[i], _lensIcons[i]);
                 // A lens that is not interactable is shown at half opacity.
-                float want = lb.IsInteractable() ? 1f : 0.5f, a = _nodeGroup[i].alpha;
-                if (a != want) _nodeGroup[i].alpha = want;
+                float want = lb.IsInteractable() ? 1f : 0.5f;
+                if (_nodeGroup[i].alpha != want) _nodeGroup[i].alpha = want;
                 Kit.Copy(_threshUi[i], _lensThresholds[i]);
                 // The threshold label turns gold when the lens icon is untinted white, and stays
                 // Ash otherwise.
@@ -1157,10 +1157,9 @@ namespace LanlaNia.PovSkills
                 // packing.
                 for (int i = 0; i < nAll; i++)
                     if (_cellOn[i]) on.Add(i); else Show(_cellUi[i], false);
-                var a = on;
                 // Sorting by descending anchored y and then ascending x follows the original's
                 // visual order.
-                a.Sort((x, y) =>
+                on.Sort((x, y) =>
                 {
                     var px = ((RectTransform)_rewardSrc[x].transform).anchoredPosition;
                     var py = ((RectTransform)_rewardSrc[y].transform).anchoredPosition;
@@ -1170,9 +1169,9 @@ namespace LanlaNia.PovSkills
                 // With 6 columns of 74, Inset = (525 - 444 + 8) / 2 = 44.5, which leaves equal
                 // margins around the 436 px of cells.
                 const float Inset = (GridW - Cols * CellStep + TabGap) / 2f;   // centres the columns in the grid
-                for (int i = 0; i < a.Count; i++)
+                for (int i = 0; i < on.Count; i++)
                 {
-                    var rt = _cellUi[a[i]];
+                    var rt = _cellUi[on[i]];
                     Show(rt, true);
                     // Cells fill rows left to right; entry 7 goes to column 1, row 1, at (118.5,
                     // -74).
@@ -1180,7 +1179,7 @@ namespace LanlaNia.PovSkills
                 }
                 // The row count is rounded up, so 13 cells take 3 rows, and the content is 3 * 74
                 // - 8 = 214 px tall; no cells give height 0.
-                int rows = (a.Count + Cols - 1) / Cols;
+                int rows = (on.Count + Cols - 1) / Cols;
                 _grid.SetContentHeight(Mathf.Max(0, rows * CellStep - TabGap));
                 // After a change of layout, the grid scrolls back to the top.
                 _grid.ScrollTop();
