@@ -73,7 +73,7 @@ internal sealed class EnchantPage : ICraftPage {
         return Reflect.Missing;
     }
 
-    // 11.10 / 11.20: the native hints row.
+    // The native hints row.
     internal static void PadHints(CraftHost.HintFill h) {
         h.Add(Loc.HintPlace, Core.Pad.Btn.A, null, "+");
         h.Add(Loc.HintPlace, Core.Pad.UpDown);
@@ -90,7 +90,7 @@ internal sealed class EnchantPage : ICraftPage {
         if (_target.Invoke() != null) h.Add(Loc.Take, Loc.RMB);
     }
 
-    string _padAt;   // pad highlight (11.1 rule 4)
+    string _padAt;   // pad highlight
 
     readonly CraftView _view;
     readonly RectTransform _panel;
@@ -125,7 +125,7 @@ internal sealed class EnchantPage : ICraftPage {
     float _revealTop = -1f, _revealBottom;
     ItemDrop.ItemData _slotItem;
 
-    // --- enchant hold (PLAN 11.17) ---
+    // --- enchant hold ---
     float _busyFrom = -1f;                     // Time.unscaledTime the hold began, or < 0
     ItemDrop.ItemData _busyItem;
     Enchants.Row _busyRow;
@@ -151,8 +151,8 @@ internal sealed class EnchantPage : ICraftPage {
             Changed();
         }) { MaxWidth = _w };
 
-        _box = new ScrollBox(_root, "list", 400f, 100f, 96f);
-        _rows = Ui.TL(_box.Content, "rows", 0f, 0f, 400f, 0f);
+        _box = new ScrollBox(_root, "list", ListW, 100f, 96f);
+        _rows = Ui.TL(_box.Content, "rows", 0f, 0f, ListW, 0f);
 
         _divider = Ui.TL(_root, "div", 418f, 0f, 1f, 100f);
         Ui.Img(_divider, color: Palette.BrassLine14);
@@ -189,8 +189,7 @@ internal sealed class EnchantPage : ICraftPage {
         _why = Wrapped(Ui.Label(_side, "why", warn, 0f, 0f, BottomH + h3, sw, Mid), sw);
 
         // Bottom group: Requires, the two rows, then the button.
-        const float bh = 190f;
-        var bottom = Ui.BL(_side, "bottom", 0f, 0f, sw, bh);
+        var bottom = Ui.BL(_side, "bottom", 0f, 0f, sw, BottomH);
         float h4 = reqCard.Baseline(1.3f);
         _req = Ui.Label(bottom, "req", reqCard, 0f, 0f, h4, sw, Left);
         _req.text = Loc.Requires;
@@ -257,7 +256,7 @@ internal sealed class EnchantPage : ICraftPage {
         var gui = InventoryGui.instance;
         var p = Player.m_localPlayer;
         // Nothing may run before this read, because anything that runs first could clear the drag.
-        var dragged = CraftHost.Dragged;      // read before anything clears it (12.4)
+        var dragged = CraftHost.Dragged;      // read before anything clears it
         // Only items dragged out of the local player's own inventory are accepted.
         if (gui == null || p == null || dragged == null || _dragInv.Invoke(gui) != p.GetInventory()) return;
         // Ends the drag before placing the item.
@@ -281,7 +280,7 @@ internal sealed class EnchantPage : ICraftPage {
         _light.Light(_view, EnchantTab.TabIndex(_view));
 
         // Vanilla owns the mouse: release lands on the skin, not the slot, so
-        // the slot reads it here (PLAN 11.17 pitfall).
+        // the slot reads it here.
         if (Input.GetMouseButtonUp(0) && CraftHost.TakesDrops && CraftHost.Dragged != null && Kit.Over(_slot.Root))
             Put();
 
@@ -375,18 +374,18 @@ internal sealed class EnchantPage : ICraftPage {
             Color head = r.Boss != null ? Color.white : r.Theme != null ? r.Theme.Color : new Color(0.85f, 0.82f, 0.75f);
 
             // The row itself shows as selected only when its row is picked without a tier.
-            var row = Line(y, 40f, title, open,
+            var row = Line(y, RowH, title, open,
                            pickRow == r && pickTier < 0,
                            () => { _expanded.Invoke() = _expanded.Invoke() == r.Id ? null : r.Id; _padAt = r.Id; Changed(); });
-            if (_padAt == r.Id) CraftHost.PadDefault = row;   // identity, rebuilt or not (11.1 rule 4)
+            if (_padAt == r.Id) CraftHost.PadDefault = row;   // identity, rebuilt or not
             Ui.Icon(row, "i", _themeIcon(r), head, 0f, 0.5f, 10f, 0f, 24f).preserveAspect = true;
-            Kit.RowText(row, 40f, Theme.TextStyles.RowName, title, 42f, 274f, Left);
-            if (floor >= 0) Kit.RowText(row, 40f, Theme.TextStyles.Legend, Enchants.Labels[floor], 320f, 48f,
+            Kit.RowText(row, RowH, Theme.TextStyles.RowName, title, 42f, 274f, Left);
+            if (floor >= 0) Kit.RowText(row, RowH, Theme.TextStyles.Legend, Enchants.Labels[floor], 320f, 48f,
                                         Right, Palette.Gold);
             Ui.Icon(row, "f", Theme.Icons.Get(exp ? "up" : "down"),
                     Palette.Ash, 1f, 0.5f, -10f, 0f, 12f).preserveAspect = true;
             float lineFrom = y;
-            y += 40f;
+            y += RowH;
 
             if (!exp) continue;
 
@@ -398,19 +397,19 @@ internal sealed class EnchantPage : ICraftPage {
                 int tier = t;
                 bool o = Enchants.Open(p, r, t) && fits;
                 string range = _range(r, t);
-                var tline = Line(y, 34f, Enchants.Labels[t] + " · " + title + "\n" + range, o,
+                var tline = Line(y, TierH, Enchants.Labels[t] + " · " + title + "\n" + range, o,
                                  pickRow == r && pickTier == t,
                                  () => { _pickRow.Invoke() = r; _pickTier.Invoke() = tier; _padAt = r.Id + "#" + tier; JewelSfx.Place(); Changed(); });
                 if (_padAt == r.Id + "#" + t) CraftHost.PadDefault = tline;
-                Kit.RowText(tline, 34f, Theme.TextStyles.Legend, Enchants.Labels[t], HeadH, TierH, Left, Palette.Gold);
-                Kit.RowText(tline, 34f, Theme.TextStyles.StatLabel, range, 66f, 210f, Left);
+                Kit.RowText(tline, TierH, Theme.TextStyles.Legend, Enchants.Labels[t], HeadH, TierH, Left, Palette.Gold);
+                Kit.RowText(tline, TierH, Theme.TextStyles.StatLabel, range, 66f, 210f, Left);
                 Enchants.CostOf(t, ref td, ref th);
                 // Cost slot 0 is the rightmost. Divine dust takes it when present; otherwise plain
                 // dust moves into it.
                 int i = 0;
                 if (th > 0) Cost(tline, i++, "PT_DivineAzuriteDust", th);
                 if (td > 0) Cost(tline, i,   "PT_AzuriteDust",       td);
-                y += 34f;
+                y += TierH;
             }
             // Covers the open row and all its tier lines. Only one row can be open, because the
             // expanded state is a single id.
@@ -418,7 +417,7 @@ internal sealed class EnchantPage : ICraftPage {
             _revealBottom = y;
         }
 
-        _rows.sizeDelta = new Vector2(400f, y);
+        _rows.sizeDelta = new Vector2(ListW, y);
         _box.SetContentHeight(y + 4f);
     }
 
@@ -433,7 +432,7 @@ internal sealed class EnchantPage : ICraftPage {
     }
 
     RectTransform Line(float y, float h, string tip, bool on, bool selected, Action click) {
-        var line = Kit.Band(_rows, y, 400f, h, _rowOn, _rowHover, on, selected, click, out var hand);
+        var line = Kit.Band(_rows, y, ListW, h, _rowOn, _rowHover, on, selected, click, out var hand);
         // Everything before the first newline is the tip title, and the rest is its body.
         int cut = tip.IndexOf('\n');              // the second line carries the roll range
         var cache = new Tip();
@@ -448,7 +447,7 @@ internal sealed class EnchantPage : ICraftPage {
         float right = 10f + n * 58f;
         var drop = Kit.Drop(prefab);
         if (drop) Ui.Icon(line, "c", drop.m_itemData.GetIcon(), Color.white, 1f, 0.5f, -right, 0f, 18f).preserveAspect = true;
-        Kit.RowText(line, 34f, Theme.TextStyles.Legend, amount.ToString(), 400f - right - 22f - 32f, 32f,
+        Kit.RowText(line, TierH, Theme.TextStyles.Legend, amount.ToString(), ListW - right - 22f - 32f, 32f,
                     Right);
     }
 
@@ -465,7 +464,7 @@ internal sealed class EnchantPage : ICraftPage {
         float listTop = _kindsH + 12f;
         _root.anchoredPosition = new Vector2(22f, -top);
         _root.sizeDelta = new Vector2(_w, h);
-        _box.Place(0f, listTop, 400f, h - listTop, 8f);
+        _box.Place(0f, listTop, ListW, h - listTop, 8f);
         _divider.anchoredPosition = new Vector2(418f, -listTop);
         _divider.sizeDelta = new Vector2(1f, h - listTop);
         _side.anchoredPosition = new Vector2(437f, -listTop);
@@ -508,7 +507,7 @@ internal sealed class EnchantPage : ICraftPage {
         if (_busyFrom >= 0f) _button.SetLabel(hasEnch ? "Removing…" : "Enchanting…");
 
         // A bottom group, so the button's place never moves: the hidden chip
-        // frees its own height and the group sits flush (PLAN 11.3).
+        // frees its own height and the group sits flush.
         bool shown = held || pickRow != null;
         // y counts down from 128. Each shown chip uses its height plus a 6 px gap and a hidden one
         // uses none, so y below 128 means at least one chip is showing.
