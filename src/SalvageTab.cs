@@ -107,7 +107,7 @@ namespace LanlaNia.PovSkills
             _lang = Reflect.Field<CraftView, string>("_lang");
             var loc = Reflect.Method(typeof(Loc), "T", new[] { typeof(string) });
             var needs = Reflect.Method(typeof(RecycleView), "Needs");
-            var activity = Reflect.Method(typeof(InventoryGui), "UpdateCraftingPanel");
+            var updatePanel = Reflect.Method(typeof(InventoryGui), "UpdateCraftingPanel");
             var recipeShown = Reflect.Method(typeof(InventoryGui), "UpdateRecipe");
             var uiCraft = Reflect.Method(typeof(InventoryGui), "DoCrafting");
             _salvaging = Reflect.Static<bool>(typeof(PassiveTree.CraftSalvage), "salvaging");
@@ -117,9 +117,9 @@ namespace LanlaNia.PovSkills
 
             // The tick hook goes in before the window, so Step keeps _rune current once the page
             // can be shown.
-            var cutOff = CraftHost.BeforeTick(harmony, TickStep);
-            if (cutOff != null) return cutOff;
-            var register = CraftHost.Add(harmony, new CraftHost.Window
+            var tickFault = CraftHost.BeforeTick(harmony, TickStep);
+            if (tickFault != null) return tickFault;
+            var windowFault = CraftHost.Add(harmony, new CraftHost.Window
             {
                 Name = Part, Id = "povsalv",
                 Keep = CraftHost.TabKeeps, Sized = false,
@@ -130,11 +130,11 @@ namespace LanlaNia.PovSkills
                 Broke = HandBack,
                 KeyHints = h => h.Add(Word("RecycleBtn"), "Alt", Loc.RMB),
             });
-            if (register != null) return register;
+            if (windowFault != null) return windowFault;
 
             harmony.Patch(loc, postfix: new HarmonyMethod(typeof(SalvageTab), nameof(TextPostfix)));
             harmony.Patch(needs, postfix: new HarmonyMethod(typeof(SalvageTab), nameof(NeedsPostfix)));
-            harmony.Patch(activity, postfix: new HarmonyMethod(typeof(SalvageTab), nameof(PanelPostfix)) { priority = Priority.Last });
+            harmony.Patch(updatePanel, postfix: new HarmonyMethod(typeof(SalvageTab), nameof(PanelPostfix)) { priority = Priority.Last });
             harmony.Patch(recipeShown, prefix: new HarmonyMethod(typeof(SalvageTab), nameof(RecipePrefix)) { priority = Priority.Last });
             // Returning false from CraftPrefix skips DoCrafting, so a finished disenchant does not
             // also run the ordinary craft.
@@ -168,8 +168,8 @@ namespace LanlaNia.PovSkills
             var povTab = _povTab();
             if (!povTab) return -1;
             var fixedTabs = _fbtn(view);
-            for (int @i = 0; @i < fixedTabs.Length; @i++)
-                if (fixedTabs[@i] == povTab) return 5 + @i;
+            for (int i = 0; i < fixedTabs.Length; i++)
+                if (fixedTabs[i] == povTab) return 5 + i;
             return -1;
         }
 
@@ -206,20 +206,20 @@ namespace LanlaNia.PovSkills
             _gainsFor = null; Chance.Clear();
             Plugin.Guard(ref _broken, Part, () =>
             {
-                foreach (var piece in player.GetInventory().GetAllItems())
+                foreach (var item in player.GetInventory().GetAllItems())
                 {
                     // Items reported as in use are left out of the list.
-                    if (_inUse(player, piece)) continue;
+                    if (_inUse(player, item)) continue;
                     Recipe recipe;
                     if (_rune)
                     {
                         // In disenchant mode, any item Disenchant.Can accepts is listed, whatever
                         // the station.
-                        recipe = PassiveTree.Loot.Disenchant.Can(piece) ? _listRecipe(piece) : null;
+                        recipe = PassiveTree.Loot.Disenchant.Can(item) ? _listRecipe(item) : null;
                     }
                     else
                     {
-                        recipe = _allowed(piece) ? _recipeOf(piece) : null;
+                        recipe = _allowed(item) ? _recipeOf(item) : null;
                         // A salvage recipe must also be usable at the current station, or the item
                         // is skipped.
                         if (recipe && !_atStation(player, recipe)) recipe = null;
@@ -227,7 +227,7 @@ namespace LanlaNia.PovSkills
                     if (!recipe) continue;
                     // The three lists stay index-aligned, one entry per item, and every listed
                     // item is marked as possible. The why dictionary is never filled.
-                    recipes.Add(recipe); items.Add(piece); can.Add(true);
+                    recipes.Add(recipe); items.Add(item); can.Add(true);
                 }
             }, StopPending);
         }
@@ -280,15 +280,15 @@ namespace LanlaNia.PovSkills
         /// </summary>
         public override bool Take(Player player, ItemDrop.ItemData item, Recipe recipe)
         {
-            var father = InventoryGui.instance;
+            var gui = InventoryGui.instance;
             if (_rune)
             {
                 // A new disenchant is queued only when none is waiting and the craft timer is idle
                 // (below zero). Setting the timer to 0 starts it.
-                if (_pending == null && father && CraftState.CraftTimer(father) < 0f)
+                if (_pending == null && gui && CraftState.CraftTimer(gui) < 0f)
                 {
                     _pending = item;
-                    CraftState.CraftTimer(father) = 0f;
+                    CraftState.CraftTimer(gui) = 0f;
                 }
                 // Always returns false, in both modes.
                 return false;
@@ -372,14 +372,14 @@ namespace LanlaNia.PovSkills
         /// </summary>
         private static readonly Action StopPending = () =>
         {
-            var father = InventoryGui.instance;
+            var gui = InventoryGui.instance;
             if (_pending != null)
             {
                 _pending = null;
-                if (father && CraftState.CraftTimer(father) >= 0f) CraftState.CraftTimer(father) = -1f;
+                if (gui && CraftState.CraftTimer(gui) >= 0f) CraftState.CraftTimer(gui) = -1f;
             }
             if (PageView != null && _salvaging()) _foreign(PageView) = true;
-            if (father) father.StartCoroutine(GiveBack());
+            if (gui) gui.StartCoroutine(GiveBack());
         };
 
         private static readonly Action HidePovTab = () =>
@@ -510,16 +510,16 @@ namespace LanlaNia.PovSkills
             var station = player ? player.GetCurrentCraftingStation() : null;
             if (_pending != null)
             {
-                var father = InventoryGui.instance;
-                bool timering = father && CraftState.CraftTimer(father) >= 0f;
+                var gui = InventoryGui.instance;
+                bool timerRunning = gui && CraftState.CraftTimer(gui) >= 0f;
                 // The queue is dropped when the timer has stopped, the player is not at a rune
                 // carver table, Recycling.Own is off, or the selected recipe no longer refers to
                 // the queued item. A timer still running is then stopped.
-                if (!timering || !station || !PassiveTree.RuneCarverTable.Is(station)
-                        || !Recycling.Own || CraftState.ItemOf(CraftState.Selected(father)) != _pending)
+                if (!timerRunning || !station || !PassiveTree.RuneCarverTable.Is(station)
+                        || !Recycling.Own || CraftState.ItemOf(CraftState.Selected(gui)) != _pending)
                 {
                     _pending = null;
-                    if (timering) CraftState.CraftTimer(father) = -1f;
+                    if (timerRunning) CraftState.CraftTimer(gui) = -1f;
                 }
             }
             bool rune = station && PassiveTree.RuneCarverTable.Is(station);
