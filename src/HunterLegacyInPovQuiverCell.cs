@@ -122,9 +122,9 @@ namespace LanlaNia.PovSkills
                 new Type[] { typeof(ItemDrop.ItemData) }, true);
             // These are PassiveTree's Equip prefix, Check postfix and Tooltip postfix, wrapped
             // below so _inPov counts while they run.
-            MethodInfo enter = Reflect.Method(
+            MethodInfo equipPrefix = Reflect.Method(
                 Reflect.Inner(typeof(PassiveTree.QuiverSlot), "Equip", true), "Prefix", null, true);
-            MethodInfo leave = Reflect.Method(
+            MethodInfo checkPostfix = Reflect.Method(
                 Reflect.Inner(typeof(PassiveTree.QuiverSlot), "Check", true), "Postfix", null, true);
             MethodInfo tip = Reflect.Method(
                 Reflect.Inner(typeof(PassiveTree.Quivers), "Tooltip", true), "Postfix", null, true);
@@ -138,10 +138,10 @@ namespace LanlaNia.PovSkills
             // Invokes the field ref to read the other mod's static dictionary; its "quiver" entry
             // holds the prefab names.
             Dictionary<string, HashSet<string>> slots = prefabs();
-            HashSet<string> fine;
-            if (slots == null || !slots.TryGetValue("quiver", out fine) || fine == null)
+            HashSet<string> quiverPrefabs;
+            if (slots == null || !slots.TryGetValue("quiver", out quiverPrefabs) || quiverPrefabs == null)
                 return "Hunter Legacy Hunter_Legacy.CustomSlotSystem.LocalSlotPrefabs[\"quiver\"]";
-            Prefabs.UnionWith(fine);
+            Prefabs.UnionWith(quiverPrefabs);
 
             // Last priority runs this postfix after the other postfixes on Awake and CopyOtherDB,
             // so it sees the prefabs as they leave them.
@@ -152,7 +152,7 @@ namespace LanlaNia.PovSkills
             harmony.Patch(copy, postfix: late);
             // Each handler gets EnterPov as prefix and LeavePov as finalizer, so the two pair up
             // on every call.
-            foreach (MethodInfo method in new MethodInfo[] { enter, leave, tip })
+            foreach (MethodInfo method in new MethodInfo[] { equipPrefix, checkPostfix, tip })
                 harmony.Patch(method,
                     prefix: new HarmonyMethod(typeof(HunterLegacyInPovQuiverCell), nameof(EnterPov)),
                     finalizer: new HarmonyMethod(typeof(HunterLegacyInPovQuiverCell), nameof(LeavePov)));
