@@ -105,7 +105,7 @@ static class ItemLayout
         var affixes = ItemPaint.Norm(Loc.TipPovAffixes);
         var baseProps = ItemPaint.Norm(Valheiman.Api.Texts.Get("ui.item.implicits", "Base properties"));
         var defence = ItemPaint.Norm(Loc.Defense);
-        var glyphs = ItemPaint.Game("$item_crafter");
+        var crafter = ItemPaint.Game("$item_crafter");
         // Lead keys stop at ':' or '{', so the text inside a placeholder doesn't change the match.
         var diet = ItemPaint.Lead("$finedining_diet_tooltip_chef_choice");
         var spoil = ItemPaint.Lead("$finedining_tooltip_spoils_in");
@@ -128,7 +128,7 @@ static class ItemLayout
                 continue;
             }
 
-            if (label == glyphs && sheet.Crafter) continue;
+            if (label == crafter && sheet.Crafter) continue;
 
             // The length check is needed because an empty spoil prefix would make StartsWith match
             // every label.
@@ -224,9 +224,9 @@ static class ItemLayout
         if (sheet.Total.HasValue)
             left.Insert(left.FindIndex((Tip.Row r) => r.Head && ItemPaint.Norm(r.Label) == ItemPaint.Norm(Loc.Damage)) + 1, sheet.Total.Value);
 
-        const int CenterGap = 115;
-        // Wraps a label in a TextMeshPro size tag at CenterGap percent.
-        static string Cap(string? raw) => $"<size={CenterGap}%>{raw}</size>";
+        const int LabelSizePercent = 115;
+        // Wraps a label in a TextMeshPro size tag at LabelSizePercent percent.
+        static string Cap(string? raw) => $"<size={LabelSizePercent}%>{raw}</size>";
 
         // Creates a defence header before the Stats header, or at the end, when none exists.
         // Defence rows go right after that header and Own rows at the end of its section.
