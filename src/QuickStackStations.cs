@@ -76,7 +76,7 @@ namespace LanlaNia.PovSkills {
     private static int Store(Player p) {
       float range = Range.Value;
       var inv = p.GetInventory();
-      long player = p.GetPlayerID();
+      long playerId = p.GetPlayerID();
       var movable = _movable(p);
       if (movable.Count == 0) return 0;
       // The container the inventory screen has open, read from its m_currentContainer field; null
@@ -93,7 +93,7 @@ namespace LanlaNia.PovSkills {
         var piece = c.GetComponentInParent<Piece>();
         if (piece == null || !piece.IsPlacedByPlayer()) continue;
         if (Vector3.Distance(c.transform.position, p.transform.position) > range) continue;
-        if (!Core.Stock.CanAccess(c, player)) continue;
+        if (!Core.Stock.CanAccess(c, playerId)) continue;
         if (c.m_checkGuardStone && !PrivateArea.CheckAccess(c.transform.position, 0, false, false)) continue;
         // A container in use is skipped unless the player has it open. An open rune chest is still
         // skipped below, so only an open anvil passes.
