@@ -24,14 +24,14 @@ namespace LanlaNia.PovSkills
         internal static string Patch(Harmony harmony)
         {
             var pins = AccessTools.TypeByName("PassiveTree.Encounters.Pins");
-            var mine = AccessTools.TypeByName("LanlaNia.Map.MapPins");
+            var mapPins = AccessTools.TypeByName("LanlaNia.Map.MapPins");
             // Pins.shown is a static field; the same dictionary object is kept, so pins PoV adds
             // later are seen too.
             _shown = (pins == null ? null : AccessTools.Field(pins, "shown")?.GetValue(null))
                      as Dictionary<string, PinData>;
-            if (_shown == null || mine == null) return "PoV/TalmeVik pin registry";
-            var sync = AccessTools.Method(mine, "Sync");
-            _iconFor = AccessTools.Method(mine, "IconFor");
+            if (_shown == null || mapPins == null) return "PoV/TalmeVik pin registry";
+            var sync = AccessTools.Method(mapPins, "Sync");
+            _iconFor = AccessTools.Method(mapPins, "IconFor");
             if (sync == null || _iconFor == null) return "TalmeVik map rendering";
             harmony.Patch(sync,
                 transpiler: new HarmonyMethod(typeof(HallsPins), nameof(UseOriginalIcon)));
