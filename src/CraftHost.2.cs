@@ -678,7 +678,7 @@ namespace LanlaNia.PovSkills
         internal static string PatchHints(Harmony harmony)
         {
             Reflect.Begin();
-            System.Reflection.MethodInfo mine = Reflect.Method(
+            System.Reflection.MethodInfo buildPadCraft = Reflect.Method(
                 typeof(HintBar), "BuildPadCraft", System.Type.EmptyTypes, true);
             System.Reflection.MethodInfo make = Reflect.Method(
                 typeof(HintBar), "Build", new[] { typeof(int) }, true);
@@ -687,7 +687,7 @@ namespace LanlaNia.PovSkills
             _hintFinish = Reflect.Call<Action<HintBar, int, float>>(
                 typeof(HintBar), "Finish", new[] { typeof(int), typeof(float) }, true);
             if (Reflect.Missing != null) return Reflect.Missing;
-            harmony.Patch(mine,
+            harmony.Patch(buildPadCraft,
                 prefix: new HarmonyMethod(typeof(CraftHost), "PadCraftHints"));
             harmony.Patch(make,
                 postfix: new HarmonyMethod(typeof(CraftHost), "CraftKeyHints"));
