@@ -252,8 +252,7 @@ namespace LanlaNia.PovSkills
                 // Null when the badge is unbound, destroyed or has no children yet.
                 if (!badge || badge.childCount <= 0) return null;
                 // The first child may carry no Text, and then null is returned as well.
-                var src = badge.GetChild(0).GetComponent<Text>();
-                return src;
+                return badge.GetChild(0).GetComponent<Text>();
             }
         }
     }
