@@ -13,10 +13,9 @@ namespace LanlaNia.PovSkills
     {
         internal static string Patch(Harmony harmony)
         {
-            var vnei = BepInEx.Bootstrap.Chainloader.PluginInfos;
             // A missing or unloaded plugin is not an error, so null is returned and nothing is
             // patched.
-            if (!vnei.TryGetValue("com.maxsch.valheim.vnei", out var info) || info.Instance == null) return null;
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("com.maxsch.valheim.vnei", out var info) || info.Instance == null) return null;
             Reflect.Begin();
             var ui = Reflect.Type("VNEI.UI.BaseUI");
             if (Reflect.Missing != null) return Reflect.Missing;
