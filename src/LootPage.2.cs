@@ -102,7 +102,7 @@ internal sealed class LootPage {
         _search = new SearchBox(_pick, "search", 260, "search") { Root = { anchoredPosition = new Vector2(_w - 260, -2) } };
         _search.SetLimit(40);
         _search.SetPlaceholder(L.Id("ui.lootfilter.search", "Search items…"));
-        _search.Changed += (Action<string>)delegate { _pickDirty = true; };
+        _search.Changed += delegate { _pickDirty = true; };
         _grid = new ScrollBox(_pick, "items", _w - 11f, _h - HeadH, 96);
         _grid.Place(0, HeadH, _w - 11f, _h - HeadH, 8f);
         _heads = Ui.TL(_grid.Content, "heads", 0, 0, _w - 11f, 0);
