@@ -732,7 +732,7 @@ namespace LanlaNia.PovSkills
                 {
                     TextStyle style = TextStyles.DialogTitle;
                     title.font = style.Font;
-                    title.fontSharedMaterial = ((TMP_Asset)style.Font).material;
+                    title.fontSharedMaterial = style.Font.material;
                     title.fontSize = style.Size;
                     title.characterSpacing = 6f;
                     title.fontStyle = FontStyles.UpperCase;
