@@ -54,7 +54,7 @@ internal static class CapeHold {
         if (owner is null || owner == _player) return;
         // A destroyed owner, or one that is not the local player, leads to Clear being called with
         // the equipping Player and false.
-        if (!owner || owner != (UnityEngine.Object)Player.m_localPlayer)
+        if (!owner || owner != Player.m_localPlayer)
             _clear(_player, false);
     };
 }
