@@ -354,7 +354,7 @@ internal static class EffectStrip
         _anchor.anchorMax = _anchor.anchorMin = new Vector2(.5f, .5f);
         // The pivot sits at bottom centre, so extra rows grow upward from the strip's position.
         _anchor.pivot = new Vector2(.5f, 0f);
-        _anchor.sizeDelta = new Vector2(12 * Cell + 2 * Pad, CellH + 2 * Pad);
+        _anchor.sizeDelta = new Vector2(PerRow * Cell + 2 * Pad, CellH + 2 * Pad);
         _box = Ui.Place(Ui.Node(_anchor, "box"), .5f, 0f, 0f, 0f, 0f, 0f);
         // The backing is fitted onto the chips in Layout.
         Ui.Panel(_box, Skin.Sliced(44, Styles.Card, -1), Styles.Card, false);
