@@ -57,33 +57,33 @@ namespace LanlaNia.PovSkills
             var words = Words(_view);
             // Index 1 is the Skills tab. The text is written only when it differs, so the label is
             // not rewritten every tick.
-            if (words.Count > 1 && words[1] && words[1].text != head)
-                words[1].text = head;
+            if (words.Count > SkillsTab && words[SkillsTab] && words[SkillsTab].text != head)
+                words[SkillsTab].text = head;
 
             var icons = Icons(_view);
-            if (icons.Count <= 1 || !icons[1]) return;
+            if (icons.Count <= SkillsTab || !icons[SkillsTab]) return;
 
             // On the first pass the tab still holds the game's sprite, so it is kept for undo
             // before anything is swapped. If no disk icon loads, nothing is swapped and the next
             // tick reads both again.
             if (_statsIcon == null)
             {
-                _skillsIcon = icons[1].sprite;
+                _skillsIcon = icons[SkillsTab].sprite;
                 _statsIcon = Phosphor.Get(Phosphor.Has(StatsWindow.It.Icon)
                     ? StatsWindow.It.Icon : StatsWindow.It.IconFallback);
                 if (_statsIcon == null) return;
             }
             Sprite want = on ? _statsIcon : _skillsIcon;
-            if (want != null && icons[1].sprite != want) icons[1].sprite = want;
+            if (want != null && icons[SkillsTab].sprite != want) icons[SkillsTab].sprite = want;
         };
 
         private static readonly Action StatsUndo = () =>
         {
             var words = Words(_view);
-            if (words != null && words.Count > 1 && words[1]) words[1].text = Loc.TabSkills;
+            if (words != null && words.Count > SkillsTab && words[SkillsTab]) words[SkillsTab].text = Loc.TabSkills;
             var icons = Icons(_view);
-            if (_skillsIcon != null && icons != null && icons.Count > 1 && icons[1])
-                icons[1].sprite = _skillsIcon;
+            if (_skillsIcon != null && icons != null && icons.Count > SkillsTab && icons[SkillsTab])
+                icons[SkillsTab].sprite = _skillsIcon;
         };
 
         // The PvP tile shows the game's own icon while PvP is on and a disk icon while it is off.
