@@ -399,14 +399,14 @@ internal sealed class BookView : ICraftPage
 
         // True while the game shows its board; it picks between Board and Map and shows or hides
         // the matching parts.
-        bool map = _boardArea().gameObject.activeSelf;
-        if (_board.gameObject.activeSelf != map) { _board.gameObject.SetActive(map); _summaryText.gameObject.SetActive(map); _detail.gameObject.SetActive(map); }
-        if (_map.gameObject.activeSelf == map) _map.gameObject.SetActive(!map);
+        bool boardShown = _boardArea().gameObject.activeSelf;
+        if (_board.gameObject.activeSelf != boardShown) { _board.gameObject.SetActive(boardShown); _summaryText.gameObject.SetActive(boardShown); _detail.gameObject.SetActive(boardShown); }
+        if (_map.gameObject.activeSelf == boardShown) _map.gameObject.SetActive(!boardShown);
 
-        Kit.Mirror(_packBtn, _pack(), _packLabel(), map);
-        Kit.Mirror(_newBtn, _newBoard(), _newLabel(), map);
+        Kit.Mirror(_packBtn, _pack(), _packLabel(), boardShown);
+        Kit.Mirror(_newBtn, _newBoard(), _newLabel(), boardShown);
 
-        if (map) Board(pageH);
+        if (boardShown) Board(pageH);
         else Map(pageH);
     }
 
