@@ -208,15 +208,15 @@ namespace LanlaNia.PovSkills {
 
 		public void Draw() {
 			_box.Tick(_root);
-			float bodyTop = _root.sizeDelta.y;
+			float rootH = _root.sizeDelta.y;
 			// _h starts at 0, so the first Draw always lays out, with a body of root height minus
 			// 104.
-			if (bodyTop != _h) {
-				_h = bodyTop;
+			if (rootH != _h) {
+				_h = rootH;
 				_dirty = true;
-				_box.Place(0, ListTop, ListW, bodyTop - ListTop, 8);
-				_divider.sizeDelta = new Vector2(1, bodyTop - ListTop);
-				_side.sizeDelta = new Vector2(_side.sizeDelta.x, bodyTop - ListTop);
+				_box.Place(0, ListTop, ListW, rootH - ListTop, 8);
+				_divider.sizeDelta = new Vector2(1, rootH - ListTop);
+				_side.sizeDelta = new Vector2(_side.sizeDelta.x, rootH - ListTop);
 			}
 			// Without a change, refresh runs at most every 0.2 seconds.
 			if (!_dirty && Time.unscaledTime < _next) return;
@@ -230,22 +230,22 @@ namespace LanlaNia.PovSkills {
 			bool selling = _selling();
 			int sel = _sel();
 			var row = sel >= 0 && sel < shown.Count ? shown[sel] : null;
-			bool reader = !src.PurseZid.IsNone();
+			bool hasPurse = !src.PurseZid.IsNone();
 			int coins = Merchants.Coins(me);
 			// -1 means no purse; it also switches off the can't-pay check below.
-			int purse = reader ? Merchants.PurseOf(src.PurseZid) : -1;
+			int purse = hasPurse ? Merchants.PurseOf(src.PurseZid) : -1;
 
 			_title.text = src.Title;
 			_info.text = src.Info;
 			_coins.text = L.Id("enc.hmap.shop-purse", "Coins") + ": " + coins;
-			_purse.text = reader ? string.Format(L.Id("enc.sell.purse", "Merchant's purse: {0}"),
+			_purse.text = hasPurse ? string.Format(L.Id("enc.sell.purse", "Merchant's purse: {0}"),
 				purse >= 0 ? purse.ToString() : "...") : "";
 
-			_modes.Show[0] = _modes.Show[1] = reader;
+			_modes.Show[0] = _modes.Show[1] = hasPurse;
 			_modes.SetLabels(ModeWords());
 			_modes.SetOn(selling ? 1 : 0);
 			// SetActive only on change.
-			if (_modes.Root.gameObject.activeSelf != reader) _modes.Root.gameObject.SetActive(reader);
+			if (_modes.Root.gameObject.activeSelf != hasPurse) _modes.Root.gameObject.SetActive(hasPurse);
 
 			// Membership and the displayed line both feed the key: a purchase or a
 			// sale with the same window open must redraw.
