@@ -197,8 +197,8 @@ namespace LanlaNia.PovSkills
             if (problem != null) return problem;
             {
                 // A non-null return from WindowGroup.Add also aborts before Fill is patched.
-                var sibling = WindowGroup.Add(harmony, It);
-                if (sibling != null) return sibling;
+                var error = WindowGroup.Add(harmony, It);
+                if (error != null) return error;
                 {
                 harmony.Patch(fill, null, new HarmonyMethod(typeof(GemCutDialog), "FillPostfix"));
                 if (post) harmony.Patch(applyFilter, null, new HarmonyMethod(typeof(GemCutDialog), "ApplyFilterPostfix"));
@@ -425,9 +425,9 @@ namespace LanlaNia.PovSkills
                 var raise = r;
                 // When the raise entry carries no item, the tooltip item is built from the
                 // player's gem state at that entry's cell.
-                var ing = raise.Item ?? GemItems.ItemOf(GemPlayer.State.At(raise.Cell));
+                var tipItem = raise.Item ?? GemItems.ItemOf(GemPlayer.State.At(raise.Cell));
                 Row(_raise, "r" + ri, ri * (cw + 8f), 0f, cw, 40,
-                    null, GemCatalog.Name(raise.Def) + " " + raise.Rank + "→" + (raise.Rank + 1), null, ing,
+                    null, GemCatalog.Name(raise.Def) + " " + raise.Rank + "→" + (raise.Rank + 1), null, tipItem,
                     delegate { if (GemCut.Raise(blank, raise) == null) GemCutWindow.Close(); });
                 ri++;
             }
@@ -449,10 +449,10 @@ namespace LanlaNia.PovSkills
                 var ins = _levelOfTier != null
                     ? new GemInstance { Def = gem, Iid = "preview", Rank = _levelOfTier(gem, rank), Rev = 2 }
                     : new GemInstance { Def = gem, Iid = "preview", Rank = rank, Rev = 1 };
-                var ing = GemItems.ItemOf(ins);
+                var tipItem = GemItems.ItemOf(ins);
                 // Gem i goes in column i % 2 and row i / 2, so gems 0 and 1 share the first row.
                 Row(_rows, "g" + i, (i % 2) * (cw + ColGap), (i / 2) * (RowH + RowGap), cw, RowH,
-                    GemArt.Cut(gem), label, why, ing,
+                    GemArt.Cut(gem), label, why, tipItem,
                     delegate { if (GemCut.Cut(blank, gem) == null) GemCutWindow.Close(); });
                 i++;
             }
@@ -607,10 +607,10 @@ namespace LanlaNia.PovSkills
                 var row = new CutRow { Cut = item };
                 string label = "<color=" + GemCatalog.Hex(GemCatalog.Colour(def)) + ">" + GemCatalog.Name(def) + "</color>";
                 // The tooltip shows the gem at the rank LevelOfTier maps the stone's rank to.
-                var tipIng = GemItems.ItemOf(new GemInstance {
+                var tipItem = GemItems.ItemOf(new GemInstance {
                     Def = def, Iid = "preview", Rank = _levelOfTier(def, rank), Rev = 2 });
                 Row(_rows, "g" + k, 0f, 0f, cw, RowH,
-                    GemArt.Cut(def), label, _entryWhy(_cutE(item)), tipIng,
+                    GemArt.Cut(def), label, _entryWhy(_cutE(item)), tipItem,
                     delegate { ClickCut(row.Cut); }, row);
                 _cutRows.Add(row);
                 k++;
@@ -725,12 +725,10 @@ namespace LanlaNia.PovSkills
             var b = new CatBand();
             var style = TextStyles.StatLabel;
             float pad = 10f;
-            Image bg = null;
             UIInputHandler click;
             // Band k sits k × 32 down the column: 30 px of band and a 2 px gap.
             b.Root = Kit.Band(_cats, k * BandStep, CatW, BandH, _catOn, _catHover, false, false, null, out click);
-            bg = b.Root.Find("bg").GetComponent<Image>();
-            b.Bg = bg;
+            b.Bg = b.Root.Find("bg").GetComponent<Image>();
             b.Dim = b.Root.GetComponent<CanvasGroup>();
             click.m_onPointerExit =
                 delegate(UIInputHandler x) { b.Bg.enabled = b.On; };
