@@ -315,14 +315,14 @@ internal static class HotbarGemMarks {
         if (changed || !ReferenceEquals(item, Items[i]) || (Looks[i] != Empty && !mark)) {
           Items[i] = item;
           int look = (int)HotbarBinds.LookOf(_player!, i, ref b);
-          int fit = look == Empty || b.Def == null ? 0 : b.Def.GetHashCode();
+          int gemHash = look == Empty || b.Def == null ? 0 : b.Def.GetHashCode();
           // _collapse can be true only when _hideEmpty was kept, and that needs _used, so _filled
           // is set here.
           bool hide = _collapse && !_filled![i];
           // Repaint only on a different look, a different gem, a lost icon or a changed hiding.
-          if (look != Looks[i] || fit != Gems[i] || (look != Empty && (!mark || hide != ((_hidden >> i & 1) != 0)))) {
+          if (look != Looks[i] || gemHash != Gems[i] || (look != Empty && (!mark || hide != ((_hidden >> i & 1) != 0)))) {
             Looks[i] = look;
-            Gems[i] = fit;
+            Gems[i] = gemHash;
             Paint(i, cell.Root, look, look == Empty ? null : GemArt.Cut(b.Gem), hide);
             continue;
           }
