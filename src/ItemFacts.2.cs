@@ -374,19 +374,19 @@ internal static class ItemFacts
     private static void SetLines(ItemDrop.ItemData item, string setHead)
     {
         var opens = new List<string>();
-        bool inset = false;
+        bool inSet = false;
         foreach (string raw in Localization.instance.Localize(item.GetTooltip()).Split('\n'))
         {
             string rich = ItemPaint.Rich(raw);
             string clean = ItemPaint.Norm(rich);
-            inset |= clean.StartsWith(setHead, StringComparison.Ordinal);
+            inSet |= clean.StartsWith(setHead, StringComparison.Ordinal);
             // Built before this line's own tags are read: the colour tags still open from earlier
             // lines go in front, so each line keeps its colour when it stands alone.
             string open = string.Concat(opens);
             foreach (Match tag in ColourTag.Matches(rich))
                 if (tag.Value[1] != '/') opens.Add(tag.Value);
                 else if (opens.Count > 0) opens.RemoveAt(opens.Count - 1);
-            if (inset && clean.Length != 0 && !Own.Contains(clean)) _setLines.Add(open + rich);
+            if (inSet && clean.Length != 0 && !Own.Contains(clean)) _setLines.Add(open + rich);
         }
     }
 
