@@ -67,7 +67,7 @@ internal static class ItemLayout
         public readonly List<Tip.Row> Defence = new();
         public readonly List<Tip.Row> Own = new();
         public readonly List<Tip.Row> Teleport = new();
-        public readonly List<(Tip.Row Head, List<Tip.Row> Graph)> Pov = new();
+        public readonly List<(Tip.Row Row, List<Tip.Row> Nest)> Pov = new();
         public readonly List<(string, string)> Locks = new();
         public Tip.Row? Total;
         public bool Crafter;
@@ -87,7 +87,7 @@ internal static class ItemLayout
         var gear = new HashSet<string>();
         foreach (var stat in ItemFacts.Defence) gear.Add(ItemPaint.Game(stat));
 
-        var live = false;
+        var inRight = false;
         var left = false;
         ReadLocks(sheet);
         var rows = tip.Rows;
@@ -101,9 +101,9 @@ internal static class ItemLayout
             {
                 // Every heading resets both modes, so a section's rows follow only their own
                 // heading.
-                live = label == implicits || label == affixes;
+                inRight = label == implicits || label == affixes;
                 left = label == defence;
-                (live ? sheet.Right : sheet.Left).Add(row);
+                (inRight ? sheet.Right : sheet.Left).Add(row);
             }
             // crafter joins the magic card
             else if (label == crafted && sheet.Crafter)
@@ -120,7 +120,7 @@ internal static class ItemLayout
                 if (i + 1 < rows.Count && !rows[i + 1].Head && string.IsNullOrEmpty(rows[i + 1].Value))
                     sheet.Second.Add(rows[++i]);
             }
-            else if (live) Put(sheet, row, sheet.Right, label);
+            else if (inRight) Put(sheet, row, sheet.Right, label);
             else if (string.IsNullOrEmpty(row.Value) && row.Label != null && row.Label.Length > 40)
                 Put(sheet, row, sheet.Second, label);
             else Put(sheet, row, gear.Contains(label) && !left ? sheet.Defence : sheet.Left, label);
