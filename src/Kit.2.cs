@@ -44,8 +44,8 @@ internal static class Kit
     {
         var canvas = rt.GetComponentInParent<Canvas>();
         // No canvas counts as an overlay and uses no camera.
-        var ui = !canvas || canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
-        return RectTransformUtility.RectangleContainsScreenPoint(rt, Input.mousePosition, ui);
+        var cam = !canvas || canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
+        return RectTransformUtility.RectangleContainsScreenPoint(rt, Input.mousePosition, cam);
     }
 
     internal static void OneLine(TMP_Text text)
@@ -72,12 +72,12 @@ internal static class Kit
         var bg = Ui.Img(Ui.Stretch(line, "bg"), selected ? on : hover, Color.white);
         bg.type = Image.Type.Sliced;
         bg.enabled = selected;
-        var module = Clicks(line);
+        var handler = Clicks(line);
         if (!lit) line.gameObject.AddComponent<CanvasGroup>().alpha = 0.45f;
-        module.m_onPointerEnter = _ => bg.enabled = true;
-        module.m_onPointerExit = _ => bg.enabled = selected;
-        module.m_onLeftClick = _ => click();
-        input = module;
+        handler.m_onPointerEnter = _ => bg.enabled = true;
+        handler.m_onPointerExit = _ => bg.enabled = selected;
+        handler.m_onLeftClick = _ => click();
+        input = handler;
         return line;
     }
 
