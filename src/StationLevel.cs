@@ -21,11 +21,11 @@ internal static class StationLevel
 	internal static string Patch(Harmony harmony)
 	{
 		Reflect.Begin();
-		MethodInfo cal = Reflect.Method(typeof(CraftData), "MaxLevel", new[] { typeof(CraftingStation) });
+		MethodInfo maxLevel = Reflect.Method(typeof(CraftData), "MaxLevel", new[] { typeof(CraftingStation) });
 		_cache = Reflect.Static<Dictionary<string, int>>(typeof(CraftData), "MaxLevels");
 		if (Reflect.Missing != null) { return Reflect.Missing; }
 
-		harmony.Patch(cal, postfix: new(typeof(StationLevel), nameof(MaxLevelPostfix)));
+		harmony.Patch(maxLevel, postfix: new(typeof(StationLevel), nameof(MaxLevelPostfix)));
 		return null;
 	}
 
