@@ -130,10 +130,10 @@ namespace LanlaNia.PovSkills
                             BindingFlags.NonPublic | BindingFlags.Static)));
                     // AfterHide returns a message on failure; it is cached as the group fault, so
                     // no window gets registered after it.
-                    string deeper = CraftHost.AfterHide(harmony, HideStep);
-                    if (deeper != null)
+                    string fault = CraftHost.AfterHide(harmony, HideStep);
+                    if (fault != null)
                     {
-                        return _groupFault = "the character windows' hooks: " + deeper;
+                        return _groupFault = "the character windows' hooks: " + fault;
                     }
                     // Optional: without InventoryGui.Update the pad's Back button is simply not
                     // routed to the windows.
@@ -409,7 +409,7 @@ namespace LanlaNia.PovSkills
             }
             foreach (Window w in Windows)
             {
-                w.Want = (object)w == target && !w.Broken;
+                w.Want = w == target && !w.Broken;
             }
             PovLooksView looks = InventoryGuiPatches.Looks;
             if (looks != null && LooksWant != null)
@@ -541,7 +541,7 @@ namespace LanlaNia.PovSkills
                     : Works(w) && w.Usable);
                 tabs[i].Root.gameObject.SetActive(usable);
                 // The Appearance tab is also lit while the gem-looks window is current.
-                bool lit = (object)w == current || i == 0 && (object)current == GemLooksWindow;
+                bool lit = w == current || i == 0 && current == GemLooksWindow;
                 if (shown)
                 {
                     // Only on the frame the dialog opens, each tab is first set to the opposite
