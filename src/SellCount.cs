@@ -102,7 +102,7 @@ namespace LanlaNia.PovSkills {
 			}
 			// This lookup is not covered by the check above; if it yields null, Changed falls back
 			// to Slots.Changed.
-			_changed = Reflect.Call<Action<Inventory, bool, bool>>(typeof(Inventory), "Changed", (Type[])null, false);
+			_changed = Reflect.Call<Action<Inventory, bool, bool>>(typeof(Inventory), "Changed", null, false);
 
 			Reflect.Begin();
 			try {
