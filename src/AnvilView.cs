@@ -64,7 +64,7 @@ namespace LanlaNia.PovSkills
             _target = NewCell(_root, "target", 64, 44, false);
             // Centres the 64-wide target cell on the page at TargetTop; with _w 456 it sits at x
             // 196, y -66.
-            Put(_target, new Vector2((_w - 64f) * 0.5f, -66f));
+            Put(_target, new Vector2((_w - 64f) * 0.5f, -TargetTop));
             // A left press on the target while a rune is on the cursor claims the press.
             // _runeArmed is null when the Identify members were not found, so the press is then
             // left alone.
@@ -462,7 +462,7 @@ namespace LanlaNia.PovSkills
             // The disk is clamp(44*0.5, 16, 22) = 22 across and sits in the cell's top-right
             // corner at x 44-22.
             float size = Mathf.Clamp(StockSize * 0.5f, 16f, 22f);
-            RectTransform root = Ui.TL(c.Slot.Root, "plus", 44f - size, 0f, size, size);
+            RectTransform root = Ui.TL(c.Slot.Root, "plus", StockSize - size, 0f, size, size);
             // Goes through Press, so a hidden or disabled badge button is never invoked.
             Kit.Clicks(root).m_onLeftClick = _ => Press(c.Src);
             Image disk = Ui.Img(Ui.Stretch(root, "disk", 0f),
@@ -568,7 +568,7 @@ namespace LanlaNia.PovSkills
                        Pov = PovWindow.Anvil,
                        AtChest = true,
                        Wanted = view => CraftHost.Open(PovWindow.Anvil) && (bool)_targetCell(),
-                       Make = (view, cover) => (ICraftPage)new AnvilView(view, cover),
+                       Make = (view, cover) => new AnvilView(view, cover),
                        PadHints = h =>
                        {
                            h.Add(Loc.HintPlace, Pad.Btn.A, null, "+");
