@@ -339,16 +339,16 @@ internal static class BeyondWindow {
                 HudRoot.Scale * Prefs.Store.Scale,
                 Mathf.Min((screen.x - Margin) / W, (screen.y - Margin) / H));
             float shift = 0f;
-            GameObject gloss = null;
+            GameObject chat = null;
             if (_chatView != null && _chatPanel != null && _beyondPlugin) {
                 object view = _chatView(_beyondPlugin);
                 if (view != null) {
-                    gloss = _chatPanel(view);
+                    chat = _chatPanel(view);
                 }
             }
 
-            if (gloss != null && gloss.activeInHierarchy) {
-                ((RectTransform) gloss.transform).GetWorldCorners(Corners);
+            if (chat != null && chat.activeInHierarchy) {
+                ((RectTransform) chat.transform).GetWorldCorners(Corners);
                 // Converts the chat panel's right edge from canvas-local space, measured from the
                 // centre, to a distance from the left screen edge, plus a gap. Example: an edge at
                 // -560 on a 1920 wide canvas gives -560 + 960 + 12 = 412.
@@ -465,9 +465,9 @@ internal static class BeyondWindow {
             var body = new BoxStyle(BoxRadius, BoxFill, BoxLine, 1f);
             Ui.Skinned(Ui.TL(_page, "lbox", 0f, BodyY, ListW, BodyH), Skin.Sliced(BoxSprite, body), 0, true);
             // The list area is the box height less top and bottom insets: 412 - 2 * 6 = 400.
-            float rowsTop = BodyH - 2f * ListTopInset;
-            _box = new ScrollBox(_page, "list", ListInner, rowsTop, RowPitch);
-            _box.Place(ListInset, BodyY + ListTopInset, ListInner, rowsTop, ListTopInset);
+            float listH = BodyH - 2f * ListTopInset;
+            _box = new ScrollBox(_page, "list", ListInner, listH, RowPitch);
+            _box.Place(ListInset, BodyY + ListTopInset, ListInner, listH, ListTopInset);
             _rows = Ui.TL(_box.Content, "rows", 0f, 0f, ListInner, 0f);
 
             int columnCount = _headers.Length;
@@ -707,7 +707,7 @@ internal static class BeyondWindow {
 
             new Slot(band, "s", RowInset, RowInset, SlotSize, SlotIcon).Set(preview);
 
-            const float pad = RowPadR, gap = RowTextGap, coinGap = CoinGap;
+            const float pad = RowPadR;
             TextMeshProUGUI price = Ui.Label(band, "p", _priceStyle, 0f,
                 w - pad - PriceW, Centre(RowH, _priceStyle), PriceW, Right);
             price.text = offer.m_price.ToString();
@@ -715,7 +715,7 @@ internal static class BeyondWindow {
             // with a price 30 wide gives 690 - 8 - 30 - 4 - 18 = 630. The name then starts at 4 +
             // 44 + 10 = 58 and is 630 - 8 - 58 = 564 wide.
             float textEnd = w - pad - Mathf.Ceil(Ui.Measure(price, price.text).x)
-                                   - coinGap - CoinSize;
+                                   - CoinGap - CoinSize;
 
             if (_coin) {
                 Image coin = Ui.Icon(band, "c", _coin, Color.white, 0f, 0.5f,
@@ -723,7 +723,7 @@ internal static class BeyondWindow {
                 coin.preserveAspect = true;
             }
 
-            float nameX = RowInset + SlotSize + gap;
+            float nameX = RowInset + SlotSize + RowTextGap;
             float nameW = textEnd - NameGap - nameX;
             bool stacked = offer.m_stack > 1;
             TextStyle name = TextStyles.RowName;
