@@ -35,14 +35,14 @@ namespace LanlaNia.PovSkills
 
         internal static string Patch(Harmony harmony)
         {
-            var harmonyType = typeof(CraftView);
-            _fallback = AccessTools.Method(harmonyType, "Fallback", new[] { typeof(bool), typeof(bool) });
-            _show = AccessTools.Method(harmonyType, "Show", new[] { typeof(bool) });
-            _vanilla = AccessTools.Field(harmonyType, "_vanilla");
-            _applied = AccessTools.Field(harmonyType, "_applied");
-            _foreign = AccessTools.Field(harmonyType, "_foreign");
-            _fallbackHide = AccessTools.Field(harmonyType, "_fallbackHide");
-            var tick = AccessTools.Method(harmonyType, "Tick", new[] { typeof(bool), typeof(bool) });
+            var viewType = typeof(CraftView);
+            _fallback = AccessTools.Method(viewType, "Fallback", new[] { typeof(bool), typeof(bool) });
+            _show = AccessTools.Method(viewType, "Show", new[] { typeof(bool) });
+            _vanilla = AccessTools.Field(viewType, "_vanilla");
+            _applied = AccessTools.Field(viewType, "_applied");
+            _foreign = AccessTools.Field(viewType, "_foreign");
+            _fallbackHide = AccessTools.Field(viewType, "_fallbackHide");
+            var tick = AccessTools.Method(viewType, "Tick", new[] { typeof(bool), typeof(bool) });
             if (_fallback == null || _show == null || _vanilla == null || _applied == null || _foreign == null
                 || _fallbackHide == null || tick == null) return "TalmeVik CraftView fallback members";
             harmony.Patch(tick, postfix: new HarmonyMethod(typeof(CraftPanelWindows), nameof(TickPostfix)));
