@@ -106,7 +106,7 @@ namespace LanlaNia.PovSkills
             var tip = typeof(PassiveTree.UI.ItemTooltip);
             // The lookups flagged true are required ones. They are checked together through
             // Reflect.Missing before anything is patched.
-            var prefix = Reflect.Method(typeof(Tips), "PovRows", null, true);
+            var povRows = Reflect.Method(typeof(Tips), "PovRows", null, true);
             var forItem = Reflect.Method(typeof(Tips), "ForItem", null, true);
             var held = Reflect.Getter(typeof(Tips), "DetailsHeld", true);
             _itemTip = Reflect.Static<Tip>(typeof(Tips), "ItemTip", true);
@@ -156,7 +156,7 @@ namespace LanlaNia.PovSkills
             if (Reflect.Missing != null)
                 return Reflect.Missing;
 
-            harmony.Patch(prefix, postfix: new HarmonyMethod(typeof(ItemFacts), "RowsPostfix"));
+            harmony.Patch(povRows, postfix: new HarmonyMethod(typeof(ItemFacts), "RowsPostfix"));
             harmony.Patch(forItem, prefix: new HarmonyMethod(typeof(ItemFacts), "ForItemPrefix"));
             harmony.Patch(held, postfix: new HarmonyMethod(typeof(ItemFacts), "HeldPostfix"));
             if (build != null)
@@ -302,7 +302,7 @@ namespace LanlaNia.PovSkills
         {
             // Holds the colour tags still open. Opening tags are pushed and closing tags pop the
             // latest one.
-            var lines = new List<string>();
+            var openTags = new List<string>();
             var inEffect = false;
             foreach (var raw in Localization.instance.Localize(item.GetTooltip(-1)).Split('\n'))
             {
@@ -314,10 +314,10 @@ namespace LanlaNia.PovSkills
                 // Taken before this line's own tags are applied, so the prefix reflects what was
                 // open when the line began. For example, with "<color=#fff>A" then "B</color>", B
                 // gets the open tag as a prefix.
-                var open = string.Concat(lines);
+                var open = string.Concat(openTags);
                 foreach (Match colour in ColourTag.Matches(line))
-                    if (colour.Value[1] != '/') lines.Add(colour.Value);
-                    else if (lines.Count > 0) lines.RemoveAt(lines.Count - 1);
+                    if (colour.Value[1] != '/') openTags.Add(colour.Value);
+                    else if (openTags.Count > 0) openTags.RemoveAt(openTags.Count - 1);
                 // Empty lines and lines matching an evasion or shield row are skipped.
                 if (inEffect && norm.Length > 0 && !Own.Contains(norm)) _setLines.Add(open + line);
             }
@@ -401,8 +401,8 @@ namespace LanlaNia.PovSkills
             var hold = BeyondPersonal.Text("Hold Alt to see both roll ranges.");
             // Formatted with a marker in place of the tier, so the text before and after the tier
             // can be found even when translated.
-            var card = BeyondPersonal.Format("Rift Tier: T{0}", "\u0001");
-            if (hold == null || card == null)
+            var tierLine = BeyondPersonal.Format("Rift Tier: T{0}", TierMark);
+            if (hold == null || tierLine == null)
             {
                 if (!_beyondTextWarned)
                     Plugin.Log.LogWarning(Name + ": Beyond's texts cannot be read; a Rift tablet's text lines stay");
@@ -424,13 +424,13 @@ namespace LanlaNia.PovSkills
             // the tier line hides behind its tier token: find the first text
             // row whose normalised text runs from the line's first piece to
             // its last, and drop the text row under it
-            var i = card.IndexOf("\u0001", StringComparison.Ordinal);
+            var i = tierLine.IndexOf(TierMark, StringComparison.Ordinal);
             if (i < 0) return false;
-            var start = ItemPaint.Norm(card.Substring(0, i));
-            var last = ItemPaint.Norm(card.Substring(i + "\u0001".Length));
+            var start = ItemPaint.Norm(tierLine.Substring(0, i));
+            var last = ItemPaint.Norm(tierLine.Substring(i + TierMark.Length));
             // With both pieces empty every row would match, so nothing is done.
             if (start.Length + last.Length == 0) return false;
-            var card2 = rows.FindIndex(r =>
+            var tierAt = rows.FindIndex(r =>
             {
                 if (r.Head) return false;
                 var n = ItemPaint.Norm(r.Label + r.Value);
@@ -439,10 +439,10 @@ namespace LanlaNia.PovSkills
                 return n.Length > start.Length + last.Length &&
                     n.StartsWith(start, StringComparison.Ordinal) && n.EndsWith(last, StringComparison.Ordinal);
             });
-            if (card2 < 0) return false;
+            if (tierAt < 0) return false;
             // Only a plain row directly under the tier line is removed. True is returned whenever
             // the tier line was found, even when no row followed it.
-            if (card2 + 1 < rows.Count && !rows[card2 + 1].Head) rows.RemoveAt(card2 + 1);
+            if (tierAt + 1 < rows.Count && !rows[tierAt + 1].Head) rows.RemoveAt(tierAt + 1);
             return true;
         }
 
