@@ -91,8 +91,8 @@ static class ItemPaint
 
     private static void Legendary(Tip tip, string raw)
     {
-        var row = Norm(raw);
-        var at = tip.Rows.FindIndex((r) => !r.Head && Norm(r.Label) == row);
+        var label = Norm(raw);
+        var at = tip.Rows.FindIndex((r) => !r.Head && Norm(r.Label) == label);
         if (at < 0) return;
         var kept = tip.Rows[at];
         kept.LabelColor = PassiveTree.Rarity.Of(PassiveTree.ItemRarity.Legendary).Name;
