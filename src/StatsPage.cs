@@ -141,8 +141,8 @@ namespace LanlaNia.PovSkills {
       _listTop = 326f;
       // Picking a tab clears _shown so the next Tick redraws at once, and resets the scroll. The
       // labels start as four nulls until Tick sets them.
-      _tabs = new ChipBar(root, "tabs", new string[4], I => {
-        _tab = I; _shown = null; _box.ScrollTop();
+      _tabs = new ChipBar(root, "tabs", new string[4], i => {
+        _tab = i; _shown = null; _box.ScrollTop();
       });
       // Every tab starts hidden; Tick shows only the tabs whose list has entries.
       _tabs.Show = new bool[4];
@@ -171,12 +171,12 @@ namespace LanlaNia.PovSkills {
       // List keys are converted to int, and keys outside 0 to 3 are ignored; a tab with no list
       // stays null and its tab is hidden.
       foreach (DictionaryEntry kv in (IDictionary)_lists.GetValue(_sheet)) {
-        int I = Convert.ToInt32(kv.Key);
-        if (I >= 0 && I < 4)
-          lists[I] = kv.Value as IList;
+        int i = Convert.ToInt32(kv.Key);
+        if (i >= 0 && i < 4)
+          lists[i] = kv.Value as IList;
       }
-      for (int I = 0; I < 4; I++)
-        _tabs.Show[I] = lists[I] != null && lists[I].Count > 0;
+      for (int i = 0; i < 4; i++)
+        _tabs.Show[i] = lists[i] != null && lists[i].Count > 0;
       // If the current tab has emptied, this falls back to the first visible tab. When none is
       // visible, IndexOf gives -1 and Max clamps it to 0.
       if (!_tabs.Show[_tab])
@@ -211,8 +211,8 @@ namespace LanlaNia.PovSkills {
       Cards(3, resists, 0, 0);
 
       var words = new string[4];
-      for (int I = 0; I < words.Length; I++)
-        words[I] = Texts.Get("charsheet.tab." + TabKeys[I], TabWords[I]);
+      for (int i = 0; i < words.Length; i++)
+        words[i] = Texts.Get("charsheet.tab." + TabKeys[i], TabWords[i]);
       _tabs.SetLabels(words);
       _tabs.SetOn(_tab);
       Rows(lists[_tab]);
