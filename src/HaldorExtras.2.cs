@@ -99,8 +99,8 @@ internal static class HaldorExtras
 
         /* Off the first tab the store view's own buy button is hidden. */
         MerchantsUi.Mode mode = MerchantsUi.Now;
-        bool worn = show && mode != 0;
-        if (worn)
+        bool bare = show && mode != MerchantsUi.Mode.Buy;
+        if (bare)
         {
             // The card's own button mirrors it in its place.
             _talmeVikBuy.Hide(_buy(view).Root);
@@ -169,7 +169,7 @@ internal static class HaldorExtras
         }
 
         // The card's button takes on the state of the store's buy button.
-        Kit.Mirror(_act, StoreGui.instance ? StoreGui.instance.m_buyButton : null, null, worn);
+        Kit.Mirror(_act, StoreGui.instance ? StoreGui.instance.m_buyButton : null, null, bare);
     };
 
     /* On failure: the store's button comes back and the card goes away. */
