@@ -414,7 +414,7 @@ internal sealed class GemWindow : PanelWindow
 
         // Placed at the craft panel's top-right corner.
         under.GetWorldCorners(Corners);
-        ((Transform)Dlg.Panel).position = Corners[2];
+        Dlg.Panel.position = Corners[2];
         // Shifted left by half the width the craft panel has over the window: 600 over 500 gives
         // 50. A wider window gets no shift.
         Dlg.Panel.anchoredPosition += new Vector2(
