@@ -217,11 +217,10 @@ namespace LanlaNia.PovSkills
 
 			_nameText.text = name;
 			_levelText.text = level;
-			const float valW = ValW; // one value column, the same width on every card
 			// Attributes share one value width and sit flush right. For example, with 3 attributes
 			// and _w = 800: 800 - (3 * 150 + 2 * 10) = 330. With 0 attributes no card is placed,
 			// so the left value is unused.
-			Cards(0, attrs, _w - (attrs.Count * valW + (attrs.Count - 1) * Gap), valW);
+			Cards(0, attrs, _w - (attrs.Count * ValW + (attrs.Count - 1) * Gap), ValW);
 			Cards(1, vitals, 0f, 0f);
 			Cards(2, defs, 0f, 0f);
 			Cards(3, resists, 0f, 0f);
@@ -435,7 +434,7 @@ namespace LanlaNia.PovSkills
 			h.m_onPointerExit = delegate { c.Band.color = Palette.Clear; };
 			BridgeTips.Bind(h, c.Root, delegate
 			{
-				return BridgeTips.Text(c.Tip, ((TMPro.TMP_Text)c.Name).text, Explain(c.Entry));
+				return BridgeTips.Text(c.Tip, c.Name.text, Explain(c.Entry));
 			});
 			return c;
 		}
