@@ -636,12 +636,12 @@ namespace LanlaNia.PovSkills
             // 1.
             float pitch = Mathf.Min(50f, Mathf.Floor(_w / cols));
             float scale = step > 0 ? pitch / step : 1;
-            _stockH = 44f;
+            _stockH = StockSize;
             for (int i = 0; i < stock.Count; i++)
             {
                 var p = ((RectTransform)stock[i].transform).anchoredPosition;
                 // At least one cell high. The deepest row sets the height.
-                _stockH = Mathf.Max(_stockH, Mathf.Round((top - p.y) * scale) + 44f);
+                _stockH = Mathf.Max(_stockH, Mathf.Round((top - p.y) * scale) + StockSize);
                 // PoV's x is taken from the page's centre line and shifted by half a 44 stock
                 // cell. y counts down from the first cell's row.
                 Put(_stock[i], new Vector2(Mathf.Round(_w * 0.5f + p.x * scale - 22f), -Mathf.Round((top - p.y) * scale)));
