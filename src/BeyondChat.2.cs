@@ -131,7 +131,7 @@ internal static class BeyondChat
 		var rule = Ui.Node(frame, "rule");
 		rule.anchorMin = new(0, 1); rule.anchorMax = new(1, 1);
 		// Spans from 35 to 36 units below the top edge, a 1-unit line, inset 12 from each side.
-		rule.offsetMin = new(RuleInset, -(36 + 0)); rule.offsetMax = new(-RuleInset, -RuleY);
+		rule.offsetMin = new(RuleInset, -(RuleY + 1)); rule.offsetMax = new(-RuleInset, -RuleY);
 		rule.Img(Skin.HGradient(128, Palette.Brass55, Palette.Clear), Color.white);
 		Hide(conversation.GetComponent<UI.Image>());
 		Overlay(_roomOf(_view), TextStyles.MapTitle, TextAlignmentOptions.Left, TextWrappingModes.NoWrap);
