@@ -67,14 +67,14 @@ namespace LanlaNia.PovSkills
         internal static string Patch(Harmony harmony)
         {
             Reflect.Begin();
-            var skills = typeof(Tooltip);
-            _group = Reflect.Static<CanvasGroup>(skills, "_group");
-            _panel = Reflect.Static<RectTransform>(skills, "_panel");
-            _anchor = Reflect.Static<RectTransform>(skills, "_anchor");
-            _shown = Reflect.Static<bool>(skills, "_shown");
-            var exit = Reflect.Method(skills, "Exit");
-            var show = Reflect.Method(skills, "Show", new[] { typeof(RectTransform), typeof(Func<Tip>), typeof(bool) });
-            var hide = Reflect.Method(skills, "Hide");
+            var tooltip = typeof(Tooltip);
+            _group = Reflect.Static<CanvasGroup>(tooltip, "_group");
+            _panel = Reflect.Static<RectTransform>(tooltip, "_panel");
+            _anchor = Reflect.Static<RectTransform>(tooltip, "_anchor");
+            _shown = Reflect.Static<bool>(tooltip, "_shown");
+            var exit = Reflect.Method(tooltip, "Exit");
+            var show = Reflect.Method(tooltip, "Show", new[] { typeof(RectTransform), typeof(Func<Tip>), typeof(bool) });
+            var hide = Reflect.Method(tooltip, "Hide");
             // The wiki host is read from a static member of ItemTooltip, hence GetValue(null).
             _wiki = Reflect.Info(typeof(ItemTooltip), "wiki")?.GetValue(null) as IWikiHost;
             var bail = Reflect.Missing;
