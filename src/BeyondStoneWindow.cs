@@ -168,16 +168,16 @@ namespace LanlaNia.PovSkills {
       // The chat button is optional on its own; a null ref turns it off in Read.
       _chatRef = Reflect.Field<Button>(view, ChatField, false);
       // The tooltip hooks read _shown, so they act only while the window is on screen.
-      var before = TooltipHost.BeforeTick(harmony, () => _shown);
-      if (before != null) return before;
+      var fault = TooltipHost.BeforeTick(harmony, () => _shown);
+      if (fault != null) return fault;
       var table = Reflect.Type("LanlaNia.Mods.EnchantTable.TableView", false);
       _tableOn = table == null ? null : Reflect.Call<Func<bool>>(Reflect.Getter(table, "Active", false), false);
       // Targets aimed at the inventory resolve to this window's canvas while it is shown and no
       // other TalmeVik window is over the inventory; null leaves them alone.
-      before = TooltipHost.AttachTarget(harmony, to => _shown && !TalmeVikOver() && InventoryGui.instance && to == InventoryGui.instance.transform ? _canvas : null);
-      if (before != null) return before;
-      before = CraftHost.Hook(harmony);
-      if (before != null) return before;
+      fault = TooltipHost.AttachTarget(harmony, to => _shown && !TalmeVikOver() && InventoryGui.instance && to == InventoryGui.instance.transform ? _canvas : null);
+      if (fault != null) return fault;
+      fault = CraftHost.Hook(harmony);
+      if (fault != null) return fault;
       harmony.Patch(tick, postfix: new HarmonyMethod(typeof(BeyondStoneWindow), nameof(TickPostfix)));
       harmony.Patch(pressed, postfix: new HarmonyMethod(typeof(BeyondStoneWindow), nameof(FramePostfix)));
       return null;
@@ -437,11 +437,11 @@ namespace LanlaNia.PovSkills {
       _choices = new Button[Choices]; _frames = new Component[Choices]; _choiceLabels = new Text[Choices];
       for (int i = 0; i < Choices; i++) {
         // Index 21 is neither floor, rank nor difficulty, so it takes the early rift.
-        bool flor = i < Floors, rank = i > Floors && i < Diff0, dif = i >= Diff0;
-        _choices[i] = Need(dif ? diffs[i - Diff0] : flor ? floors[i] : rank ? ranks[i - Floors - 1] : early, "choice button");
+        bool floor = i < Floors, rank = i > Floors && i < Diff0, dif = i >= Diff0;
+        _choices[i] = Need(dif ? diffs[i - Diff0] : floor ? floors[i] : rank ? ranks[i - Floors - 1] : early, "choice button");
         // Difficulties have no frame; Bands reads their selection from the shown difficulty
         // instead.
-        _frames[i] = dif ? null : Need(flor ? fframes[i] : rank ? rframes[i - Floors - 1] : _earlyFrameRef(menu), "choice frame");
+        _frames[i] = dif ? null : Need(floor ? fframes[i] : rank ? rframes[i - Floors - 1] : _earlyFrameRef(menu), "choice frame");
         // The true argument makes GetComponentInChildren search inactive children too.
         _choiceLabels[i] = Need(_choices[i].GetComponentInChildren<Text>(true), "choice label");
       }
@@ -452,22 +452,22 @@ namespace LanlaNia.PovSkills {
       var rcol = Kit.Others(_texts[TReward].transform.parent, 1, _texts[TReward], _texts[THint], _texts[TDropL], _texts[TDropR]);
       var stat = Kit.Others(_texts[TStatus].transform.parent, 2, _texts[TStatus], _texts[TBank], _texts[TSince]);
       var rif = Kit.Others(early.transform.parent, 1, _texts[TRiftReq], _texts[TRiftChoice]);
-      var set = _overlays[OSettings].transform; var over = _overlays[OReset].transform; var ev = _overlays[ODismiss].transform;
+      var set = _overlays[OSettings].transform; var reset = _overlays[OReset].transform; var dismiss = _overlays[ODismiss].transform;
       // Seven settings texts fill SSetHead through SRecovery (8..14); the atlas reason is passed
       // only when the atlas exists.
-      var sab = Kit.Others(set, 7, _texts[TMapSize], _texts[TMapOpacity], _texts[TResetReason], _texts[TDismissReason], _texts[TDiffInfo], _atlas ? _atlasTexts[AReason] : null);
+      var setTexts = Kit.Others(set, 7, _texts[TMapSize], _texts[TMapOpacity], _texts[TResetReason], _texts[TDismissReason], _texts[TDiffInfo], _atlas ? _atlasTexts[AReason] : null);
       // Three each for the reset and dismissal cards: head, body, note.
-      var cab = Kit.Others<Text>(over, 3);
-      var eab = Kit.Others<Text>(ev, 3);
+      var resetTexts = Kit.Others<Text>(reset, 3);
+      var dismissTexts = Kit.Others<Text>(dismiss, 3);
       // Buttons the menu holds in no field of its own.
       _btnSrc[BDefaults] = Kit.Others(set, 1, _btnSrc[BBack], _btnSrc[BSizeDown], _btnSrc[BSizeUp], _btnSrc[BOpDown], _btnSrc[BOpUp], _btnSrc[BReset], _btnSrc[BDismissal],
         diffs[0], diffs[1], diffs[2], diffs[3], _atlas ? _atlasSrc[AReset] : null, _chat ? _chatSrc : null)[0];
-      _btnSrc[BResetCancel] = Kit.Others(over, 1, _btnSrc[BConfirm], _btnSrc[BFinal])[0];
-      _btnSrc[BDismissCancel] = Kit.Others(ev, 1, _btnSrc[BDismissConfirm])[0];
+      _btnSrc[BResetCancel] = Kit.Others(reset, 1, _btnSrc[BConfirm], _btnSrc[BFinal])[0];
+      _btnSrc[BDismissCancel] = Kit.Others(dismiss, 1, _btnSrc[BDismissConfirm])[0];
       _statics = new Text[Statics];
       _statics[STitle] = s[0]; _statics[SSub] = s[1]; _statics[SFoot] = s[2];
       _statics[SFloors] = col[0]; _statics[SRewards] = rcol[0]; _statics[SRecords] = stat[0]; _statics[SExplain] = stat[1]; _statics[SRifts] = rif[0];
-      sab.CopyTo(_statics, SSetHead); cab.CopyTo(_statics, SResetHead); eab.CopyTo(_statics, SDismissHead);
+      setTexts.CopyTo(_statics, SSetHead); resetTexts.CopyTo(_statics, SResetHead); dismissTexts.CopyTo(_statics, SDismissHead);
       if (_atlas) _atlasStatics = Kit.Others(_atlasCard.transform, 2, _atlasTexts[ASummary], _atlasTexts[AStatus]).ToArray();
       // The two drop lists' game tooltips, which Drop hands to BridgeTips.
       _tipsSrc = new[] { Need(_texts[TDropL].GetComponent<UITooltip>(), "drop list tooltip"), Need(_texts[TDropR].GetComponent<UITooltip>(), "drop list tooltip") };
