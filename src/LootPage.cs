@@ -8,7 +8,6 @@
  * rebuild.
  */
 using System;
-using Generric = System.Collections.Generic;
 using System.Collections.Generic;
 using LanlaNia.Components;
 using LanlaNia.Core;
@@ -61,19 +60,19 @@ namespace LanlaNia.PovSkills {
         /// Every SwitchBox on the page, so Tick can tick them. The master switch stays for the
         /// page's life, and the card switches are replaced on each Refill.
         /// </summary>
-        readonly Generric.List<SwitchBox> _switches = new Generric.List<SwitchBox>();
+        readonly List<SwitchBox> _switches = new List<SwitchBox>();
         readonly TMPro.TextMeshProUGUI _pickTitle;
         readonly SearchBox _search;
         /// <summary>
         /// Filled once, on the first OpenPicker, then filtered by FillPicker on every search
         /// change.
         /// </summary>
-        readonly Generric.List<Entry> _catalog = new Generric.List<Entry>();
+        readonly List<Entry> _catalog = new List<Entry>();
         /// <summary>
         /// Pool of picker tiles. It only grows; tiles past the current result count are hidden
         /// rather than destroyed.
         /// </summary>
-        readonly Generric.List<PickSlot> _slots = new Generric.List<PickSlot>();
+        readonly List<PickSlot> _slots = new List<PickSlot>();
         readonly Tip _onTip = new Tip();
         /// <summary>
         /// Built once in the constructor and shared by every card and tile.
@@ -130,8 +129,8 @@ namespace LanlaNia.PovSkills {
 
             // Leaves the 44 px top row for the master controls. The 11 px taken off the width is
             // kept for the scroll bar throughout the page.
-            _box = new ScrollBox(_main, "groups", _w - 11f, _h - 44f);
-            _box.Place(0f, 44f, _w - 11f, _h - 44f);
+            _box = new ScrollBox(_main, "groups", _w - 11f, _h - HeadH);
+            _box.Place(0f, HeadH, _w - 11f, _h - HeadH);
             _cards = Ui.TL(_box.Content, "cards", 0f, 0f, _w - 11f, 0f);
 
             _pick = Ui.TL(_root, "pick", 0f, 0f, _w, _h);
@@ -149,8 +148,8 @@ namespace LanlaNia.PovSkills {
                 // Only flags the grid, so several text changes within one frame cost a single
                 // rebuild.
                 _search.Changed += _ => _pickDirty = true;
-                _grid = new ScrollBox(_pick, "items", _w - 11f, _h - 44f);
-                _grid.Place(0f, 44f, _w - 11f, _h - 44f);
+                _grid = new ScrollBox(_pick, "items", _w - 11f, _h - HeadH);
+                _grid.Place(0f, HeadH, _w - 11f, _h - HeadH);
                 _heads = Ui.TL(_grid.Content, "heads", 0f, 0f, _w - 11f, 0f);
             }
             _pick.gameObject.SetActive(false);
@@ -314,7 +313,7 @@ namespace LanlaNia.PovSkills {
                 bool ed = PassiveTree.LootFilter.Editable(gr);
                 // Normal lists no items here and shows only its plus slot. Groups that are not
                 // editable get no cells at all.
-                Generric.List<string> mine = ed && gr != PassiveTree.LootFilter.Group.Normal ? PassiveTree.LootFilter.In(gr) : new Generric.List<string>();
+                List<string> mine = ed && gr != PassiveTree.LootFilter.Group.Normal ? PassiveTree.LootFilter.In(gr) : new List<string>();
                 // One cell per item plus a trailing plus slot.
                 int n = ed ? mine.Count + 1 : 0;
                 // Card height from its rows. For example, 3 items give n = 4 and one row at per =
@@ -346,8 +345,8 @@ namespace LanlaNia.PovSkills {
                         // keeps the icon's aspect
                         Image im = Ui.Icon(rt, "mark", icon, Color.white, 0f, 1f, right, -17f, 30f);
                         im.preserveAspect = true;
-                        ((Graphic)im).raycastTarget = true;
-                        Hint(((Graphic)im).rectTransform, new Tip(), Title(gr), Texts.Get("ui.lootfilter.mark", "Map mark of this group"));
+                        im.raycastTarget = true;
+                        Hint(im.rectTransform, new Tip(), Title(gr), Texts.Get("ui.lootfilter.mark", "Map mark of this group"));
                     } else {
                         // a dash on groups without one
                         Hint(Dash(rt, right, 17f, 30f), new Tip(), Title(gr), Texts.Get("ui.lootfilter.no-mark", "No map mark"));
@@ -383,15 +382,15 @@ namespace LanlaNia.PovSkills {
 
                 // The title and note end 26 px before the leftmost control. For Ignore, another
                 // 170 px (the 160 px label and its 10 px gap) is taken off for the no-drop label.
-                float easeW = right - 14f - 12f - (gr == PassiveTree.LootFilter.Group.Ignore ? 170f : 0f);
-                TMPro.TextMeshProUGUI title = Ui.Label(rt, "t", head, 0f, 14f, 10f + head.Baseline(), easeW, Left);
+                float textW = right - 14f - 12f - (gr == PassiveTree.LootFilter.Group.Ignore ? 170f : 0f);
+                TMPro.TextMeshProUGUI title = Ui.Label(rt, "t", head, 0f, 14f, 10f + head.Baseline(), textW, Left);
                 title.text = g + " · " + Title(gr);
-                TMPro.TextMeshProUGUI note = Ui.Label(rt, "n", lbl, 0f, 14f, 40f + lbl.Baseline(), easeW, Left);
+                TMPro.TextMeshProUGUI note = Ui.Label(rt, "n", lbl, 0f, 14f, 40f + lbl.Baseline(), textW, Left);
                 note.text = Note(gr);
                 Kit.OneLine(note);
                 // The note is kept to one line. A clear 24 px area laid over it shows the full
                 // note as a tooltip.
-                Hint(Ui.TL(rt, "nh", 14f, 36f, easeW, 24f), new Tip(), Title(gr), Note(gr));
+                Hint(Ui.TL(rt, "nh", 14f, 36f, textW, 24f), new Tip(), Title(gr), Note(gr));
 
                 for (int idx = 0; idx < n; idx++) {
                     // Wraps by per. For example, at per = 11, idx 12 lands at cx = 14 + 1 × 50 =
