@@ -248,8 +248,7 @@ namespace LanlaNia.PovSkills
     static void Layout(float h)
     {
       _card.sizeDelta = new Vector2(CardW, h);
-      RectTransform actRoot = _act.Root;
-      actRoot.anchoredPosition = new Vector2(Pad, -(h - Pad - ActH));
+      _act.Root.anchoredPosition = new Vector2(Pad, -(h - Pad - ActH));
 
       float extra = _count ? 50f : 0f;
       SellCount.Place(Pad, -(h - Pad - ActH - ActGap - 38f));
