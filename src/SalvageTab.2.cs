@@ -191,8 +191,7 @@ internal sealed class SalvageTab:Recycler{
     _gainsFor=null;
     Chance.Clear();
     Plugin.Guard(ref _broken,Part,()=>{
-      var all=player.GetInventory().GetAllItems();
-      foreach(var item in all){
+      foreach(var item in player.GetInventory().GetAllItems()){
         // Worn or hotbar items never appear, whatever the station.
         if(_inUse(player,item))continue;
         Recipe recipe;
