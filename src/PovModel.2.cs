@@ -163,11 +163,11 @@ namespace LanlaNia.PovSkills
             object right = F["Model.Right"].GetValue(model);
             // The right-hand row is appended after the Meta rows already read.
             if (right != null) m.Meta.Add(Core(right));
-            foreach (object sectionA in List(model, "Model.Sections"))
+            foreach (object rawSection in List(model, "Model.Sections"))
             {
-                if (sectionA == null) continue;
-                Section section = new Section { Title = S(sectionA, "Section.Title"), Rows = new List<Row>() };
-                foreach (object row in List(sectionA, "Section.Rows"))
+                if (rawSection == null) continue;
+                Section section = new Section { Title = S(rawSection, "Section.Title"), Rows = new List<Row>() };
+                foreach (object row in List(rawSection, "Section.Rows"))
                 {
                     if (row == null) continue;
                     // Section rows carry Tone but no Second or SecondBad. Core rows carry Second
