@@ -328,8 +328,8 @@ namespace LanlaNia.PovSkills
             // units below the frame's top edge.
             rule.anchorMin = new Vector2(0f, 1f);
             rule.anchorMax = new Vector2(1f, 1f);
-            rule.offsetMin = new Vector2(12f, -36f);
-            rule.offsetMax = new Vector2(-12f, -35f);
+            rule.offsetMin = new Vector2(RuleInset, -RuleY - 1f);
+            rule.offsetMax = new Vector2(-RuleInset, -RuleY);
             Ui.Img(rule, Skin.HGradient(128, Palette.Brass55, Palette.Clear), Color.white);
 
             // The legacy background is made fully transparent, not removed, so Undo can bring it
@@ -461,7 +461,7 @@ namespace LanlaNia.PovSkills
             // auto size shrinks long texts down to 8
             to.enableAutoSizing = true;
             to.fontSizeMax = style.Size;
-            to.fontSizeMin = 8f;
+            to.fontSizeMin = AutoMin;
 
             // Last starts null, so the first Tick after building copies the text across.
             Copies.Add(new Copy { From = from, To = to });
