@@ -350,13 +350,16 @@ internal static class ItemFacts
         foreach (PovModel.Row r in rows)
         {
             string label = ItemPaint.Words(r.Label);
+            // Read before the label is marked, so a label in the game's own words does not count
+            // as the game's row.
+            bool shown = seen.Contains(ItemPaint.Game(r.Token));
             // The first row with a label wins, even if a later row with that label has another
             // value. Main, Usage and Facts are taken in that order, so earlier lists claim labels
             // first.
             if (!seen.Add(ItemPaint.Norm(label))) continue;
             // Defence and combat tokens are skipped when the game's own row is already shown.
             if ((Array.IndexOf(Defence, r.Token) >= 0 || Array.IndexOf(Combat, r.Token) >= 0)
-                && seen.Contains(ItemPaint.Game(r.Token))) continue;
+                && shown) continue;
             string value = ItemPaint.Words(r.Value);
             value = ItemPaint.RichValues ? ItemPaint.Rich(value) : ItemPaint.Plain(value);
             // An empty value makes label+value equal the label already added above, so Add fails;

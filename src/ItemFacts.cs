@@ -927,13 +927,16 @@ namespace LanlaNia.PovSkills
             foreach (var m in rows)
             {
                 var label = ItemPaint.Words(m.Label);
+                // Read before the label is marked, so a label in the game's own words does not
+                // count as the game's row.
+                var shown = seen.Contains(ItemPaint.Game(m.Token));
                 // The label is marked as said even if the row is then skipped, so a skipped zero
                 // row's label blocks later rows with that label.
                 if (!seen.Add(ItemPaint.Norm(label))) continue;
                 // a defence or combat row the page already shows in the
                 // game's own words is not said twice
                 if ((Array.IndexOf(Defence, m.Token) >= 0 || Array.IndexOf(Combat, m.Token) >= 0) &&
-                    seen.Contains(ItemPaint.Game(m.Token))) continue;
+                    shown) continue;
                 var value = ItemPaint.Words(m.Value);
                 // Zero values are dropped unless a second figure gives them meaning.
                 if (ZeroBonus.IsMatch(ItemPaint.Plain(value)) && ItemPaint.Plain(m.Second).Length == 0) continue;

@@ -1,8 +1,9 @@
 // Stand-in for Path of Valheiman: its item model and what its item tooltip reads from it. PoV keeps
 // an item's own data in the item's custom data: "pov.rarity" (a rarity's name), "pov.stats",
-// "pov.implicits" and "pov.affixes" (one «name|value» a line), "pov.tags" (comma list) and
-// "pov.corrupted". ItemTooltip.Build turns that data into the tooltip model, the wiki host shows
-// a term's article, TermSense marks a label's links, and the Legendary frame glow is a child image.
+// "pov.implicits" and "pov.affixes" (one «name|value» a line; a stat named by a game token keeps it
+// as its token), "pov.tags" (comma list) and "pov.corrupted". ItemTooltip.Build turns that data
+// into the tooltip model, the wiki host shows a term's article, TermSense marks a label's links,
+// and the Legendary frame glow is a child image.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -125,7 +126,7 @@ namespace PassiveTree.UI
         {
             var m = new Model { Kind = Rarity.Of(item) + "  ·  Tier " + item.m_quality, Corrupted = item.m_customData.ContainsKey("pov.corrupted") };
             foreach (string[] s in Lines(item, "pov.stats"))
-                m.Main.Add(new Core { Token = "pov_" + s[0].ToLowerInvariant().Replace(' ', '_'), Label = s[0], Value = Second(s) });
+                m.Main.Add(new Core { Token = s[0].StartsWith("$") ? s[0] : "pov_" + s[0].ToLowerInvariant().Replace(' ', '_'), Label = s[0], Value = Second(s) });
             foreach (string[] s in Lines(item, "pov.implicits")) m.Implicits.Add(new Affix { Name = s[0], Effect = Second(s) });
             foreach (string[] s in Lines(item, "pov.affixes")) m.Affixes.Add(new Affix { Name = s[0], Effect = Second(s), Source = s[0] });
             if (probeDetails && item.m_customData.TryGetValue("pov.tags", out string tags)) m.AttackTags.AddRange(tags.Split(','));

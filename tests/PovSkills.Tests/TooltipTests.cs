@@ -58,7 +58,7 @@ namespace PovSkills.Tests
         public void TooltipRows_adds_PoVs_section_while_Shift_is_held_and_its_details_on_Alt()
         {
             using var sword = new Held("$item_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon,
-                ("pov.rarity", "Rare"), ("pov.stats", "Evasion|+12\nArmor|+0"), ("pov.implicits", "Life leech|2%"),
+                ("pov.rarity", "Rare"), ("pov.stats", "Evasion|+12\nArmor|+0\n$item_blockarmor|+20"), ("pov.implicits", "Life leech|2%"),
                 ("pov.affixes", "Fire damage|+8"), ("pov.tags", "Melee,Fire"), ("pov.corrupted", "1"));
             Hover(sword);
             Assert.Contains(Host.Log, l => l.EndsWith("PoV rows in item tooltips: on"));
@@ -71,6 +71,7 @@ namespace PovSkills.Tests
             Assert.Contains("<size=115%>Life leech</size> = ", rows);
             Assert.Contains("<size=115%>Fire damage</size> = +8", rows);
             Assert.Contains("<size=115%><color=#EB3B42>Corrupted</color></size> = ", rows);
+            Assert.Contains("[item_blockarmor] = +20", rows);
             Assert.Equal(new[] { "Rare = ", "Tier = 1" }, rows.Skip(rows.Count - 2));
             Assert.DoesNotContain(rows, r => r.StartsWith("Armor"));
             Assert.DoesNotContain(rows, r => r.StartsWith("Melee"));
