@@ -553,8 +553,8 @@ namespace LanlaNia.PovSkills
         }
 
         /// <summary>
-        /// A card joins Live when constructed and leaves it only through Drop, which is how ItemOf
-        /// finds its item.
+        /// A card joins Live when constructed, leaves it only through Drop and joins it again when
+        /// a later Use sets it up, which is how ItemOf finds its item.
         /// </summary>
         internal sealed class Card
         {
@@ -625,6 +625,8 @@ namespace LanlaNia.PovSkills
                         _root() = null;
                         TooltipHost._init(parent, scale);
                         _root().name = _name;
+                        // A dropped card joins Live again, so ItemOf finds its item once more.
+                        if (!TooltipHost.Live.Contains(this)) TooltipHost.Live.Add(this);
                     }
                     else
                     {
@@ -662,7 +664,8 @@ namespace LanlaNia.PovSkills
 
             /// <summary>
             /// Destroys the root object, forgets the card's state, and removes the card from Live
-            /// so ItemOf no longer matches its tip. A later Use sets the card up again.
+            /// so ItemOf no longer matches its tip. A later Use sets the card up again and puts it
+            /// back in Live.
             /// </summary>
             internal void Drop()
             {
